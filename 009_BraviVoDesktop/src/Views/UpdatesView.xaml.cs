@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+
+namespace BraviVo.Desktop.Views;
+
+/// <summary>
+/// Güncellemeler liste görünümü code-behind'ı. Buton click kodları ve MessageBox YOK;
+/// ViewModel'daki komutlar bağlama yoluyla çağrılır.
+/// </summary>
+public partial class UpdatesView : UserControl
+{
+    public UpdatesView()
+    {
+        // Only loads the XAML, because the commands bound in it carry all behaviour.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,12 @@
+namespace BraviVo.Database;
+
+using BraviVo.Core;
+
+// ş65: bileşenin ürün kimliği.
+public static class ComponentIdentity
+{
+    /// <summary>
+    /// This fixed product identifier names the database component.
+    /// </summary>
+    public const string Product = "pusula-veritabani";
+}
