@@ -63,7 +63,7 @@ public static class AppStatusEvaluator
             seen.Copies.Count > 1,
             update,
             update == AppUpdate.Available
-                ? seen.UpdaterReady is false && copy.Scope == AppScope.CurrentUser ? AppUpdatePath.ViaMotor : AppUpdatePath.Directly
+                ? seen.UpdaterReady is false && copy.Scope == AppScope.CurrentUser ? AppUpdatePath.VerifiedReinstall : AppUpdatePath.ProductUpdater
                 : AppUpdatePath.None,
             seen.Running,
             seen.Running && app.Identity.FocusesRunningWindow,
@@ -81,7 +81,7 @@ public static class AppStatusEvaluator
             // Negative means the installed copy is behind the pin, e.g. 1.2.0 against 1.3.0 gives
             // Available.
             var c = NumericVersionComparer.Compare(installed, pinned);
-            return c < 0 ? AppUpdate.Available : c > 0 ? AppUpdate.Ahead : AppUpdate.UpToDate;
+            return c < 0 ? AppUpdate.Available : c > 0 ? AppUpdate.NewerThanCatalog : AppUpdate.UpToDate;
         }
         catch (FormatException)
         {

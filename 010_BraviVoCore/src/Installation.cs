@@ -3,7 +3,7 @@ namespace BraviVo.Core;
 public static class AppAdapters
 {
     public static IReadOnlyList<string> InstallerArguments(AppAdapter adapter)
-        => adapter == AppAdapter.UvInno
+        => adapter == AppAdapter.ElectronNsis
             ? ["/S", "/currentuser", "--no-desktop-shortcut"]
             : ["/S", "/NS"];
 
@@ -11,42 +11,42 @@ public static class AppAdapters
         => adapter == AppAdapter.TauriNsis;
 
     public static string UninstallerFile(AppAdapter adapter, DesktopIdentity identity)
-        => adapter == AppAdapter.UvInno
+        => adapter == AppAdapter.ElectronNsis
             ? $"Uninstall {identity.ProductFileName}.exe"
             : "uninstall.exe";
 
     public static IReadOnlyList<string> UninstallerArguments(AppAdapter adapter, AppScope scope)
-        => adapter == AppAdapter.UvInno
-            ? [scope == AppScope.PerUser ? "/currentuser" : "/allusers"]
+        => adapter == AppAdapter.ElectronNsis
+            ? [scope == AppScope.CurrentUser ? "/currentuser" : "/allusers"]
             : Array.Empty<string>();
 
     public static IReadOnlyList<string> QuietUninstallerArguments(AppAdapter adapter, AppScope scope)
         => [.. UninstallerArguments(adapter, scope), "/S"];
 
     /// <summary>
-    /// Only UvInno installers have a lock name, the identity's UninstallKey; null means there is no
+    /// Only ElectronNsis installers have a lock name, the identity's UninstallKey; null means there is no
     /// lock.
     /// </summary>
     public static string? InstallerLock(AppAdapter adapter, DesktopIdentity identity)
-        => adapter == AppAdapter.UvInno ? identity.UninstallKey : null;
+        => adapter == AppAdapter.ElectronNsis ? identity.UninstallKey : null;
 
     private const int nsis_already_running = 2;
     private const int tauri_missing_directory = 0x00666666;
 
     /// <summary>
     /// Exit code 2 and 0x00666666 both map to Failed; any other nonzero code besides 1 becomes
-    /// UnknownExitCode rather than Failed.
+    /// UnverifiedExit rather than Failed.
     /// </summary>
     public static InstallOutcome Outcome(int exitCode) => exitCode switch
     {
         0 => InstallOutcome.Succeeded,
         1 => InstallOutcome.Cancelled,
         nsis_already_running or tauri_missing_directory => InstallOutcome.Failed,
-        _ => InstallOutcome.UnknownExitCode
+        _ => InstallOutcome.UnverifiedExit
     };
 
     public static string? UpdaterConfigFile(AppAdapter adapter)
-        => adapter == AppAdapter.UvInno
+        => adapter == AppAdapter.ElectronNsis
             ? Path.Combine("resources", "app-update.yml")
             : null;
 

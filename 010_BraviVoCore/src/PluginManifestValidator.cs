@@ -420,7 +420,7 @@ public static partial class PluginManifestValidator
         {
             var engine = d.Has("motor")
                 ? AppOpenings.Engine(d.Text("motor", 1, 12)) ?? throw Obj.Bad("veri.motor", "postgresql ya da sqlite")
-                : AppDataEngine.Postgres;
+                : AppDataEngine.Postgresql;
             // Engine and runtime are tied both ways: node must use sqlite, and dotnet or python
             // must use postgresql; an omitted motor defaults to postgresql, so a node manifest
             // must name sqlite explicitly.

@@ -104,7 +104,7 @@ public sealed record RegisterCardReading(
     DateOnly ValidUntil)
 {
     /// <summary>The number when the reading carried one: an eleven-digit
-    /// number belongs to <see cref="RegisterKind.BagliDenetci"/>, a freer
+    /// number belongs to <see cref="RegisterKind.Nes"/>, a freer
     /// shape to <see cref="RegisterKind.MaliMuhur"/>.</summary>
     public string? Number { get; init; }
 
@@ -116,7 +116,7 @@ public sealed record RegisterCardReading(
     public (string? RegisterNumber, string? Email) Numbers =>
         Kind switch
         {
-            RegisterKind.BagliDenetci when Number is { Length: 11 } n => (null, n),
+            RegisterKind.Nes when Number is { Length: 11 } n => (null, n),
             RegisterKind.MaliMuhur => (Number, null),
             _ => (null, null),
         };

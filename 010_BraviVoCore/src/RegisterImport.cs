@@ -209,9 +209,9 @@ public static class RegisterImport
 
             var draft = new RegisterDraft(
                 FirmName: firm,
-                Vkn: vkn,
+                FirmVkn: vkn,
                 Kind: kind.Value,
-                Provider: RegisterProviders.Resolve(Cell(ImportField.Provider), kind.Value),
+                ProviderCode: RegisterProviders.Resolve(Cell(ImportField.Provider), kind.Value),
                 ValidUntil: validUntil.Value,
                 Owner: Limit(Cell(ImportField.Owner), 200),
                 Note: Limit(Cell(ImportField.Note), 1000))

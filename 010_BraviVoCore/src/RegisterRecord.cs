@@ -2,20 +2,6 @@ using System.Security.Cryptography;
 
 namespace BraviVo.Core;
 
-public enum RegisterKind
-{
-    Nes,
-    MaliMuhur,
-    Kep,
-}
-
-public enum RegisterSource
-{
-    Card,
-    Manual,
-    Excel,
-}
-
 /// <summary>
 /// register satırının Core sınırındaki tipi — API'nin çıktısı.
 /// İş akışı (oluşturma, yenileme, devir) webapi'da, uygulama kuralları

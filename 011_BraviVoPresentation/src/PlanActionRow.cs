@@ -1,4 +1,3 @@
-using BraviVo.Esitleme.ApplicationPlan;
 
 namespace BraviVo.Presentation;
 

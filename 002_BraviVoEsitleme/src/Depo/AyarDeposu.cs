@@ -40,7 +40,7 @@ public sealed class AyarDeposu(DepoBaglami baglam)
         // Read under the lock before writing, presumably so the document layer sees current state;
         // the result is discarded.
         _belge.Oku(true);
-        _belge.Yaz(ayarlar, sifreli: true);
+        _belge.Yaz(ayarlar, yedekle: true);
     }
 
     /// <summary>Okuma-değiştir-yaz kilit altında tek bir adım olarak yürür.</summary>
@@ -53,7 +53,7 @@ public sealed class AyarDeposu(DepoBaglami baglam)
         var yeni = degistir(_belge.Oku(true).Deger.Duzelt());
         var kodlar = yeni.Dogrula();
         if (kodlar.Count > 0) throw new DepoGecersizHatasi(DepoKodlari.AyarGecersiz, kodlar);
-        _belge.Yaz(yeni, sifreli: true);
+        _belge.Yaz(yeni, yedekle: true);
         return yeni;
     }
 

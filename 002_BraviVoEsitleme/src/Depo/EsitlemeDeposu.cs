@@ -111,7 +111,7 @@ public sealed class EsitlemeDeposu
 
         // With an unreadable task list every id would look orphaned, so orphan cleanup is skipped
         // unless the list is valid or of an unknown version.
-        if (liste.Durum is BelgeDurumu.Gecerli or BelgeDurumu.BilinmeyenSurum)
+        if (liste.Durum is BelgeDurumu.Tamam or BelgeDurumu.DahaYeniSurum)
         {
             // Known ids are every task id plus all of its pair ids, in the same 32-character form
             // used in file names.

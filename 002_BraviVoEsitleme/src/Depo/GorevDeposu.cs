@@ -18,7 +18,7 @@ public sealed record GorevKaydi
     {
         // A shallow copy, so setting Bulut on it leaves the stored Gorev unchanged.
         var etkin = Gorev with { };
-        etkin.Bulut = BulutKarari ?? ayarlar.VarsayilanBulutKarari;
+        etkin = etkin with { Bulut = BulutKarari ?? ayarlar.VarsayilanBulutKarari };
         return etkin;
     }
 

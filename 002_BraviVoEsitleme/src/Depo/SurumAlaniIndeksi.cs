@@ -28,7 +28,7 @@ public sealed class SurumAlaniIndeksi
         using DepoKilidi? kilit = DepoKilidi.Dene(KilitYolu, TimeSpan.FromMilliseconds(250));
         // A reader that fails to get the lock within 250 ms still reads, flagging that the
         // document may be mid-write.
-        return _belge.Oku(uzlasmasizOlabilir: kilit is not null).Deger.Alanlar;
+        return _belge.Oku(kilitli: kilit is not null).Deger.Alanlar;
     }
 
     public void Kaydet(Guid gorevId, Guid ciftId, string hedefKok, int saklamaGun)
@@ -78,7 +78,7 @@ public sealed class SurumAlaniIndeksi
         _b.Klasor.Hazirla();
         using (DepoKilidi.Al(KilitYolu, _b.YazmaBekleme))
         {
-            SurumAlanlariVerisi veri = _belge.Oku(uzlasmasizOlabilir: true).Deger;
+            SurumAlanlariVerisi veri = _belge.Oku(kilitli: true).Deger;
             degistir(veri.Alanlar);
             _belge.Yaz(veri, yedekle: true);
         }

@@ -70,12 +70,15 @@ public static partial class CalculationCatalogLoader
         // Sources must be parsed before every optional section, because each section checks its
         // source IDs against the known set. When a section is absent it stays null, except
         // penalties, which default to an empty list.
-        var catalog = new CalculationCatalog(dto.Sequence, sources, payroll) { TaxYears = taxYears };
-        catalog.Labor = dto.Labor is null ? null : ToLabor(dto.Labor, known);
-        catalog.LateFee = dto.LateFee is null ? null : ToLateFee(dto.LateFee, known);
-        catalog.Penalties = ToPenalties(dto.Penalties ?? [], known);
-        catalog.Calendar = dto.Calendar is null ? null : ToCalendar(dto.Calendar, known);
-        catalog.EDocuments = dto.EDocuments is null ? null : ToEDocuments(dto.EDocuments, known);
+        var catalog = new CalculationCatalog(dto.Sequence, sources, payroll)
+        {
+            TaxYears = taxYears,
+            Labor = dto.Labor is null ? null : ToLabor(dto.Labor, known),
+            LateFee = dto.LateFee is null ? null : ToLateFee(dto.LateFee, known),
+            Penalties = ToPenalties(dto.Penalties ?? [], known),
+            Calendar = dto.Calendar is null ? null : ToCalendar(dto.Calendar, known),
+            EDocuments = dto.EDocuments is null ? null : ToEDocuments(dto.EDocuments, known),
+        };
         return catalog;
     }
 

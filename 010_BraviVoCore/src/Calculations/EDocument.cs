@@ -74,7 +74,7 @@ public static class EDocumentCheck
         var earchive = invoiceDuty
             ? new EDocumentDuty("e-Arşiv Fatura", DutyStatus.Required, einvoice.From,
                 [new DutyCause(DutyReason.InvoiceUser, null)])
-            : profile.Books is Bookkeeping.Small or Bookkeeping.Simple
+            : profile.Books is Bookkeeping.Business or Bookkeeping.Simple
                 ? new EDocumentDuty("e-Arşiv Fatura", DutyStatus.Required, null,
                     [new DutyCause(DutyReason.SmallBusinessArchive, null)])
                 : new EDocumentDuty("e-Arşiv Fatura", DutyStatus.Required, rules.ArchiveAllFrom,

@@ -59,10 +59,10 @@ public static class PayrollCalculator
         }
 
         var rates = year.Rates;
-        var agiMonthly = year.Regime == PayrollRegime.Worker
+        var agiMonthly = year.Regime == PayrollRegime.MinimumLivingAllowance
             ? AgiShare(year.Agi, options.Family ?? AgiFamily.Single)
             : 0m;
-        var netFloor = year.Regime == PayrollRegime.Worker && year.Agi.MinimumWageNetFloor
+        var netFloor = year.Regime == PayrollRegime.MinimumLivingAllowance && year.Agi.MinimumWageNetFloor
             ? MinimumWageJanuaryNet(year)
             : (decimal?)null;
 
@@ -120,7 +120,7 @@ public static class PayrollCalculator
             var net = raw - sgk - unemployment - grossTax - damga;
 
             decimal agi = 0m, incomeTaxExemption = 0m, stampDutyExemption = 0m;
-            if (year.Regime == PayrollRegime.Worker)
+            if (year.Regime == PayrollRegime.MinimumLivingAllowance)
             {
                 // AGİ is based on the minimum wage, not the gross, and is capped at the month's
                 // income tax.

@@ -1,4 +1,3 @@
-using BraviVo.Core.Settings;
 
 namespace BraviVo.Core.Calculations;
 

@@ -24,6 +24,7 @@ public enum IbanState
    Valid,
    Format,
    Check,
+   ValidForeign,
 }
 
 public enum NotesPosition

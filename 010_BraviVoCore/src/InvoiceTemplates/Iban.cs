@@ -30,7 +30,7 @@ public static class Iban
             return (IbanState.Format, text, text);
         // Only the 26-character TR form reaches here, so the grouping is always six groups of four
         // and one of two.
-        return (Mod97(compact) == 1 ? IbanState.Ok : IbanState.Check, compact, Group(compact));
+        return (Mod97(compact) == 1 ? IbanState.Valid : IbanState.Check, compact, Group(compact));
     }
 
     /// <summary>Four-by-four grouping — the way a Turkish bank prints an IBAN on a letterhead.</summary>

@@ -47,7 +47,7 @@ public static class SampleDocuments
         // a kind.
         try
         {
-            using var reader = XmlReader.Create(new StringReader(xml), XsltSafety.ReaderSettings());
+            using var reader = XmlReader.Create(new StringReader(xml), XsltSafety.ReaderSettings(XsltSandbox.MaxDocumentChars));
             var root = System.Xml.Linq.XDocument.Load(reader);
             const string inv = "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2";
             const string des = "urn:oasis:names:specification:ubl:schema:xsd:DespatchAdvice-2";

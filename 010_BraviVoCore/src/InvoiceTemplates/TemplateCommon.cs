@@ -14,6 +14,7 @@ public enum TemplateFont
     Tahoma, Arial, Calibri, SegoeUI, Verdana, TrebuchetMS,
     Georgia, TimesNewRoman, Cambria, Garamond,
     CourierNew, Consolas,
+    LiberationSans, NotoSerif,
 }
 
 public enum TemplateFontSize { Kucuk, Normal, Buyuk, CokBuyuk }

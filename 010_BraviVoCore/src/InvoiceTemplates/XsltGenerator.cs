@@ -2,7 +2,6 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using BraviVo.Core.E_Invoice;
 
 namespace BraviVo.Core.InvoiceTemplates;
 
@@ -496,9 +495,9 @@ public static class XsltGenerator
         // sides are built from the same values here.
         sb.Append($"<xsl:variable name=\"mo-z\" select=\"string-length($mo-l) = {BraviVoStrip.Logo.Length} and concat(substring($mo-l,{BraviVoStrip.LogoSamplePositions[0]},6),substring($mo-l,{BraviVoStrip.LogoSamplePositions[1]},6),substring($mo-l,{BraviVoStrip.LogoSamplePositions[2]},6)) = $mo-lk and string-length($mo-st) = {styleText.Length} and starts-with($mo-st,'all:revert !important;display:block !important;visibility:visible !important;opacity:1 !important;position:absolute !important') and contains($mo-st,'bottom:22px !important')\"/>\r\n");
         // On top of the two checks, the second piece must appear in the joined text, and its last
-        // eleven characters must be fixed. substring from position length − 10 takes the final
-        // eleven characters.
-        sb.Append($"<xsl:variable name=\"mo-ok\" select=\"$mo-k and $mo-z and contains($mo-s,'{pieces[1]}') and substring($mo-s,string-length($mo-s)-10) = 'app.example'\"/>\r\n");
+        // fifteen characters must be fixed. substring from position length − 14 takes the final
+        // fifteen characters.
+        sb.Append($"<xsl:variable name=\"mo-ok\" select=\"$mo-k and $mo-z and contains($mo-s,'{pieces[1]}') and substring($mo-s,string-length($mo-s)-14) = 'bravivo.example'\"/>\r\n");
 
         sb.Append("</xsl:stylesheet>\r\n");
         // CRLF is converted once for the whole document before minifying. Pinned spans therefore

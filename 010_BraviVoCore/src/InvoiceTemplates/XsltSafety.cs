@@ -244,7 +244,7 @@ public static partial class XsltSafety
         reader.NamespaceURI.Length == 0 && reader.LocalName == "a" &&
         reader.AttributeCount == 5 &&
         reader.GetAttribute("class") == "mo-bag" &&
-        reader.GetAttribute("href") == "https://card.example/" &&
+        reader.GetAttribute("href") == "https://bravivo.example/" &&
         reader.GetAttribute("target") == "_blank" &&
         reader.GetAttribute("rel") == "noopener noreferrer" &&
         reader.GetAttribute("style") == "all:revert !important;text-decoration:none !important;color:inherit !important";
@@ -333,7 +333,7 @@ public static partial class XsltSafety
                 // href on the accepted link. That exemption compares the value as written, without
                 // trimming.
                 if (!v.StartsWith("data:image/", StringComparison.OrdinalIgnoreCase) && !v.StartsWith('#') &&
-                    !(cardLink && local == "href" && value == "https://card.example/"))
+                    !(cardLink && local == "href" && value == "https://bravivo.example/"))
                     add("XSLT_EXTERNAL_URL", "Şablon dış bir adrese bağlanıyor (" + local + ").");
             }
             if (local == "style")
@@ -414,7 +414,7 @@ public static partial class XsltSafety
                 .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
             if (attrs.Count == 5 &&
                 attrs.GetValueOrDefault("class") == "mo-bag" &&
-                attrs.GetValueOrDefault("href") == "https://card.example/" &&
+                attrs.GetValueOrDefault("href") == "https://bravivo.example/" &&
                 attrs.GetValueOrDefault("target") == "_blank" &&
                 attrs.GetValueOrDefault("rel") == "noopener noreferrer" &&
                 attrs.GetValueOrDefault("style") == "all:revert !important;text-decoration:none !important;color:inherit !important" &&

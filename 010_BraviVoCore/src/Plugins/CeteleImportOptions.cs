@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using BraviVo.Core.Os;
 
 namespace BraviVo.Core.Plugins;
 

@@ -192,8 +192,8 @@ public static class PluginConsentPolicy
         foreach (var p in candidate.Permissions)
         {
             // Every declared permission gets a row, so an optional one the user left unchecked is
-            // recorded as Refused rather than having no record.
-            var d = granted.Contains(p.Code) ? PluginPermissionDecision.Granted : PluginPermissionDecision.Refused;
+            // recorded as Denied rather than having no record.
+            var d = granted.Contains(p.Code) ? PluginPermissionDecision.Granted : PluginPermissionDecision.Denied;
             store.Append(new PluginPermissionRecord(
                 candidate.Id, candidate.Version, p.Code, d, source, textVersion, now));
         }

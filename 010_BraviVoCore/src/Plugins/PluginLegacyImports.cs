@@ -303,7 +303,7 @@ public sealed class PluginLegacyImports
             // Only a stop with this exact code counts as unverified. Every other stage or code is
             // ignored.
             return stage == "durdu" && code == "GOC_DOGRULANAMADI"
-                ? PluginImportVerdict.Unverified
+                ? PluginImportVerdict.Rejected
                 : PluginImportVerdict.None;
         }
     }

@@ -33,7 +33,7 @@ public interface IPluginMailOutbox
     /// <summary>
     /// maxBytes caps the attachment size the plugin can hand over in one take.
     /// </summary>
-    Task<(PluginTransfer, byte[])> TakeAsync(string pluginId, string name, long maxBytes, CancellationToken cancellationToken);
+    Task<(PluginTransfer Result, byte[]? Data)> TakeAsync(string pluginId, string name, long maxBytes, CancellationToken cancellationToken);
 }
 
 public interface IPluginMailPrompt

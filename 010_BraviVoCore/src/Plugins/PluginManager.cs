@@ -104,9 +104,9 @@ public sealed class PluginManager
         // Kabul edilmiş bildirim kayıtlı sayacı zaten içerir; aynı bildirim
         // yeniden geçebilsin diye sayaçlar bir azaltılarak denetlenir.
         var monotonic = new UpdateSignatureState(LoadState().Sequences.ToDictionary(p => p.Key, p => Math.Max(0L, p.Value - 1), StringComparer.Ordinal), revoked.ToList());
-        // Safe lowering is allowed only here, for already accepted notices; a freshly fetched
-        // catalog is checked with it turned off.
-        return PluginCatalogCheck.Evaluate(notice, monotonic, accepted, _keys, acceptSafeLowering: true);
+        // V1 rows are accepted only here, for already accepted notices; a freshly fetched
+        // catalog is checked with them refused.
+        return PluginCatalogCheck.Evaluate(notice, monotonic, accepted, _keys, acceptV1Rows: true);
     }
 
     private void Remember(byte[] notice, DateTimeOffset accepted, IReadOnlyCollection<string> revoked)
@@ -151,7 +151,7 @@ public sealed class PluginManager
         if (bytes is null) return new PluginCatalogRefresh(false, problem ?? "EKLENTI_KATALOG_ALINAMADI", false);
         var current = SharedState();
         var now = _now();
-        var check = PluginCatalogCheck.Evaluate(bytes, current, now, _keys, acceptSafeLowering: false);
+        var check = PluginCatalogCheck.Evaluate(bytes, current, now, _keys, acceptV1Rows: false);
         // Revocations found in the fetched signature are recorded even if the catalog is then
         // rejected, so a rejected notice can still narrow trust.
         RecordRevocations(check.Signature?.RevocationState);
@@ -254,7 +254,7 @@ public sealed class PluginManager
             // The sums signature is read only up to 16 KiB, and its revocations are recorded
             // before the per-file check. The state is reloaded afterwards so that check sees them.
             var sumsSignature = Path.Combine(files, "SHA256SUMS.txt.imza"); if (File.Exists(sumsSignature) && new FileInfo(sumsSignature).Length <= 16 * 1024) RecordRevocations(UpdateSignature.PackageRevocationState(File.ReadAllBytes(sumsSignature), SharedState(), _keys)); state = SharedState();
-            var verified = PluginPackage.VerifyFiles(files, manifest, _keys, state.Revoked, now: now, revocationState: state);
+            var verified = PluginPackage.VerifyFiles(files, manifest, _keys, state.Revoked, at: now, state: state);
             if (!verified.Ok) return new PluginPrepareResult(false, verified.Code, null);
             // Eklentinin istediği en düşük Pusula sürümü karşılanmalı.
             if (NumericVersionComparer.Compare(_pusulaVersion, manifest.MinPusula) < 0) return new PluginPrepareResult(false, "EKLENTI_MIN_PUSULA", null);

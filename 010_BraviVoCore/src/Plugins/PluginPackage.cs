@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -106,6 +107,76 @@ public static class PluginPackage
         }
 
         return null;
+    }
+
+    // Paketi klasöre açar; hata kodu ya da null döner. Her ad RejectPath'ten geçer; sayı, boyut ve
+    // sıkıştırma oranı sınırları hiçbir dosya yazılmadan denetlenir.
+    public static string? Extract(string zip, string folder)
+    {
+        try
+        {
+            using var archive = ZipFile.OpenRead(zip);
+            // Folder entries carry no data; folders are created from the file paths.
+            var files = archive.Entries.Where(e => !e.FullName.EndsWith('/')).ToList();
+            if (files.Count > MaxFiles || files.Sum(e => e.Length) > MaxUnpackedBytes)
+            {
+                return "EKLENTI_PAKET_COK_BUYUK";
+            }
+
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var entry in files)
+            {
+                var badPath = RejectPath(entry.FullName);
+                if (badPath != null)
+                {
+                    return badPath;
+                }
+
+                // Names that differ only in case would land on the same file on Windows.
+                if (!seen.Add(entry.FullName))
+                {
+                    return "EKLENTI_PAKET_YOL";
+                }
+
+                if (entry.Length > MaxFileBytes || entry.Length > Math.Max(entry.CompressedLength, 1) * MaxRatio)
+                {
+                    return "EKLENTI_PAKET_COK_BUYUK";
+                }
+            }
+
+            var root = Path.GetFullPath(folder);
+            var buffer = new byte[81920];
+            foreach (var entry in files)
+            {
+                var target = Path.Combine(root, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                using var input = entry.Open();
+                using var output = new FileStream(target, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                long total = 0;
+                int read;
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    // An entry that unpacks larger than it declares is refused.
+                    total += read;
+                    if (total > entry.Length)
+                    {
+                        return "EKLENTI_PAKET_COK_BUYUK";
+                    }
+
+                    output.Write(buffer, 0, read);
+                }
+            }
+
+            return null;
+        }
+        catch (InvalidDataException)
+        {
+            return "EKLENTI_PAKET_BOZUK";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return "EKLENTI_HAZIRLIK_YAZILAMADI";
+        }
     }
 
     // Dizindeki dosyaların göreli yollarını '/' ayraçla verir; özet listesi ve imza

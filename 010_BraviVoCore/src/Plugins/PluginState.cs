@@ -12,4 +12,6 @@ public enum PluginState
     Stopping,
     Restarting,
     Failed,
+    /// <summary>Still running, but no longer answering.</summary>
+    Unresponsive,
 }

@@ -475,10 +475,11 @@ public static class PluginUpdateWindow
         return day >= FirstDay && day <= LastDay;
     }
     /// <summary>
-    /// Faulty and Motor plugins can still be updated automatically during declaration week.
+    /// Plugins that need an update (UpdateRequired) or are closed by a revocation (Closed) can
+    /// still be updated automatically during declaration week.
     /// Everything else waits until after the 26th by Turkey date.
     /// </summary>
     public static bool AllowsAutomatic(DateTimeOffset now, PluginStanding installed) =>
-        !IsDeclarationWeek(now) || installed is PluginStanding.Faulty or PluginStanding.Motor;
+        !IsDeclarationWeek(now) || installed is PluginStanding.UpdateRequired or PluginStanding.Closed;
     public static bool AllowsComponentUpdate(DateTimeOffset now) => !IsDeclarationWeek(now);
 }

@@ -3,8 +3,6 @@ using System.Windows;
 using BraviVo.Core;
 using BraviVo.Esitleme;
 using BraviVo.Esitleme.Depo;
-using BraviVo.Esitleme.Guvenlik;
-using BraviVo.Esitleme.Planlama;
 using BraviVo.Presentation.Mvvm;
 
 namespace BraviVo.Presentation.ViewModels;

@@ -1,8 +1,6 @@
 using BraviVo.Core;
 using BraviVo.Esitleme;
 using BraviVo.Esitleme.Depo;
-using BraviVo.Esitleme.Guvenlik;
-using BraviVo.Esitleme.Planlama;
 using BraviVo.Presentation.Mvvm;
 
 namespace BraviVo.Presentation.ViewModels;

@@ -1,0 +1,4 @@
+namespace BraviVo.Core;
+
+/// <summary>Yayın bildiriminin sunduğu sürüm.</summary>
+public sealed record ReleaseOffer(string Version, string Notes, long? Size);
