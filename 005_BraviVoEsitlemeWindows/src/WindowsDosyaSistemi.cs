@@ -105,12 +105,12 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
                 // 4,294,967,301 bytes.
                 ulong boyut = klasor ? 0 : ((ulong)d.FileSizeHigh << 32) | (uint)d.FileSizeLow;
                 var tarama = TaramaZamani(d.LastWriteTime.Deger);
-                if (!klasor && (ozellik & DosyaOzellikleri.SimgeBaglantisi) == 0 && GeciciAdi.IsMatch(ad))
+                if (!klasor && (ozellik & DosyaOzellikleri.BaglantiNoktasi) == 0 && GeciciAdi.IsMatch(ad))
                     adaylar.Add((yol, tarama));
                 yield return new DosyaKaydi(yol, (long)boyut, tarama, ozellik, klasor);
                 // Only real folders with valid names are pushed. Links and the versions area are
                 // never walked.
-                if (klasor && (ozellik & DosyaOzellikleri.SimgeBaglantisi) == 0 && GuvenliYol.AdGecerli(ad) && !SurumAlaniMi(ad)) yiginlar.Push(yol);
+                if (klasor && (ozellik & DosyaOzellikleri.BaglantiNoktasi) == 0 && GuvenliYol.AdGecerli(ad) && !SurumAlaniMi(ad)) yiginlar.Push(yol);
             } while (Yerel.FindNextFileW(h, out d));
             // Normal son ERROR_NO_MORE_FILES ile biter; baska bir hata klasoru erisilemez sayar.
             int son = System.Runtime.InteropServices.Marshal.GetLastPInvokeError();
@@ -171,10 +171,10 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
         if ((attrs & FileAttributeArchive) != 0) o |= DosyaOzellikleri.Arsiv;
         if ((attrs & FileAttributeEncrypted) != 0 && !klasor) o |= DosyaOzellikleri.Sifreli;
         // Izlenebilir etiketli olmayan her reparse noktasi baglanti sayilir.
-        if ((attrs & FileAttributeReparsePoint) != 0 && !Yerel.IzlenebilirEtiket(tag)) o |= DosyaOzellikleri.SimgeBaglantisi;
+        if ((attrs & FileAttributeReparsePoint) != 0 && !Yerel.IzlenebilirEtiket(tag)) o |= DosyaOzellikleri.BaglantiNoktasi;
         if ((attrs & (FileAttributeOffline | FileAttributeRecallOnOpen | FileAttributeRecallOnDataAccess)) != 0
             && !klasor)
-            o |= DosyaOzellikleri.Bulutta;
+            o |= DosyaOzellikleri.SadeceBulutta;
         return o;
     }
 

@@ -17,7 +17,7 @@ public static partial class ZamanlayiciXml
 
     /// <summary>Görevin Görev Zamanlayıcı'ya kaydedilecek bir zamanlaması var mı?</summary>
     public static bool ZamanliMi(EsitlemeGorevi gorev) =>
-        gorev.Zamanlama.Tur is ZamanlamaTuru.Gunluk or ZamanlamaTuru.Haftalik or ZamanlamaTuru.SaatAraligi;
+        gorev.Zamanlama.Tur is ZamanlamaTuru.Gunluk or ZamanlamaTuru.SecilenGunler or ZamanlamaTuru.SaatteBir;
 
     /// <summary>Kaynağı ya da hedefi ağ yolu olan klasör çifti var mı?</summary>
     public static bool AgYoluVarMi(EsitlemeGorevi gorev) => gorev.Ciftler.Any(c =>
@@ -157,7 +157,7 @@ public static partial class ZamanlayiciXml
                 w.WriteEndElement();
                 break;
 
-            case ZamanlamaTuru.Haftalik:
+            case ZamanlamaTuru.SecilenGunler:
                 w.WriteStartElement("CalendarTrigger");
                 w.WriteElementString("StartBoundary", sinir);
                 w.WriteElementString("Enabled", "true");
@@ -176,7 +176,7 @@ public static partial class ZamanlayiciXml
                 w.WriteEndElement();
                 break;
 
-            case ZamanlamaTuru.SaatAraligi:
+            case ZamanlamaTuru.SaatteBir:
                 w.WriteStartElement("TimeTrigger");
                 w.WriteStartElement("Repetition");
                 // Assumes the hourly schedule carries an hour count; 6 becomes "PT6H". Repetition

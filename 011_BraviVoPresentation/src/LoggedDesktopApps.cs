@@ -136,10 +136,10 @@ public sealed class LoggedDesktopApps : IDesktopApps
     /// No try/catch here: an exception from the inner lookup propagates without a log line. A
     /// missing release is logged as a warning with the code in place of the version.
     /// </summary>
-    public async Task<(string Code, AppReleaseInfo? Info)> LatestReleaseAsync(AppEntry app, CancellationToken cancellationToken)
+    public async Task<(string, AppReleaseInfo)> LatestReleaseAsync(AppEntry app, CancellationToken cancellationToken)
     {
         var watch = Stopwatch.StartNew();
-        var result = await _inner.LatestReleaseAsync(app, cancellationToken);
+        (string Code, AppReleaseInfo? Info) result = await _inner.LatestReleaseAsync(app, cancellationToken);
         _log.Write(result.Info is null ? DiagnosticLevel.Warning : DiagnosticLevel.Information,
             "uygulamalar",
             $"{app.Id}: dagitim.example sürüm bilgisi · {result.Info?.Version ?? result.Code} ({DiagnosticText.Elapsed(watch)}).");

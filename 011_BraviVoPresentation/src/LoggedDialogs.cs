@@ -61,7 +61,7 @@ public sealed class LoggedDialogs : IUserDialogs
 
     public DialogResultKind ShowTerms(bool acceptance, bool apps) => inner.ShowTerms(acceptance, apps);
 
-    public void ShowShortcuts(string title, IReadOnlyList<(string Shortcut, string Action)> rows)
+    public void ShowShortcuts(string title, IReadOnlyList<(string Keys, string What)> rows)
     {
         log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” gösterildi ({rows.Count} satır).");
         inner.ShowShortcuts(title, rows);
@@ -92,12 +92,12 @@ public sealed class LoggedDialogs : IUserDialogs
         return saved;
     }
 
-    public (string FileName, byte[] Content)? OpenFile(string title, string filter)
+    public (string Name, byte[] Content)? OpenFile(string title, string filter)
     {
         var chosen = inner.OpenFile(title, filter);
         // Only the lower-cased extension and the byte count of the chosen file are logged, not its
         // name or path.
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” dosyası: {(chosen is { } value ? $"{Path.GetExtension(value.FileName).ToLowerInvariant()} seçildi ({value.Content.Length} bayt)." : "seçilmedi.")}");
+        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” dosyası: {(chosen is { } value ? $"{Path.GetExtension(value.Name).ToLowerInvariant()} seçildi ({value.Content.Length} bayt)." : "seçilmedi.")}");
         return chosen;
     }
 

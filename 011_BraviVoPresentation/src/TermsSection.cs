@@ -1,5 +1,4 @@
 using BraviVo.Core.Calculations;
-using BraviVo.Core.Export;
 using BraviVo.Esitleme;
 
 namespace BraviVo.Presentation;

@@ -55,7 +55,7 @@ public static class BrokerInstaller
         }
 
         var (code, listed) = ReleaseFiles.Verify(
-            sums, envelope, version, anchors, keys, signatureState: signatureState.State, now: now);
+            sums, envelope, version, anchors, keys, state: signatureState.State, now: now);
         // A null list means verification failed, and its code is returned unchanged.
         if (listed is null)
         {

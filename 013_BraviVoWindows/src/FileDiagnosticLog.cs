@@ -64,7 +64,7 @@ public sealed class FileDiagnosticLog : IDiagnosticLog, IDiagnosticLogFolder, ID
                     _capped = true;
                     // MaxBytes / 1048576 gives 5 for the default cap; Math.Max keeps a test cap
                     // under 1 MiB from showing 0 MB.
-                    Append(day, Utf8.GetBytes(DiagnosticLine.Format(at, DiagnosticLevel.Warn, "kayıt",
+                    Append(day, Utf8.GetBytes(DiagnosticLine.Format(at, DiagnosticLevel.Warning, "kayıt",
                         $"Günlük kayıt sınırına ulaşıldı ({Math.Max(1, MaxBytes / 1048576)} MB); bugün yeni satır yazılmayacak.") + "\r\n"));
                     return;
                 }

@@ -39,8 +39,8 @@ public static class LocalHelperProbe
         // Listening is reported only when a process on the port runs from the verified listener
         // path; a process at any other path leaves the helper Installed.
         return IsListening(listener, helper.ListenPort!.Value, host)
-            ? new(helper.Id, HelperRuntime.Listening, "HELPER_LISTENING", license)
-            : new(helper.Id, HelperRuntime.Installed, "HELPER_NOT_LISTENING", license);
+            ? new(helper.Id, HelperRuntime.Live, "HELPER_LISTENING", license)
+            : new(helper.Id, HelperRuntime.Reachable, "HELPER_NOT_LISTENING", license);
     }
 
     /// <summary>
@@ -49,7 +49,7 @@ public static class LocalHelperProbe
     /// </summary>
     internal static HelperObservation ObserveService(HelperProfile helper, IHelperHost host) =>
         helper.ListenPort is int port && host.ListeningProcesses(port).Count > 0
-            ? new(helper.Id, HelperRuntime.Listening, "SERVICE_LISTENING")
+            ? new(helper.Id, HelperRuntime.Live, "SERVICE_LISTENING")
             : new(helper.Id, HelperRuntime.NotAvailable, "SERVICE_NOT_LISTENING");
 
     internal static HelperObservation ObserveBridge(HelperProfile helper, IHelperHost host)

@@ -8,7 +8,7 @@ using BraviVo.Core;
 namespace BraviVo.Windows;
 
 /// <summary>Installer acquisition for verified installable helpers.</summary>
-public sealed class OfficialInstaller
+public sealed partial class OfficialInstaller
 {
     internal const string MsiLogName = "msiexec.log";
     internal const string MsiRemovalLogName = "msiexec-kaldirma.log";
@@ -194,7 +194,7 @@ public sealed class OfficialInstaller
             try
             { exit = await RunInstaller(RemovalStartInfo(product.ProductCode, folder), cancellationToken); }
             catch (Win32Exception e) when (e.NativeErrorCode == 1223)
-            { return new PackageRunResult("UNINSTALL_CANCELLED", InstallOutcome.UserCancelled, removed: RemovedLabel()); }
+            { return new PackageRunResult("UNINSTALL_CANCELLED", InstallOutcome.Cancelled, removed: RemovedLabel()); }
             catch (Exception e) when (e is Win32Exception or InvalidOperationException)
             { return new PackageRunResult("UNINSTALL_START_FAILED", InstallOutcome.Failed, removed: RemovedLabel()); }
             // 1602 is a user cancel, 1618 means another installation is running, and 1641 or 3010
@@ -209,7 +209,7 @@ public sealed class OfficialInstaller
                     removed.Add(product.Version!);
                     break;
                 case 1602:
-                    return new PackageRunResult("UNINSTALL_CANCELLED", InstallOutcome.UserCancelled,
+                    return new PackageRunResult("UNINSTALL_CANCELLED", InstallOutcome.Cancelled,
                         exit, null, null, RemovedLabel());
                 case 1618:
                     return new PackageRunResult("UNINSTALL_BUSY", InstallOutcome.PackageControlLost,

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows.Input;
-using BraviVo.Presentation.Helpers;
 
 namespace BraviVo.Presentation.ViewModels;
 

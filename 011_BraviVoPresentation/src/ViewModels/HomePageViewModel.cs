@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows.Input;
 using BraviVo.Esitleme;
 using BraviVo.Presentation.Mvvm;
-using BraviVo.Presentation.SupportSessions;
 
 namespace BraviVo.Presentation.ViewModels;
 

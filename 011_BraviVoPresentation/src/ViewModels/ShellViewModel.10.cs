@@ -6,7 +6,6 @@ using System.Windows.Input;
 using BraviVo.Core;
 using BraviVo.Presentation.Mvvm;
 using BraviVo.Presentation.Plugins;
-using BraviVo.Presentation.ViewModels.Notifications;
 
 namespace BraviVo.Presentation.ViewModels;
 

@@ -1,10 +1,7 @@
 using BraviVo.Esitleme;
 using BraviVo.Core;
-using BraviVo.Presentation.Licensing;
-using BraviVo.Presentation.Management;
 using BraviVo.Presentation.Maintenance;
 using BraviVo.Presentation.Mvvm;
-using BraviVo.Presentation.Certificates.Wizard;
 using BraviVo.Presentation.Plugins;
 using System.Collections.Concurrent;
 using System.Windows.Input;

@@ -2,14 +2,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using BraviVo.Core;
-using BraviVo.Core.Beyanname;
-using BraviVo.Core.CariTakip;
 using BraviVo.Core.Plugins;
 using BraviVo.Presentation.Mvvm;
-using BraviVo.Presentation.Pages.CariTakip;
-using BraviVo.Presentation.Pages.Dosyalar;
-using BraviVo.Presentation.Pages.Hgs;
-using BraviVo.Presentation.Pages.Plugins;
 using BraviVo.Presentation.Plugins;
 
 namespace BraviVo.Presentation.ViewModels;

@@ -30,10 +30,10 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         using var kuyruk = new Kuyruk(a.GorevId, ortam.AdEki);
         yazici = new IlerlemeYazici(depo.Ilerleme, new IlerlemeKaydi
         {
-            GorevId = a.GorevId, SurecNo = Environment.ProcessId, Evre = CalismaEvresi.Kuyrukta,
+            GorevId = a.GorevId, SurecNo = Environment.ProcessId, Evre = CalismaEvresi.Sirada,
             Zamanli = a.Zamanli, Onizleme = a.Onizle, Baslangic = ortam.Saat() });
 
-        var sonuc = kuyruk.Al(ortam.KuyrukBekleme, () => yazici.Evre(CalismaEvresi.Kuyrukta),
+        var sonuc = kuyruk.Al(ortam.KuyrukBekleme, () => yazici.Evre(CalismaEvresi.Sirada),
             new WaitHandle[] { durdurma.DurOlayi, durdurma.IptalOlayi });
         switch (sonuc)
         {
@@ -55,7 +55,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         // once.
         if (gorevKilidi is null) return Bitir(yazici, "hata", "ESIT_DEPO_KILITLI", null);
 
-        yazici.Evre(CalismaEvresi.Hazirlaniyor);
+        yazici.Evre(CalismaEvresi.Basliyor);
         gunluk.Bilgi("basladi", $"zamanli={(a.Zamanli ? 1 : 0)} onizle={(a.Onizle ? 1 : 0)} dogrula={(a.Dogrula ? 1 : 0)}");
         var saat = Stopwatch.StartNew();
         string? hata = null;
@@ -242,7 +242,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         if (!denetim.Gecerli) throw new EsitlemeHatasi(denetim.Kod);
         var sol = denetim.KaynakNormal!;
         var sag = denetim.HedefNormal!;
-        bool iki = cift.Kip == EsitlemeKipi.Iki;
+        bool iki = cift.Kip == EsitlemeKipi.IkiYonlu;
 
         // Bağları çözülmüş gerçek yollar da aynı denetimden geçer.
         string? gercekSol = fs.GercekYol(sol), gercekSag = fs.GercekYol(sag);
@@ -268,7 +268,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         }
 
         using var taban = depo.Tabanlar.Ac(cift.Id, null);
-        yazici.Evre(CalismaEvresi.Taraniyor);
+        yazici.Evre(CalismaEvresi.Tarama);
         // A forced stop that arrived during consent checks ends the pair before any scanning.
         durdurma.Zorla.ThrowIfCancellationRequested();
         var (solIndeks, sagIndeks) = Tara(fs, sol, sag, gorev.Suzgec, yazici, durdurma.Zorla);
@@ -277,7 +277,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         foreach (string yol in iki ? new[] { sol, sag } : new[] { sag })
             fs.EskiGeciciDosyalariSil(yol, GeciciYasi, ortam.Saat());
 
-        yazici.Evre(CalismaEvresi.Planlaniyor);
+        yazici.Evre(CalismaEvresi.Planlama);
         var simdi = ortam.Saat();
         var secenek = PlanSecenekleri.Gorevden(gorev, cift.Kip);
         var plan = Planlayici.Planla(solIndeks, sagIndeks, taban.Taban(), secenek, simdi);
@@ -335,7 +335,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
             }
         }
 
-        yazici.Evre(CalismaEvresi.Uygulanıyor);
+        yazici.Evre(CalismaEvresi.Uygulama);
         int dosyaIsleri = plan.Eylemler.Count(e => e.Tur is EylemTuru.Kopyala or EylemTuru.Guncelle or EylemTuru.Sil);
         yazici.Guncelle(k => k with { ToplamDosya = dosyaIsleri, BitenDosya = 0, ToplamBayt = plan.Ozet.KopyalanacakBayt, BitenBayt = 0L }, evreyi: true);
 
@@ -407,7 +407,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
             if (e.Hedef != taraf) continue;
             // Hedefte eski adıyla duran dosya güncellenecekse o yol yoklanır.
             if (e.Tur == EylemTuru.Guncelle && e.EskiHedefYol is not null) yield return e.EskiHedefYol;
-            else if (e.Tur is EylemTuru.Sil or EylemTuru.Tasi) yield return e.Yol;
+            else if (e.Tur is EylemTuru.Sil or EylemTuru.AdDegistir) yield return e.Yol;
         }
     }
 
@@ -451,7 +451,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
     private CalismaRaporu Dogrula(CalismaRaporu rapor, WindowsDosyaSistemi fs, string sol, string sag, EsitlemeGorevi gorev,
         KlasorCifti cift, PlanSecenekleri secenek, Durdurma durdurma, IlerlemeYazici yazici)
     {
-        yazici.Evre(CalismaEvresi.Dogrulaniyor);
+        yazici.Evre(CalismaEvresi.Dogrulama);
         var (yeniSol, yeniSag) = Tara(fs, sol, sag, gorev.Suzgec, yazici, durdurma.Zorla);
         var plan = DogrulamaPlanlayici.Planla(yeniSol, yeniSag, secenek);
         yazici.Guncelle(k => k with { ToplamDosya = plan.Ogeler.Count, BitenDosya = 0, ToplamBayt = plan.ToplamBayt, BitenBayt = 0L }, evreyi: true);
