@@ -56,7 +56,7 @@ public static class CalculationExports
         // The total row reuses each column's selector on result.Total, so it shows whatever the
         // result object already holds rather than a sum computed here; a cumulative column like
         // the tax base takes the total's own value, not a sum of the months.
-        sheet.Row([XlsxCell.Of("Toplam", XlsxStyle.Total), .. columns.Select(c => XlsxCell.Of(c.Item2(result.Total), XlsxStyle.Subtotal))]);
+        sheet.Row([XlsxCell.Of("Toplam", XlsxStyle.Bold), .. columns.Select(c => XlsxCell.Of(c.Item2(result.Total), XlsxStyle.MoneyBold))]);
         sheet.Row([]);
         sheet.Row([XlsxCell.Of("Tam ay (30 gün) çalışan için hesaplanır; ücret yazılmayan aylar çalışılmamış sayılır. Eksik gün, engellilik indirimi, bireysel emeklilik ve diğer kesintiler, önceki işverenden devreden matrah ve emekli (SGDP) çalışan bu hesaba dahil değildir.")]);
         foreach (var note in CalculationTexts.PayrollNoteLines(result.Notes))
@@ -88,7 +88,7 @@ public static class CalculationExports
         notes.Row([XlsxCell.Of("Hesap yöntemi", XlsxStyle.Header), XlsxCell.Of("", XlsxStyle.Header)]);
         foreach (var line in CalculationTexts.PayrollMethod(rules))
         {
-            notes.Row([XlsxCell.Of(line, XlsxStyle.Note)]);
+            notes.Row([XlsxCell.Of(line, XlsxStyle.Wrap)]);
         }
 
         notes.Row([]);
@@ -97,8 +97,8 @@ public static class CalculationExports
         {
             notes.Row(
             [
-                XlsxCell.Of(source.Title, XlsxStyle.Note),
-                XlsxCell.Of(source.Citation + " · " + source.Url, XlsxStyle.Note),
+                XlsxCell.Of(source.Title, XlsxStyle.Wrap),
+                XlsxCell.Of(source.Citation + " · " + source.Url, XlsxStyle.Wrap),
                 XlsxCell.Of(source.CheckedAt.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture)),
             ]);
         }
@@ -138,9 +138,9 @@ public static class CalculationExports
         {
             sheet.Row(
             [
-                XlsxCell.Of(line.Label, line.Strong ? XlsxStyle.Total : XlsxStyle.Note),
+                XlsxCell.Of(line.Label, line.Strong ? XlsxStyle.Bold : XlsxStyle.Wrap),
                 line.Amount is { } amount
-                    ? XlsxCell.Of(amount, line.Strong ? XlsxStyle.Subtotal : XlsxStyle.Money)
+                    ? XlsxCell.Of(amount, line.Strong ? XlsxStyle.MoneyBold : XlsxStyle.Money)
                     : XlsxCell.Of(line.Text),
             ]);
         }
@@ -148,10 +148,10 @@ public static class CalculationExports
         sheet.Row([]);
         foreach (var note in result.Notes)
         {
-            sheet.Row([XlsxCell.Of(note, XlsxStyle.Note)]);
+            sheet.Row([XlsxCell.Of(note, XlsxStyle.Wrap)]);
         }
 
-        sheet.Row([XlsxCell.Of(scope, XlsxStyle.Note)]);
+        sheet.Row([XlsxCell.Of(scope, XlsxStyle.Wrap)]);
 
         // Both writers build this second sheet the same way, with parameters, method and sources,
         // so a change to its layout belongs in both.
@@ -162,14 +162,14 @@ public static class CalculationExports
         notes.Row([XlsxCell.Of("Parametre", XlsxStyle.Header), XlsxCell.Of("Değer", XlsxStyle.Header)]);
         foreach (var line in result.Parameters)
         {
-            notes.Row([XlsxCell.Of(line.Label, XlsxStyle.Note), XlsxCell.Of(line.Value, XlsxStyle.Note)]);
+            notes.Row([XlsxCell.Of(line.Label, XlsxStyle.Wrap), XlsxCell.Of(line.Value, XlsxStyle.Wrap)]);
         }
 
         notes.Row([]);
         notes.Row([XlsxCell.Of("Hesap yöntemi", XlsxStyle.Header), XlsxCell.Of("", XlsxStyle.Header)]);
         foreach (var line in result.Method)
         {
-            notes.Row([XlsxCell.Of(line, XlsxStyle.Note)]);
+            notes.Row([XlsxCell.Of(line, XlsxStyle.Wrap)]);
         }
 
         notes.Row([]);
@@ -178,8 +178,8 @@ public static class CalculationExports
         {
             notes.Row(
             [
-                XlsxCell.Of(source.Title, XlsxStyle.Note),
-                XlsxCell.Of(source.Citation + " · " + source.Url, XlsxStyle.Note),
+                XlsxCell.Of(source.Title, XlsxStyle.Wrap),
+                XlsxCell.Of(source.Citation + " · " + source.Url, XlsxStyle.Wrap),
                 XlsxCell.Of(source.CheckedAt.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture)),
             ]);
         }
@@ -206,7 +206,7 @@ public static class CalculationExports
 
         // A minimum-wage payroll shows its two exemptions in place of the asgari geçim indirimi
         // column, so the grid is one column wider for that regime.
-        if (regime == PayrollRegime.MinimumWage)
+        if (regime == PayrollRegime.MinimumWageExemption)
         {
             columns.Add(("Asgari ücret gelir vergisi istisnası", m => m.IncomeTaxExemption));
             columns.Add(("Asgari ücret damga vergisi istisnası", m => m.StampDutyExemption));

@@ -73,9 +73,9 @@ public static class CalculationTexts
     public static IReadOnlyList<string> PayrollNoteLines(PayrollNotes notes)
     {
         var lines = new List<string>();
-        if (notes.HasFlag(PayrollNotes.BelowFloor)) lines.Add(BelowFloorNote);
-        if (notes.HasFlag(PayrollNotes.AboveCeiling)) lines.Add(AboveCeilingNote);
-        if (notes.HasFlag(PayrollNotes.NetFloor)) lines.Add(NetFloorNote);
+        if (notes.HasFlag(PayrollNotes.BelowSgkFloor)) lines.Add(BelowFloorNote);
+        if (notes.HasFlag(PayrollNotes.AboveSgkCeiling)) lines.Add(AboveCeilingNote);
+        if (notes.HasFlag(PayrollNotes.NetFloorAllowance)) lines.Add(NetFloorNote);
         return lines;
     }
 
@@ -86,7 +86,7 @@ public static class CalculationTexts
         => $"{month}: tutar okunamadı; yalnız rakam, nokta ve virgül yazın (örneğin 25.000,50).";
 
     public static string RegimeLabel(PayrollRegime regime)
-        => regime == PayrollRegime.IncomeTax
+        => regime == PayrollRegime.MinimumLivingAllowance
             ? "Asgari geçim indirimi (2021 ve öncesi)"
             : "Asgari ücret gelir ve damga vergisi istisnası (2022 ve sonrası)";
 
@@ -138,7 +138,7 @@ public static class CalculationTexts
             "Gelir vergisi matrahı: brüt − SGK işçi − işsizlik işçi. Vergi, yılbaşından bu aya kadar biriken matraha tarifenin uygulanmasıyla bulunur; ayın vergisi, bu aya kadarki vergiden geçen aya kadarki verginin çıkarılmasıdır.",
             "Damga vergisi brüt ücret üzerinden hesaplanır.",
         };
-        if (year.Regime == PayrollRegime.IncomeTax)
+        if (year.Regime == PayrollRegime.MinimumLivingAllowance)
         {
             method.Add("Asgari geçim indirimi: asgari ücretin brüt tutarı × aile durumu oranı × ilk dilim oranı. Ayın gelir vergisini aşamaz (GVK 32).");
             // The additional relief line is shown only when the year's AGI data marks the net

@@ -102,7 +102,7 @@ public static class CertificateTexts
     {
         RegisterSource.Card => "Karttan",
         RegisterSource.Manual => "Elle",
-        RegisterSource.Import => "Excel'den",
+        RegisterSource.Excel => "Excel'den",
         _ => "",
     };
 
@@ -510,9 +510,9 @@ public static class CertificateTexts
     /// </summary>
     public static StatusInfo Status(RegisterStatus status, RegisterThresholds thresholds) => status switch
     {
-        RegisterStatus.Expired => new StatusInfo(StatusTone.Danger, StatusLabel(status, thresholds), "x"),
-        RegisterStatus.Urgent => new StatusInfo(StatusTone.Danger, StatusLabel(status, thresholds), "!"),
-        RegisterStatus.Approaching => new StatusInfo(StatusTone.Warning, StatusLabel(status, thresholds), "!"),
+        RegisterStatus.Doldu => new StatusInfo(StatusTone.Danger, StatusLabel(status, thresholds), "x"),
+        RegisterStatus.Acil => new StatusInfo(StatusTone.Danger, StatusLabel(status, thresholds), "!"),
+        RegisterStatus.Yaklasiyor => new StatusInfo(StatusTone.Warning, StatusLabel(status, thresholds), "!"),
         _ => new StatusInfo(StatusTone.Success, StatusLabel(status, thresholds), "onay"),
     };
 
@@ -522,9 +522,9 @@ public static class CertificateTexts
     /// </summary>
     public static string StatusLabel(RegisterStatus status, RegisterThresholds thresholds) => status switch
     {
-        RegisterStatus.Expired => "Süresi doldu",
-        RegisterStatus.Urgent => $"{thresholds.UrgentDays} gün içinde",
-        RegisterStatus.Approaching => $"{thresholds.ApproachingDays} gün içinde",
+        RegisterStatus.Doldu => "Süresi doldu",
+        RegisterStatus.Acil => $"{thresholds.UrgentDays} gün içinde",
+        RegisterStatus.Yaklasiyor => $"{thresholds.ApproachingDays} gün içinde",
         _ => "Geçerli",
     };
 

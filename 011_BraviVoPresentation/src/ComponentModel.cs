@@ -98,14 +98,14 @@ public static class DiagnosticText
         var readers = snapshot.Pcsc.Readers;
         // A reader counts as holding a card only when its presence check passed; unknown or failed
         // checks are not counted.
-        var cards = readers.Count(r => r.CardPresence == CheckState.Pass);
+        var cards = readers.Count(r => r.CardPresence == CheckState.OK);
 
         yield return "Windows " + (SupportPackage.VersionOnly(snapshot.Platform) ?? "?") +
                      " · " + SupportPackage.UpperCode(snapshot.Architecture);
 
         // Families come only from readers with a card present and a recognised family, and
         // duplicates collapse, so two readers with the same card family show it once.
-        var families = readers.Where(r => r.CardPresence == CheckState.Pass && r.CardFamily is not null)
+        var families = readers.Where(r => r.CardPresence == CheckState.OK && r.CardFamily is not null)
             .Select(r => SupportPackage.LowerCode(r.CardFamily)).Distinct().ToArray();
         yield return $"PC/SC: {SupportPackage.UpperCode(snapshot.Pcsc.Code)} · {readers.Count} okuyucu · {cards} okuyucuda kart" +
                      (families.Length == 0 ? "" : " · ATR ile tanınan: " + string.Join(", ", families));

@@ -115,9 +115,9 @@ public sealed class EDocumentForm : FormCalculator
         var bookkeeping = inputs.Selected("defter") switch
         {
             "bilanco" => Bookkeeping.Balance,
-            "isletme" => Bookkeeping.Operating,
+            "isletme" => Bookkeeping.Business,
             "basit" => Bookkeeping.Simple,
-            _ => Bookkeeping.Professional,
+            _ => Bookkeeping.Freelance,
         };
 
         var profile = new EDocumentProfile(
@@ -148,7 +148,7 @@ public sealed class EDocumentForm : FormCalculator
                 // This note is added only when the e-Defter duty comes from the e-Fatura rule for
                 // an operating-account taxpayer. It sits after the cause lines so it reads as a
                 // remark on them.
-                if (duty.Document == "e-Defter" && bookkeeping == Bookkeeping.Operating &&
+                if (duty.Document == "e-Defter" && bookkeeping == Bookkeeping.Business &&
                     duty.Causes.Any(c => c.Reason == DutyReason.LedgerInvoice))
                 {
                     lines.Add(new FormLine("İşletme hesabı esasına göre defter tutanlar için tebliğ ayrı bir geçiş biçimi öngörmez; uygulamayı GİB'in güncel duyurularıyla teyit edin.", "", null, false));
@@ -180,7 +180,7 @@ public sealed class EDocumentForm : FormCalculator
     {
         DutyStatus.Required => duty.From is { } from ? $"Zorunlu · başlangıç {Dates.Format(from)}" : "Zorunlu",
         DutyStatus.Optional => "İsteğe bağlı",
-        DutyStatus.OutOfScope => "Kapsam dışı",
+        DutyStatus.NotApplicable => "Kapsam dışı",
         _ => "Zorunlu değil",
     };
 

@@ -18,7 +18,7 @@ namespace BraviVo.Presentation
         public string Name => Record.Gorev.Ad;
 
         /// <summary>Görev şu an çalışıyor mu? (Çalışıyor, bekliyor, iptal ediliyor.)</summary>
-        public bool IsRunning => State is SyncTaskState.Running or SyncTaskState.Waiting or SyncTaskState.Cancelling;
+        public bool IsRunning => State is SyncTaskState.Running or SyncTaskState.Queued or SyncTaskState.Unresponsive;
 
         /// <summary>Görev şablonu sağlıklı mı? Hata kodu yoksa geçerlidir.</summary>
         public bool Valid => Codes.Count == 0;

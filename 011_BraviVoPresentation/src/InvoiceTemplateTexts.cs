@@ -196,9 +196,9 @@ public static class InvoiceTemplateTexts
     /// </summary>
     public static string DocumentTab(DocumentKind kind) => kind switch
     {
-        DocumentKind.Invoice => "e-Fatura",
-        DocumentKind.ArchiveInvoice => "e-Arşiv",
-        DocumentKind.ArchiveInternet => "e-Arşiv (internet)",
+        DocumentKind.EFatura => "e-Fatura",
+        DocumentKind.EArsiv => "e-Arşiv",
+        DocumentKind.EArsivInternet => "e-Arşiv (internet)",
         _ => "e-İrsaliye"
     };
 
@@ -207,7 +207,7 @@ public static class InvoiceTemplateTexts
     /// "Yazı ile" box.
     /// </summary>
     public static string NotesPositionName(NotesPosition position) =>
-        position == NotesPosition.AfterTotals
+        position == NotesPosition.YaziIleAlti
             ? "Toplamların altında, banka tablosunun üstünde"
             : "“Yazı ile” kutusunun altında";
 
@@ -217,12 +217,12 @@ public static class InvoiceTemplateTexts
         TemplateFont.Arial => "Arial (yalın)",
         TemplateFont.Georgia => "Georgia (tırnaklı)",
         TemplateFont.Tahoma => "Tahoma",
-        TemplateFont.ArialFamily => "Arial",
+        TemplateFont.Arial => "Arial",
         TemplateFont.Calibri => "Calibri",
-        TemplateFont.SegoeUi => "Segoe UI",
+        TemplateFont.SegoeUI => "Segoe UI",
         TemplateFont.Verdana => "Verdana",
-        TemplateFont.TrebuchetMs => "Trebuchet MS",
-        TemplateFont.GeorgiaFamily => "Georgia",
+        TemplateFont.TrebuchetMS => "Trebuchet MS",
+        TemplateFont.Georgia => "Georgia",
         TemplateFont.TimesNewRoman => "Times New Roman",
         TemplateFont.Cambria => "Cambria",
         TemplateFont.Garamond => "Garamond",
@@ -237,16 +237,16 @@ public static class InvoiceTemplateTexts
     /// </summary>
     public static string FontSizeName(TemplateFontSize size) => size switch
     {
-        TemplateFontSize.Small => "Küçük",
-        TemplateFontSize.Large => "Büyük",
-        TemplateFontSize.ExtraLarge => "Çok büyük",
+        TemplateFontSize.Kucuk => "Küçük",
+        TemplateFontSize.Buyuk => "Büyük",
+        TemplateFontSize.CokBuyuk => "Çok büyük",
         _ => "Normal"
     };
 
     public static string LineSpacingName(TemplateLineSpacing spacing) => spacing switch
     {
-        TemplateLineSpacing.Tight => "Sık",
-        TemplateLineSpacing.Relaxed => "Geniş",
+        TemplateLineSpacing.Sik => "Sık",
+        TemplateLineSpacing.Genis => "Geniş",
         _ => "Normal"
     };
 
@@ -255,8 +255,8 @@ public static class InvoiceTemplateTexts
     /// </summary>
     public static string PageFitName(TemplatePageFit fit) => fit switch
     {
-        TemplatePageFit.Light => "Hafif",
-        TemplatePageFit.Tight => "Sıkı",
+        TemplatePageFit.Hafif => "Hafif",
+        TemplatePageFit.Siki => "Sıkı",
         _ => "Kapalı"
     };
 

@@ -34,7 +34,7 @@ public sealed class LoggedDesktopApps : IDesktopApps
             // Status is evaluated here only to describe the observation; the observation itself is
             // returned untouched.
             var status = AppStatusEvaluator.Evaluate(app, observation);
-            _log.Write(DiagnosticLevel.Information, "uygulamalar",
+            _log.Write(DiagnosticLevel.Info, "uygulamalar",
                 $"{app.Id}: {status.Installation}"
                 + (status.Copy is { } copy ? $" · {copy.Version} · {copy.Scope}"
                     + (copy.RegistryVersion is { } registry && registry != copy.Version
@@ -79,14 +79,14 @@ public sealed class LoggedDesktopApps : IDesktopApps
         Func<IProgress<InstallProgress>?, Task<AppRunResult>> run,
         IProgress<InstallProgress>? progress)
     {
-        _log.Write(DiagnosticLevel.Information, "uygulamalar", app.Id + ": " + startText + ".");
+        _log.Write(DiagnosticLevel.Info, "uygulamalar", app.Id + ": " + startText + ".");
         var watch = Stopwatch.StartNew();
         try
         {
             var result = await run(new StageLog(app.Id, _log, progress));
             // Same level rule as installs: install and integrity failures are warnings regardless
             // of the result code.
-            _log.Write(result.Outcome is InstallOutcome.InstallFailed or InstallOutcome.IntegrityFailed
+            _log.Write(result.Outcome is InstallOutcome.Failed or InstallOutcome.IntegrityFailed
                     ? DiagnosticLevel.Warning
                     : DiagnosticText.LevelFor(result.Code),
                 "uygulamalar",
@@ -140,7 +140,7 @@ public sealed class LoggedDesktopApps : IDesktopApps
     {
         var watch = Stopwatch.StartNew();
         (string Code, AppReleaseInfo? Info) result = await _inner.LatestReleaseAsync(app, cancellationToken);
-        _log.Write(result.Info is null ? DiagnosticLevel.Warning : DiagnosticLevel.Information,
+        _log.Write(result.Info is null ? DiagnosticLevel.Warning : DiagnosticLevel.Info,
             "uygulamalar",
             $"{app.Id}: dagitim.example sürüm bilgisi · {result.Info?.Version ?? result.Code} ({DiagnosticText.Elapsed(watch)}).");
         return result;
@@ -152,7 +152,7 @@ public sealed class LoggedDesktopApps : IDesktopApps
         // Nothing is logged when no operation was left pending, so quiet sessions add no line.
         if (pending is not null)
         {
-            _log.Write(DiagnosticLevel.Information, "uygulamalar",
+            _log.Write(DiagnosticLevel.Info, "uygulamalar",
                 $"Önceki oturumun işlemi: {pending.AppId} · {pending.Operation} · {(pending.Running ? "sürüyor" : "bitmiş")}.");
         }
 
@@ -197,7 +197,7 @@ public sealed class LoggedDesktopApps : IDesktopApps
 
             if (changed)
             {
-                _log.Write(DiagnosticLevel.Information, "uygulamalar",
+                _log.Write(DiagnosticLevel.Info, "uygulamalar",
                     _appId + ": aşama · " + value.Stage switch
                     {
                         InstallStage.Downloading => "dagitim.example'den indiriliyor",

@@ -24,7 +24,7 @@ public sealed class LoggedDialogs : IUserDialogs
         // The inner dialog runs first, so the log records the user's actual choice. Any outcome
         // other than Confirm is logged as a cancellation.
         var result = inner.Confirm(title, message, confirmText);
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” onayı: {(result == DialogResultKind.Confirm ? $"“{confirmText}” seçildi." : "Vazgeçildi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{title}” onayı: {(result == DialogResultKind.Confirm ? $"“{confirmText}” seçildi." : "Vazgeçildi.")}");
         return result;
     }
 
@@ -33,7 +33,7 @@ public sealed class LoggedDialogs : IUserDialogs
         // A message containing "(Kod:" is logged as a warning instead of information. Text over
         // 700 characters is cut to 700 and followed by " …".
         log.Write(
-            message.Contains("(Kod:", StringComparison.Ordinal) ? DiagnosticLevel.Warning : DiagnosticLevel.Information,
+            message.Contains("(Kod:", StringComparison.Ordinal) ? DiagnosticLevel.Warning : DiagnosticLevel.Info,
             "pencere",
             $"“{title}” bilgisi: {(message.Length > 700 ? message[..700] + " …" : message)}");
         // The entry is logged before the dialog is shown, because Inform returns nothing to wait
@@ -44,13 +44,13 @@ public sealed class LoggedDialogs : IUserDialogs
     public DialogResultKind ConfirmDestructive(string title, string message, string confirmText)
     {
         var result = inner.ConfirmDestructive(title, message, confirmText);
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” onayı: {(result == DialogResultKind.Confirm ? $"“{confirmText}” seçildi." : "Vazgeçildi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{title}” onayı: {(result == DialogResultKind.Confirm ? $"“{confirmText}” seçildi." : "Vazgeçildi.")}");
         return result;
     }
 
     public void ShowReleaseNotes(string title, string lead, ReleaseNotes notes)
     {
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” gösterildi ({lead}, {notes.Items.Count()} madde).");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{title}” gösterildi ({lead}, {notes.Items.Count()} madde).");
         inner.ShowReleaseNotes(title, lead, notes);
     }
 
@@ -63,14 +63,14 @@ public sealed class LoggedDialogs : IUserDialogs
 
     public void ShowShortcuts(string title, IReadOnlyList<(string Keys, string What)> rows)
     {
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” gösterildi ({rows.Count} satır).");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{title}” gösterildi ({rows.Count} satır).");
         inner.ShowShortcuts(title, rows);
     }
 
     public DialogResultKind Preview(string title, string message, string content, string confirmText)
     {
         var result = inner.Preview(title, message, content, confirmText);
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” önizlemesi: {(result == DialogResultKind.Confirm ? $"“{confirmText}” seçildi." : "Vazgeçildi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{title}” önizlemesi: {(result == DialogResultKind.Confirm ? $"“{confirmText}” seçildi." : "Vazgeçildi.")}");
         return result;
     }
 
@@ -80,7 +80,7 @@ public sealed class LoggedDialogs : IUserDialogs
         // Only the report code, the trigger code, the channel, yes/no flags and the description
         // length are logged, never the description text itself. Any channel other than Email is
         // logged as WhatsApp.
-        log.Write(DiagnosticLevel.Information, "pencere", $"“Sorun bildir” ({request.ReportCode}{(request.Trigger is null ? "" : ", " + request.Trigger.Code)}): {(answer is null ? "Vazgeçildi." : $"{(answer.Channel == ProblemReportChannel.Email ? "e-posta" : "WhatsApp")} seçildi; ekran görüntüsü {(answer.Screenshot is null ? "yok" : "var")}, kayıt {(answer.IncludeLog ? "var" : "yok")}, açıklama {answer.Description.Length} karakter.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“Sorun bildir” ({request.ReportCode}{(request.Trigger is null ? "" : ", " + request.Trigger.Code)}): {(answer is null ? "Vazgeçildi." : $"{(answer.Channel == ProblemReportChannel.Email ? "e-posta" : "WhatsApp")} seçildi; ekran görüntüsü {(answer.Screenshot is null ? "yok" : "var")}, kayıt {(answer.IncludeLog ? "var" : "yok")}, açıklama {answer.Description.Length} karakter.")}");
         return answer;
     }
 
@@ -88,7 +88,7 @@ public sealed class LoggedDialogs : IUserDialogs
     {
         var saved = inner.SaveSpreadsheet(suggestedFileName, content);
         // Only the size and the outcome are logged. The suggested file name is not.
-        log.Write(DiagnosticLevel.Information, "pencere", $"Excel dosyası ({content.Length} bayt): {(saved ? "kullanıcının seçtiği yere kaydedildi." : "kaydedilmedi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"Excel dosyası ({content.Length} bayt): {(saved ? "kullanıcının seçtiği yere kaydedildi." : "kaydedilmedi.")}");
         return saved;
     }
 
@@ -97,7 +97,7 @@ public sealed class LoggedDialogs : IUserDialogs
         var chosen = inner.OpenFile(title, filter);
         // Only the lower-cased extension and the byte count of the chosen file are logged, not its
         // name or path.
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” dosyası: {(chosen is { } value ? $"{Path.GetExtension(value.Name).ToLowerInvariant()} seçildi ({value.Content.Length} bayt)." : "seçilmedi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{title}” dosyası: {(chosen is { } value ? $"{Path.GetExtension(value.Name).ToLowerInvariant()} seçildi ({value.Content.Length} bayt)." : "seçilmedi.")}");
         return chosen;
     }
 
@@ -106,14 +106,14 @@ public sealed class LoggedDialogs : IUserDialogs
         var opened = inner.OpenFolder(path);
         // The path is not logged. The message always names the template folder, whatever path is
         // passed in.
-        log.Write(DiagnosticLevel.Information, "pencere", "Şablon klasörü: " + (opened ? "açıldı." : "açılamadı."));
+        log.Write(DiagnosticLevel.Info, "pencere", "Şablon klasörü: " + (opened ? "açıldı." : "açılamadı."));
         return opened;
     }
 
     public bool SaveBackup(string suggestedFileName, byte[] content)
     {
         var saved = inner.SaveBackup(suggestedFileName, content);
-        log.Write(DiagnosticLevel.Information, "pencere", $"Defter yedeği ({content.Length} bayt): {(saved ? "kullanıcının seçtiği yere kaydedildi." : "kaydedilmedi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"Defter yedeği ({content.Length} bayt): {(saved ? "kullanıcının seçtiği yere kaydedildi." : "kaydedilmedi.")}");
         return saved;
     }
 
@@ -121,14 +121,14 @@ public sealed class LoggedDialogs : IUserDialogs
     {
         var password = inner.AskPassword(title, message, confirm);
         // Only whether a password was entered is logged, never its value.
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{title}” şifresi: {(password is null ? "Vazgeçildi." : "girildi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{title}” şifresi: {(password is null ? "Vazgeçildi." : "girildi.")}");
         return password;
     }
 
     public DialogResultKind ReviewPlan(PlanReview review)
     {
         var result = inner.ReviewPlan(review);
-        log.Write(DiagnosticLevel.Information, "pencere", $"“{review.Title}” planı: {(result == DialogResultKind.Confirm ? "onaylandı." : "Vazgeçildi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“{review.Title}” planı: {(result == DialogResultKind.Confirm ? "onaylandı." : "Vazgeçildi.")}");
         return result;
     }
 
@@ -136,7 +136,7 @@ public sealed class LoggedDialogs : IUserDialogs
     {
         var saved = inner.SaveFile(suggestedFileName, content);
         // Unlike the spreadsheet and backup saves, this logs the suggested file name.
-        log.Write(DiagnosticLevel.Information, "pencere", $"{suggestedFileName}: {(saved ? "kullanıcının seçtiği yere kaydedildi." : "kaydedilmedi.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"{suggestedFileName}: {(saved ? "kullanıcının seçtiği yere kaydedildi." : "kaydedilmedi.")}");
         return saved;
     }
 }
@@ -164,7 +164,7 @@ public sealed class LoggedSupportChannels : ISupportChannels
         try
         {
             var saved = inner.SaveReport(fileName, content);
-            log.Write(DiagnosticLevel.Information, "destek", $"Sorun bildirimi dosyası hazırlandı: {fileName} ({content.Length} bayt).");
+            log.Write(DiagnosticLevel.Info, "destek", $"Sorun bildirimi dosyası hazırlandı: {fileName} ({content.Length} bayt).");
             return saved;
         }
         catch (Exception exception)
@@ -179,7 +179,7 @@ public sealed class LoggedSupportChannels : ISupportChannels
         var copied = inner.CopyFile(path);
         // A false result is logged as a busy clipboard at warning level and returned without an
         // exception.
-        log.Write(copied ? DiagnosticLevel.Information : DiagnosticLevel.Warning, "destek", copied ? "Sorun bildirimi dosyası panoya kopyalandı." : "Pano meşguldü; bildirim dosyası kopyalanamadı.");
+        log.Write(copied ? DiagnosticLevel.Info : DiagnosticLevel.Warning, "destek", copied ? "Sorun bildirimi dosyası panoya kopyalandı." : "Pano meşguldü; bildirim dosyası kopyalanamadı.");
         return copied;
     }
 
@@ -201,7 +201,7 @@ public sealed class LoggedSupportChannels : ISupportChannels
     public bool OpenGuide()
     {
         var opened = inner.OpenGuide();
-        log.Write(opened ? DiagnosticLevel.Information : DiagnosticLevel.Warning, "destek", opened ? "Kullanım kılavuzu açıldı." : "Kullanım kılavuzu açılamadı.");
+        log.Write(opened ? DiagnosticLevel.Info : DiagnosticLevel.Warning, "destek", opened ? "Kullanım kılavuzu açıldı." : "Kullanım kılavuzu açılamadı.");
         return opened;
     }
 
@@ -216,7 +216,7 @@ public sealed class LoggedSupportChannels : ISupportChannels
             try
             {
                 inner.Open(contactUri);
-                log.Write(DiagnosticLevel.Information, "sertifika takibi", "Müşteri metni " + channel + " iletildi (alıcı ve metin yazılmaz).");
+                log.Write(DiagnosticLevel.Info, "sertifika takibi", "Müşteri metni " + channel + " iletildi (alıcı ve metin yazılmaz).");
             }
             catch (Exception exception)
             {
@@ -233,7 +233,7 @@ public sealed class LoggedSupportChannels : ISupportChannels
         {
             inner.Open(contactUri);
             // Support URIs are logged only through SafeUrl.
-            log.Write(DiagnosticLevel.Information, "destek", channel + " iletildi: " + DiagnosticText.SafeUrl(contactUri));
+            log.Write(DiagnosticLevel.Info, "destek", channel + " iletildi: " + DiagnosticText.SafeUrl(contactUri));
         }
         catch (Exception exception)
         {
@@ -249,7 +249,7 @@ public sealed class LoggedSupportChannels : ISupportChannels
         try
         {
             var copied = inner.Copy(text);
-            log.Write(copied ? DiagnosticLevel.Information : DiagnosticLevel.Warning, "destek", copied ? "Destek bilgisi panoya kopyalandı." : "Pano meşguldü; destek bilgisi kopyalanamadı.");
+            log.Write(copied ? DiagnosticLevel.Info : DiagnosticLevel.Warning, "destek", copied ? "Destek bilgisi panoya kopyalandı." : "Pano meşguldü; destek bilgisi kopyalanamadı.");
             return copied;
         }
         catch (Exception exception)

@@ -48,7 +48,7 @@ public sealed class LoggedInstaller : IOfficialInstaller
     {
         // The start line is written before the stopwatch starts, so the reported duration covers
         // only the wrapped run, not the log write.
-        _log.Write(DiagnosticLevel.Information, "kurulum", $"{package.Id} {package.DisplayVersion}: {startText}.");
+        _log.Write(DiagnosticLevel.Info, "kurulum", $"{package.Id} {package.DisplayVersion}: {startText}.");
         var watch = Stopwatch.StartNew();
         try
         {
@@ -65,7 +65,7 @@ public sealed class LoggedInstaller : IOfficialInstaller
                        + " (" + DiagnosticText.Elapsed(watch) + ").";
             // Install and integrity failures are logged as warnings whatever the result code maps
             // to; every other outcome takes its level from the code.
-            _log.Write(result.Outcome is InstallOutcome.InstallFailed or InstallOutcome.IntegrityFailed
+            _log.Write(result.Outcome is InstallOutcome.Failed or InstallOutcome.IntegrityFailed
                     ? DiagnosticLevel.Warning
                     : DiagnosticText.LevelFor(result.Code),
                 "kurulum", text);
@@ -114,7 +114,7 @@ public sealed class LoggedInstaller : IOfficialInstaller
             // download percentages) add no lines.
             if (changed)
             {
-                _log.Write(DiagnosticLevel.Information, "kurulum",
+                _log.Write(DiagnosticLevel.Info, "kurulum",
                     _packageId + ": aşama · " + value.Stage switch
                     {
                         InstallStage.Downloading => "resmî adresten indiriliyor",

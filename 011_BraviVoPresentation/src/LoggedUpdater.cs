@@ -46,7 +46,7 @@ public sealed class LoggedUpdater : IAppUpdater
     {
         // The start line comes before the stopwatch, so the duration counts only the inner
         // preparation.
-        _log.Write(DiagnosticLevel.Information, "güncelleme", offer.Version + " indiriliyor ve doğrulanıyor.");
+        _log.Write(DiagnosticLevel.Info, "güncelleme", offer.Version + " indiriliyor ve doğrulanıyor.");
         var watch = Stopwatch.StartNew();
         try
         {

@@ -93,12 +93,12 @@ public static class DemoAssessor
         // The baseline card is a valid personal qualified certificate, valid from one day before
         // Now to 90 days after it, with trust and revocation both OK. Each scenario changes one
         // field of it through a `with` expression.
-        var valid = new CertificateEvidence("device-1", CertificateKind.PersonalQualified,
+        var valid = new CertificateEvidence("device-1", CertificateKind.Personal,
             true, Now.AddDays(-1), Now.AddDays(90), TrustState.OK, TrustState.OK, true,
             Now, Now.AddMinutes(5));
         var first = scenario switch
         {
-            DemoScenario.Seal => valid with { Kind = CertificateKind.CorporateSeal },
+            DemoScenario.Seal => valid with { Kind = CertificateKind.FinancialSeal },
             DemoScenario.Unknown => valid with { Kind = CertificateKind.Unknown },
             DemoScenario.Expired => valid with { NotAfter = Now.AddMilliseconds(-1) },
             DemoScenario.Offline => valid with { Revocation = TrustState.Indeterminate },

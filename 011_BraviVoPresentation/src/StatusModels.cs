@@ -45,7 +45,7 @@ public static class StatusMapper
         if (dependsOnPrevious) return new(StatusTone.Neutral, "Önceki adım bekleniyor", "–");
         return state switch
         {
-            CheckState.Verified => new(StatusTone.Success, demo ? "Örnek kontrol tamam" : "Doğrulandı", "onay"),
+            CheckState.OK => new(StatusTone.Success, demo ? "Örnek kontrol tamam" : "Doğrulandı", "onay"),
             CheckState.Blocked => new(StatusTone.Danger, "Müdahale gerekli", "!"),
             CheckState.Warning => new(StatusTone.Warning, "Uyarı", "!"),
             CheckState.NotApplicable => new(StatusTone.Neutral, "Gerekmiyor", "–"),

@@ -75,7 +75,7 @@ public static partial class SupportPackage
                 ["observedAt"] = Iso(snapshot.ObservedAt),
                 ["pcscCode"] = UpperCode(snapshot.Pcsc.Code),
                 ["readerCount"] = snapshot.Pcsc.Readers.Count,
-                ["cardsPresent"] = snapshot.Pcsc.Readers.Count(r => r.CardPresence == CheckState.Pass),
+                ["cardsPresent"] = snapshot.Pcsc.Readers.Count(r => r.CardPresence == CheckState.OK),
                 ["components"] = snapshot.Components.Select(c => new Dictionary<string, object?>
                 {
                     ["packageId"] = LowerCode(c.PackageId),

@@ -73,13 +73,13 @@ public sealed class SyncCoordinator
         // A responsive unfinished run counts as running. An unresponsive one still counts only
         // while its worker lives and it is in the Okutma phase, which is shown as queued behind
         // another sync.
-        bool isRunning = progress is { Bitti: false } && (!isNonResponsive || (isAlive && progress.Evre == CalismaEvresi.Okutma));
+        bool isRunning = progress is { Bitti: false } && (!isNonResponsive || (isAlive && progress.Evre == CalismaEvresi.Tarama));
         // A live worker past the Okutma phase whose progress has stopped responding is shown as
         // unresponsive; Cancel relies on this state to end the process.
-        bool isStopping = isAlive && progress!.Evre != CalismaEvresi.Okutma;
+        bool isStopping = isAlive && progress!.Evre != CalismaEvresi.Tarama;
         // Preview runs are never reported as interrupted, since they leave nothing to resume.
         bool isInterrupted = isNonResponsive && !isAlive
-            && progress!.Evre != CalismaEvresi.Okutma && !progress.Onizleme;
+            && progress!.Evre != CalismaEvresi.Tarama && !progress.Onizleme;
 
         // Son çalışma: öncelik raporlardan derlenen bildirim, sonra bitmiş ilerleme bildirimi.
         var (reports, orphan) = LastRun(task);
@@ -107,7 +107,7 @@ public sealed class SyncCoordinator
         }
         else if (isRunning)
         {
-            state = progress!.Evre == CalismaEvresi.Okutma ? SyncTaskState.Queued : SyncTaskState.Running;
+            state = progress!.Evre == CalismaEvresi.Tarama ? SyncTaskState.Queued : SyncTaskState.Running;
             stateText = state == SyncTaskState.Queued
                 ? "Sırada: başka bir eşitleme çalışıyor."
                 : SyncTexts.RunningText(progress.BitenDosya, progress.ToplamDosya);
@@ -195,10 +195,10 @@ public sealed class SyncCoordinator
         var task = record.Gorev;
         // A pause only matters for tasks that have a schedule; unscheduled tasks still show as
         // manually started.
-        if (record.Duraklatildi && task.Zamanlama.Tur != ZamanlamaTuru.Yok) return "Zamanlama duraklatıldı";
+        if (record.Duraklatildi && task.Zamanlama.Tur != ZamanlamaTuru.Elle) return "Zamanlama duraklatıldı";
         var next = SyncSchedule.Next(task.Zamanlama, Now, Zone);
         if (next is null)
-            return task.Zamanlama.Tur == ZamanlamaTuru.Yok ? "Elle başlatılır" : SyncTexts.ScheduleSummary(task.Zamanlama);
+            return task.Zamanlama.Tur == ZamanlamaTuru.Elle ? "Elle başlatılır" : SyncTexts.ScheduleSummary(task.Zamanlama);
         // Today is taken in the schedule zone so "bugün" and "yarın" match the local calendar of
         // the next run.
         var today = TimeZoneInfo.ConvertTime(Now, Zone).Date;

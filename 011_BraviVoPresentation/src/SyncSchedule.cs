@@ -22,7 +22,7 @@ public static class SyncSchedule
                     // current instant. Example: 09:00 at 09:00 gives 09:00 tomorrow.
                     return today > local ? today : today.AddDays(1);
                 }
-            case ZamanlamaTuru.Haftalik when schedule.Saat is { } weekly && schedule.Gunler is { Count: > 0 } days:
+            case ZamanlamaTuru.SecilenGunler when schedule.Saat is { } weekly && schedule.Gunler is { Count: > 0 } days:
                 // Offset 7 is included so that, when the only chosen day is today and its time has
                 // passed, the same weekday next week is still found.
                 for (var offset = 0; offset <= 7; offset++)
@@ -32,7 +32,7 @@ public static class SyncSchedule
                         return candidate;
                 }
                 return null;
-            case ZamanlamaTuru.Aralikli when schedule.SaatAraligi is int hours && hours > 0:
+            case ZamanlamaTuru.SaatteBir when schedule.SaatAraligi is int hours && hours > 0:
                 // Interval runs count from now, not from the last run. Example: 6 hours at 10:15
                 // gives 16:15.
                 return local.AddHours(hours);

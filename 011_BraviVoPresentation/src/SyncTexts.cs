@@ -192,8 +192,8 @@ public static class SyncTexts
     /// <summary>Kip adı (Güncelle/Yansıt/İki yönlü); Yedek bunu kullanmaz.</summary>
     public static string ModeName(EsitlemeKipi mode) => mode switch
     {
-        EsitlemeKipi.Aynala => CardMirrorTitle,
-        EsitlemeKipi.IkiyonluKopyala => CardTwoWayTitle,
+        EsitlemeKipi.Yansit => CardMirrorTitle,
+        EsitlemeKipi.IkiYonlu => CardTwoWayTitle,
         _ => CardUpdateTitle,
     };
 
@@ -202,7 +202,7 @@ public static class SyncTexts
     /// çiftlerinin kipleriyle (“Güncelle · Yansıt” gibi tekrarsız).
     /// </summary>
     public static string ModeNameOf(EsitlemeGorevi task) =>
-        task.Sablon == GorevSablonu.Yedek
+        task.Sablon == GorevSablonu.YedekAl
             ? CardBackupTitle
             : string.Join(" · ", task.Ciftler.Select(c => ModeName(c.Kip)).Distinct());
 
@@ -233,8 +233,8 @@ public static class SyncTexts
     public static string ScheduleSummary(Zamanlama schedule) => schedule.Tur switch
     {
         ZamanlamaTuru.Gunluk => $"Her gün {schedule.Saat:HH\\:mm}",
-        ZamanlamaTuru.Haftalik => $"{string.Join(", ", (schedule.Gunler ?? System.Array.Empty<DayOfWeek>()).OrderBy(d => ((int)d + 6) % 7).Select(DayShort))} {schedule.Saat:HH\\:mm}",
-        ZamanlamaTuru.Saatlik => schedule.SaatAraligi == 1 ? "Her saat" : $"Her {schedule.SaatAraligi} saatte bir",
+        ZamanlamaTuru.SecilenGunler => $"{string.Join(", ", (schedule.Gunler ?? System.Array.Empty<DayOfWeek>()).OrderBy(d => ((int)d + 6) % 7).Select(DayShort))} {schedule.Saat:HH\\:mm}",
+        ZamanlamaTuru.SaatteBir => schedule.SaatAraligi == 1 ? "Her saat" : $"Her {schedule.SaatAraligi} saatte bir",
         ZamanlamaTuru.CanliIzleme => "Canlı izleme",
         _ => "Yalnız elle başlatılınca",
     };

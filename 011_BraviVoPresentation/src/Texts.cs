@@ -611,7 +611,7 @@ public static class Texts
     {
         var kind = certificate.Kind switch
         {
-            CertificateKind.PersonalNes => "E-imza",
+            CertificateKind.Personal => "E-imza",
             CertificateKind.FinancialSeal => "Mali mühür",
             _ => "Sertifika"
         };
@@ -627,7 +627,7 @@ public static class Texts
 
     public static string CertificateKindLabel(CertificateKind kind) => kind switch
     {
-        CertificateKind.PersonalNes => "Kişisel e-imza (NES)",
+        CertificateKind.Personal => "Kişisel e-imza (NES)",
         CertificateKind.FinancialSeal => "Mali mühür",
         _ => "Türü doğrulanmadı"
     };

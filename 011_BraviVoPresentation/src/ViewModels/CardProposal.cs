@@ -16,7 +16,7 @@ public sealed record CardProposal(
     public bool IsNew => Kind == CardMatchKind.New;
 
     /// <summary>A likely renewal with its predecessor.</summary>
-    public bool IsRenewal => Kind == CardMatchKind.LikelyRenewal;
+    public bool IsRenewal => Kind == CardMatchKind.Renewal;
 
     /// <summary>Banner heading — distinguishes a renewal from a card simply offered for the book.</summary>
     public string Title => IsRenewal

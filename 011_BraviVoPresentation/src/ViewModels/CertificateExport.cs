@@ -27,7 +27,7 @@ public static class CertificateExport
         var sheet = book.Sheet("Sertifikalar").Columns(36, 14, 24, 16, 28, 18, 12, 26, 12, 10, 16, 20, 22, 11, 36);
 
         sheet.Row(XlsxCell.Of("Sertifika takibi", XlsxStyle.Title));
-        sheet.Row(XlsxCell.Of("Oluşturma: " + DisplayTime.Format(now), XlsxStyle.Plain));
+        sheet.Row(XlsxCell.Of("Oluşturma: " + DisplayTime.Format(now), XlsxStyle.Text));
         sheet.Row();
 
         sheet.Row(new[] { "Firma", "VKN / T.C. kimlik no", "Kişi (NES)", "T.C. kimlik no (NES)", "E-posta", "Telefon", "Tür", "Sağlayıcı", "Bitiş", "Kalan gün", "Durum", "Sorumlu", "Yenileme adımı", "Kaynak", "Not" }
@@ -53,12 +53,12 @@ public static class CertificateExport
                 XlsxCell.Of(CertificateTexts.KindLabel(record.Kind)),
                 XlsxCell.Of(RegisterProviders.DisplayName(record.Kind, record.ProviderCode) ?? ""),
                 XlsxCell.Of(record.ValidUntil),
-                XlsxCell.Of(daysLeft, XlsxStyle.WholeNumber),
+                XlsxCell.Of(daysLeft, XlsxStyle.Integer),
                 XlsxCell.Of(record.IsActive ? CertificateTexts.StatusLabel(RegisterRules.Status(daysLeft, thresholds), thresholds) : "Yenilendi"),
                 XlsxCell.Of(record.Owner ?? ""),
                 XlsxCell.Of(CertificateTexts.StepName(record.RenewalStep)),
                 XlsxCell.Of(CertificateTexts.SourceLabel(record.Source)),
-                XlsxCell.Of(record.Note ?? "", XlsxStyle.Wrapped));
+                XlsxCell.Of(record.Note ?? "", XlsxStyle.Wrap));
         }
 
         return book.ToBytes();
@@ -103,7 +103,7 @@ public static class CertificateExport
         var sheet = book.Sheet("Aktarma sonucu").Columns(10, 14, 80);
 
         sheet.Row(XlsxCell.Of("Sertifika takibi aktarma hataları", XlsxStyle.Title));
-        sheet.Row(XlsxCell.Of("Oluşturma: " + DisplayTime.Format(now), XlsxStyle.Plain));
+        sheet.Row(XlsxCell.Of("Oluşturma: " + DisplayTime.Format(now), XlsxStyle.Text));
         sheet.Row();
 
         sheet.Row(XlsxCell.Of("Satır", XlsxStyle.Header), XlsxCell.Of("Durum", XlsxStyle.Header), XlsxCell.Of("Neden", XlsxStyle.Header));
@@ -111,12 +111,12 @@ public static class CertificateExport
 
         // Ready rows are left out, so an import with no problems yields a workbook with only the
         // title block and header.
-        foreach (var row in rows.Where(r => r.State is not ImportRowState.Ready))
+        foreach (var row in rows.Where(r => r.State is not ImportRowState.Ok))
         {
             sheet.Row(
-                XlsxCell.Of(row.Line, XlsxStyle.WholeNumber),
+                XlsxCell.Of(row.Line, XlsxStyle.Integer),
                 XlsxCell.Of(CertificateTexts.RowStateLabel(row.State)),
-                XlsxCell.Of(row.Reason, XlsxStyle.Wrapped));
+                XlsxCell.Of(row.Reason, XlsxStyle.Wrap));
         }
 
         return book.ToBytes();

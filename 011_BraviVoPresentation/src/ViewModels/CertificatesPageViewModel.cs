@@ -111,12 +111,12 @@ public sealed class CertificatesPageViewModel : PageViewModel
         ChooseFileCommand = new RelayCommand(ChooseFile);
         SampleFileCommand = new RelayCommand(() => Shell.SaveCertificateSample());
         CheckImportCommand = new RelayCommand(CheckImport);
-        RunImportCommand = new RelayCommand(RunImport, () => _checked.Any(r => r.State is ImportRowState.New or ImportRowState.Replace));
+        RunImportCommand = new RelayCommand(RunImport, () => _checked.Any(r => r.State is ImportRowState.Ok or ImportRowState.Warning));
         // Back never goes below the file step.
         ImportBackCommand = new RelayCommand(() => { _importStep = Math.Max(0, _importStep - 1); OnPropertyChanged(string.Empty); });
         ImportReportCommand = new RelayCommand(
             () => Shell.SaveImportReport(_checked),
-            () => _checked.Any(r => r.State != ImportRowState.New));
+            () => _checked.Any(r => r.State != ImportRowState.Ok));
 
         // İsteğe bağlı: rıza varsa doğrudan listeye girilir.
         _mode = Shell.CertificateConsent
@@ -423,12 +423,12 @@ public sealed class CertificatesPageViewModel : PageViewModel
             }
         }
     }
-    public RegisterKind EditorKindValue => RegisterCodes.ParseKind(_editorKind.Key) ?? RegisterKind.NitelikliEImza;
+    public RegisterKind EditorKindValue => RegisterCodes.ParseKind(_editorKind.Key) ?? RegisterKind.Nes;
     public IReadOnlyList<string> ProviderOptions =>
         RegisterProviders.For(EditorKindValue).Select(p => p.Name).ToArray();
     public string FirmText { get => _firm; set { if (SetProperty(ref _firm, value ?? "")) FirmError = null; } }
     public string HolderText { get => _holder; set => SetProperty(ref _holder, value ?? ""); }
-    public bool ShowHolderField => EditorKindValue == RegisterKind.NitelikliEImza;
+    public bool ShowHolderField => EditorKindValue == RegisterKind.Nes;
     /// <summary>Firmasız kayıt yalnız düzenlemede görünür; bu alan yeni kaydı açmaz (1.1.3).</summary>
     public bool EditorFirmUnassigned => _editing is { IsFirmAssigned: false };
     public string VknText { get => _vkn; set { if (SetProperty(ref _vkn, value ?? "")) VknError = null; } }
@@ -462,7 +462,7 @@ public sealed class CertificatesPageViewModel : PageViewModel
     public bool HasVknError => VknError is not null;
     public bool HasUntilError => UntilError is not null;
     // ---- tür alanı -------------------------------------------------------------------------
-    public bool EditorIsFromCard => _editing is { Source: RegisterSource.CardRead };
+    public bool EditorIsFromCard => _editing is { Source: RegisterSource.Card };
     public bool EditorKindEditable => !EditorIsFromCard;
 
     // ---- VKN -----------------------------------------------------------------------------
@@ -509,7 +509,7 @@ public sealed class CertificatesPageViewModel : PageViewModel
         _email = record?.ContactEmail ?? "";
         _phone = record?.ContactPhone is string phone ? CustomerContact.DisplayPhone(phone) : "";
         _phoneError = _emailError = null;
-        _editorKind = EditorKinds.First(k => k.Key == RegisterCodes.Kind(record?.Kind ?? RegisterKind.NitelikliEImza));
+        _editorKind = EditorKinds.First(k => k.Key == RegisterCodes.Kind(record?.Kind ?? RegisterKind.Nes));
         // Mali mühürde sağlayıcı her zaman Kamu SM; sabit tür başka bir metni taşıyamaz.
         _provider = record is null ? "" : RegisterProviders.DisplayName(record.Kind, record.ProviderCode) ?? "";
         // A new record starts with the first editor kind. If that kind is mali mühür, the fixed
@@ -544,36 +544,36 @@ public sealed class CertificatesPageViewModel : PageViewModel
         FirmError = firm.Length == 0 ? "Firma adını yazın."
             : firm.Length > 160 ? "Firma adı en çok 160 karakter olabilir." : null;
         var vkn = IdentityNumbers.ValidateFirm(_vkn);
-        VknError = vkn.State == VknState.Invalid ? "Vergi numarası 10, T.C. kimlik numarası 11 rakam olmalı." : null;
-        var tckn = EditorKindValue == RegisterKind.NitelikliEImza ? Tckn.Validate(_tckn) : (VknState.Empty, "");
-        TcknError = tckn.Item1 == VknState.Invalid ? "T.C. kimlik numarası 11 rakam olmalı ve 0 ile başlamamalı." : null;
+        VknError = vkn.State == VknState.Format ? "Vergi numarası 10, T.C. kimlik numarası 11 rakam olmalı." : null;
+        var tckn = EditorKindValue == RegisterKind.Nes ? Tckn.Validate(_tckn) : (VknState.Empty, "");
+        TcknError = tckn.Item1 == VknState.Format ? "T.C. kimlik numarası 11 rakam olmalı ve 0 ile başlamamalı." : null;
         var until = CertificateTexts.ParseDate(_until);
         UntilError = until is null ? "Bitiş tarihini GG.AA.YYYY biçiminde yazın." : null;
         var email = CustomerContact.ValidateEmail(_email);
-        EmailError = email.State == VknState.Invalid ? "E-posta adresi geçerli değil." : null;
+        EmailError = email.State == VknState.Format ? "E-posta adresi geçerli değil." : null;
         var phone = CustomerContact.NormalizePhone(_phone);
-        PhoneError = phone.State == VknState.Invalid ? "Telefon numarasını alan koduyla yazın." : null;
+        PhoneError = phone.State == VknState.Format ? "Telefon numarasını alan koduyla yazın." : null;
         OnPropertyChanged(nameof(HasContactError));
         // All fields are validated first so every error shows at once. The confirmation dialogs
         // for an uncertain check digit only appear after the hard errors are cleared.
         if (HasFirmError || HasVknError || HasUntilError || HasTcknError || HasEmailError || HasPhoneError) return;
-        if (vkn.State == VknState.NeedsConfirm && !Shell.ConfirmNumberCheck(IdentityNumbers.FirmMessage(vkn.State, vkn.Number))) return;
-        if (tckn.Item1 == VknState.NeedsConfirm && !Shell.ConfirmNumberCheck("T.C. kimlik numarası doğrulanamadı (kontrol basamağı tutmuyor). Yine de kaydedilsin mi?")) return;
+        if (vkn.State == VknState.Check && !Shell.ConfirmNumberCheck(IdentityNumbers.FirmMessage(vkn.State, vkn.Number))) return;
+        if (tckn.Item1 == VknState.Check && !Shell.ConfirmNumberCheck("T.C. kimlik numarası doğrulanamadı (kontrol basamağı tutmuyor). Yine de kaydedilsin mi?")) return;
 
         var kind = EditorKindValue;
         // A record read from a card keeps its original kind, whatever the editor shows. This
         // preserves the kind and card matching that CardEditNote promises.
-        if (_editing is { Source: RegisterSource.CardRead } loaded) kind = loaded.Kind; // tür kart eşleştirmesi
+        if (_editing is { Source: RegisterSource.Card } loaded) kind = loaded.Kind; // tür kart eşleştirmesi
         var now = Shell.CertificateNow;
         // A newly typed valid number, or one awaiting confirmation, replaces the hash. If the
         // field is left empty or unchanged, the previous hash is kept, so an edit never drops a
         // hash-only VKN.
-        var vknHash = vkn.State is VknState.Valid or VknState.NeedsConfirm ? Shell.CertificateVknHash(vkn.Number) : _editing?.FirmVknHash;
+        var vknHash = vkn.State is VknState.Valid or VknState.Check ? Shell.CertificateVknHash(vkn.Number) : _editing?.FirmVknHash;
         // The value for this constructor argument depends on the kind. KEP never carries it.
         // Records read from a card keep the loaded value. A mali mühür uses the VKN hash, falling
         // back to the old value. Other kinds keep the old value only while the kind is unchanged.
         var bad = kind == RegisterKind.Kep ? null
-            : _editing is { Source: RegisterSource.CardRead } ? _editing.HolderHash
+            : _editing is { Source: RegisterSource.Card } ? _editing.HolderHash
             : kind == RegisterKind.MaliMuhur ? (vknHash ?? _editing?.HolderHash)
             : _editing?.Kind == kind ? _editing.HolderHash : null;
         var record = new RegisterRecord(_editing?.Id ?? RegisterRecord.NewId(), firm, vknHash, kind,
@@ -583,10 +583,10 @@ public sealed class CertificatesPageViewModel : PageViewModel
             _editing?.Source ?? RegisterSource.Manual, Limit(_note, 1000),
             _editing?.ReplacedBy, _editing?.CreatedAt ?? now, now)
         {
-            HolderName = kind == RegisterKind.NitelikliEImza ? CertificateSubject.CleanName(_holder, 120) : null,
-            FirmVkn = vkn.State is VknState.Valid or VknState.NeedsConfirm ? vkn.Number : null,
-            HolderTckn = kind != RegisterKind.NitelikliEImza ? null
-                : tckn.Item1 is VknState.Valid or VknState.NeedsConfirm ? tckn.Item2 : _editing?.HolderTckn,
+            HolderName = kind == RegisterKind.Nes ? CertificateSubject.CleanName(_holder, 120) : null,
+            FirmVkn = vkn.State is VknState.Valid or VknState.Check ? vkn.Number : null,
+            HolderTckn = kind != RegisterKind.Nes ? null
+                : tckn.Item1 is VknState.Valid or VknState.Check ? tckn.Item2 : _editing?.HolderTckn,
             ContactEmail = email.State == VknState.Valid ? email.Number : null,
             ContactPhone = phone.State == VknState.Valid ? phone.Number : null,
         };
@@ -711,13 +711,13 @@ public sealed class CertificatesPageViewModel : PageViewModel
     /// </summary>
     public IReadOnlyList<ImportRowViewModel> CheckRows => _checked.Take(500).Select(r => new ImportRowViewModel(r)).ToArray();
     public string CheckSummary => CertificateTexts.CheckSummary(
-        _checked.Count(r => r.State == ImportRowState.New),
-        _checked.Count(r => r.State == ImportRowState.Replace),
-        _checked.Count(r => r.State == ImportRowState.Duplicate),
-        _checked.Count(r => r.State == ImportRowState.Invalid));
+        _checked.Count(r => r.State == ImportRowState.Ok),
+        _checked.Count(r => r.State == ImportRowState.Warning),
+        _checked.Count(r => r.State == ImportRowState.Skipped),
+        _checked.Count(r => r.State == ImportRowState.Error));
     public string ResultText => CertificateTexts.ImportResult(_added,
-        _checked.Count(r => r.State == ImportRowState.Invalid) + _checked.Count(r => r.State is ImportRowState.New or ImportRowState.Replace) - _added,
-        _checked.Count(r => r.State == ImportRowState.Duplicate));
+        _checked.Count(r => r.State == ImportRowState.Error) + _checked.Count(r => r.State is ImportRowState.Ok or ImportRowState.Warning) - _added,
+        _checked.Count(r => r.State == ImportRowState.Skipped));
 
     public ICommand ChooseFileCommand { get; }
     public ICommand SampleFileCommand { get; }

@@ -21,10 +21,10 @@ public static class DemoCertificates
 
         return new InMemoryCertificateRegister(settings, new[]
         {
-            D("ÖRNEK KIRTASİYE LTD. ŞTİ.", "1111111111", RegisterKind.SealCertificate, "kamusm", -3, "Ayşe Örnek", 1),
-            D("KURGU PETROL LTD. ŞTİ.", "1111111112", RegisterKind.ESignature, "eguven", 9, "Can Kurgu", 2),
-            D("DENEME GIDA A.Ş.", "1111111113", RegisterKind.Both, "ptt", 41, "Ayşe Örnek"),
-            D("ÖRNEK İNŞAAT LTD. ŞTİ.", null, RegisterKind.ESignature, "turktrust", 220),
+            D("ÖRNEK KIRTASİYE LTD. ŞTİ.", "1111111111", RegisterKind.MaliMuhur, "kamusm", -3, "Ayşe Örnek", 1),
+            D("KURGU PETROL LTD. ŞTİ.", "1111111112", RegisterKind.Nes, "eguven", 9, "Can Kurgu", 2),
+            D("DENEME GIDA A.Ş.", "1111111113", RegisterKind.MaliMuhur, "ptt", 41, "Ayşe Örnek"),
+            D("ÖRNEK İNŞAAT LTD. ŞTİ.", null, RegisterKind.Nes, "turktrust", 220),
         });
 
         // Days is an offset from today; negative values give an already-expired record, as with
@@ -39,7 +39,7 @@ public static class DemoCertificates
             var hash = digest is null ? null : RegisterHash.Keyed(key, digest);
             return new RegisterRecord(
                 RegisterRecord.NewId(), firm, hash, kind, provider,
-                null, kind is RegisterKind.SealCertificate ? hash : null,
+                null, kind is RegisterKind.MaliMuhur ? hash : null,
                 today.AddDays(days), owner, step,
                 RegisterSource.Manual, null, null, now, now);
         }

@@ -212,8 +212,8 @@ public sealed class CheckItemViewModel
 	/// </summary>
 	public string Icon => Level switch
 	{
-		CheckLevel.Ok => "onay",
-		CheckLevel.Warn => "uyari",
+		CheckLevel.Pass => "onay",
+		CheckLevel.Warning => "uyari",
 		_ => "carpi"
 	};
 	/// <summary>
@@ -221,8 +221,8 @@ public sealed class CheckItemViewModel
 	/// </summary>
 	public string AutomationName => (Level switch
 	{
-		CheckLevel.Ok => "Geçti: ",
-		CheckLevel.Warn => "Uyarı: ",
+		CheckLevel.Pass => "Geçti: ",
+		CheckLevel.Warning => "Uyarı: ",
 		_ => "Hata: "
 	}) + Title + (HasDetail ? ". " + Detail : "");
 }

@@ -188,7 +188,7 @@ public sealed class InvoiceTemplatesPageViewModel : PageViewModel
     public bool LoadUserXml(byte[] content, string fileName)
     {
         var outcome = BraviVo.Core.InvoiceTemplates.UserDocument.Read(
-            content, fileName, allowDispatchAdvice: _previewKind == DocumentKind.EDespatch);
+            content, fileName, allowDispatchAdvice: _previewKind == DocumentKind.EIrsaliye);
 
         if (outcome.Document is not { } document)
         {
@@ -253,8 +253,8 @@ public sealed class InvoiceTemplatesPageViewModel : PageViewModel
             // E-invoice and e-archive count as one family, so a user e-invoice also shows on the
             // e-archive tab and the reverse. This must stay in step with UsesUserDocument.
             return user.Kind == _previewKind
-                || (user.Kind is DocumentKind.EInvoice or DocumentKind.EArchive
-                    && _previewKind is DocumentKind.EInvoice or DocumentKind.EArchive);
+                || (user.Kind is DocumentKind.EFatura or DocumentKind.EArsiv
+                    && _previewKind is DocumentKind.EFatura or DocumentKind.EArsiv);
         }
     }
 
@@ -887,7 +887,7 @@ public sealed class InvoiceTemplatesPageViewModel : PageViewModel
     {
         // A warning is shown for any state other than Ready. When nothing usable was opened, the
         // form keeps its current values.
-        OpenWarning = opened.State == OpenState.Ready ? null : opened.Message;
+        OpenWarning = opened.State == OpenState.Ok ? null : opened.Message;
         OpenInfo = opened.Info;
 
         if (opened.Saved is not { } saved)
@@ -1080,8 +1080,8 @@ public sealed class InvoiceTemplatesPageViewModel : PageViewModel
 
     private static bool UsesUserDocument(SampleDocument user, DocumentKind kind) =>
         user.Kind == kind
-        || (user.Kind is DocumentKind.EInvoice or DocumentKind.EArchive
-            && kind is DocumentKind.EInvoice or DocumentKind.EArchive);
+        || (user.Kind is DocumentKind.EFatura or DocumentKind.EArsiv
+            && kind is DocumentKind.EFatura or DocumentKind.EArsiv);
 
     private static IReadOnlyList<CheckGroupViewModel> Groups(CheckReport report)
     {
@@ -1100,7 +1100,7 @@ public sealed class InvoiceTemplatesPageViewModel : PageViewModel
             groups.Add(new CheckGroupViewModel("UYARI", warnings));
         }
 
-        foreach (var group in report.Checks.Where(c => c.Level == CheckLevel.Passed).GroupBy(c => c.Group))
+        foreach (var group in report.Checks.Where(c => c.Level == CheckLevel.Pass).GroupBy(c => c.Group))
         {
             groups.Add(new CheckGroupViewModel(group.Key, group.Select(c => new CheckItemViewModel(c)).ToArray()));
         }

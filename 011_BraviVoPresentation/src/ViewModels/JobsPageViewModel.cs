@@ -148,7 +148,7 @@ public sealed class JobsPageViewModel : PageViewModel
                 Array.Empty<string>(), "Bilgisayarı kontrol et", Shell.ScanCommand, false);
         var problem = all.Where(x => !x.Assessment.IsReady).ToArray();
         if (problem.Length == 0) return null;
-        var deskew = Shell.IsDemoMode && Shell.SelectedDemoScenario.Scenario == DemoScenario.ComponentMissing && !Shell.DemoRepaired;
+        var deskew = Shell.IsDemoMode && Shell.SelectedDemoScenario.Scenario == DemoScenario.Shared && !Shell.DemoRepaired;
         // The most frequent failure code wins; on a tie the ordinal key order decides, so the
         // choice stays stable between refreshes.
         var groups = problem.GroupBy(x => x.Assessment.Code, StringComparer.Ordinal)

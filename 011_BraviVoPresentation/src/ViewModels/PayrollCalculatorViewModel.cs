@@ -103,9 +103,9 @@ public sealed class PayrollCalculatorViewModel : PageViewModel
 
     public string RegimeText => Year is { } y ? CalculationTexts.RegimeLabel(y.Regime) : "";
 
-    public bool ShowAgiInputs => Year?.Regime == PayrollRegime.Standard;
+    public bool ShowAgiInputs => Year?.Regime == PayrollRegime.MinimumLivingAllowance;
 
-    public bool ShowExemptionColumns => Year?.Regime == PayrollRegime.Cumulative;
+    public bool ShowExemptionColumns => Year?.Regime == PayrollRegime.MinimumWageExemption;
 
     public bool Married
     {

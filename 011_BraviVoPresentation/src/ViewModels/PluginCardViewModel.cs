@@ -63,7 +63,7 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
     /// <summary>Katalogdaki kayıt — yalnız indirilebilecek sürüm.</summary>
     public PluginCatalogEntry? Entry { get; private set; }
     public AppEntry? Meta { get; private set; }
-    public PluginStanding Standing { get; private set; } = PluginStanding.None;
+    public PluginStanding Standing { get; private set; } = PluginStanding.Fine;
     public PluginState RunState { get; private set; }
     /// <summary>Pakete ait hiçbir yere bağlı olmayan özgün eklenti verisi; kurulu pakette null olur.</summary>
     public PluginLeftover? Leftover { get; private set; }
@@ -187,7 +187,7 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
         ? "Durum okunamadı"
         : Installed is null && Leftover is not null ? "Kaldırıldı · verileri bu bilgisayarda"
         : Installed is null ? (Entry is { } e ? PluginTexts.NotInstalledVersion(e.Version) : "Kurulu değil")
-        : Standing == PluginStanding.Compromised ? "Güvenlik nedeniyle kapatıldı"
+        : Standing == PluginStanding.Closed ? "Güvenlik nedeniyle kapatıldı"
         : Standing == PluginStanding.UpdateRequired ? "Güncelleme gerekli"
         : RunState == PluginState.Starting ? "Başlatılıyor…"
         : RunState == PluginState.Running ? "Çalışıyor"
@@ -209,7 +209,7 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
     /// tone is always neutral.
     /// </summary>
     private StatusTone StatusToneNow => Installed is null ? StatusTone.Neutral
-        : Standing == PluginStanding.Compromised || RunState == PluginState.Stopped ? StatusTone.Danger
+        : Standing == PluginStanding.Closed || RunState == PluginState.Stopped ? StatusTone.Danger
         : Standing == PluginStanding.UpdateRequired || RunState == PluginState.Unresponsive ? StatusTone.Warning
         : RunState == PluginState.Running ? StatusTone.Success
         : StatusTone.Neutral;
@@ -232,7 +232,7 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
                 return Entry is { Withdrawn: false } ? "Yükle" : null;
             // A compromised package can still be updated to a newer version, but it cannot be
             // opened. With no newer version the card has no primary button.
-            if (Standing == PluginStanding.Compromised) return Update is not null ? "Güncelle" : null;
+            if (Standing == PluginStanding.Closed) return Update is not null ? "Güncelle" : null;
             if (Update is not null) return "Güncelle";
             // A package that requires an update but has no usable newer entry gets no primary
             // action, so it cannot be opened.
@@ -257,7 +257,7 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
             // version without updating. It is not offered for compromised or update-required
             // packages.
             return IsIdle && Installed is not null && Update is not null
-                && Standing is PluginStanding.None or PluginStanding.Withdrawn;
+                && Standing is PluginStanding.Fine or PluginStanding.Withdrawn;
         }
     }
     public string SecondaryLabel => CanCancel ? "İptal" : "Aç";

@@ -86,13 +86,13 @@ public sealed class PluginPageViewModel : PageViewModel
             PluginState.ReadyToStart => _ran && _active
                 ? (_host.LastCode(PluginId) == "GOC_DOGRULANAMADI" ? "GOC_DOGRULANAMADI" : "EKLENTI_DURDU")
                 : null,
-            PluginState.FailedToStart => _host.LastCode(PluginId) ?? "EKLENTI_CALISMA_DURDU",
+            PluginState.Failed => _host.LastCode(PluginId) ?? "EKLENTI_CALISMA_DURDU",
             _ => null
         });
 
     /// <summary>Sekme bu hatayla sona erdi: kod bozuk, sürüm geri çekilmiş, güncelleme gerekli ya da uygulama kurulu değil.</summary>
     public bool PageEnded =>
-        _viewFailure is not null || State == PluginState.FailedToStart
+        _viewFailure is not null || State == PluginState.Failed
         || _failure is "EKLENTI_KOD_BUTUNLUK" or "EKLENTI_SURUM_IPTAL" or "EKLENTI_GUNCELLEME_GEREKLI" or "EKLENTI_KURULU_DEGIL"
         || _failure is "NODECOMP_KOD_BUTUNLUK" or "PYCOMP_KOD_BUTUNLUK"
         || (State == PluginState.Running && _active && _host.UiRefusal(PluginId) is not null);
@@ -177,7 +177,7 @@ public sealed class PluginPageViewModel : PageViewModel
         _host.PageOpened(PluginId);
 
         // Süren bir işlem uygulamayı tutuyorsa bitmesi beklenir.
-        if (_failure is null && _viewFailure is null && !_starting && State != PluginState.FailedToStart && Shell.OperationHolds(PluginId))
+        if (_failure is null && _viewFailure is null && !_starting && State != PluginState.Failed && Shell.OperationHolds(PluginId))
         {
             WaitForOperation();
         }
@@ -393,7 +393,7 @@ public sealed class PluginPageViewModel : PageViewModel
             catch (OperationCanceledException) { return; }
             // State may have changed during the delay, so every start condition is checked again.
             if (!_active || IsClosed || _starting || _failure is not null) return;
-            if (State != PluginState.FailedToStart && Shell.OperationHolds(PluginId))
+            if (State != PluginState.Failed && Shell.OperationHolds(PluginId))
             {
                 WaitForOperation();
                 Refresh();

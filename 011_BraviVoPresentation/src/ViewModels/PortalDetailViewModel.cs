@@ -374,7 +374,7 @@ public sealed class PortalDetailViewModel : PageViewModel
         // A repair plan is offered only in the demo "missing prerequisite" scenario and only until
         // the demo repair has been applied. Otherwise an Attention state gets a plain rescan.
         bool demoHasFix = Shell.IsDemoMode
-            && Shell.SelectedDemoScenario.Scenario == DemoScenarioKind.MissingPrerequisite
+            && Shell.SelectedDemoScenario.Scenario == DemoScenario.Shared
             && !Shell.DemoRepaired;
         // The official login becomes the primary action only when the assessment is ready and the
         // launch address is verified. A ready profile without a verified address falls through to

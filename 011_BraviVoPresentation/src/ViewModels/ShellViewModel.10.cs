@@ -75,7 +75,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // no stored theme, choosing System still saves "sistem" explicitly.
             if (Theme == value && SafeLoadSettings().Theme is not null) return;
             Persist(() => _store.SaveSettings(SafeLoadSettings() with { Theme = ThemeName(value) }));
-            _log.Write(DiagnosticLevel.Information, "ayarlar", "Görünüm: " + SettingsTexts.ThemeLabel(value));
+            _log.Write(DiagnosticLevel.Info, "ayarlar", "Görünüm: " + SettingsTexts.ThemeLabel(value));
             OnPropertyChanged(nameof(Theme));
         }
     }
@@ -93,7 +93,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// <summary>Aynı ileti üst üste binmez; en fazla üç bildirim durur, hatalar en son düşer; günlüğe de yazılır.</summary>
     public void ShowToast(string message, ToastKind kind, string logText, string? actionLabel, ICommand? action)
     {
-        _log.Write(kind is ToastKind.Error or ToastKind.Warn ? DiagnosticLevel.Error : DiagnosticLevel.Information, "bildirim", logText);
+        _log.Write(kind is ToastKind.Error or ToastKind.Warning ? DiagnosticLevel.Error : DiagnosticLevel.Info, "bildirim", logText);
         // Any toast with the same text is removed before the new one is added, so a repeated
         // message moves to the end instead of stacking.
         foreach (var older in Toasts.Where(t => t.Text == message).ToArray()) Toasts.Remove(older);
@@ -136,7 +136,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         if (AvailableUpdate is not { } offer) return;
         Persist(() => _store.SaveSettings(SafeLoadSettings() with { UpdateCardCollapsedFor = offer.Version }));
-        _log.Write(DiagnosticLevel.Information, "güncelleme", "Güncelleme şeridi ertelendi (" + offer.Version + "); Ayarlar › Güncelleme'de duruyor.");
+        _log.Write(DiagnosticLevel.Info, "güncelleme", "Güncelleme şeridi ertelendi (" + offer.Version + "); Ayarlar › Güncelleme'de duruyor.");
         RaiseUpdateState();
     }
 
@@ -180,7 +180,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // before the dialog opens.
         if (_whatsNewPending is not { } pending || !IsWindowOnScreen) return;
         _whatsNewPending = null;
-        _log.Write(DiagnosticLevel.Information, "güncelleme", $"“Bu sürümde neler var” gösterildi ({pending.Version}, {pending.Notes.Sections.Count} sürüm).");
+        _log.Write(DiagnosticLevel.Info, "güncelleme", $"“Bu sürümde neler var” gösterildi ({pending.Version}, {pending.Notes.Sections.Count} sürüm).");
         _dialogs.ShowReleaseNotes("Bu sürümde neler var", UpdateTexts.WhatsNewLead(pending.Version), pending.Notes);
     }
 
@@ -198,7 +198,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public void OpenSettings(string tab)
     {
         if (!ConfirmLeave()) return;
-        _log.Write(DiagnosticLevel.Information, "gezinme", "Sayfa: settings (" + tab + ")");
+        _log.Write(DiagnosticLevel.Info, "gezinme", "Sayfa: settings (" + tab + ")");
         CurrentPage = new SettingsPageViewModel(this, tab);
         UpdateNavigation();
     }
@@ -285,7 +285,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public bool IsSupportPanelOpen
     {
         get => _isSupportPanelOpen;
-        set { if (SetProperty(ref _isSupportPanelOpen, value) && value) _log.Write(DiagnosticLevel.Information, "destek", "BraviVo destek paneli açıldı."); }
+        set { if (SetProperty(ref _isSupportPanelOpen, value) && value) _log.Write(DiagnosticLevel.Info, "destek", "BraviVo destek paneli açıldı."); }
     }
 
     public RelayCommand ToggleSupportPanelCommand => _toggleSupportPanel ??= new RelayCommand(() => IsSupportPanelOpen = !IsSupportPanelOpen);
@@ -353,7 +353,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (ScanPhase == ScanPhase.Failed) return new ProblemTrigger(_scanErrorCode ?? "SCAN_FAILED", "Bilgisayar kontrol edilemedi.");
         // A problem is reported only after a completed scan with a card present in some reader.
         if (ScanPhase != ScanPhase.Completed || Snapshot is not { } snapshot
-            || !snapshot.Pcsc.Readers.Any(r => r.CardPresence == CheckState.Yes)) return null;
+            || !snapshot.Pcsc.Readers.Any(r => r.CardPresence == CheckState.OK)) return null;
         // Verified certificate kinds mean the card was read, so nothing is reported.
         if (VerifiedKinds(snapshot.Certificates) is not null) return null;
         if (snapshot.Certificates?.Candidates.Any(c => c.Evidence is { Present: true, HardwareBound: true }) == true)
@@ -369,7 +369,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Each problem code is offered once per device generation; a new generation allows the
         // same code again.
         if (!_offeredProblems.Add($"{_deviceGeneration}:{trigger.Code}")) return;
-        _log.Write(DiagnosticLevel.Information, "destek", $"Sorun bildirimi kendiliğinden açıldı: {trigger.Code}.");
+        _log.Write(DiagnosticLevel.Info, "destek", $"Sorun bildirimi kendiliğinden açıldı: {trigger.Code}.");
         ReportProblem(trigger, automatic: true);
     }
 

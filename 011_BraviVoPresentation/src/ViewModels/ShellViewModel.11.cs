@@ -287,7 +287,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     internal bool OperationHolds(string id) =>
         _pluginCards.GetValueOrDefault(id)?.Phase is PluginCardPhase.Downloading or PluginCardPhase.Installing
-            or PluginCardPhase.Updating or PluginCardPhase.Removing;
+            or PluginCardPhase.Installing or PluginCardPhase.Removing;
 
     internal async Task<PluginStartResult?> StartForTabAsync(PluginPageViewModel page)
     {
@@ -374,7 +374,7 @@ public sealed partial class ShellViewModel : ObservableObject
         foreach (string id in SafeLoadSettings().OpenTabs ?? Array.Empty<string>())
         {
             PluginInstalled? installed = manager.Store.Installed(id);
-            if (installed is not null && manager.Standing(id, installed.Manifest.Version) != PluginStanding.Blocked)
+            if (installed is not null && manager.Standing(id, installed.Manifest.Version) != PluginStanding.Withdrawn)
             {
                 AddTab(installed, FirstMenu(installed));
             }

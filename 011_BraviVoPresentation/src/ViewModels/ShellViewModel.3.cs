@@ -117,7 +117,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // Ready and Suspect rows are both imported. Rows without a draft are dropped here and are
         // not counted in skipped below.
-        var drafts = rows.Where(r => r.State is ImportRowState.Ready or ImportRowState.Suspect && r.Draft is not null).Select(r => r.Draft!).ToArray();
+        var drafts = rows.Where(r => r.State is ImportRowState.Ok or ImportRowState.Warning && r.Draft is not null).Select(r => r.Draft!).ToArray();
         var at = Now;
         var added = 0;
         // The key set is seeded from the existing register. Duplicates are therefore caught both
@@ -136,8 +136,8 @@ public sealed partial class ShellViewModel : ObservableObject
                 register.SaveRecord(new RegisterRecord(
                     RegisterRecord.NewId(), d.FirmName, firmHash, d.Kind, d.ProviderCode,
                     null,
-                    d.Kind == RegisterKind.Mali ? firmHash : null,
-                    d.ValidUntil, d.Owner, 0, RegisterSource.Import, d.Note, null, at, at) { FirmVkn = d.FirmVkn, ContactEmail = d.ContactEmail, ContactPhone = d.ContactPhone });
+                    d.Kind == RegisterKind.MaliMuhur ? firmHash : null,
+                    d.ValidUntil, d.Owner, 0, RegisterSource.Excel, d.Note, null, at, at) { FirmVkn = d.FirmVkn, ContactEmail = d.ContactEmail, ContactPhone = d.ContactPhone });
                 added++;
             }
         }, "Excel aktarımı");
@@ -164,7 +164,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // Records and settings were read above. Only the notice marks are allowed to fail, and
         // they fall back to an empty list.
         try { notices = Register.LoadNoticeMarks(); }
-        catch (Exception ex) { _log.Write(DiagnosticLevel.Warn, "sertifika takibi", "Bildirim izleri okunamadı: " + DiagnosticLine.Describe(ex)); notices = Array.Empty<NoticeMark>(); }
+        catch (Exception ex) { _log.Write(DiagnosticLevel.Warning, "sertifika takibi", "Bildirim izleri okunamadı: " + DiagnosticLine.Describe(ex)); notices = Array.Empty<NoticeMark>(); }
         var content = new RegisterBackupContent(records, notices, settings.Thresholds, settings.HashKey,
             settings.AutoAdd, Now);
         var bytes = CertificateBackup.Create(content, password);
@@ -197,7 +197,7 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             // Şifre yanlış, bütünlük bozulmuş ya da dosya okunmaz durumdaysa bilinen defter
             // değişmez; başarılı bir görünüm üretmek teşhisi bozardı.
-            _log.Write(DiagnosticLevel.Warn, "sertifika takibi", "Defter yedeği açılamadı: " + error);
+            _log.Write(DiagnosticLevel.Warning, "sertifika takibi", "Defter yedeği açılamadı: " + error);
             _dialogs.Inform("Yedekten geri yükle", CertificateTexts.RestoreError(error));
             return false;
         }
@@ -261,7 +261,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // Cards are read only when the certificate check succeeded and the app is not in demo
         // mode.
-        if (IsDemoMode || Snapshot?.Certificates is not { State: CheckState.Ok } c)
+        if (IsDemoMode || Snapshot?.Certificates is not { State: CheckState.OK } c)
             return Array.Empty<CardFacts>();
         var key = CertificateSettings.HashKeyBytes();
         // Without a hash key no keyed digest can be made, so no card is offered at all.
@@ -273,8 +273,8 @@ public sealed partial class ShellViewModel : ObservableObject
         {
             var kind = candidate.Evidence!.Kind switch
             {
-                CertificateKind.Mali => RegisterKind.Mali,
-                CertificateKind.Delegate => RegisterKind.Delegate,
+                CertificateKind.FinancialSeal => RegisterKind.MaliMuhur,
+                CertificateKind.Delegate => RegisterKind.Nes,
                 _ => (RegisterKind?)null       // kamu ve belgesiz kartlar defterin kapsamı dışındadır
             };
             if (kind is null) continue;
@@ -294,7 +294,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // Trusted means the chain is valid and the card is not revoked. An unknown revocation
             // state still counts as trusted.
             readings.Add(new CardFacts(reading, candidate.HolderName, candidate.FirmTitle, candidate.OwnerIsTaxNumber,
-                candidate.Evidence is { Chain: TrustState.Valid, Revocation: not TrustState.Revoked }));
+                candidate.Evidence is { Chain: TrustState.OK, Revocation: not TrustState.Revoked }));
         }
         return readings;
     }
@@ -322,11 +322,11 @@ public sealed partial class ShellViewModel : ObservableObject
                     // Both permanent and session declines are checked, by serial hash.
                     if (declined.Contains(reading.SerialHash) || _sessionDeclined.Contains(reading.SerialHash)) continue;
                     var match = RegisterRules.Match(reading, records);
-                    if (match.Kind == CardMatchKind.NoChange) continue;
+                    if (match.Kind == CardMatchKind.Known) continue;
                     _cardProposal = new CardProposal(match.Kind, reading, match.Record, CertificateTexts.MaskHolder(facts.Holder));
                     // Kişi kartında taşınan ad bir İNSAN adıdır; firma alanına basılmaz.
                     // Yenilemede firma eşlemeyle gelir.
-                    _cardProposalFirm = match.Record?.FirmName ?? (reading.Kind == RegisterKind.Mali
+                    _cardProposalFirm = match.Record?.FirmName ?? (reading.Kind == RegisterKind.MaliMuhur
                         ? CertificateSubject.CleanName(facts.FirmTitle, 160) ?? "" : "");
                     break;
                 }
@@ -379,10 +379,10 @@ public sealed partial class ShellViewModel : ObservableObject
             // Decide is given the working list, not the saved register. Renewals made earlier in
             // this loop are therefore seen.
             var decision = RegisterAutoAdd.Decide(reading, working, blocked, true, true);
-            if (decision.Action is AutoAddAction.Noop or AutoAddAction.Skipped) continue;
+            if (decision.Action is AutoAddAction.None or AutoAddAction.Ignored) continue;
             // An untrusted card that would be proposed is never written. Trusted proposals,
             // however, are written directly.
-            if (decision.Action == AutoAddAction.Proposed && !facts.Trusted)
+            if (decision.Action == AutoAddAction.Add && !facts.Trusted)
             {
                 // Güvenilmeyen kart yazılmaz; ilk böyle kart için öneri açılır.
                 if (_cardProposal is null)
@@ -394,7 +394,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 }
                 continue;
             }
-            var holder = reading.Kind == RegisterKind.Delegate && CertificateSubject.CleanName(facts.Holder, 120) is { } cleaned
+            var holder = reading.Kind == RegisterKind.Nes && CertificateSubject.CleanName(facts.Holder, 120) is { } cleaned
                 ? Texts.HolderDisplayName(cleaned) : null;
             var firm = RegisterAutoAdd.FirmFor(decision, facts.FirmTitle, working);
             var older = decision.Older;
@@ -402,7 +402,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // first and the card only as a fallback.
             var updated = RecordFromCard(reading, firm, stamp) with
             {
-                FirmVknHash = older?.FirmVknHash ?? (reading.Kind == RegisterKind.Mali && reading.HolderHash is not null
+                FirmVknHash = older?.FirmVknHash ?? (reading.Kind == RegisterKind.MaliMuhur && reading.HolderHash is not null
                     && (facts.OwnerIsTaxNumber || reading.Number is not null) ? reading.HolderHash : null),
                 Owner = older?.Owner,
                 Note = older?.Note,

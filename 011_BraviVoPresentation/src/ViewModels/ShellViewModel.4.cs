@@ -333,7 +333,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         get
         {
-            if (IsDemoMode || Snapshot?.Certificates is not { State: CheckState.Present } scan) return null;
+            if (IsDemoMode || Snapshot?.Certificates is not { State: CheckState.OK } scan) return null;
             var valid = scan.Candidates
                 .Where(c => c.Evidence is { Present: true, HardwareBound: true } && !string.IsNullOrWhiteSpace(c.HolderName))
                 .ToArray();

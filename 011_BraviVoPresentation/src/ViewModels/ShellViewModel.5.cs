@@ -105,7 +105,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
         // For other kinds, any observed state except Absent counts as present. This includes a
         // helper that was found but is not running.
-        return observed is not null && observed.State != HelperRuntime.Absent;
+        return observed is not null && observed.State != HelperRuntime.NotInstalled;
     }
 
 

@@ -116,7 +116,7 @@ public sealed partial class ShellViewModel : ObservableObject
             EvaluateCardForRegister();
             LogAssessments();
             var readers = snapshot.Pcsc.Readers.Count;
-            var cards = snapshot.Pcsc.Readers.Count(r => r.CardPresence == CheckState.Passed);
+            var cards = snapshot.Pcsc.Readers.Count(r => r.CardPresence == CheckState.OK);
             AddEvent("diagnostic.completed", $"Salt-okunur tarama tamamlandı: {readers} okuyucu, {cards} kart, {snapshot.Components.Count} kurulum izi.", EventKind.Scan);
             if (cards > 0)
             {
@@ -182,7 +182,7 @@ public sealed partial class ShellViewModel : ObservableObject
         foreach (var (profile, assessment) in all.Where(x => !x.Item2.IsReady))
         {
             var missing = PortalEvaluator.Evaluate(profile, snapshot, _clock.UtcNow, _certificateSelection, Catalog.LatestVersions)
-                .Checks.Where(c => c.State != CheckState.Passed).Select(c => $"{c.Id}={c.Code}")
+                .Checks.Where(c => c.State != CheckState.OK).Select(c => $"{c.Id}={c.Code}")
                 .ToArray();
             _log.Write(DiagnosticLevel.Info, "değerlendirme",
                 $"{profile.Id}: {assessment.State} ({assessment.Code})"
@@ -194,7 +194,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // Only a passed scan counts, and only certificates bound to the card hardware, so
         // software-store certificates never vouch for the card kind.
-        var candidates = scan is { State: CheckState.Passed }
+        var candidates = scan is { State: CheckState.OK }
             ? scan.Candidates.Where(c => c.Evidence.HardwareBound).ToArray()
             : [];
         // Null unless every hardware-bound candidate has a known kind; one Unknown candidate makes
@@ -471,8 +471,8 @@ public sealed partial class ShellViewModel : ObservableObject
         // Java is offered only while the helper observation is neither Passed nor Attention; a
         // missing observation also counts as needing Java.
         return profile.Requires.Any(r => r == Requirement.Java
-            && helpers.Observation?.State != CheckState.Passed
-            && helpers.Observation?.State != CheckState.Attention)
+            && helpers.Observation?.State != CheckState.OK
+            && helpers.Observation?.State != CheckState.Warning)
             ? package
             : null;
     }

@@ -38,7 +38,7 @@ public sealed partial class ShellViewModel : ObservableObject
             if (IsDemoMode || IsScanning || IsInstalling
                 || CardJob is not { } profile
                 || Snapshot is not { } snapshot
-                || !snapshot.Pcsc.Readers.Any(r => r.CardPresence == CheckState.Present)
+                || !snapshot.Pcsc.Readers.Any(r => r.CardPresence == CheckState.OK)
                 || !NeedsDriver(profile))
             {
                 return null;
@@ -485,7 +485,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     /// <summary>Takılı kartlarda görünen tek sertifika türü; birden fazla tür ya da tanınmayan kart varsa null.</summary>
     public CertificateKind? InsertedCardKind =>
-        !IsDemoMode && Snapshot?.Certificates is { State: CheckState.Present } certificates
+        !IsDemoMode && Snapshot?.Certificates is { State: CheckState.OK } certificates
             && certificates.Candidates
                 .Where(c => c.Evidence is { Present: true, HardwareBound: true })
                 .Select(c => c.Evidence.Kind).Distinct().ToArray() is [CertificateKind.Corporate or CertificateKind.Personal] kinds

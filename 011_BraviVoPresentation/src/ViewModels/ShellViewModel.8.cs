@@ -100,7 +100,7 @@ public sealed partial class ShellViewModel : ObservableObject
             if (!_pluginCards.TryGetValue(id, out var card)) _pluginCards[id] = card = new PluginCardViewModel(this, id);
             var one = installed.FirstOrDefault(p => p.Id == id);
             card.Set(one, manager.Catalog?.Find(id),
-                one is null ? PluginStanding.Current : manager.Standing(id, one.Manifest.Version),
+                one is null ? PluginStanding.Fine : manager.Standing(id, one.Manifest.Version),
                 _plugins.State(id), leftovers.FirstOrDefault(l => l.Id == id), one is null ? null : manager.Store.FailedVersion(id), Catalog.Apps.Find(id), fresh, _pluginStoreFailed);
         }
 
@@ -203,7 +203,7 @@ public sealed partial class ShellViewModel : ObservableObject
     bool IsRunningNow(string id)
     {
         var state = _plugins!.State(id);
-        return state is PluginState.Starting or PluginState.Running or PluginState.Unhealthy;
+        return state is PluginState.Starting or PluginState.Running or PluginState.Unresponsive;
     }
 
     async Task CheckNodeComponentAsync()
@@ -378,7 +378,7 @@ public sealed partial class ShellViewModel : ObservableObject
             var state = host.State(p.Id);
             // Open tabs are invalidated in every case, but only running, starting or unhealthy
             // apps are stopped.
-            if (state is PluginState.Starting or PluginState.Running or PluginState.Unhealthy)
+            if (state is PluginState.Starting or PluginState.Running or PluginState.Unresponsive)
             {
                 var cause = !signerKnown ? "İmza anahtarı iptal edildi"
                     : refusal is not null ? "Bileşenin imza anahtarı iptal edildi" : "Katalog sürümü kapattı";

@@ -211,7 +211,7 @@ public sealed partial class ShellViewModel : ObservableObject
             card.SetPhase(PluginPhaseFor(report.Stage));
             // The Building stage carries no meaningful fraction, so the transfer indicator is left
             // unchanged.
-            if (report.Stage == PluginPrepareStage.Building) return;
+            if (report.Stage == PluginPrepareStage.Unpacking) return;
             // A fraction of 0 becomes null, which lets the card show indeterminate progress rather
             // than an empty bar.
             card.Transfer(report.Fraction > 0 ? report.Fraction : null);

@@ -210,7 +210,7 @@ public sealed partial class ShellViewModel
         }
         catch (Exception ex)
         {
-            _log.Write(DiagnosticLevel.Warn, "sertifika takibi", "Günlük kontrol yapılamadı: " + DiagnosticLine.Describe(ex));
+            _log.Write(DiagnosticLevel.Warning, "sertifika takibi", "Günlük kontrol yapılamadı: " + DiagnosticLine.Describe(ex));
             return null;
         }
         var at = Now;
@@ -373,7 +373,7 @@ public sealed partial class ShellViewModel
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             result = new ComponentSetupResult(false, "COMPONENT_IO_ERROR", null, 0);
-            _log.Write(DiagnosticLevel.Warn, "veritabanı bileşeni", $"Kurulum özel durumla durdu: {BraviVo.Core.DiagnosticLine.Describe(ex)}");
+            _log.Write(DiagnosticLevel.Warning, "veritabanı bileşeni", $"Kurulum özel durumla durdu: {BraviVo.Core.DiagnosticLine.Describe(ex)}");
         }
         finally
         {
@@ -407,7 +407,7 @@ public sealed partial class ShellViewModel
         else
         {
             _componentErrorCode = ComponentTexts.ErrorCode(result.Code);
-            _log.Write(DiagnosticLevel.Warn, "veritabanı bileşeni", $"Kurulamadı: {_componentErrorCode} ({result.Code}).");
+            _log.Write(DiagnosticLevel.Warning, "veritabanı bileşeni", $"Kurulamadı: {_componentErrorCode} ({result.Code}).");
             SetComponentFlow(ComponentFlowState.Failed);
         }
     }
@@ -480,7 +480,7 @@ public sealed partial class ShellViewModel
             var note = result.Ok
                 ? result.AlreadyCurrent ? "Veritabanı bileşeni güncel." : ComponentTexts.Updated(result.Version ?? "")
                 : "Bileşen güncellenemedi; kurulu sürüm olduğu gibi çalışıyor. " + ComponentTexts.ErrorDetail(ComponentTexts.ErrorCode(result.Code));
-            _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Warn, "veritabanı bileşeni", "Güncelleme denetimi: " + result.Code);
+            _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Warning, "veritabanı bileşeni", "Güncelleme denetimi: " + result.Code);
             SetComponentNote(note);
             ShowToast(note, result.Ok ? ToastKind.Success : ToastKind.Warning);
         }
@@ -509,7 +509,7 @@ public sealed partial class ShellViewModel
             // the finally block runs on success and on failure.
             await StopPluginsForComponentAsync();
             var result = await _component.RemoveAsync(deleteData, CancellationToken.None);
-            _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Warn, "veritabanı bileşeni", (deleteData ? "Bileşen ve veri silme: " : "Bileşen kaldırma: ") + result.Code);
+            _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Warning, "veritabanı bileşeni", (deleteData ? "Bileşen ve veri silme: " : "Bileşen kaldırma: ") + result.Code);
             if (result.Ok)
             {
                 // After removal the register is replaced by one that requires the component, which

@@ -330,7 +330,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public IReadOnlyList<DeviceOption> CertificateOptions(PortalProfile profile)
     {
         // No options are offered in demo mode or until a certificate scan has finished with Ok.
-        if (IsDemoMode || Snapshot?.Certificates is not { State: CheckState.Ok } scan) return Array.Empty<DeviceOption>();
+        if (IsDemoMode || Snapshot?.Certificates is not { State: CheckState.OK } scan) return Array.Empty<DeviceOption>();
         var personalOnly = profile.Requires.Contains("personal-nes");
         return scan.Candidates
             .Where(c => c.Evidence.Present && c.Evidence.HardwareBound
@@ -476,7 +476,7 @@ public sealed partial class ShellViewModel : ObservableObject
             .Select(requirement => (Profile: Catalog.Helpers.Find(requirement), Observed: observed.FirstOrDefault(o => o.Id == requirement)))
             .Where(x => x.Profile?.Kind is HelperKind.Service or HelperKind.Process
                 && x.Observed?.State is HelperRuntime.NotRunning or HelperRuntime.Stopped
-                && LicenseFindingFor(x.Observed)?.State != CheckState.Fail)
+                && LicenseFindingFor(x.Observed)?.State != CheckState.Blocked)
             .Select(x => x.Profile)
             .ToArray();
     }

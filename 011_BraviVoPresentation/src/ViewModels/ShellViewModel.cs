@@ -26,7 +26,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private RelayCommand? _openDataFolder;
     private RelayCommand? _showReportPrivacy;
     private readonly IDatabaseComponent _component;
-    private ComponentFlowState _componentFlow = ComponentFlowState.Ready;
+    private ComponentFlowState _componentFlow = ComponentFlowState.Succeeded;
     private CancellationTokenSource? _componentCancel;
     private int _componentMoved;
     private Exception? _componentFailure;
@@ -254,7 +254,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // a toast.
         if (!card.IsListed)
         {
-            ShowToast(text, isError ? ToastKind.Failure : ToastKind.Info);
+            ShowToast(text, isError ? ToastKind.Error : ToastKind.Info);
         }
     }
 
@@ -507,7 +507,7 @@ public sealed partial class ShellViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            _log.Write(DiagnosticLevel.Failure, "uygulamalar", $"{card.Id}: beklenmeyen hata: {DiagnosticLine.Describe(ex)}");
+            _log.Write(DiagnosticLevel.Error, "uygulamalar", $"{card.Id}: beklenmeyen hata: {DiagnosticLine.Describe(ex)}");
         }
         finally
         {
@@ -550,7 +550,7 @@ public sealed partial class ShellViewModel : ObservableObject
             }
             catch (Exception ex)
             {
-                _log.Write(DiagnosticLevel.Failure, "uygulamalar", $"{app.Id}: kurulum hatası: {DiagnosticLine.Describe(ex)}");
+                _log.Write(DiagnosticLevel.Error, "uygulamalar", $"{app.Id}: kurulum hatası: {DiagnosticLine.Describe(ex)}");
                 run = new AppRunResult("APP_STAGE_FAILED", null);
             }
             finally

@@ -57,8 +57,8 @@ namespace BraviVo.Presentation.ViewModels
             ShowReportCommand = new RelayCommand(() => { if (_selected != null) OpenReport(_selected.Id); }, () => _selected != null);
             OpenVersionFolderCommand = new RelayCommand(OpenVersionFolder);
             OpenInHistoryCommand = new RelayCommand(() => Shell.Navigate("history"));
-            CloudDownloadCommand = new RelayCommand(() => AnswerCloud(BulutDosyaKarari.IndirVeEsitle));
-            CloudSkipCommand = new RelayCommand(() => AnswerCloud(BulutDosyaKarari.EsitlemeAtla));
+            CloudDownloadCommand = new RelayCommand(() => AnswerCloud(BulutDosyaKarari.IndirVeKopyala));
+            CloudSkipCommand = new RelayCommand(() => AnswerCloud(BulutDosyaKarari.Atla));
             // Later only dismisses the action. The cloud question count stays as it is.
             CloudLaterCommand = new RelayCommand(() => { });
 
@@ -206,7 +206,7 @@ namespace BraviVo.Presentation.ViewModels
         /// <summary>
         /// Pause is offered only for tasks whose schedule type is not ElleSeciliyor.
         /// </summary>
-        public bool CanPause => _selected != null && _selected.Info.Record.Gorev.Zamanlama.Tur != ZamanlamaTuru.ElleSeciliyor;
+        public bool CanPause => _selected != null && _selected.Info.Record.Gorev.Zamanlama.Tur != ZamanlamaTuru.Elle;
 
         public bool DetailProblem => _selected?.IsProblem ?? false;
         public bool DetailCloudQuestion => (_selected?.Info.CloudQuestions ?? 0) > 0;
@@ -435,7 +435,7 @@ namespace BraviVo.Presentation.ViewModels
             if (!Begin(id, kind)) return;
             _watched = id;
             // Both verify kinds mark the report as verified.
-            _watchedVerify = kind is SyncRunKind.VerifyOnly or SyncRunKind.VerifyAndSync;
+            _watchedVerify = kind is SyncRunKind.VerifyOnly or SyncRunKind.RunAndVerify;
             Screen = SyncScreen.List;
             Reload();
         }
@@ -493,7 +493,7 @@ namespace BraviVo.Presentation.ViewModels
             // HashSet.Remove returns true just once per Id, so the first real sync after the
             // wizard verifies and every later sync does not. A preview alone does not use up the
             // flag.
-            var kind = _verifyFirstRun.Remove(id) ? SyncRunKind.VerifyAndSync : SyncRunKind.Sync;
+            var kind = _verifyFirstRun.Remove(id) ? SyncRunKind.RunAndVerify : SyncRunKind.Run;
             // Clear the preview before starting, so a failed start does not leave a stale preview
             // behind the list.
             Preview = null;

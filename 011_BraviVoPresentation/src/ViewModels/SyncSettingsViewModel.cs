@@ -138,10 +138,10 @@ namespace BraviVo.Presentation.ViewModels
         public string ConflictTitle => "İki yönlü çakışmada (yeni görevler)";
         public int ConflictIndex
         {
-            get => S.VarsayilanCakisma == CakismaKurali.YeniOlanKazansin ? 1 : 0;
+            get => S.VarsayilanCakisma == CakismaKurali.YeniOlanKazanir ? 1 : 0;
             set
             {
-                var rule = value == 1 ? CakismaKurali.YeniOlanKazansin : CakismaKurali.IkiKopyaSakla;
+                var rule = value == 1 ? CakismaKurali.YeniOlanKazanir : CakismaKurali.IkiKopyayiSakla;
                 if (rule != S.VarsayilanCakisma)
                 {
                     Commit(s => s with { VarsayilanCakisma = rule });

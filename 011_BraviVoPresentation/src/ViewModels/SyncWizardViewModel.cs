@@ -54,7 +54,7 @@ public sealed class SyncWizardViewModel : ObservableObject
 
     public IReadOnlyList<string> ModeOptions { get; } =
     [
-        SyncTexts.ModeName(EsitlemeKipi.UzaktanaGonder),
+        SyncTexts.ModeName(EsitlemeKipi.Guncelle),
         SyncTexts.ModeName(EsitlemeKipi.Yansit),
         SyncTexts.ModeName(EsitlemeKipi.IkiYonlu),
     ];
@@ -66,7 +66,7 @@ public sealed class SyncWizardViewModel : ObservableObject
         _existing = existing;
         var s = coordinator.Settings;
         _retention = s.VarsayilanSurumSaklamaGun.ToString(CultureInfo.InvariantCulture);
-        _newerWins = s.VarsayilanCakisma == CakismaKurali.DahaYeniKazansin;
+        _newerWins = s.VarsayilanCakisma == CakismaKurali.YeniOlanKazanir;
         _exclude = string.Join(Environment.NewLine, Suzgec.VarsayilanHaric);
         _name = SyncTexts.DefaultTaskName(nextNumber);
         // The day options must exist before Load runs, because Load ticks them from the stored
@@ -74,7 +74,7 @@ public sealed class SyncWizardViewModel : ObservableObject
         for (var i = 0; i < 7; i++) DayOptions.Add(new SyncDayOption(DayFor(i), false));
         if (existing is null)
         {
-            Pairs.Add(new SyncPairDraft(this, Guid.NewGuid(), "", "", EsitlemeKipi.UzaktanaGonder));
+            Pairs.Add(new SyncPairDraft(this, Guid.NewGuid(), "", "", EsitlemeKipi.Guncelle));
             ApplyTemplateDefaults();
         }
         else
@@ -205,7 +205,7 @@ public sealed class SyncWizardViewModel : ObservableObject
     {
         SyncTemplate.Mirror => EsitlemeKipi.Yansit,
         SyncTemplate.TwoWay => EsitlemeKipi.IkiYonlu,
-        _ => EsitlemeKipi.UzaktanaGonder,
+        _ => EsitlemeKipi.Guncelle,
     };
 
     private void ApplyTemplateDefaults()
@@ -234,7 +234,7 @@ public sealed class SyncWizardViewModel : ObservableObject
 
     public SyncPairDraft AddPair()
     {
-        var pair = new SyncPairDraft(this, Guid.NewGuid(), "", "", ModeOf(_template, EsitlemeKipi.UzaktanaGonder));
+        var pair = new SyncPairDraft(this, Guid.NewGuid(), "", "", ModeOf(_template, EsitlemeKipi.Guncelle));
         Pairs.Add(pair);
         // Whether a pair can be removed depends on how many pairs there are, so every remove
         // button is re-evaluated.
@@ -388,7 +388,7 @@ public sealed class SyncWizardViewModel : ObservableObject
         _name = task.Ad;
         // A non-backup task takes its template from the first pair's mode. With no pairs it falls
         // back to Update.
-        _template = task.Sablon == GorevSablonu.Yedekleme
+        _template = task.Sablon == GorevSablonu.YedekAl
             ? SyncTemplate.Backup
             : task.Ciftler.FirstOrDefault()?.Kip switch
             {
@@ -409,7 +409,7 @@ public sealed class SyncWizardViewModel : ObservableObject
         }
 
         _retention = task.SurumSaklamaGun.ToString(CultureInfo.InvariantCulture);
-        _newerWins = task.Cakisma == CakismaKurali.DahaYeniKazansin;
+        _newerWins = task.Cakisma == CakismaKurali.YeniOlanKazanir;
         _cloudChoice = entry.BulutKarari switch
         {
             null => SyncCloudChoice.Follow,
@@ -431,8 +431,8 @@ public sealed class SyncWizardViewModel : ObservableObject
         _schedule = schedule.Tur switch
         {
             ZamanlamaTuru.Gunluk => SyncScheduleChoice.Daily,
-            ZamanlamaTuru.Gunler => SyncScheduleChoice.Days,
-            ZamanlamaTuru.Saatlik => SyncScheduleChoice.Hours,
+            ZamanlamaTuru.SecilenGunler => SyncScheduleChoice.Days,
+            ZamanlamaTuru.SaatteBir => SyncScheduleChoice.Hours,
             _ => SyncScheduleChoice.Manual,
         };
         if (schedule.Saat is TimeOnly time)
@@ -469,11 +469,11 @@ public sealed class SyncWizardViewModel : ObservableObject
                 }
                 schedule = _schedule == SyncScheduleChoice.Daily
                     ? new Zamanlama(ZamanlamaTuru.Gunluk, time, null, null)
-                    : new Zamanlama(ZamanlamaTuru.Gunler, time,
+                    : new Zamanlama(ZamanlamaTuru.SecilenGunler, time,
                         [.. DayOptions.Where(d => d.IsChecked).Select(d => d.Day)], null);
                 break;
             case SyncScheduleChoice.Hours:
-                schedule = new Zamanlama(ZamanlamaTuru.Saatlik, null, null,
+                schedule = new Zamanlama(ZamanlamaTuru.SaatteBir, null, null,
                     int.TryParse(_hours.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var hours)
                         ? hours
                         : 0);
@@ -502,11 +502,11 @@ public sealed class SyncWizardViewModel : ObservableObject
         {
             Id = existing?.Id ?? Guid.NewGuid(),
             Ad = _name.Trim(),
-            Sablon = _template == SyncTemplate.Backup ? GorevSablonu.Yedekleme : GorevSablonu.Esitleme,
+            Sablon = _template == SyncTemplate.Backup ? GorevSablonu.YedekAl : GorevSablonu.Ozel,
             Ciftler =
             [
                 .. Pairs.Select(p => new KlasorCifti(p.Id, p.Source.Trim(), p.Target.Trim(),
-                    _template == SyncTemplate.Backup ? EsitlemeKipi.UzaktanaGonder : p.Mode)),
+                    _template == SyncTemplate.Backup ? EsitlemeKipi.Guncelle : p.Mode)),
             ],
             Zamanlama = schedule,
             SurumSaklamaGun = retention,
@@ -517,7 +517,7 @@ public sealed class SyncWizardViewModel : ObservableObject
                 EnBuyukBoyut = maxBytes,
                 VeritabaniDosyalariniHaricTut = _excludeDatabases,
             },
-            Cakisma = _newerWins ? CakismaKurali.DahaYeniKazansin : CakismaKurali.IkisiniDeSakla,
+            Cakisma = _newerWins ? CakismaKurali.YeniOlanKazanir : CakismaKurali.IkiKopyayiSakla,
             AcikDosya = (existing?.AcikDosya ?? new AcikDosyaAyarlari(true, false, false)) with
             {
                 Denetle = _checkOpenFiles,
