@@ -73,6 +73,9 @@ public sealed class ComponentProfile
 
     public string SignatureUrl(string version) => PackageUrl(version) + ".imza";
 
+    /// <summary>The signed notice that names the current package of this component.</summary>
+    public string ManifestUrl => AppIdentity.Active.DownloadFolder + "bilesenler/" + _folder + "/bildirim.json";
+
     public IReadOnlyList<string> RequiredFiles(string version) => _required;
 
     public IReadOnlyList<(string Path, string Hash)>? ParseSums(string text) => ReleasePackage.ParseSums(text);

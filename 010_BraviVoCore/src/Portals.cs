@@ -14,8 +14,12 @@ public sealed record PortalProfile(
 /// <summary>İş kataloğu; Later, sonraki sürüme bırakılan işlerin adlarıdır.</summary>
 public sealed record PortalCatalog(IReadOnlyList<PortalProfile> Profiles, IReadOnlyList<string> Later);
 
-/// <summary>Bir bileşen paketi; ObservedUpstreamVersion, sağlayıcının en son görülen sürümüdür.</summary>
-public sealed record PackageProfile(string Id, string Name, string? ObservedUpstreamVersion = null);
+/// <summary>
+/// Taslak katalogdaki bir bileşen paketi; ObservedUpstreamVersion sağlayıcının en son görülen sürümü, Approval
+/// onay durumu ("unverified": doğrulanmadı), RecommendedVersion doğrulanmış önerilen sürümdür.
+/// </summary>
+public sealed record PackageProfile(string Id, string Name, string? ObservedUpstreamVersion = null, string Approval = "unverified",
+    string? RecommendedVersion = null);
 
 public sealed record PackageCatalog(IReadOnlyList<PackageProfile> Packages);
 

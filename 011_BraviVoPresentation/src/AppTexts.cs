@@ -174,7 +174,7 @@ public static class AppTexts
     public static string Updates(AppEntry app, bool? updaterReady) =>
         updaterReady == false
             ? "Bu kurulumda " + app.Name + " kendi güncelleyicisiyle yazilimevi.example'yi okumuyor; Pusula doğrulanmış paketle yeniden kurabilir."
-            : app.Adapter == AppAdapter.ManagedOwnInstaller
+            : app.Adapter == AppAdapter.TauriNsis
                 ? Of(app) + " kendi güncelleyicisi (imzalı güncellemeler, yazilimevi.example)"
                 : Of(app) + " kendi güncelleyicisi (yazilimevi.example); açıldığında yeni sürümü size sorar";
 
@@ -230,11 +230,11 @@ public static class AppTexts
 
     /// <summary>
     /// Always states a per-user install with no elevation. The WebView2 note is added only for
-    /// ManagedOwnInstaller applications.
+    /// TauriNsis applications.
     /// </summary>
     static string Elevation(AppEntry app) =>
         "Kurulum yalnız sizin Windows kullanıcınız içindir; yönetici izni gerekmez." +
-        (app.Adapter == AppAdapter.ManagedOwnInstaller
+        (app.Adapter == AppAdapter.TauriNsis
             ? " Bilgisayarda Microsoft WebView2 yoksa kurulum onu Microsoft'tan indirir."
             : "");
 

@@ -121,7 +121,7 @@ public static class CalculationTexts
     /// grouping.
     /// </summary>
     public static string PayrollFileName(int year, DateOnly today)
-        => ExportFileName.Create("Ücret dökümü " + year.ToString(CultureInfo.InvariantCulture), "xlsx", today: today);
+        => ExportFileName.Create("Ücret dökümü " + year.ToString(CultureInfo.InvariantCulture), "xlsx", day: today);
 
     public const string ClearLabel = "Temizle";
     public const string ExportSaved = "Excel dosyası kaydedildi.";

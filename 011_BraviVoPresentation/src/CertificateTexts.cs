@@ -306,7 +306,7 @@ public static class CertificateTexts
     public static string ImportFieldLabel(ImportField field) => field switch
     {
         ImportField.Firm => "Firma *",
-        ImportField.Tckn => "VKN / T.C. kimlik no",
+        ImportField.Vkn => "VKN / T.C. kimlik no",
         ImportField.Kind => KindLabelText,
         ImportField.Provider => "Sağlayıcı",
         ImportField.ValidUntil => UntilLabel,

@@ -101,7 +101,7 @@ public sealed class SeveranceForm : DatedFormCalculator
                     lines.Add(FormLine.Money("Kıdeme esas ücret", result.Base));
                     lines.Add(FormLine.Money("Brüt kıdem tazminatı", result.Gross));
                     lines.Add(FormLine.Money($"Damga vergisi ({stamp})", result.StampDuty));
-                    lines.Add(FormLine.Money("Net kıdem tazminatı", result.Net, highlight: true));
+                    lines.Add(FormLine.Money("Net kıdem tazminatı", result.Net, strong: true));
                     if (result.Capped)
                     {
                         problems.Add(CalculationTexts.CeilingApplied(ceiling.Amount));
@@ -109,7 +109,7 @@ public sealed class SeveranceForm : DatedFormCalculator
                 }
                 else
                 {
-                    lines.Add(new FormLine("Kıdem tazminatı", "Hak kazanılmadı: hizmet bir yıldan az", IsNotice: true));
+                    lines.Add(new FormLine("Kıdem tazminatı", "Hak kazanılmadı: hizmet bir yıldan az"));
                 }
 
                 if (withNotice)
@@ -118,12 +118,12 @@ public sealed class SeveranceForm : DatedFormCalculator
                     lines.Add(FormLine.Money("Brüt ihbar tazminatı", result.NoticeGross));
                     lines.Add(FormLine.Money("Gelir vergisi", result.NoticeIncomeTax));
                     lines.Add(FormLine.Money($"Damga vergisi ({stamp})", result.NoticeStampDuty));
-                    lines.Add(FormLine.Money("Net ihbar tazminatı", result.NoticeNet, highlight: true));
+                    lines.Add(FormLine.Money("Net ihbar tazminatı", result.NoticeNet, strong: true));
                     // The combined net total is shown only when both parts exist, since an
                     // ineligible severance has no net amount to add.
                     if (result.Eligible)
                     {
-                        lines.Add(FormLine.Money("Toplam net", result.Net + result.NoticeNet, highlight: true));
+                        lines.Add(FormLine.Money("Toplam net", result.Net + result.NoticeNet, strong: true));
                     }
                 }
 
@@ -218,10 +218,10 @@ public sealed class LateFeeForm : DatedFormCalculator
                     lines.Add(FormLine.Money(label, piece.Amount));
                 }
 
-                lines.Add(FormLine.Money("Gecikme zammı", result.Total, highlight: true));
+                lines.Add(FormLine.Money("Gecikme zammı", result.Total, strong: true));
                 // The debt is rounded the same way as the money amounts so that the displayed sum
                 // agrees with the displayed lines.
-                lines.Add(FormLine.Money("Borç ve gecikme zammı toplamı", Amounts.Round(amount) + result.Total, highlight: true));
+                lines.Add(FormLine.Money("Borç ve gecikme zammı toplamı", Amounts.Round(amount) + result.Total, strong: true));
                 if (result.MinimumApplied)
                 {
                     problems.Add(CalculationTexts.LateFeeMinimum);

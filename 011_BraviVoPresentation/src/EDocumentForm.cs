@@ -77,7 +77,7 @@ public sealed class EDocumentForm : FormCalculator
 
         // Toggle keys come from Activities and must match the keys read with IsOn in Calculate, or
         // the toggle is silently ignored.
-        inputs.AddRange(Activities.Select(a => (FormInputViewModel)new ToggleInputViewModel(a.Key, a.Name)));
+        inputs.AddRange(Activities.Select(a => (FormInputViewModel)new ToggleInputViewModel(a.Key, a.Name, false)));
 
         return inputs;
     }
@@ -149,7 +149,7 @@ public sealed class EDocumentForm : FormCalculator
                 // an operating-account taxpayer. It sits after the cause lines so it reads as a
                 // remark on them.
                 if (duty.Document == "e-Defter" && bookkeeping == Bookkeeping.Business &&
-                    duty.Causes.Any(c => c.Reason == DutyReason.LedgerInvoice))
+                    duty.Causes.Any(c => c.Reason == DutyReason.InvoiceDuty))
                 {
                     lines.Add(new FormLine("İşletme hesabı esasına göre defter tutanlar için tebliğ ayrı bir geçiş biçimi öngörmez; uygulamayı GİB'in güncel duyurularıyla teyit edin.", "", null, false));
                 }
@@ -190,29 +190,29 @@ public sealed class EDocumentForm : FormCalculator
     /// </summary>
     private static string Reason(DutyCause cause, EDocumentRules rules) => cause.Reason switch
     {
-        DutyReason.InvoiceThreshold => $"{cause.Year} hasılatı {CalculationTexts.Whole(rules.InvoiceThreshold)}{Amounts.MoneySuffix} ve üzeri; izleyen yılın Temmuz ayı başından (509 IV.1.4-a/1).",
-        DutyReason.Online => $"İnternetten satış ve {cause.Year} hasılatı {CalculationTexts.Whole(rules.OnlineThreshold)}{Amounts.MoneySuffix} ve üzeri (509 IV.1.4-a/4).",
-        DutyReason.RealEstate => $"Gayrimenkul veya motorlu taşıt işleri ve {cause.Year} hasılatı {CalculationTexts.Whole(rules.OnlineThreshold)}{Amounts.MoneySuffix} ve üzeri (509 IV.1.4-a/7).",
-        DutyReason.Otv => "ÖTV (I) listesi için EPDK lisansı ya da ÖTV (III) listesi malları; lisans veya faaliyet ayını izleyen 4. ayın başından (509 IV.1.4-a/2-3).",
-        DutyReason.Hal => "Hal komisyoncusu veya tüccarı (509 IV.1.4-a/5).",
+        DutyReason.Revenue => $"{cause.Year} hasılatı {CalculationTexts.Whole(rules.InvoiceThreshold)}{Amounts.MoneySuffix} ve üzeri; izleyen yılın Temmuz ayı başından (509 IV.1.4-a/1).",
+        DutyReason.OnlineRevenue => $"İnternetten satış ve {cause.Year} hasılatı {CalculationTexts.Whole(rules.OnlineThreshold)}{Amounts.MoneySuffix} ve üzeri (509 IV.1.4-a/4).",
+        DutyReason.RealEstateRevenue => $"Gayrimenkul veya motorlu taşıt işleri ve {cause.Year} hasılatı {CalculationTexts.Whole(rules.OnlineThreshold)}{Amounts.MoneySuffix} ve üzeri (509 IV.1.4-a/7).",
+        DutyReason.FuelOrExcise => "ÖTV (I) listesi için EPDK lisansı ya da ÖTV (III) listesi malları; lisans veya faaliyet ayını izleyen 4. ayın başından (509 IV.1.4-a/2-3).",
+        DutyReason.Produce => "Hal komisyoncusu veya tüccarı (509 IV.1.4-a/5).",
         DutyReason.Hotel => "Belgeli konaklama tesisi (509 IV.1.4-a/8).",
-        DutyReason.Health => "SGK ile sözleşmeli sağlık hizmeti ya da ilaç, tıbbi malzeme temini (509 IV.1.4-a/6).",
+        DutyReason.HealthSgk => "SGK ile sözleşmeli sağlık hizmeti ya da ilaç, tıbbi malzeme temini (509 IV.1.4-a/6).",
         DutyReason.Charging => "Şarj ağı ya da şarj istasyonu işletmecisi (509 IV.1.4-a/9).",
-        DutyReason.FromManual => "Hasılat sınırların altında ve 509'da sayılan faaliyet yok; isteğe bağlı geçilebilir.",
-        DutyReason.InvoiceIfUser => "e-Fatura kullanıcıları, e-Fatura kullanıcısı olmayanlara faturayı e-Arşiv olarak düzenler (509 IV.2.4.1).",
-        DutyReason.SmallArchive => $"Basit usul ve işletme hesabı: vergiler dahil tutarı {CalculationTexts.Whole(rules.SmallArchiveLimit)}{Amounts.MoneySuffix} üzerindeki faturalar {Dates.Format(rules.SmallArchiveUntil)} tarihine kadar, sonrasında bütün faturalar e-Arşiv (589).",
-        DutyReason.ArchiveAll => $"{Dates.Format(rules.ArchiveAllFrom)} tarihinden itibaren bütün faturalar tutara bakılmaksızın e-Arşiv (573).",
-        DutyReason.LedgerFromBalance => $"Bilanço esasına göre defter tutanlar {Dates.Format(rules.BalanceLedgerFrom)} tarihinden itibaren (e-Defter GT 3.2.1/3).",
-        DutyReason.LedgerAudit => "Bağımsız denetime tabi şirketler (e-Defter GT 3.2.1/2).",
-        DutyReason.LedgerInvoice => "e-Fatura'ya geçiş zorunluluğu bulunanlar; e-Fatura'ya yıl içinde geçilmişse izleyen yılın başından (e-Defter GT 3.2.1/1, 3.2.6).",
-        DutyReason.Dispatch => $"e-Fatura kullanıcısı ve {cause.Year} hasılatı {CalculationTexts.Whole(rules.DispatchThreshold)}{Amounts.MoneySuffix} ve üzeri (509 IV.3.5-7).",
+        DutyReason.BelowThreshold => "Hasılat sınırların altında ve 509'da sayılan faaliyet yok; isteğe bağlı geçilebilir.",
+        DutyReason.InvoiceUser => "e-Fatura kullanıcıları, e-Fatura kullanıcısı olmayanlara faturayı e-Arşiv olarak düzenler (509 IV.2.4.1).",
+        DutyReason.SmallBusinessArchive => $"Basit usul ve işletme hesabı: vergiler dahil tutarı {CalculationTexts.Whole(rules.SmallArchiveLimit)}{Amounts.MoneySuffix} üzerindeki faturalar {Dates.Format(rules.SmallArchiveUntil)} tarihine kadar, sonrasında bütün faturalar e-Arşiv (589).",
+        DutyReason.AllInvoicesArchive => $"{Dates.Format(rules.ArchiveAllFrom)} tarihinden itibaren bütün faturalar tutara bakılmaksızın e-Arşiv (573).",
+        DutyReason.BalanceSheet => $"Bilanço esasına göre defter tutanlar {Dates.Format(rules.BalanceLedgerFrom)} tarihinden itibaren (e-Defter GT 3.2.1/3).",
+        DutyReason.Audited => "Bağımsız denetime tabi şirketler (e-Defter GT 3.2.1/2).",
+        DutyReason.InvoiceDuty => "e-Fatura'ya geçiş zorunluluğu bulunanlar; e-Fatura'ya yıl içinde geçilmişse izleyen yılın başından (e-Defter GT 3.2.1/1, 3.2.6).",
+        DutyReason.DispatchRevenue => $"e-Fatura kullanıcısı ve {cause.Year} hasılatı {CalculationTexts.Whole(rules.DispatchThreshold)}{Amounts.MoneySuffix} ve üzeri (509 IV.3.5-7).",
         DutyReason.DispatchActivity => "ÖTV/EPDK ya da hal faaliyeti (509 IV.3.5).",
-        DutyReason.DispatchSteel => "Demir-çelik (GTİP 72/73) imalatı, ithalatı veya ihracatı; basit usul hariç (509 IV.3.5-5).",
-        DutyReason.SmmRequired => "Vergiden muaf olmayan serbest meslek erbabı; yeni başlayanlar başladıkları ayı izleyen 3. ayın sonuna kadar (509 IV.4.4-5).",
-        DutyReason.SmmNotApplicable => "Serbest meslek erbabı değil.",
-        DutyReason.MustahsilRequired => "e-Fatura mükellefi ya da hal tüccarı olup müstahsil makbuzu düzenleyenler (509 IV.5.4).",
-        DutyReason.MustahsilOptional => "e-Fatura mükellefi değil: e-Müstahsil isteğe bağlıdır (e-Fatura kullanıcısı olmak şartıyla, 509 IV.5.2).",
-        DutyReason.MustahsilNotApplicable => "Müstahsil makbuzu düzenlenmiyor.",
+        DutyReason.IronSteel => "Demir-çelik (GTİP 72/73) imalatı, ithalatı veya ihracatı; basit usul hariç (509 IV.3.5-5).",
+        DutyReason.Freelance => "Vergiden muaf olmayan serbest meslek erbabı; yeni başlayanlar başladıkları ayı izleyen 3. ayın sonuna kadar (509 IV.4.4-5).",
+        DutyReason.NotFreelance => "Serbest meslek erbabı değil.",
+        DutyReason.ProducerReceipts => "e-Fatura mükellefi ya da hal tüccarı olup müstahsil makbuzu düzenleyenler (509 IV.5.4).",
+        DutyReason.ProducerOptional => "e-Fatura mükellefi değil: e-Müstahsil isteğe bağlıdır (e-Fatura kullanıcısı olmak şartıyla, 509 IV.5.2).",
+        DutyReason.NoReceipts => "Müstahsil makbuzu düzenlenmiyor.",
         _ => "",
     };
 }

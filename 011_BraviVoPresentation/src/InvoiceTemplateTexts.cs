@@ -214,8 +214,8 @@ public static class InvoiceTemplateTexts
     /// <summary>The display name of a font choice.</summary>
     public static string FontName(TemplateFont font) => font switch
     {
-        TemplateFont.Arial => "Arial (yalın)",
-        TemplateFont.Georgia => "Georgia (tırnaklı)",
+        TemplateFont.Sans => "Arial (yalın)",
+        TemplateFont.Serif => "Georgia (tırnaklı)",
         TemplateFont.Tahoma => "Tahoma",
         TemplateFont.Arial => "Arial",
         TemplateFont.Calibri => "Calibri",

@@ -40,7 +40,7 @@ public sealed class LeaveForm : DatedFormCalculator
             new FormChoice("genc", "18 yaşında veya daha genç"),
             new FormChoice("buyuk", "50 yaşında veya daha büyük")
         ]),
-        new ToggleInputViewModel("yeralti", "Yer altı işinde çalışıyor")
+        new ToggleInputViewModel("yeralti", "Yer altı işinde çalışıyor", false)
     ];
 
     public override FormResult Calculate(FormInputs inputs, CalculationCatalog catalog)

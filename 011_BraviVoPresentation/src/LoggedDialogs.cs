@@ -80,7 +80,7 @@ public sealed class LoggedDialogs : IUserDialogs
         // Only the report code, the trigger code, the channel, yes/no flags and the description
         // length are logged, never the description text itself. Any channel other than Email is
         // logged as WhatsApp.
-        log.Write(DiagnosticLevel.Info, "pencere", $"“Sorun bildir” ({request.ReportCode}{(request.Trigger is null ? "" : ", " + request.Trigger.Code)}): {(answer is null ? "Vazgeçildi." : $"{(answer.Channel == ProblemReportChannel.Email ? "e-posta" : "WhatsApp")} seçildi; ekran görüntüsü {(answer.Screenshot is null ? "yok" : "var")}, kayıt {(answer.IncludeLog ? "var" : "yok")}, açıklama {answer.Description.Length} karakter.")}");
+        log.Write(DiagnosticLevel.Info, "pencere", $"“Sorun bildir” ({request.ReportCode}{(request.Trigger is null ? "" : ", " + request.Trigger.Code)}): {(answer is null ? "Vazgeçildi." : $"{(answer.Channel == ReportChannel.Email ? "e-posta" : "WhatsApp")} seçildi; ekran görüntüsü {(answer.Screenshot is null ? "yok" : "var")}, kayıt {(answer.IncludeLog ? "var" : "yok")}, açıklama {answer.Description.Length} karakter.")}");
         return answer;
     }
 

@@ -108,12 +108,12 @@ public sealed class PenaltyForm : FormCalculator
                 IrregularityGroup group = year.Irregularity.First(g => g.Key == inputs.Selected("grup"));
                 heading = kind == "352-1" ? "Birinci derece usulsüzlük cezası" : "İkinci derece usulsüzlük cezası";
                 result = PenaltyCalculator.WithReduction(
-                    kind == "352-1" ? group.FirstDegree : group.SecondDegree, year, mukerrer: false);
+                    kind == "352-1" ? group.FirstDegree : group.SecondDegree, year);
                 break;
             case "m355":
                 heading = "Özel usulsüzlük cezası (mükerrer 355)";
                 result = PenaltyCalculator.WithReduction(
-                    year.Information.First(g => g.Key == inputs.Selected("grup")).Amount, year, mukerrer: false);
+                    year.Information.First(g => g.Key == inputs.Selected("grup")).Amount, year);
                 break;
             case "353-1":
             {
@@ -161,10 +161,10 @@ public sealed class PenaltyForm : FormCalculator
         List<FormLine> lines = [];
         if (result is not null)
         {
-            lines.Add(FormLine.Money(heading, result.Penalty, emphasized: true));
+            lines.Add(FormLine.Money(heading, result.Penalty, strong: true));
             lines.Add(new FormLine("30 gün içinde ödeme bildirilirse indirim (VUK 376)",
                 "%" + CalculationTexts.Percent(result.ReductionRate)));
-            lines.Add(FormLine.Money("İndirimli ödenecek tutar", result.Reduced, emphasized: true));
+            lines.Add(FormLine.Money("İndirimli ödenecek tutar", result.Reduced, strong: true));
         }
 
         // Parameters, method notes and sources are returned even when no result was calculated, so

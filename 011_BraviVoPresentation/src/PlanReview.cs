@@ -58,9 +58,9 @@ public sealed record PlanReview(
         // the row shown below (R2, reboot after, manual-only rollback).
         var plan = new RepairPlan("demo-shared-middleware", now, now.Add(RepairPlans.Lifetime),
         [
-            new PlannedAction(1, "shared-signature-middleware", "repair", RiskLevel.R2, null, null, null, SilentCommand: true,
-                RequiresRebootAfter: true, RollbackSupported: RollbackSupport.ManualOnly,
-                AffectedJobs: affected.Select(p => p.Id).ToArray(), ProcessesToClose: ["kart-izleme-araci"])
+            new PlannedAction(1, "shared-signature-middleware", "repair", RiskLevel.R2, null, null, null, RequiresElevation: true,
+                MayRequireReboot: true, Rollback: RollbackSupport.ManualOnly,
+                AffectedProfiles: affected.Select(p => p.Id).ToArray(), ProcessesToClose: ["kart-izleme-araci"])
         ]);
         // Affected jobs show profile names here, while the plan action above records profile ids.
         return new PlanReview(
@@ -71,8 +71,8 @@ public sealed record PlanReview(
             Actions:
             [
                 new PlanActionRow(
-                    DisplayName: "Ortak e-imza ara yazılımı",
-                    Purpose: "Kontrol et / onar",
+                    Component: "Ortak e-imza ara yazılımı",
+                    Action: "Kontrol et / onar",
                     Version: "Demo · doğrulanmış sürüm yok",
                     Publisher: "Demo · doğrulanmadı",
                     Risk: RiskText(RiskLevel.R2),

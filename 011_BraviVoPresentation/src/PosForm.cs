@@ -82,14 +82,14 @@ public sealed class PosForm : TaxFormCalculator
 
             // The highlighted row is always the figure the user did not type: the charge when
             // working from the deposit, the deposit otherwise.
-            rows.Add(FormLine.Money("Karttan çekilen tutar", calculated.Charged, highlight: deducted));
+            rows.Add(FormLine.Money("Karttan çekilen tutar", calculated.Charged, strong: deducted));
             rows.Add(FormLine.Money($"Banka komisyonu (%{CalculationTexts.Number(commissionRate * 100m)})", calculated.Commission));
             if (bsmvRate > 0)
             {
                 rows.Add(FormLine.Money($"BSMV (komisyonun {Rate(bsmvRate)})", calculated.BankTax));
             }
             rows.Add(FormLine.Money("Toplam kesinti", calculated.Commission + calculated.BankTax));
-            rows.Add(FormLine.Money("Hesaba geçen", calculated.Deposited, highlight: !deducted));
+            rows.Add(FormLine.Money("Hesaba geçen", calculated.Deposited, strong: !deducted));
 
             // Rounding the charge, commission and tax to kuruş can leave the deposit one kuruş off
             // the typed target, so the actual deposit is reported.

@@ -89,7 +89,7 @@ public sealed class ProducerForm : TaxFormCalculator
 
             rows.Add(FormLine.Money("Ürün veya hizmet bedeli (brüt)", calculated.Gross));
             rows.Add(FormLine.Money($"Gelir vergisi stopajı ({Rate(rate.Rate)})", calculated.Withholding));
-            rows.Add(FormLine.Money("Çiftçiye ödenecek", calculated.Net, highlight: true));
+            rows.Add(FormLine.Money("Çiftçiye ödenecek", calculated.Net, strong: true));
 
             // Going back from net, the rounded gross and withholding can give a net one kuruş off
             // the typed value; the note tells the user which net the figures actually produce.

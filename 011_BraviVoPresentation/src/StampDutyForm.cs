@@ -96,10 +96,10 @@ public sealed class StampDutyForm : TaxFormCalculator
                 var strikePrice = false;
                 // The calculator sets strikePrice when the yearly cap replaced the computed tax,
                 // which is what triggers the cap note below.
-                var tax = TaxCalculators.StampDuty(taxable, paper.Rate, year.StampDutyCap, ref strikePrice);
+                var tax = TaxCalculators.StampDuty(taxable, paper.Rate, year.StampDutyCap, out strikePrice);
 
                 rows.Add(FormLine.Money(paper.Key == "kira" ? "Vergiye esas tutar (aylık kira × süre)" : "Vergiye esas tutar", Amounts.Round(taxable)));
-                rows.Add(FormLine.Money($"Damga vergisi (binde {CalculationTexts.PerMille(paper.Rate)})", tax, highlight: true));
+                rows.Add(FormLine.Money($"Damga vergisi (binde {CalculationTexts.PerMille(paper.Rate)})", tax, strong: true));
 
                 if (strikePrice)
                 {

@@ -140,13 +140,13 @@ public sealed class SyncCoordinator
 
         return new SyncTaskInfo(
             record, loaded.Kodlar, state, stateText,
-            LastText: reports.Count == 0 ? "Henüz çalışmadı"
+            LastRunText: reports.Count == 0 ? "Henüz çalışmadı"
                 : DisplayTime.Format(reports.Max(r => r.Bitis)) + (last is null ? "" : " · " + last.Metin),
-            NextText: NextRunText(record),
+            NextRunText: NextRunText(record),
             Progress: progress,
-            Last: last,
-            WaitingCount: waiting,
-            ConsentWaiting: consent);
+            LastNotice: last,
+            Deferred: waiting,
+            CloudQuestions: consent);
     }
 
     /// <summary>İlerleme dosyası okunamazsa <c>null</c> döner.</summary>

@@ -76,7 +76,7 @@ public abstract class TaxFormCalculator : FormCalculator
     // ── KDV tevkifatı ────────────────────────────────────────────────────────
 
     protected static FormChoice WithholdingChoice(VatWithholdingRule rule) => new(
-        Code: rule.Code + "|" + rule.Label,
+        Key: rule.Code + "|" + rule.Label,
         Label: rule.Label + " · " + rule.Ratio,
         Detail: "KDV GUT I/C-" + rule.Code + " · Kim uygular: " + rule.Buyers);
 
@@ -169,7 +169,7 @@ public sealed class VatForm : TaxFormCalculator
             // The invoice total is the headline figure only when no withholding reduces what the
             // buyer pays the seller. This is the case when no rule is chosen or the invoice is at
             // or below the limit.
-            lines.Add(FormLine.Money("Fatura toplamı (KDV dahil)", result.Total, primary: rule is null || result.BelowLimit));
+            lines.Add(FormLine.Money("Fatura toplamı (KDV dahil)", result.Total, strong: rule is null || result.BelowLimit));
 
             // Withholding lines appear only when a rule is chosen and the invoice exceeds the
             // yearly limit. Below the limit, only the note explains why they are missing.
@@ -177,7 +177,7 @@ public sealed class VatForm : TaxFormCalculator
             {
                 lines.Add(FormLine.Money($"Tevkif edilen KDV ({rule.Ratio}) · alıcı 2 No.lu KDV beyannamesiyle öder", result.Withheld));
                 lines.Add(FormLine.Money("Satıcının tahsil edeceği KDV", result.VatCollected));
-                lines.Add(FormLine.Money("Alıcının satıcıya ödeyeceği", result.Payable, primary: true));
+                lines.Add(FormLine.Money("Alıcının satıcıya ödeyeceği", result.Payable, strong: true));
             }
             if (result.BelowLimit)
             {
@@ -262,7 +262,7 @@ public sealed class RentForm : TaxFormCalculator
 
             lines.Add(FormLine.Money("Brüt kira", result.Gross));
             lines.Add(FormLine.Money($"Gelir vergisi stopajı ({Rate(rate)})", result.Withholding));
-            lines.Add(FormLine.Money("Kiraya verene ödenecek net kira", result.Net, primary: true));
+            lines.Add(FormLine.Money("Kiraya verene ödenecek net kira", result.Net, strong: true));
             // Yearly figures are the rounded monthly amounts times 12. For example, a monthly
             // withholding of 250.00 gives 3,000.00.
             lines.Add(FormLine.Money("Yıllık brüt kira (12 ay)", result.Gross * 12m));
@@ -398,7 +398,7 @@ public sealed class FreelanceForm : TaxFormCalculator
             }
             // The collected amount is the headline figure. The receipt total still shows the full
             // VAT-inclusive amount before any deduction by the customer.
-            lines.Add(FormLine.Money("Tahsil edilecek tutar", result.Collected, primary: true));
+            lines.Add(FormLine.Money("Tahsil edilecek tutar", result.Collected, strong: true));
             lines.Add(FormLine.Money("Makbuz toplamı (KDV dahil)", result.ReceiptTotal));
 
             if (result.BelowLimit)

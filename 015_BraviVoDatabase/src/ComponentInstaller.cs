@@ -16,7 +16,7 @@ namespace BraviVo.Database;
 /// <summary>
 /// Owns an HttpClient, so dispose the installer to release its connections.
 /// </summary>
-public sealed class ComponentInstaller : IDisposable
+public sealed partial class ComponentInstaller : IDisposable
 {
     public const int MaxRetries = 3;
 

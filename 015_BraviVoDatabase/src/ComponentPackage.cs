@@ -146,7 +146,7 @@ internal static class ComponentPackage
                 return "COMPONENT_PACKAGE_SUMS_INVALID";
             }
             // The checksum list itself is allowed on disk but is not hashed against itself.
-            var names = new HashSet<string>(parsed.Select(f => f.Name), StringComparer.OrdinalIgnoreCase)
+            var names = new HashSet<string>(parsed.Select(f => f.Path), StringComparer.OrdinalIgnoreCase)
             {
                 "SHA256SUMS.txt"
             };

@@ -230,3 +230,11 @@ public sealed class SideBySideComponentUpdater
         }
     }
 }
+
+public sealed record SideBySideUpdateOutcome(bool Ok, string Code, string? Version, bool AlreadyCurrent, string? Detail);
+
+/// <summary>Kurulmuş ama henüz etkinleşmemiş yeni sürüm.</summary>
+public sealed record SideBySideStaged(InstalledPgComponent Installed, UpdateSignatureState Signature, string Directory)
+{
+    public string Version => Installed.Version;
+}

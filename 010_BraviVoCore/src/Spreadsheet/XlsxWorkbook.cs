@@ -31,7 +31,11 @@ public sealed class XlsxSheet(string name)
 
     public void Row(params XlsxCell[] cells) => _rows.Add(cells);
 
-    public void Columns(params double[] widths) => _widths = widths;
+    public XlsxSheet Columns(params double[] widths)
+    {
+        _widths = widths;
+        return this;
+    }
 
     /// <summary>Sıfırdan başlayan sütun sırasının harfi: 0 → A, 25 → Z, 26 → AA.</summary>
     public static string ColumnName(int index)

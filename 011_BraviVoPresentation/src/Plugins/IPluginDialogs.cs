@@ -74,8 +74,8 @@ public sealed class PluginRemovalViewModel : ObservableObject
     /// Offers flag, so the mail default from the constructor only counts when offered.
     /// </summary>
     public PluginRemovalChoices Choices() => new(
-        DeleteMailAccount: OffersMailAccount && DeleteMailAccount,
-        DeleteMirror: OffersMirror && DeleteMirror);
+        MailAccount: OffersMailAccount && DeleteMailAccount,
+        Mirror: OffersMirror && DeleteMirror);
 }
 
 /// <summary>

@@ -217,7 +217,7 @@ public sealed partial class PluginUiBridge(
                 var key = p.Str("kod", 32, true, s => OperationPattern().IsMatch(s));
                 // "sayi" is optional and defaults to 0. Its range of 0 to 1,000,000 makes the int
                 // cast below lossless.
-                var count = p.Int("sayi", 0, 1_000_000) ?? 0;
+                var count = p.ReadLong("sayi", 0, 1_000_000, required: false) ?? 0;
                 if (!p.Ok || key is null) return Refuse(id, "EKLENTI_PARAMETRE");
 
                 if (!permissions.IsGranted(pluginId, "bildirim.goster")) return Refuse(id, "EKLENTI_IZIN_YOK");

@@ -141,8 +141,7 @@ public sealed class AppTabViewModel : ObservableObject {
 			return AppTabStatus.NotResponding;
 		if (page.IsRunning)
 			return AppTabStatus.Running;
-		if (page.IsStarting || page.State is PluginState.Starting
-			or PluginState.WindowHidden or PluginState.WindowVisible)
+		if (page.IsStarting || page.State is PluginState.Starting)
 			return AppTabStatus.Starting;
 		return IsSelected ? AppTabStatus.None : AppTabStatus.Sleeping;
 	}

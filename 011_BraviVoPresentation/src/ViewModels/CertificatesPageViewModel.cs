@@ -557,7 +557,7 @@ public sealed class CertificatesPageViewModel : PageViewModel
         // All fields are validated first so every error shows at once. The confirmation dialogs
         // for an uncertain check digit only appear after the hard errors are cleared.
         if (HasFirmError || HasVknError || HasUntilError || HasTcknError || HasEmailError || HasPhoneError) return;
-        if (vkn.State == VknState.Check && !Shell.ConfirmNumberCheck(IdentityNumbers.FirmMessage(vkn.State, vkn.Number))) return;
+        if (vkn.State == VknState.Check && !Shell.ConfirmNumberCheck(IdentityNumbers.FirmMessage(vkn.State, vkn.Value))) return;
         if (tckn.Item1 == VknState.Check && !Shell.ConfirmNumberCheck("T.C. kimlik numarası doğrulanamadı (kontrol basamağı tutmuyor). Yine de kaydedilsin mi?")) return;
 
         var kind = EditorKindValue;
@@ -568,7 +568,7 @@ public sealed class CertificatesPageViewModel : PageViewModel
         // A newly typed valid number, or one awaiting confirmation, replaces the hash. If the
         // field is left empty or unchanged, the previous hash is kept, so an edit never drops a
         // hash-only VKN.
-        var vknHash = vkn.State is VknState.Valid or VknState.Check ? Shell.CertificateVknHash(vkn.Number) : _editing?.FirmVknHash;
+        var vknHash = vkn.State is VknState.Valid or VknState.Check ? Shell.CertificateVknHash(vkn.Value) : _editing?.FirmVknHash;
         // The value for this constructor argument depends on the kind. KEP never carries it.
         // Records read from a card keep the loaded value. A mali mühür uses the VKN hash, falling
         // back to the old value. Other kinds keep the old value only while the kind is unchanged.
@@ -584,11 +584,11 @@ public sealed class CertificatesPageViewModel : PageViewModel
             _editing?.ReplacedBy, _editing?.CreatedAt ?? now, now)
         {
             HolderName = kind == RegisterKind.Nes ? CertificateSubject.CleanName(_holder, 120) : null,
-            FirmVkn = vkn.State is VknState.Valid or VknState.Check ? vkn.Number : null,
+            FirmVkn = vkn.State is VknState.Valid or VknState.Check ? vkn.Value : null,
             HolderTckn = kind != RegisterKind.Nes ? null
                 : tckn.Item1 is VknState.Valid or VknState.Check ? tckn.Item2 : _editing?.HolderTckn,
-            ContactEmail = email.State == VknState.Valid ? email.Number : null,
-            ContactPhone = phone.State == VknState.Valid ? phone.Number : null,
+            ContactEmail = email.State == VknState.Valid ? email.Normalized : null,
+            ContactPhone = phone.State == VknState.Valid ? phone.Normalized : null,
         };
         if (!Shell.SaveCertificateRecord(record, _editing is null)) return;
         // The baseline is reset after a successful save. The form then no longer counts as unsaved

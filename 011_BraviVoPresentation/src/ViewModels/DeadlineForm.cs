@@ -164,10 +164,10 @@ public sealed class DeadlineForm : FormCalculator
             lines.Add(new FormLine(kind is "fatura" or "itiraz" ? "Başlangıç" : "Dönem", period));
             // The legal day is the main line only when nothing was shifted; otherwise the shifted
             // last day is marked primary instead.
-            lines.Add(new FormLine("Kurala göre son gün", Dated(result.Legal), Primary: result.Skipped.Count == 0));
+            lines.Add(new FormLine("Kurala göre son gün", Dated(result.Legal), Strong: result.Skipped.Count == 0));
             if (result.Skipped.Count > 0)
             {
-                lines.Add(new FormLine("Tatil ve hafta sonu nedeniyle son gün", Dated(result.Last), Primary: true));
+                lines.Add(new FormLine("Tatil ve hafta sonu nedeniyle son gün", Dated(result.Last), Strong: true));
                 lines.Add(new FormLine("Kayan günler", string.Join(", ",
                     result.Skipped.Select(d => d.ToString("dd.MM", CultureInfo.InvariantCulture)
                         + " " + Reason(d, calendar)))));

@@ -49,14 +49,14 @@ public sealed class JobsPageViewModel : PageViewModel
     {
         // Portals hidden by the selected card are dropped before anything is counted, so tab
         // counts, summary, issue and AllReady all agree on the same set.
-        var all = Shell.AssessAll().Where(x => !Shell.HiddenByCard(x.Portal)).ToArray();
+        var all = Shell.AssessAll().Where(x => !Shell.HiddenByCard(x.Profile)).ToArray();
         var tabs = Texts.JobTabs.Select(t =>
         {
             // A tab's items follow the order of its group list, not the assessment order.
-            var items = t.Item3.SelectMany(g => all.Where(x => x.Portal.Group == g))
-                .Select(x => Shell.JobTile(x.Portal, x.Assessment))
+            var items = t.Item3.SelectMany(g => all.Where(x => x.Profile.Group == g))
+                .Select(x => Shell.JobTile(x.Profile, x.Assessment))
                 .ToArray();
-            return (t.Item1, t.Item2, items, note: TabNote(t.Item1, all.Any(x => x.Portal.Group == "Sağlık İşlemleri")));
+            return (t.Item1, t.Item2, items, note: TabNote(t.Item1, all.Any(x => x.Profile.Group == "Sağlık İşlemleri")));
         }).ToArray();
 
         // Falls back to "all" when the remembered home tab is unknown or currently has no items,

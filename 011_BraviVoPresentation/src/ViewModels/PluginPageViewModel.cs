@@ -83,7 +83,7 @@ public sealed class PluginPageViewModel : PageViewModel
         : State switch
         {
             PluginState.Running => _active ? _host.UiRefusal(PluginId) : null,
-            PluginState.ReadyToStart => _ran && _active
+            PluginState.Stopped => _ran && _active
                 ? (_host.LastCode(PluginId) == "GOC_DOGRULANAMADI" ? "GOC_DOGRULANAMADI" : "EKLENTI_DURDU")
                 : null,
             PluginState.Failed => _host.LastCode(PluginId) ?? "EKLENTI_CALISMA_DURDU",
@@ -143,7 +143,7 @@ public sealed class PluginPageViewModel : PageViewModel
     /// <summary>Sayfa yalnız çalışırken sunulur; aksi hâlde adres verilmez.</summary>
     public PluginUiHost? UiHost => IsRunning ? _host.UiHost(PluginId) : null;
 
-    public PluginPageViewModel(string pluginId, PluginMenuItem item, IPluginHost host)
+    public PluginPageViewModel(ShellViewModel shell, string pluginId, PluginMenuItem item, IPluginHost host) : base(shell, "apps")
     {
         _host = host;
         _item = item;
@@ -181,7 +181,7 @@ public sealed class PluginPageViewModel : PageViewModel
         {
             WaitForOperation();
         }
-        else if ((State is PluginState.Stopped or PluginState.ReadyToStart) && _failure is null && _viewFailure is null && !_starting)
+        else if (State == PluginState.Stopped && _failure is null && _viewFailure is null && !_starting)
         {
             _ran = false;
             // Fire-and-forget start; a non-immediate start can still be cancelled by Deactivate
@@ -399,7 +399,7 @@ public sealed class PluginPageViewModel : PageViewModel
                 Refresh();
                 return;
             }
-            if (State is not (PluginState.Stopped or PluginState.ReadyToStart)) return;
+            if (State != PluginState.Stopped) return;
         }
         await StartAsync();
     }
@@ -475,7 +475,7 @@ public sealed class PluginPageViewModel : PageViewModel
 
     public override void Refresh()
     {
-        // Any refresh that sees the plugin running records it, so a later ReadyToStart counts as a
+        // Any refresh that sees the plugin running records it, so a later Stopped counts as a
         // stop.
         if (State == PluginState.Running) _ran = true;
         foreach (var p in new[] { nameof(IsTabActive), nameof(IsClosed), nameof(DropLivePage), nameof(PageEnded), nameof(Revision),

@@ -36,11 +36,11 @@ public sealed class PortalDetailViewModel : PageViewModel
         Profile = profile;
         BackCommand = new RelayCommand(() => Shell.Navigate(NavKey));
         OpenOfficialOnlyCommand = new AsyncRelayCommand(
-            () => Shell.RequestOfficialPageAsync(Profile, returnThroughPortal: false),
+            () => Shell.RequestOfficialPageAsync(Profile, localPrerequisitesPassed: false),
             () => Profile.HasVerifiedLaunchUrl);
         StartHelpersCommand = new AsyncRelayCommand(() => Shell.StartHelpersAsync(Profile));
         InstallHelperCommand = new AsyncRelayCommand(
-            () => Shell.RequestHelperInstallAsync(Profile, returnThroughPortal: false),
+            () => Shell.RequestHelperInstallAsync(Profile, opensAfter: false),
             () => !Shell.IsInstalling);
         ReinstallHelperCommand = new AsyncRelayCommand(
             () => Shell.RequestHelperReinstallAsync(Profile),
@@ -57,13 +57,13 @@ public sealed class PortalDetailViewModel : PageViewModel
                 var package = Shell.JavaToInstall(Profile);
                 if (package is not null)
                 {
-                    await Shell.InstallPackageAsync(package, Profile, returnThroughPortal: false);
+                    await Shell.InstallPackageAsync(package, Profile, opensAfter: false);
                 }
             },
             () => !Shell.IsInstalling);
         OpenAkisPageCommand = new RelayCommand(() => Shell.RequestDriverPage("akis"));
         InstallAkisCommand = new AsyncRelayCommand(
-            () => Shell.InstallAkisAsync(Profile, returnThroughPortal: true),
+            () => Shell.InstallAkisAsync(Profile, nameJob: true),
             () => !Shell.IsInstalling);
         InstallETokenCommand = new AsyncRelayCommand(
             async () =>
@@ -71,7 +71,7 @@ public sealed class PortalDetailViewModel : PageViewModel
                 var package = Shell.ETokenPackage(Profile);
                 if (package is not null)
                 {
-                    await Shell.InstallPackageAsync(package, Profile, returnThroughPortal: false);
+                    await Shell.InstallPackageAsync(package, Profile, opensAfter: false);
                 }
             },
             () => !Shell.IsInstalling);
@@ -80,15 +80,15 @@ public sealed class PortalDetailViewModel : PageViewModel
         InstallToolCommand = new AsyncRelayCommand(
             async () =>
             {
-                // Only the first undetected package is installed per click. Passing no return
-                // profile means the install does not bring the user back to this detail page.
+                // Only the first undetected package is installed per click. Passing no profile
+                // means the consent text names no job.
                 var package = Shell.UndetectedPackages(Profile).FirstOrDefault();
                 if (package is not null)
                 {
                     await Shell.InstallPackageAsync(
                         package,
-                        returnDetailProfile: null,
-                        returnThroughPortal: false);
+                        missingFor: null,
+                        opensAfter: false);
                 }
             },
             () => !Shell.IsInstalling);
@@ -391,7 +391,7 @@ public sealed class PortalDetailViewModel : PageViewModel
                 // Sayfa açılmadan önce hazırlık yeniden değerlendirilir.
                 if (Shell.Assess(Profile).IsReady)
                 {
-                    await Shell.RequestOfficialPageAsync(Profile, returnThroughPortal: true);
+                    await Shell.RequestOfficialPageAsync(Profile, localPrerequisitesPassed: true);
                 }
                 else
                 {

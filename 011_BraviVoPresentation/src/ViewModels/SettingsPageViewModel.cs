@@ -69,7 +69,7 @@ public sealed class SettingsPageViewModel : PageViewModel
         // An unknown tab key, or one whose sync or plugin tab is not available, falls back to the
         // first tab. Tabs[0] is taken from the full list, so that first entry is assumed to exist
         // in every TabsFor result.
-        _tab = SettingsTexts.TabsFor(shell.SyncAvailable, shell.PluginsAvailable).Any(t => t.Key == tab) ? tab : SettingsTexts.Tabs[0].Key;
+        _tab = SettingsTexts.TabsFor(shell.SyncAvailable, shell.PluginsAvailable).Any(t => t.Id == tab) ? tab : SettingsTexts.Tabs[0].Id;
         SupportPreviewCommand = new RelayCommand(Shell.ReviewSupportPackage);
         ClearHistoryCommand = new RelayCommand(Shell.ClearHistory);
     }
@@ -84,7 +84,7 @@ public sealed class SettingsPageViewModel : PageViewModel
         {
             // Rejects null, keys not offered under the current sync and plugin availability, and
             // re-selecting the current tab. The reset below then runs only on a real change.
-            if (value == null || SettingsTexts.TabsFor(Shell.SyncAvailable, Shell.PluginsAvailable).All(t => t.Key != value) || !SetProperty(ref _tab, value))
+            if (value == null || SettingsTexts.TabsFor(Shell.SyncAvailable, Shell.PluginsAvailable).All(t => t.Id != value) || !SetProperty(ref _tab, value))
             {
                 return;
             }
@@ -106,7 +106,7 @@ public sealed class SettingsPageViewModel : PageViewModel
     public IReadOnlyList<SettingsTabViewModel> Tabs =>
     [
         .. SettingsTexts.TabsFor(Shell.SyncAvailable, Shell.PluginsAvailable).Select(t => new SettingsTabViewModel(
-            t.Key, t.Label, t.Key == _tab, new RelayCommand(() => SelectedTab = t.Key))),
+            t.Id, t.Label, t.Id == _tab, new RelayCommand(() => SelectedTab = t.Id))),
     ];
 
     public bool IsGeneralTab => _tab == "genel";

@@ -399,7 +399,8 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private AppTabViewModel AddTab(PluginInstalled installed, PluginMenuItem? item)
     {
-        var page = new PluginPageViewModel(this, installed, item);
+        var page = new PluginPageViewModel(this, installed.Id, item, _plugins!);
+        page.ApplyInstalled(installed);
         var tab = new AppTabViewModel(this, page, installed.Manifest.Name, FirstIcon(installed));
         Tabs.Add(tab);
         OpenAppPages.Add(page);
@@ -507,12 +508,12 @@ public sealed partial class ShellViewModel : ObservableObject
 
     internal void ShowAppsTerms()
     {
-        if (ShowTermsLink) _dialogs.ShowTerms(accepting: false, true);
+        if (ShowTermsLink) _dialogs.ShowTerms(acceptance: false, true);
     }
 
     public RelayCommand ShowTermsCommand => _showTerms ??= new RelayCommand(() =>
     {
-        if (ShowTermsLink) _dialogs.ShowTerms(accepting: false, PluginsAvailable);
+        if (ShowTermsLink) _dialogs.ShowTerms(acceptance: false, PluginsAvailable);
     });
 
     public bool EnsureTermsAccepted()
@@ -525,7 +526,7 @@ public sealed partial class ShellViewModel : ObservableObject
         try
         {
             bool fullText = PluginsAvailable;
-            var result = _dialogs.ShowTerms(accepting: true, full: fullText);
+            var result = _dialogs.ShowTerms(acceptance: true, apps: fullText);
             if (result == DialogResultKind.Confirm)
             {
                 _termsAccepted = true;

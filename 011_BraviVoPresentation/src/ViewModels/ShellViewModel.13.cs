@@ -32,7 +32,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
             // The first observed helper whose family covers the requirement stands for it; later
             // matches are ignored.
-            var observed = helpers.FirstOrDefault(h => HelperProfiles.Covers(requirement, h.Profile.Family));
+            var observed = helpers.FirstOrDefault(h => HelperProfiles.Covers(requirement, h.Id));
             var missingRuntime = observed is { State: HelperRuntime.Unmanaged or HelperRuntime.UnmanagedOutdated };
 
             // A license finding the policy says a reinstall fixes wins over the outdated check,

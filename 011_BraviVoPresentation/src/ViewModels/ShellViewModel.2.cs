@@ -98,7 +98,7 @@ public sealed partial class ShellViewModel : ObservableObject
         AppRunResult run;
         try
         {
-            run = await _apps.UninstallAsync(card.App, copy);
+            run = await _apps.UninstallAsync(card.App, copy, CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -146,7 +146,7 @@ public sealed partial class ShellViewModel : ObservableObject
         (string Code, AppReleaseInfo? Release) result;
         try
         {
-            result = await _apps.LatestReleaseAsync(card.App);
+            result = await _apps.LatestReleaseAsync(card.App, CancellationToken.None);
         }
         catch (Exception ex)
         {
@@ -459,7 +459,7 @@ public sealed partial class ShellViewModel : ObservableObject
             : BehaviourTexts.Shortcuts));
 
     /// <summary>Ayarlar'daki salt okunur kutuya yazılan kısayol listesi; listeyle aynı kaynaktan beslenir.</summary>
-    public static string ShortcutsText => string.Join("\n", BehaviourTexts.Shortcuts.Select(s => s.Keys + "  ·  " + s.Action));
+    public static string ShortcutsText => string.Join("\n", BehaviourTexts.Shortcuts.Select(s => s.Key + "  ·  " + s.Label));
 
     /// <summary>
     /// When no support service is present, this path is only displayed. CanOpenDataFolder stays

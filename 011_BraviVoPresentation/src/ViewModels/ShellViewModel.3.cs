@@ -87,7 +87,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         var bytes = CertificateExport.Build(records, CertificateToday, CertificateThresholds, Now);
         if (!_dialogs.SaveSpreadsheet(
-                ExportFileName.Create("Sertifika takibi", "xlsx", date: CertificateToday), bytes))
+                ExportFileName.Create("Sertifika takibi", "xlsx", day: CertificateToday), bytes))
             return false;
         AddEvent("certificates.exported", CertificateTexts.HistoryExported(records.Count), EventKind.Certificate);
         // Dosya müşteri adlarını ve kimlik numaralarını düz metin taşır: kullanıcı
@@ -100,7 +100,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         var bytes = CertificateExport.Sample(CertificateToday);
         return _dialogs.SaveSpreadsheet(
-            ExportFileName.Create("Sertifika takibi şablonu", "xlsx", date: CertificateToday), bytes);
+            ExportFileName.Create("Sertifika takibi şablonu", "xlsx", day: CertificateToday), bytes);
     }
 
     // Yalnız okur; defteri değiştirmez.
@@ -109,7 +109,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var chosen = _dialogs.OpenFile("Excel'den al", "Excel ya da CSV (*.xlsx;*.csv)|*.xlsx;*.csv");
         return chosen is null
             ? null
-            : TableReader.Read(chosen.Value.FileName, chosen.Value.Bytes);
+            : TableReader.Read(chosen.Value.Name, chosen.Value.Content);
     }
 
     // Yeni kayıt açar. Mükerrer: aynı firma + tür + bitiş atlanır.
@@ -187,7 +187,7 @@ public sealed partial class ShellViewModel : ObservableObject
             "Yedeği alırken yazdığınız şifreyi girin.", confirm: false);
         if (password is null) return false;
 
-        var (error, content) = CertificateBackup.Read(chosen.Value.Bytes, password);
+        var (error, content) = CertificateBackup.Read(chosen.Value.Content, password);
         // Geçerli içerik geçersiz bir sıra taşıyabilir; bu da açılamayan yedek sayılır.
         IReadOnlyList<RegisterRecord>? ordered = null;
         // An InsertOrder failure is turned into an error code, so it follows the same
@@ -236,7 +236,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         var bytes = CertificateExport.ErrorReport(rows, Now);
         return _dialogs.SaveSpreadsheet(ExportFileName.Create(
-            "Sertifika takibi aktarma hataları", "xlsx", date: CertificateToday), bytes);
+            "Sertifika takibi aktarma hataları", "xlsx", day: CertificateToday), bytes);
     }
 
     public CardProposal? CardProposal => _cardProposal;
@@ -288,8 +288,8 @@ public sealed partial class ShellViewModel : ObservableObject
             {
                 // Ham numara ve e-posta yalnız geçerliyse okunur.
                 Number = candidate.OwnerNumber is { } n && IdentityNumbers.ValidateFirm(n).State == VknState.Valid
-                    ? IdentityNumbers.ValidateFirm(n).Number : null,
-                Email = CustomerContact.ValidateEmail(candidate.ContactEmail).State == VknState.Valid ? CustomerContact.ValidateEmail(candidate.ContactEmail).Number : null
+                    ? IdentityNumbers.ValidateFirm(n).Value : null,
+                Email = CustomerContact.ValidateEmail(candidate.ContactEmail).State == VknState.Valid ? CustomerContact.ValidateEmail(candidate.ContactEmail).Normalized : null
             };
             // Trusted means the chain is valid and the card is not revoked. An unknown revocation
             // state still counts as trusted.
@@ -407,8 +407,8 @@ public sealed partial class ShellViewModel : ObservableObject
                 Owner = older?.Owner,
                 Note = older?.Note,
                 HolderName = holder ?? older?.HolderName,
-                FirmVkn = reading.Numbers.Firm ?? older?.FirmVkn,
-                HolderTckn = reading.Numbers.Holder ?? older?.HolderTckn,
+                FirmVkn = reading.Numbers.RegisterNumber ?? older?.FirmVkn,
+                HolderTckn = reading.Numbers.Email ?? older?.HolderTckn,
                 ContactEmail = older?.ContactEmail ?? reading.Email,
                 ContactPhone = older?.ContactPhone
             };

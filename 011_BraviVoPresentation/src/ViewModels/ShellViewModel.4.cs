@@ -100,7 +100,7 @@ public sealed partial class ShellViewModel : ObservableObject
         _demoScenario = DemoAssessor.Options[0];
 
         Navigation = MenuItems(syncEnabled)
-            .Select(n => new NavItemViewModel(n.Key, n.Title, new RelayCommand(() => Navigate(n.Key))))
+            .Select(n => new NavItemViewModel(n.Key, n.Label, new RelayCommand(() => Navigate(n.Key))))
             .ToArray();
 
         InitializeComponentCommands();
@@ -247,7 +247,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public RelayCommand ToggleScanDetailsCommand => _toggleScanDetails ??= new(() => ShowScanDetails = !_showScanDetails);
     public bool ShowScanReport => HasScanMessage && ScanMessageIsError && CanReportProblem;
     public RelayCommand ReportScanProblemCommand => _reportScanProblem ??= new(
-        () => ReportProblem(DetectProblem(), manual: false));
+        () => ReportProblem(DetectProblem()));
 
     public InventorySnapshot? Snapshot
     {
@@ -462,19 +462,19 @@ public sealed partial class ShellViewModel : ObservableObject
 
     private UpdateView CurrentUpdateView => new(
         State: UpdateStateName,
-        AppName: "Calvavia Pusula",
-        Target: AvailableUpdate?.Version,
-        Source: null,
+        Product: "Calvavia Pusula",
+        NewVersion: AvailableUpdate?.Version,
+        NewDate: null,
         Notes: AvailableUpdate is { } offer ? ReleaseNotes.Parse(offer.Notes) : null,
         Downloaded: _updateDownloaded,
-        Size: AvailableUpdate?.Size,
-        ErrorKind: UpdateErrorType,
-        Error: UpdatePhase == UpdatePhase.Failed ? _updateErrorText : null,
-        ConsentNote: UpdateStateName == "izin"
+        Total: AvailableUpdate?.Size,
+        ErrorType: UpdateErrorType,
+        ErrorText: UpdatePhase == UpdatePhase.Failed ? _updateErrorText : null,
+        Lead: UpdateStateName == "izin"
             ? "Bağlantı Cloudflare (ABD) altyapısından geçer; IP adresiniz ağ güvenliği kayıtlarında tutulabilir. "
               + "Kart, kimlik, PIN ya da tarama bilgisi gönderilmez." + (ShowUpdateConsentLead ? "\n" + UpdateConsentLead : "")
             : null,
-        WhyOff: !CanUpdate ? IsDemoMode ? "Demo modunda hiçbir bağlantı kurulmaz." : "Bu kopya kendi güncellemesini denetlemiyor." : null);
+        TextOverride: !CanUpdate ? IsDemoMode ? "Demo modunda hiçbir bağlantı kurulmaz." : "Bu kopya kendi güncellemesini denetlemiyor." : null);
 
     private ICommand? UpdateActionCommand(UpdateAction action) => action switch
     {
@@ -490,11 +490,11 @@ public sealed partial class ShellViewModel : ObservableObject
     };
 
     public UpdateBox SettingsUpdateBox => UpdateBox.Build(
-        CurrentUpdateView, compact: false, UpdateActionCommand,
-        notesExpanded: _updateNotesExpanded, ShowAllUpdateNotesCommand);
+        CurrentUpdateView, strip: false, UpdateActionCommand,
+        showAllNotes: _updateNotesExpanded, ShowAllUpdateNotesCommand);
 
     public UpdateBox? StripUpdateBox => ShowUpdateStrip
-        ? UpdateBox.Build(CurrentUpdateView, compact: true, UpdateActionCommand)
+        ? UpdateBox.Build(CurrentUpdateView, strip: true, UpdateActionCommand)
         : null;
 
     public string UpdateInstalledText => SharedScreenTexts.VersionHeading("1.4.0", "05.11.2026");

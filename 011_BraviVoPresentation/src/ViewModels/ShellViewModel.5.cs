@@ -224,7 +224,7 @@ public sealed partial class ShellViewModel : ObservableObject
             InstallAttempt update = await ReinstallAsync(profile, true);
             // The portal was ready before the update offer, so no update or a declined update
             // still opens the official page.
-            if (update is InstallAttempt.NotNeeded or InstallAttempt.Declined)
+            if (update is InstallAttempt.NotStarted or InstallAttempt.Declined)
             {
                 await LaunchOfficialAsync(profile);
                 return;

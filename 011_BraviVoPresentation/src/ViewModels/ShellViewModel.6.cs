@@ -415,7 +415,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var card = ListedCard(appId);
         if (card is null) return;
         ClearAppHighlights();
-        SetHighlighted(card, highlighted: true);
+        SetHighlighted(card, value: true);
         _log.Write(DiagnosticLevel.Info, "gezinme", $"Sayfa: apps ({card.Id})");
         CurrentPage = new AppsPageViewModel(this, "tum", card.Id);
         UpdateNavigation();
@@ -471,8 +471,8 @@ public sealed partial class ShellViewModel : ObservableObject
         // Java is offered only while the helper observation is neither Passed nor Attention; a
         // missing observation also counts as needing Java.
         return profile.Requires.Any(r => r == Requirement.Java
-            && helpers.Observation?.State != CheckState.OK
-            && helpers.Observation?.State != CheckState.Warning)
+            && helpers.FirstOrDefault(h => h.Id == Requirement.Java)?.State is not (HelperRuntime.Ready or HelperRuntime.Live
+                or HelperRuntime.Reachable or HelperRuntime.Unmanaged or HelperRuntime.UnmanagedOutdated))
             ? package
             : null;
     }

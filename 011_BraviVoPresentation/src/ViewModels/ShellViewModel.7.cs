@@ -345,8 +345,8 @@ public sealed partial class ShellViewModel : ObservableObject
             requiredBy,
             removes,
             reason == ReinstallReason.LicenseMissing ? missingFor?.Name : null,
-            nameJob: reason is null or ReinstallReason.LicenseMissing ? null : missingFor?.Name,
-            outdated: reason == ReinstallReason.Outdated);
+            outdatedFor: reason is null or ReinstallReason.LicenseMissing ? null : missingFor?.Name,
+            stillWorks: reason == ReinstallReason.Outdated);
         DialogResultKind consented = removes
             ? _dialogs.ConfirmDestructive(InstallTexts.ReinstallTitle(package), consent, "Kaldır ve yeniden kur")
             : _dialogs.Confirm("Resmî kurulum", consent, "İndir ve kur");

@@ -120,9 +120,9 @@ public sealed partial class ShellViewModel : ObservableObject
                 ComponentToDownload(prepared.Manifest),
                 prepared.IsUpdate ? _plugins.Granted(card.Id) : null,
                 separateInstall: !prepared.IsUpdate && card.SeparateInstall,
-                openNotice: () => ShowPluginNotice(prepared.Manifest.Name,
-                    prepared.Files, prepared.Manifest),
-                openTerms: ShowTermsLink ? ShowAppsTerms : null);
+                showNotice: () => ShowPluginNotice(prepared.Manifest.Name,
+                    Path.Combine(prepared.Staging, PluginStore.StagingFiles), prepared.Manifest),
+                showTerms: ShowTermsLink ? ShowAppsTerms : null);
             // A missing dialog service gives null, which counts as a refusal just like the user
             // cancelling.
             granted = _pluginDialogs?.AskConsent(consent);
@@ -209,12 +209,10 @@ public sealed partial class ShellViewModel : ObservableObject
         var progress = new Progress<(PluginPrepareStage Stage, double Fraction)>(report =>
         {
             card.SetPhase(PluginPhaseFor(report.Stage));
-            // The Building stage carries no meaningful fraction, so the transfer indicator is left
+            // The Unpacking stage carries no meaningful fraction, so the transfer indicator is left
             // unchanged.
             if (report.Stage == PluginPrepareStage.Unpacking) return;
-            // A fraction of 0 becomes null, which lets the card show indeterminate progress rather
-            // than an empty bar.
-            card.Transfer(report.Fraction > 0 ? report.Fraction : null);
+            card.SetPhase(card.Phase, report.Fraction);
         });
         CancellationToken token = BeginCancellable(card.Id);
         PluginPrepareResult result;

@@ -47,7 +47,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private readonly IClock _clock;
     private PageViewModel _currentPage;
     private InventorySnapshot? _snapshot;
-    private ScanPhase _scanPhase = ScanPhase.Obstacle;
+    private ScanPhase _scanPhase = ScanPhase.Idle;
     private string? _scanMessage;
     private CancellationTokenSource? _scanCts;
     // Kullanıcı İptal'e bastı mı.
@@ -64,7 +64,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private bool _storeWriteFailed;
     private readonly IAppUpdater _updater;
     private readonly IDiagnosticLog _log;
-    private UpdatePhase _updatePhase = UpdatePhase.NoUpdate;
+    private UpdatePhase _updatePhase = UpdatePhase.Idle;
     private string? _updateCode;
     private long? _updateDownloaded;
     private string? _updateErrorText;
@@ -189,7 +189,7 @@ public sealed partial class ShellViewModel : ObservableObject
     /// </summary>
     public bool AppsPaused =>
         _appEarlierRun || IsInstalling
-        || UpdatePhase is UpdatePhase.Downloading or UpdatePhase.Installing;
+        || UpdatePhase is UpdatePhase.Downloading or UpdatePhase.Starting;
     public bool AppsBusy => _appActive != null || _appQueue.Count > 0 || _appEarlierRun;
 
     public string DefaultAppsView()
@@ -243,7 +243,7 @@ public sealed partial class ShellViewModel : ObservableObject
         switch (card)
         {
             case AppCardViewModel app: app.SetMessage(AppTexts.LinkNote(card.Name)); break;
-            case PluginCardViewModel plugin: plugin.SetMessage(AppTexts.LinkNote(card.Name)); break;
+            case PluginCardViewModel plugin: plugin.SetMessage(AppTexts.LinkNote(card.Name), error: false); break;
         }
     }
 

@@ -365,7 +365,7 @@ namespace BraviVo.Presentation.ViewModels
         private void Remove()
         {
             if (Coordinator == null || _selected == null) return;
-            if (!Shell.ConfirmSyncRemove("Görev kaldırılsın mı?", SyncTexts.RemoveText(_selected.Name), "Görevi kaldır", bad: true)) return;
+            if (!Shell.ConfirmSyncRemove("Görev kaldırılsın mı?", SyncTexts.RemoveText(_selected.Name), "Görevi kaldır", destructive: true)) return;
             Coordinator.Remove(_selected.Id);
             Select(null);
             Reload();
@@ -471,8 +471,8 @@ namespace BraviVo.Presentation.ViewModels
                 // Pairs that are missing from the stored task, or that have nothing to copy, are
                 // never probed.
                 if (cift == null || needs <= 0) continue;
-                // pingNetwork is false, so the probe does not try to reach a network path.
-                var probe = Coordinator.Host.Probe(cift.Hedef, pingNetwork: false);
+                // tryWrite is false, so the probe does not try writing to the target.
+                var probe = Coordinator.Host.Probe(cift.Hedef, tryWrite: false);
                 // A probe that reports no free-space figure is treated as fitting. The first pair
                 // that does not fit wins. For example, needing 10 GB with 4 GB free reports a 6 GB
                 // shortfall.
@@ -487,7 +487,7 @@ namespace BraviVo.Presentation.ViewModels
             if (Coordinator == null || !preview.CanSync) return;
             // 12.2: 100'den fazla güncelleme varsa çalışmadan önce sorulur.
             if (preview.UpdateCount > 100 &&
-                !Shell.ConfirmSyncRemove("Çok sayıda dosya güncellenecek", SyncTexts.ConfirmManyText(preview.UpdateCount), "Eşitle", bad: false))
+                !Shell.ConfirmSyncRemove("Çok sayıda dosya güncellenecek", SyncTexts.ConfirmManyText(preview.UpdateCount), "Eşitle", destructive: false))
                 return;
             var id = preview.Task.Id;
             // HashSet.Remove returns true just once per Id, so the first real sync after the

@@ -89,8 +89,8 @@ public sealed class SyncPreviewViewModel : ObservableObject
             foreach (EsitlemeEylemi e in p.Eylemler)
             {
                 // The new and old conflict-copy actions are skipped here; the conflict itself is
-                // listed once by the branch below.
-                if (e.Tur is EylemTuru.CakismaYeni or EylemTuru.CakismaEski)
+                // listed once, from its rename step, by the branch below.
+                if (e.Tur == EylemTuru.Kopyala && e.Neden == "ESIT_CAKISMA")
                     continue;
                 if (e.CakismaAdimi
                     || e.Neden is "ESIT_CAKISMA" or "ESIT_CAKISMA_YENI_KAZANDI"
