@@ -360,9 +360,9 @@ public sealed class CoreFileStore : IAppStore, IUpdateStateStore
 
     private static string EventLine(HistoryEvent e) => JsonSerializer.Serialize(new Dictionary<string, string>
     {
-        ["kod"] = SafeTelemetry.Redact(e.Code),
+        ["kod"] = DiagnosticLine.Redact(e.Code),
         ["an"] = Iso(e.At),
-        ["metin"] = SafeTelemetry.Redact(e.Text),
+        ["metin"] = DiagnosticLine.Redact(e.Text),
         ["tur"] = e.Kind.ToString(),
     });
 

@@ -67,14 +67,14 @@ public static class RegisterRules
         // A holder name is allowed only on e-signature records. An empty name is rejected, while
         // null means absent.
         if (record.HolderName is not null
-            && (record.Kind != RegisterKind.ESignature || record.HolderName.Length is > 120 or 0))
+            && (record.Kind != RegisterKind.Nes || record.HolderName.Length is > 120 or 0))
         {
             throw new InvalidOperationException("REGISTER_HOLDER_INVALID");
         }
 
-        // Both the Valid and Kep states are accepted for the firm identity number.
+        // Both the Valid and Check states are accepted for the firm identity number.
         if (record.FirmVkn is not null
-            && IdentityNumbers.ValidateFirm(record.FirmVkn).State is not VknState.Valid and not VknState.Kep)
+            && IdentityNumbers.ValidateFirm(record.FirmVkn).State is not VknState.Valid and not VknState.Check)
         {
             throw new InvalidOperationException("REGISTER_VKN_INVALID");
         }
@@ -82,8 +82,8 @@ public static class RegisterRules
         // A holder identity number is allowed only on e-signature records, and it must validate as
         // Valid or Kep.
         if (record.HolderTckn is not null
-            && (record.Kind != RegisterKind.ESignature
-                || Tckn.Validate(record.HolderTckn).State is not VknState.Valid and not VknState.Kep))
+            && (record.Kind != RegisterKind.Nes
+                || Tckn.Validate(record.HolderTckn).State is not VknState.Valid and not VknState.Check))
         {
             throw new InvalidOperationException("REGISTER_TCKN_INVALID");
         }

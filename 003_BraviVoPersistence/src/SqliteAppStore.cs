@@ -328,14 +328,14 @@ public sealed class SqliteAppStore : ICertificateRegister, IAppStore, IUpdateSta
             "INSERT INTO events(correlation_id, event_code, severity, occurred_at, safe_payload_json) "
           + "VALUES($id, $code, $severity, $at, $payload)";
         command.Parameters.AddWithValue("$id", Guid.NewGuid().ToString("N"));
-        command.Parameters.AddWithValue("$code", SafeTelemetry.Redact(historyEvent.Code));
+        command.Parameters.AddWithValue("$code", DiagnosticLine.Redact(historyEvent.Code));
         // Only the two diagnostic failure codes count as warnings; every other code is stored as
         // info.
         command.Parameters.AddWithValue("$severity",
             historyEvent.Code is "diagnostic.failed" or "diagnostic.timeout" ? "warning" : "info");
         command.Parameters.AddWithValue("$at", Iso(historyEvent.At));
         command.Parameters.AddWithValue("$payload", JsonSerializer.Serialize(new Dictionary<string, string>
-            { ["text"] = SafeTelemetry.Redact(historyEvent.Text), ["kind"] = historyEvent.Kind.ToString() }));
+            { ["text"] = DiagnosticLine.Redact(historyEvent.Text), ["kind"] = historyEvent.Kind.ToString() }));
         command.ExecuteNonQuery();
     }
 
@@ -547,7 +547,7 @@ public sealed class SqliteAppStore : ICertificateRegister, IAppStore, IUpdateSta
             // The step is written in lower case. InterruptedPlanIds matches 'executing|%' and
             // 'exited|%' against this text, and reading it back parses without regard to case.
             command.Parameters.AddWithValue("$result",
-                $"{entry.Step.ToString().ToLowerInvariant()}|{Iso(entry.At)}|{(entry.Detail is null ? "" : SafeTelemetry.Redact(entry.Detail))}");
+                $"{entry.Step.ToString().ToLowerInvariant()}|{Iso(entry.At)}|{(entry.Detail is null ? "" : DiagnosticLine.Redact(entry.Detail))}");
             command.Parameters.AddWithValue("$plan", entry.PlanId);
             command.Parameters.AddWithValue("$sequence", entry.Sequence);
             command.ExecuteNonQuery();

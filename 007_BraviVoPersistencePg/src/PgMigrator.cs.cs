@@ -49,7 +49,7 @@ public static partial class PgMigrator
         var ordered = new List<PgMigration>();
         // The files are sorted by the parsed version number, not by resource name.
         ordered.AddRange(found.OrderBy(m => m.Version));
-        return new ReadOnlyView<PgMigration>(ordered);
+        return new System.Collections.ObjectModel.ReadOnlyCollection<PgMigration>(ordered);
     }
 
     /// <summary>

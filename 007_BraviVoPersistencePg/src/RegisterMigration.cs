@@ -59,6 +59,81 @@ public sealed class RegisterMigration
     private void Save(RegisterMigrationJournal journal) =>
         journal.Save(_journalPath, _clock.UtcNow);
 
+    /// <summary>Taşımayı günlükteki adımdan sürdürür: yedek, kopya ve doğrulama, iki
+    /// depodan son karşılaştırma. Hata günlüğe Failed adımı ve koduyla yazılır.</summary>
+    public RegisterMigrationResult Run()
+    {
+        var journal = Journal;
+        string work = Path.Combine(_backupDirectory, "bravivo.db.tasima");
+        try
+        {
+            // A lost journal over a target that already holds the marker means the move was done;
+            // copying again would overwrite records edited since then.
+            if (journal.Step == RegisterMigrationStep.Ready && HasMarker())
+                Advance(journal, RegisterMigrationStep.Done);
+            if (journal.Step is RegisterMigrationStep.Ready or RegisterMigrationStep.Failed)
+            {
+                Backup(journal);
+                Advance(journal, RegisterMigrationStep.BackedUp);
+            }
+            if (journal.Step != RegisterMigrationStep.Done)
+            {
+                if (!BackupIntact(journal)) throw new RegisterMigrationException("REGISTER_MIGRATION_BACKUP_CHANGED");
+                OpenWork(journal, work);
+            }
+            if (journal.Step == RegisterMigrationStep.BackedUp)
+            {
+                // The copy empties the target in its own transaction, so a repeat after a crash
+                // between commit and journal save is safe.
+                CopyVerifyCommit(journal.BackupFile is null ? Source.Empty : ReadSource(work), journal);
+                AfterCommit?.Invoke();
+                Advance(journal, RegisterMigrationStep.Committed);
+            }
+            if (journal.Step == RegisterMigrationStep.Committed)
+            {
+                if (CheckRegisters(work, journal) is { } code)
+                {
+                    ClearTarget();
+                    throw new RegisterMigrationException(code);
+                }
+                journal.DoneAt = _clock.UtcNow;
+                Advance(journal, RegisterMigrationStep.Done);
+            }
+            DeleteWork(work);
+            return new RegisterMigrationResult(true, "REGISTER_MIGRATED", journal);
+        }
+        catch (Exception ex) when (ex is RegisterMigrationException or NpgsqlException or SqliteException
+                                       or IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            DeleteWork(work);
+            journal.Step = RegisterMigrationStep.Failed;
+            journal.Code = ex is RegisterMigrationException failure ? failure.Code : "REGISTER_MIGRATION_FAILED";
+            Save(journal);
+            return new RegisterMigrationResult(false, journal.Code, journal);
+        }
+    }
+
+    private void Advance(RegisterMigrationJournal journal, RegisterMigrationStep step)
+    {
+        journal.Step = step;
+        journal.Code = null;
+        Save(journal);
+        AfterStep?.Invoke(step);
+    }
+
+    /// <summary>Yedeğin çalışma kopyası mağaza üzerinden bir kez açılır; eski şema güncellenir,
+    /// kişisel alanlar korunur.</summary>
+    private void OpenWork(RegisterMigrationJournal journal, string work)
+    {
+        DeleteWork(work);
+        if (journal.BackupFile is null) return;
+        File.Copy(journal.BackupFile, work);
+        File.SetAttributes(work, FileAttributes.Normal);
+        // A damaged copy would be rebuilt empty by the store; that must not pass as an empty register.
+        if (SqliteAppStore.Open(work, _clock, _protector) is not SqliteAppStore { Status: "store.ok" })
+            throw new RegisterMigrationException("REGISTER_MIGRATION_SOURCE_UNREADABLE");
+    }
+
     /// <summary>Yedek dosyası yerindeyse ve sağlama toplamı günlüktekiyle
     /// aynıysa yedek sağlam sayılır.</summary>
     private bool BackupIntact(RegisterMigrationJournal journal)

@@ -94,7 +94,7 @@ internal sealed class Program
                         releaseVersion, releaseProduct, releaseRing,
                         BrokerLauncher.StoredSignatureState(), ReleaseTrust.Anchors,
                         DateTimeOffset.UtcNow, BrokerInstaller.CheckProtected,
-                        signingKeys: null);
+                        keys: null);
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
                 {
