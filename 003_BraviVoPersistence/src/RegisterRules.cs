@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.Json;
 using BraviVo.Core;
 using BraviVo.Presentation;

@@ -123,7 +123,7 @@ public partial class App : Application
             {
                 try
                 {
-                    request = AppLinks.FromArguments(e.Args, CatalogData.LoadEmbeddedApps(), ref linkInvalid);
+                    request = AppLinks.FromArguments(e.Args, CatalogData.LoadEmbeddedApps(), out linkInvalid);
                 }
                 catch (CatalogFormatException)
                 {
@@ -468,7 +468,7 @@ public partial class App : Application
         {
             var kayit = AppIdentity.DataRoot;
 
-            var otomatikKorunanlar = WindowsKorunanKokler.Olustur(null, null, null);
+            var otomatikKorunanlar = WindowsKorunanKokler.Olustur(null);
             var korunanlar = new KorunanKokler(
                otomatikKorunanlar.Yollar.Append(new EsitlemeKlasoru(kayit).Kok),
                otomatikKorunanlar.YalnizKendisi);
@@ -593,7 +593,7 @@ public partial class App : Application
             }
             var results = ShortcutMigration.ForCurrentProcess().Run();
             // An all-unchanged result is not logged, so routine starts add no line to the log.
-            if (results.All(result => result == ShortcutMigrationResult.Unchanged))
+            if (results.All(result => result == ShortcutMigrationResult.NotFound))
             {
                 return;
             }
@@ -852,7 +852,7 @@ public partial class App : Application
     {
         try
         {
-            return PcscPresenceProbe.Scan(null).Readers.Count(r => r.CardPresence == CheckState.Yes);
+            return PcscPresenceProbe.Scan(null).Readers.Count(r => r.CardPresence == BraviVo.Core.CheckState.OK);
         }
         catch (Exception)
         {

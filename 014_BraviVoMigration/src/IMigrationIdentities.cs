@@ -1,3 +1,5 @@
+using BraviVo.Presentation;
+
 namespace BraviVo.Migration;
 
 /// <summary>
@@ -18,7 +20,7 @@ public interface IMigrationIdentities
     string LegacyFieldEntropy { get; }
     string LegacyRunValueName { get; }
     string LegacyLinkScheme { get; }
-    IReadOnlyList<InstanceIdentity> LegacyInstances { get; }
+    IReadOnlyList<InstanceNames> LegacyInstances { get; }
     IReadOnlyList<string> LegacyShortcutNames { get; }
     string LegacyTemplateFolder { get; }
 
@@ -30,7 +32,7 @@ public interface IMigrationIdentities
     string NewFieldEntropy { get; }
     string NewRunValueName { get; }
     string NewTemplateFolder { get; }
-    IReadOnlyList<InstanceIdentity> NewInstances { get; }
+    IReadOnlyList<InstanceNames> NewInstances { get; }
 
     string BundledSetup { get; }
 }

@@ -211,7 +211,7 @@ public sealed partial class MigrationEngine
 
         // A new install with no legacy uninstall entry and no legacy data folder has nothing to
         // migrate.
-        if (runsNew && oldUninstall is null && !Directory.Exists(LegacyData))
+        if (runsNew && oldUninstall is not { Exists: true } && !Directory.Exists(LegacyData))
             return new MigrationPlan(MigrationAction.None, mode);
         // Durum dosyası silinmiş olsa bile taşınmış veri varsa yeniden sorulmaz.
         if (runsNew && step == MigrationStep.None && File.Exists(Path.Combine(NewData, "bravivo.db")))
@@ -394,7 +394,7 @@ public sealed partial class MigrationEngine
                               run.Contains(LegacyExe, StringComparison.OrdinalIgnoreCase);
         // The migration records that it installed the new program only for a bridge run with no
         // new uninstall entry yet. Rollback uninstalls only in that case.
-        state.InstalledByMigration = mode == MigrationMode.Bridge && _registry.Uninstall(_ids.NewInstallerAppId) is null;
+        state.InstalledByMigration = mode == MigrationMode.Bridge && _registry.Uninstall(_ids.NewInstallerAppId) is not { Exists: true };
         // Templates are moved only when the folders differ, the old one exists and the new one
         // does not yet exist.
         state.TemplatesMoved = !Same(LegacyTemplates, NewTemplates)
@@ -452,7 +452,7 @@ public sealed partial class MigrationEngine
         var installed = _registry.Uninstall(_ids.NewInstallerAppId);
         // An existing new install is reused only if its version is at least this one and every
         // listed file matches its hash.
-        if (installed is not null && IsAtLeast(installed.DisplayVersion, _version) && VerifyInstall(NewInstall) is null)
+        if (installed is { Exists: true } && IsAtLeast(installed.DisplayVersion, _version) && VerifyInstall(NewInstall) is null)
         {
             _log.Write("yeni kurulum zaten var");
             return;
@@ -500,7 +500,7 @@ public sealed partial class MigrationEngine
         var uninstall = _registry.Uninstall(_ids.NewInstallerAppId);
         // The uninstall entry must point to the folder being checked. An entry for another
         // location fails.
-        if (uninstall is null || !Same(uninstall.InstallLocation, folder)) return "GOC_INSTALL_ENTRY_MISSING";
+        if (uninstall is not { Exists: true } || !Same(uninstall.InstallLocation, folder)) return "GOC_INSTALL_ENTRY_MISSING";
         if (!File.Exists(Path.Combine(folder, _ids.NewExeName))) return "GOC_INSTALL_EXE_MISSING";
 
         // Kurulan her dosya SHA256SUMS.txt listesiyle karşılaştırılır.
@@ -561,7 +561,7 @@ public sealed partial class MigrationEngine
             before, Checkpoint, cancellationToken);
         Check("files-copied");
 
-        TableCounts? counts = null;
+        DatabaseSummary? counts = null;
         var digests = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // A database of length zero that still exists is copied too. The length test alone would
         // skip an empty file.
@@ -784,7 +784,7 @@ public sealed partial class MigrationEngine
     private async Task UninstallAsync(string appId, string expectedFolder, CancellationToken cancellationToken)
     {
         var uninstall = _registry.Uninstall(appId);
-        if (uninstall is null) return;
+        if (uninstall is not { Exists: true }) return;
         // Kaldırıcı yalnız kurulum klasöründe duran, tanınan adlı bir dosyaysa çalıştırılır.
         var command = uninstall.UninstallString?.Trim().Trim('"');
         // The uninstall command must lie inside the install folder, be named like unins000.exe and
@@ -795,7 +795,7 @@ public sealed partial class MigrationEngine
         _processes.Start(command, ["/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART"], Path.GetDirectoryName(command));
         var deadline = DateTimeOffset.UtcNow + UninstallTimeout;
         // Success is the uninstall entry disappearing, polled until UninstallTimeout.
-        while (_registry.Uninstall(appId) is not null)
+        while (_registry.Uninstall(appId) is { Exists: true })
         {
             if (DateTimeOffset.UtcNow >= deadline) throw new MigrationFailure("GOC_UNINSTALL_TIMEOUT", true);
             await Task.Delay(PollInterval, cancellationToken);
@@ -846,7 +846,7 @@ public sealed partial class MigrationEngine
 
     private string? LegacyUninstallRisk()
     {
-        if (_registry.Uninstall(_ids.LegacyInstallerAppId) is null) return null;
+        if (_registry.Uninstall(_ids.LegacyInstallerAppId) is not { Exists: true }) return null;
         var legacy = LegacyInstall;
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         // The legacy folder must not be, or contain, any folder the new program, the data or the

@@ -1,5 +1,3 @@
-using BraviVo.Persistence;
-
 namespace BraviVo.Migration;
 
 /// <summary>

@@ -10,7 +10,11 @@ public sealed record UninstallInfo(
     bool UninstallStringExpandSz,
     string Windows,
     bool? NoModify,
-    bool? NoRepair);
+    bool? NoRepair)
+{
+    public string? InstallLocation { get; init; }
+    public string? DisplayVersion { get; init; }
+}
 
 /// <summary>
 /// Registry access is behind an interface so migration steps can be exercised without touching the

@@ -1,7 +1,3 @@
-using System.Security.Cryptography;
-using BraviVo.Core;
-using BraviVo.Persistence;
-
 namespace BraviVo.Migration;
 
 /// <summary>

@@ -15,7 +15,7 @@ public sealed class MigrationState
     /// </summary>
     public const int CurrentFormat = 1;
 
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    internal static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
     public int Format { get; set; } = CurrentFormat;
 
@@ -128,7 +128,7 @@ public sealed class MigrationStateStore
                     Unreadable = true;
                     return null;
                 }
-                var state = JsonSerializer.Deserialize<MigrationState>(File.ReadAllBytes(Path), Json);
+                var state = JsonSerializer.Deserialize<MigrationState>(File.ReadAllBytes(Path), MigrationState.Json);
                 // Enum.IsDefined catches a numeric step value that the string converter would
                 // otherwise accept.
                 if (state is null || state.Format != MigrationState.CurrentFormat ||
@@ -161,7 +161,7 @@ public sealed class MigrationStateStore
         // the old or the new state, never a half-written one.
         using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
         {
-            JsonSerializer.Serialize(stream, state, Json);
+            JsonSerializer.Serialize(stream, state, MigrationState.Json);
             stream.Flush(true);
         }
         File.Move(temp, Path, overwrite: true);

@@ -385,6 +385,13 @@ public sealed class PluginView : Grid
         }
     }
 
+    /// <summary>Suspends a hidden page's browser; false when it can't be suspended now.</summary>
+    internal async Task<bool> TrySuspendAsync()
+    {
+        try { return _view?.CoreWebView2 is { } core && await core.TrySuspendAsync(); }
+        catch (Exception error) when (error is InvalidOperationException or COMException) { return false; }
+    }
+
     /// <summary>How often AnswersAsync has asked the page.</summary>
     internal int AnswerChecks { get; private set; }
 

@@ -895,7 +895,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             PgServerHost host,
             PgCredentials credentials) : IPluginSchemaDatabase
     {
-        public async Task<(string? Code, IDisposable? Lease)> AcquireAsync(
+        public async Task<(string, IDisposable)> AcquireAsync(
             CancellationToken cancellationToken)
         {
             var (pin, lease) = await host.AcquireAsync(cancellationToken)

@@ -14,7 +14,7 @@ namespace BraviVo.Desktop.Services;
 /// </summary>
 internal sealed class HttpPluginSource(string version) : IPluginSource
 {
-    public async Task<(string ReleaseMade, byte[] Content)> CatalogAsync(CancellationToken cancellationToken)
+    public async Task<(string, byte[])> CatalogAsync(CancellationToken cancellationToken)
     {
         using var downloader = new ReleaseDownloader(version: version, allowedHosts: PluginTrust.AllowedHosts,
             messageEtiket: "EKLENTI");
@@ -39,7 +39,7 @@ internal sealed class HttpPluginSource(string version) : IPluginSource
 
     /// The detached signature, fetched over the same host allow-list the
     /// catalog and the package use (PluginTrust).
-    public async Task<(string ReleaseMade, byte[] Content)> SignatureAsync(
+    public async Task<(string, byte[])> SignatureAsync(
         PluginCatalogEntry entry, CancellationToken cancellationToken)
     {
         using var downloader = new ReleaseDownloader(version: version,
