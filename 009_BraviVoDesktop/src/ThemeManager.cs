@@ -40,8 +40,8 @@ public static class ThemeManager
     public static void SystemThemeChanged()
     {
         // Re-running Apply with Follow queries the OS again through the default system check.
-        if (Choice == AppTheme.Follow)
-            Apply(AppTheme.Follow);
+        if (Choice == AppTheme.System)
+            Apply(AppTheme.System);
     }
 
     private static void SetDark(bool dark)

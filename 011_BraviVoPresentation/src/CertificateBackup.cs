@@ -34,6 +34,12 @@ public static class CertificateBackup
         return output;
     }
 
+    /// <summary>The message to show for a new backup password and its repeat; null when they will do.</summary>
+    public static string? CheckPassword(string password, string repeat) =>
+        password.Length < 10 ? "Şifre en az 10 karakter olmalı."
+        : password != repeat ? "İki şifre aynı değil; yeniden yazın."
+        : null;
+
     public static string FileName(DateOnly day) => ExportFileName.Create("Sertifika defteri yedeği", "modyedek", day: day);
 
     /// <summary>Şifre yanlışsa ya da dosya değişmişse içerik null, hata kodu dolu döner.</summary>

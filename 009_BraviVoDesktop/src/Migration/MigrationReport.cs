@@ -73,12 +73,12 @@ internal static class MigrationReport
                 new NoScan(), new NoLauncher(), new WpfDialogs(), new SystemClock(),
                 false,
                 log: log,
-                channels: new LoggedSupportChannels(
+                support: new LoggedSupportChannels(
                     new BraviVo.Desktop.Services.WindowsSupportChannels("1.4.0"), log));
 
             // Any exception from building or running the flow is swallowed, so a failed report
             // never stops startup.
-            shell.ReportProblem(null, newIssue: false);
+            shell.ReportProblem(null, automatic: false);
         }
         catch (Exception)
         {

@@ -73,7 +73,7 @@ internal static class MigrationStartup
                 case MigrationAction.Ask:
                     // The theme is applied with no windows, because the migration window opens
                     // before any application window.
-                    ThemeManager.Apply(AppTheme.Light, windows: null);
+                    ThemeManager.Apply(AppTheme.Light, systemDark: null);
                     // A null result means the user chose "Daha Sonra". Any other value is the
                     // result of the run.
                     var asked = MigrationWindow.AskAndRun(engine.RunAsync);
@@ -269,7 +269,7 @@ internal static class MigrationStartup
             // karşılama ana kabuktan önce gösterilir
             if (!hidden && Pump(Task.Run(engine.TakeWelcome)))
             {
-                ThemeManager.Apply(AppTheme.Light, windows: null);
+                ThemeManager.Apply(AppTheme.Light, systemDark: null);
                 if (MigrationWindow.ShowWelcome())
                 {
                     // Release notes are shown only when the welcome window returns true.
@@ -295,7 +295,7 @@ internal static class MigrationStartup
             // during finalization still reaches the user.
             if (!hidden && Pump(Task.Run(engine.TakeOldUninstallNotice)))
             {
-                ThemeManager.Apply(AppTheme.Light, windows: null);
+                ThemeManager.Apply(AppTheme.Light, systemDark: null);
                 ConfirmDialog.ShowStandalone(
                     "SelsaNo",
                     "Eski e-Dönüşüm Asistanı bilgisayarınızda kaldı: kurulduğu klasörde " +

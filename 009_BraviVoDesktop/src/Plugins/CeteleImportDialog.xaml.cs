@@ -43,13 +43,13 @@ public partial class CeteleImportDialog : Window
 
     private void Copy_Click(object sender, RoutedEventArgs e)
     {
-        Choice = CeteleImportChoice.ImportFromEski;
+        Choice = CeteleImportChoice.Copy;
         Close();
     }
 
     private void Empty_Click(object sender, RoutedEventArgs e)
     {
-        Choice = CeteleImportChoice.StartEmpty;
+        Choice = CeteleImportChoice.Empty;
         Close();
     }
 

@@ -50,7 +50,8 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         "Bu e-posta, Pusula'daki e-posta hesabını denemek için gönderildi. " +
         "Yanıtlamanız gerekmez.",
         string.Empty,
-        Array.Empty<MailAttachment>());
+        Array.Empty<MailAttachment>(),
+        string.Empty);
 
     /// <summary>
     /// Returns a per-installation office id stored as a GUID in "D" format. A missing or

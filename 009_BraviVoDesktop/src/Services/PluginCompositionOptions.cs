@@ -1,4 +1,5 @@
 using BraviVo.Core;
+using BraviVo.Core.Cetele;
 using BraviVo.Core.Plugins;
 using BraviVo.Database;
 

@@ -4,6 +4,7 @@ using System.Windows;
 using BraviVo.Desktop.Plugins;
 using BraviVo.Core.Cetele;
 using BraviVo.Core.Plugins;
+using BraviVo.Presentation;
 using BraviVo.Presentation.Plugins;
 
 namespace BraviVo.Desktop.Services;
@@ -47,7 +48,7 @@ internal sealed class WpfCeteleImportPrompt(Func<(string Title, string Message)>
     /// </summary>
     public bool ConfirmEmpty() =>
         new WpfDialogs().Confirm("Boş başlansın mı?",
-            "Boş başlarsanız eski veriler sonradan otomatik alınmaz.", "Boş başla") == DialogResultKind.Primary;
+            "Boş başlarsanız eski veriler sonradan otomatik alınmaz.", "Boş başla") == DialogResultKind.Confirm;
 }
 
 /// Pusula's own consent and removal windows. A plugin never creates or renders

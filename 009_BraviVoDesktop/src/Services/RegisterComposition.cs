@@ -142,14 +142,14 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
         }
         var journal = RegisterMigrationJournal.Load(JournalPath);
         var action = RegisterBackendSelector.Decide(
-            legacyRegister: false, pgAvailable: _host is not null, step: journal.Step);
+            demo: false, componentActive: _host is not null, migration: journal.Step);
 
-        if (action == RegisterBackendKind.ComponentRequired)
+        if (action == RegisterBackendKind.NeedsComponent)
         {
             return;
         }
-        (Register, RegisterStatus, _, _) = OpenRegister(migrate: action == RegisterBackendKind.Migrate, null);
-        if (action == RegisterBackendKind.Pg)
+        (Register, RegisterStatus, _, _) = OpenRegister(migrate: action == RegisterBackendKind.NeedsMigration, null);
+        if (action == RegisterBackendKind.Postgres)
         {
             // Legacy cleanup runs in the background only when the database is already selected, so
             // startup never waits on file deletion; IO and access errors are swallowed because the
@@ -234,7 +234,7 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
                 Version: installed.Version,
                 UnpackedBytes: _unpackedBytes ?? 0,
                 Running: _host?.IsRunning ?? false,
-                DataPresent: true);
+                DataKept: true);
         }
     }
 
@@ -292,8 +292,8 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
 
     private ComponentInstaller NewInstaller(ComponentState state) =>
         new(InstallRoot, state,
-            appVersion: "1.4.0",
-            requiredSchema: PgMigrator.Embedded().Max(static m => m.Version),
+            pusulaVersion: "1.4.0",
+            supportedSchema: PgMigrator.Embedded().Max(static m => m.Version),
             handler: _handler!());
 
     public async Task<ComponentSetupResult> SetupAsync(
@@ -315,12 +315,12 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
                 // Download progress at a fraction of 1 is reported as the start of extraction, and
                 // every non-download stage is reported as extraction without a fraction.
                 var install = await installer.InstallAsync(new Progress<ComponentProgress>(p =>
-                    progress.Report(p.Stage == ComponentStage.Download
+                    progress.Report(p.Stage == ComponentStage.Downloading
                         ? (p.Fraction >= 1d
-                            ? new ComponentSetupProgress(ComponentSetupStage.ExtractStart)
+                            ? new ComponentSetupProgress(ComponentSetupStage.Installing)
                             : new ComponentSetupProgress(
-                                ComponentSetupStage.Download, p.Fraction))
-                        : new ComponentSetupProgress(ComponentSetupStage.Extract))),
+                                ComponentSetupStage.Downloading, p.Fraction))
+                        : new ComponentSetupProgress(ComponentSetupStage.Installing))),
                     cancellationToken).ConfigureAwait(false);
                 if (!install.Ok)
                 {
@@ -337,7 +337,7 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
             }
 
             // 2) Küme başlatılır, veritabanı hazırlanır ve şema güncellenir.
-            progress.Report(new ComponentSetupProgress(ComponentSetupStage.Initialize));
+            progress.Report(new ComponentSetupProgress(ComponentSetupStage.PreparingDatabase));
             var choice = PgLayout.Choose(ClusterBases(), active, 54329);
             if (choice.Layout is not { } layout)
             {
@@ -387,25 +387,25 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
             // The journal decides whether to migrate, so running setup again after a finished move
             // only opens the register and copies nothing twice.
             var migrate = journal.Step != RegisterMigrationStep.Done;
-            progress.Report(new ComponentSetupProgress(ComponentSetupStage.Migrate));
+            progress.Report(new ComponentSetupProgress(ComponentSetupStage.Migrating));
             // OpenRegister blocks on lease acquisition and migration, so it runs on the thread
             // pool to keep the caller's progress handler responsive.
             var opened = await Task.Run(() => OpenRegister(migrate,
                 (done, total) => progress.Report(
-                    new ComponentSetupProgress(ComponentSetupStage.Migrate, 0, done, total))));
+                    new ComponentSetupProgress(ComponentSetupStage.Migrating, 0, done, total))));
             if (opened.Failure is not null)
             {
                 return new ComponentSetupResult(false, opened.Failure, null);
             }
 
             // 4) Açılan kayıt etkinleştirilir.
-            progress.Report(new ComponentSetupProgress(ComponentSetupStage.Verify));
+            progress.Report(new ComponentSetupProgress(ComponentSetupStage.Checking));
             Register = opened.Register;
             RegisterStatus = opened.Status;
             // After a successful setup the old register counts as moved, so the cached flag is set
             // to false rather than read again from the file.
             _legacyRegister = false;
-            progress.Report(new ComponentSetupProgress(ComponentSetupStage.Done));
+            progress.Report(new ComponentSetupProgress(ComponentSetupStage.Ready));
             return new ComponentSetupResult(true, "COMPONENT_OK", Register, opened.Copied);
         }
         catch (OperationCanceledException)

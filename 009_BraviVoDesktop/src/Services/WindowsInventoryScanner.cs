@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Formats.Asn1;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -131,8 +132,7 @@ internal sealed class CertificateProbe(ProviderCatalog providers, string workerF
     private CertificateCandidate Candidate(X509Certificate2 certificate, ProviderProfile profile, int slot, bool hardware)
     {
         var now = DateTimeOffset.UtcNow;
-        var policies = certificate.Extensions.OfType<X509CertificatePoliciesExtension>()
-            .SelectMany(p => p.GetPolicies()).Select(o => o.Value).ToHashSet(StringComparer.Ordinal);
+        var policies = Policies(certificate);
         var kind = providers.CertificatePolicies.FirstOrDefault(m => policies.Contains(m.Oid))?.Kind ?? CertificateKind.Unknown;
         var (chain, revocation) = Trust(certificate);
         var serial = certificate.SubjectName.EnumerateRelativeDistinguishedNames()
@@ -151,6 +151,23 @@ internal sealed class CertificateProbe(ProviderCatalog providers, string workerF
             string.IsNullOrEmpty(email) ? null : email,
             null,
             profile.Family);
+    }
+
+    /// <summary>The policy identifiers of the certificate-policies extension (2.5.29.32).</summary>
+    private static HashSet<string> Policies(X509Certificate2 certificate)
+    {
+        var found = new HashSet<string>(StringComparer.Ordinal);
+        if (certificate.Extensions["2.5.29.32"] is not { } extension) return found;
+        try
+        {
+            var sequence = new AsnReader(extension.RawData, AsnEncodingRules.DER).ReadSequence();
+            while (sequence.HasData)
+                found.Add(sequence.ReadSequence().ReadObjectIdentifier());
+        }
+        catch (AsnContentException)
+        {
+        }
+        return found;
     }
 
     /// <summary>The chain against the catalog's anchors only, and the revocation status online.</summary>

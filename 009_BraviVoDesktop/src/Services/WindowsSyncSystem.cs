@@ -142,7 +142,7 @@ public sealed class WindowsSyncSystem(
             switch (kind)
             {
                 case SyncRunKind.Preview: startInfo.ArgumentList.Add("--onizle"); break;
-                case SyncRunKind.ForceVerify: startInfo.ArgumentList.Add("--dogrula"); break;
+                case SyncRunKind.RunAndVerify: startInfo.ArgumentList.Add("--dogrula"); break;
                 case SyncRunKind.VerifyOnly: startInfo.ArgumentList.Add("--yalniz-dogrula"); break;
             }
             using var process = Process.Start(startInfo);
@@ -270,9 +270,9 @@ public sealed class WindowsSyncSystem(
             var pausedIds = tasks.Where(t => t.Duraklatildi).Select(t => t.Gorev.Id).ToHashSet();
             var report = Scheduler().Uyumla(tasks.Select(t => t.Gorev), pausedIds);
             return new SyncScheduleState(
-                ActiveTasks: report.Kayitli,
-                ScheduledTasks: scheduledTasks,
-                RuleErrors: report.Hatalar.Count,
+                Registered: report.Kayitli,
+                Total: scheduledTasks,
+                Failed: report.Hatalar.Count,
                 Repaired: report.OnarimYapildi);
         }
         catch (Exception ex) when (ex is ZamanlayiciHatasi or COMException or InvalidOperationException)

@@ -72,5 +72,5 @@ internal sealed class WpfPluginMailPrompt(
     public Task<bool> ConfirmDeleteAccountAsync(string? pluginId, CancellationToken cancellationToken) =>
         OnUi(() => new WpfDialogs().ConfirmDestructive("E-posta hesabı silinsin mi?",
             "Pusula'daki e-posta hesabı ve kayıtlı uygulama şifresi silinir. " +
-            "Bu hesabı kullanan bütün uygulamalar e-posta gönderemez.", "Hesabı sil") == DialogResultKind.Primary);
+            "Bu hesabı kullanan bütün uygulamalar e-posta gönderemez.", "Hesabı sil") == DialogResultKind.Confirm);
 }

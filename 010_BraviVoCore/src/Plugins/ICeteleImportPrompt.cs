@@ -6,4 +6,6 @@ namespace BraviVo.Core.Cetele;
 public interface ICeteleImportPrompt
 {
     CeteleImportChoice? Ask();
+    /// <summary>Confirms an empty start; false keeps the question for next time.</summary>
+    bool ConfirmEmpty();
 }

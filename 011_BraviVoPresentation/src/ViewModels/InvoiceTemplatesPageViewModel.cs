@@ -1061,7 +1061,7 @@ public sealed class InvoiceTemplatesPageViewModel : PageViewModel
             // share one UBL shape. Other kinds need an exact match.
             var uses = user is not null && UsesUserDocument(user, kind);
             var result = XsltSandbox.Transform(
-                XsltGenerator.Generate(definition, kind), uses ? user!.Xml : SampleDocuments.For(kind).Xml);
+                XsltGenerator.Generate(definition, kind, validate: false), uses ? user!.Xml : SampleDocuments.For(kind).Xml);
 
             if (result.Ok)
             {

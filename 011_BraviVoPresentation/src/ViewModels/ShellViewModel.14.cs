@@ -10,8 +10,13 @@ public sealed partial class ShellViewModel : ObservableObject
     /// <summary>Uygulamalar sayfasının yenileme işi: kurulu masaüstü uygulamaları yeniden gözlenir.</summary>
     private Task Job() => ObserveAllAppsAsync();
 
-    /// <summary>Adım bu kurulumda tamamlandı olarak kaydedildiyse true.</summary>
-    private bool IsFirstStepDone(string id) => SafeLoadSettings().FirstStepsDone?.Contains(id, StringComparer.Ordinal) == true;
+    /// <summary>Adım tamamlandıysa true: yıldız adımı bir yıldızlı, güncelleme adımı verilmiş bir tercih, diğerleri kayıtlı işaret.</summary>
+    private bool IsFirstStepDone(string id) => id switch
+    {
+        FirstSteps.Star => Favorites.Count > 0,
+        FirstSteps.UpdateChoice => SafeLoadSettings().CurrentUpdateConsentFor(PluginsAvailable) is not null,
+        _ => SafeLoadSettings().FirstStepsDone?.Contains(id, StringComparer.Ordinal) == true,
+    };
 
     /// <summary>
     /// Çalışan ve sayfa açılmadan hemen önce yeniden denetlenen yardımcılar: işin gerektirdiği, başlatılabilen

@@ -16,7 +16,7 @@ public sealed partial class ShellViewModel : ObservableObject
         Persist(() => _store.SaveSettings(SafeLoadSettings() with
         {
             UpdateConsent = granted,
-            UpdateConsentSource = "bravivo.tr",
+            UpdateConsentSource = "updates.example",
             UpdateConsentNotice = UpdateTexts.NoticeVersionFor(PluginsAvailable),
         }));
         AddEvent(granted ? "update.consent_granted" : "update.consent_declined",
