@@ -761,6 +761,18 @@ public sealed partial class MigrationEngine
     }
 
     /// <summary>
+    /// Yarım kalan göçün kopyalarını siler; eski veri yerinde kalır. Silinen kopya yoksa false döner.
+    /// </summary>
+    public bool DiscardCopies()
+    {
+        using var heldLock = _lock.TryAcquire(TimeSpan.Zero);
+        if (heldLock is null || _store.Load() is { IsCommitted: true }) return false;
+        var copies = new[] { Staging, WorkCopy, TemplateStaging }.Where(Directory.Exists).ToArray();
+        foreach (var copy in copies) _fs.DeleteDirectory(copy);
+        return copies.Length > 0;
+    }
+
+    /// <summary>
     /// Uygulama eski kurulum klasöründen mi açılmış? Varsayılan klasör ve kaldırma kaydındaki konum denetlenir.
     /// </summary>
     public static bool RunsFromLegacyFolder(string baseDirectory, IMigrationIdentities? identities = null,

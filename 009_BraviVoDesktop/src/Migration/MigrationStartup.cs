@@ -61,13 +61,13 @@ internal static class MigrationStartup
             switch (plan.Action)
             {
                 case MigrationAction.None:
-                    // In Manual mode with nothing to do, startup continues without Proceed, so no
+                    // With no mode and nothing to do, startup continues without Proceed, so no
                     // finalization or backup cleanup is started.
-                    return plan.Mode == MigrationMode.Manual
+                    return plan.Mode == MigrationMode.None
                         ? new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: false)
                         : Proceed(engine, hidden);
 
-                case MigrationAction.StartOld:
+                case MigrationAction.Legacy:
                     return new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: true);
 
                 case MigrationAction.Ask:
@@ -85,9 +85,9 @@ internal static class MigrationStartup
                             await engine.PostponeAsync(default);
                             return true;
                         }));
-                        // SilentNew keeps running under the legacy identity. Other modes hand off
+                        // Bridge keeps running under the legacy identity. Other modes hand off
                         // to the old program and exit.
-                        return plan.Mode == MigrationMode.SilentNew
+                        return plan.Mode == MigrationMode.Bridge
                             ? new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: true)
                             : StartOld(engine);
                     }
@@ -122,8 +122,8 @@ internal static class MigrationStartup
             if (!result.OldMissing)
             {
                 ShowFailed(
-                    continuesToMainWindow: result.Outcome is MigrationOutcome.Committed or MigrationOutcome.AlreadyDone,
-                    legacyIdentity: result.Outcome == MigrationOutcome.OldAppStaysPrimary);
+                    continuesToMainWindow: result.Outcome is MigrationOutcome.Continue or MigrationOutcome.ContinueLegacy,
+                    legacyIdentity: result.Outcome == MigrationOutcome.ExitStartedOld);
             }
             else
             {
@@ -133,7 +133,7 @@ internal static class MigrationStartup
 
         // The notice is shown at most once because Take consumes it. In hidden starts, Take is
         // never called, so the notice stays for a later start.
-        if (result.Outcome == MigrationOutcome.NewUnavailable && !hidden
+        if (result.Outcome == MigrationOutcome.ContinueFromOldFolder && !hidden
             && Pump(Task.Run(engine.TakeNewExeUnavailableNotice)))
         {
             ConfirmDialog.ShowStandalone(
@@ -147,9 +147,9 @@ internal static class MigrationStartup
         // Any outcome other than these three ends the process.
         return result.Outcome switch
         {
-            MigrationOutcome.Committed => Proceed(engine, hidden),
-            MigrationOutcome.AlreadyDone => new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: true),
-            MigrationOutcome.NewUnavailable => new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: false),
+            MigrationOutcome.Continue => Proceed(engine, hidden),
+            MigrationOutcome.ContinueLegacy => new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: true),
+            MigrationOutcome.ContinueFromOldFolder => new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: false),
             _ => new MigrationStartupOutcome(Exit: true, UseLegacyIdentity: false)
         };
     }
@@ -174,16 +174,16 @@ internal static class MigrationStartup
         // that cannot be read counts as not committed.
         var committedNow = state is not null && (state.IsCommitted || state.Step == MigrationStep.Completed);
 
-        if (mode == MigrationMode.SilentNew)
+        if (mode == MigrationMode.Bridge)
         {
             return committedNow
                 ? new MigrationStartupOutcome(Exit: true, UseLegacyIdentity: false)
                 : new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: true);
         }
 
-        // SilentOld continues in the new app only when IsCommitted is set. If the step is
+        // Setup continues in the new app only when IsCommitted is set. If the step is
         // Completed without the flag, the process exits. Otherwise the old program is started.
-        if (mode == MigrationMode.SilentOld)
+        if (mode == MigrationMode.Setup)
         {
             return state?.IsCommitted == true
                 ? Proceed(engine, hidden)

@@ -170,7 +170,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             var composition = new PluginComposition(options, log);
             var recovered = composition.Store.Recover();
             if (recovered != null)
-                log.Write(DiagnosticLevel.Urgent, "eklentiler",
+                log.Write(DiagnosticLevel.Error, "eklentiler",
                     $"Yarım kalan işlem geri alındı: {recovered.Operation} {recovered.Id} {recovered.Version}");
             composition.SweepPageProfiles();
             composition.SweepSetAsideData();
@@ -179,7 +179,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or
                                    InvalidOperationException or ArgumentException)
         {
-            log.Write(DiagnosticLevel.Urgent, "eklentiler",
+            log.Write(DiagnosticLevel.Error, "eklentiler",
                 $"Eklenti deposu açılamadı: {DiagnosticLine.Describe(ex)}");
             return null;
         }
@@ -233,9 +233,9 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         if (_options.NodeHome is not { } home) return "NODECOMP_NOT_INSTALLED";
         try
         {
-            Directory.CreateDirectory(home.InstallRoot);
-            var state = ComponentState.Load(home.StatePath, NodeComponent.Profile);
-            using var installer = new ComponentInstaller(home.InstallRoot, state,
+            Directory.CreateDirectory(home.RootPath);
+            var state = ComponentState.Load(home.Folder, NodeComponent.Profile);
+            using var installer = new ComponentInstaller(home.RootPath, state,
                 "1.4.0", BraviVo.Persistence.Pg.PgMigrator.Embedded()
                     .Max(m => m.Version), null, null, null, null, null,
                 NodeComponent.Profile);
@@ -244,7 +244,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             var result = await installer.InstallAsync(new Progress<ComponentProgress>(p =>
                 progress.Report(p.Stage == ComponentStage.Downloading ? p.Fraction : 1d)),
                 cancellationToken);
-            _log.Write(result.Ok ? DiagnosticLevel.Status : DiagnosticLevel.Urgent,
+            _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Error,
                 "eklentiler", $"Node bileşeni: {result.Code}");
             return result.Ok ? null : result.Code;
         }
@@ -267,13 +267,13 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             // A pending update object is reused so its staged result survives between check and
             // apply; otherwise state is reloaded from disk and a fresh object built.
             if (_nodeUpdates is { Pending: true }) return _nodeUpdates;
-            var state = ComponentState.Load(home.StatePath, NodeComponent.Profile);
+            var state = ComponentState.Load(home.Folder, NodeComponent.Profile);
             return _nodeUpdates = new NodeComponentUpdates(
-                () => new ComponentInstaller(home.InstallRoot, state,
+                () => new ComponentInstaller(home.RootPath, state,
                     "1.4.0",
                     BraviVo.Persistence.Pg.PgMigrator.Embedded().Max(m => m.Version),
                     null, null, null, null, null, NodeComponent.Profile),
-                state, home.InstallRoot, NodeComponent.Health(),
+                state, home.RootPath, NodeComponent.Health(),
                 _options.Now);
         }
     }
@@ -339,7 +339,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         {
             result = new NodeComponentCheck("COMPONENT_IO_ERROR", null, false);
         }
-        _log.Write(result.Ok ? DiagnosticLevel.Status : DiagnosticLevel.Urgent, "eklentiler",
+        _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Error, "eklentiler",
             $"Node bileşeni uygulandı: {result.Code}{(result.Version is null ? "" : " " + result.Version)}");
         return result;
     }
@@ -415,7 +415,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
                         return new NodeComponentCheck("COMPONENT_IO_ERROR", null, false);
                     }
                 }).ConfigureAwait(false);
-            _log.Write(result.Ok ? DiagnosticLevel.Status : DiagnosticLevel.Urgent, "eklentiler",
+            _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Error, "eklentiler",
                 $"Python bileşeni uygulandı: {result.Code}{(result.Version is null ? "" : " " + result.Version)}"
                 + (stopped.Count > 0 ? $" (durdurulan {stopped.Count.ToString(CultureInfo.InvariantCulture)})" : ""));
             return result;
@@ -440,7 +440,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         {
             result = new NodeComponentCheck("COMPONENT_IO_ERROR", null, false);
         }
-        _log.Write(result.Ok ? DiagnosticLevel.Status : DiagnosticLevel.Urgent,
+        _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Error,
             "eklentiler",
             $"Python bileşeni uygulandı: {result.Code}" +
             (result.Version is null ? "" : " " + result.Version));
@@ -463,7 +463,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             var result = await installer.InstallAsync(new Progress<ComponentProgress>(p =>
                 progress.Report(p.Stage == ComponentStage.Downloading ? p.Fraction : 1d)),
                 cancellationToken);
-            _log.Write(result.Ok ? DiagnosticLevel.Status : DiagnosticLevel.Urgent,
+            _log.Write(result.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Error,
                 "eklentiler", $"Python bileşeni: {result.Code}");
             return result.Ok ? null : result.Code;
         }
@@ -515,7 +515,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         if (_imports.StartRefusal(id) is { } refusal) return new PluginStartResult(false, refusal);
         switch (Manager.Standing(id, installed.Manifest.Version))
         {
-            case PluginStanding.Update: return new PluginStartResult(false, "EKLENTI_GUNCELLEME_GEREKLI");
+            case PluginStanding.UpdateRequired: return new PluginStartResult(false, "EKLENTI_GUNCELLEME_GEREKLI");
             case PluginStanding.Withdrawn: return new PluginStartResult(false, "EKLENTI_SURUM_IPTAL");
         }
         if (PluginRequirements.StartRefusal(installed.Manifest) is { } rtRefusal)
@@ -557,7 +557,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         }
         else
         {
-            _log.Write(DiagnosticLevel.Urgent, "eklenti:" + id, opened.Code);
+            _log.Write(DiagnosticLevel.Error, "eklenti:" + id, opened.Code);
             return new PluginStartResult(false, opened.Code);
         }
         // The directory is re-read after any staged update above, so verification and the
@@ -580,7 +580,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             // A null code with a null runtime still counts as failure, reported as unreadable so
             // callers always get a code.
             var failure = code ?? (needs.NeedsNode ? "NODECOMP_UNREADABLE" : "PYCOMP_UNREADABLE");
-            _log.Write(DiagnosticLevel.Urgent, "eklenti:" + id, failure);
+            _log.Write(DiagnosticLevel.Error, "eklenti:" + id, failure);
             // Release undoes the opened handle stored above; without it a failed start would keep
             // the plugin's files held.
             Release(id);
@@ -646,7 +646,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         var (warning, document) = PluginNotice.Read(
             Store.VersionFolder(id, installed.Manifest.Version), installed.Manifest);
         if (warning is not null)
-            _log.Write(DiagnosticLevel.Urgent, "eklenti:" + id,
+            _log.Write(DiagnosticLevel.Error, "eklenti:" + id,
                 $"Aydınlatma metni: {warning}");
         var namePath = PluginTexts.DocumentTitle(
             installed.Manifest.Name, "aydinlatma");
@@ -663,10 +663,10 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         if (!PluginLegacyImports.Applies(id)) return;
         switch (_imports.StageSeen(id, stage, code))
         {
-            case PluginImportVerdict.Verified:
-                _log.Write(DiagnosticLevel.Status, "eklenti:" + id, "GOC_DOGRULANDI");
+            case PluginImportVerdict.Confirmed:
+                _log.Write(DiagnosticLevel.Info, "eklenti:" + id, "GOC_DOGRULANDI");
                 break;
-            case PluginImportVerdict.Incompatible:
+            case PluginImportVerdict.Rejected:
                 _importRefused[id] = true;
                 // The refusal runs off the calling thread because it awaits a stop of the same
                 // plugin whose stage callback is running now.
@@ -684,7 +684,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         {
             await _supervisor.StopAsync(id).ConfigureAwait(false);
             var setAside = _imports.SetAside(id);
-            _log.Write(DiagnosticLevel.Urgent, "eklenti:" + id,
+            _log.Write(DiagnosticLevel.Error, "eklenti:" + id,
                 "GOC_DOGRULANAMADI" + (setAside is null
                     ? " veri kenara alindi" : " veri kenara alinamadi (gecersiz)"));
         }
@@ -700,7 +700,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         // RestartWaiting also releases handles, because StartCoreAsync reopens everything on the
         // next attempt. A plain Restarting only drops user action tokens so actions issued before
         // the restart cannot be replayed.
-        if (state is PluginState.Stopped or PluginState.RestartWaiting)
+        if (state is PluginState.Stopped or PluginState.Restarting)
         {
             Release(id);
             _idle.Stopped(id);
@@ -761,7 +761,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
     {
         var sweep = _imports.SweepSetAside("cetele");
         if (sweep.Deleted > 0 || sweep.Left > 0)
-            _log.Write(sweep.Left > 0 ? DiagnosticLevel.Urgent : DiagnosticLevel.Status,
+            _log.Write(sweep.Left > 0 ? DiagnosticLevel.Error : DiagnosticLevel.Info,
                 "eklenti:cetele",
                 $"Kenara alınan kopya: {sweep.Deleted} silindi, {sweep.Left} sonraki açılışa kaldı");
         return sweep.Deleted;
@@ -789,7 +789,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
                 opened.Installation.Manifest.Entries.Ui, opened.Files);
             if (!load.Ok || load.Files is null)
             {
-                _log.Write(DiagnosticLevel.Urgent, "eklenti:" + id, load.Code);
+                _log.Write(DiagnosticLevel.Error, "eklenti:" + id, load.Code);
                 // The refusal needs a non-null code so UiRefusal can tell refused apart from not
                 // yet loaded.
                 _uiRefused[id] = load.Code ?? "EKLENTI_ARAYUZ_BUTUNLUK";
@@ -880,7 +880,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
                 ? await store.MigrateAsync(
                     schema, data.SchemaVersion, declared.Migrations, cancellationToken)
                 : new PluginMigrationOutcome(false, declared.Code, 0, 0);
-            owner._log.Write(outcome.Ok ? DiagnosticLevel.Status : DiagnosticLevel.Urgent,
+            owner._log.Write(outcome.Ok ? DiagnosticLevel.Info : DiagnosticLevel.Error,
                 "eklenti:" + pluginId,
                 $"{outcome.Code} {outcome.From}->{outcome.To}");
             if (outcome.Ok == false)
@@ -998,7 +998,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
                 _supervisor.Busy(p.Id))).ToArray();
         foreach (var id in _idle.Due(infos))
         {
-            _log.Write(DiagnosticLevel.Status, "eklenti:" + id, "BOSTA_DURDURULDU");
+            _log.Write(DiagnosticLevel.Info, "eklenti:" + id, "BOSTA_DURDURULDU");
             // Stops are started without waiting so one slow stop doesn't hold up the tick.
             _ = StopAsync(id);
         }
