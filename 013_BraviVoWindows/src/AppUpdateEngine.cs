@@ -2,9 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Compression;
-using System.Net;
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text.Json;
 using BraviVo.Core;
 
@@ -66,10 +64,10 @@ public sealed class AppUpdateEngine
 
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken cancellationToken)
     {
-        using var client = Client();
-        var (code, manifest) = await GetAsync(client, ReleaseTrust.ManifestUrl, ReleaseTrust.MaxManifestBytes, cancellationToken);
+        using var downloader = Downloader();
+        var (code, manifest) = await GetAsync(downloader, ReleaseTrust.ManifestUrl, ReleaseTrust.MaxManifestBytes, cancellationToken);
         if (code is not null) return new UpdateCheckResult(code, null);
-        (code, var envelope) = await GetAsync(client, ReleaseTrust.EnvelopeUrl, ReleaseTrust.MaxManifestBytes, cancellationToken);
+        (code, var envelope) = await GetAsync(downloader, ReleaseTrust.EnvelopeUrl, ReleaseTrust.MaxManifestBytes, cancellationToken);
         if (code is not null) return new UpdateCheckResult(code, null);
         var verification = CatalogTrust.Verify("releases", manifest, envelope, Anchors, _loadState(), _now());
         if (!verification.Trusted) return new UpdateCheckResult(verification.Code, null);
@@ -101,9 +99,9 @@ public sealed class AppUpdateEngine
         var staged = Path.Combine(_updatesDirectory, "hazir-" + release.Version);
         try
         {
-            using (var client = Client())
+            using (var downloader = Downloader())
             {
-                var code = await DownloadAsync(client, url, package, release, progress, cancellationToken);
+                var code = await downloader.DownloadAsync(url, package, release.Size, release.Sha256, progress, cancellationToken);
                 if (code is not null) return new UpdateStageResult(code);
             }
             if (Directory.Exists(staged)) Directory.Delete(staged, true);
@@ -199,75 +197,24 @@ public sealed class AppUpdateEngine
         }
     }
 
-    private HttpClient Client() => new(_handler ?? new SocketsHttpHandler { AllowAutoRedirect = false }, _handler is null)
-    {
-        Timeout = TimeSpan.FromMinutes(10),
-    };
+    /// <summary>Fetches from the active identity's download host only, without redirects.</summary>
+    private ReleaseDownloader Downloader() =>
+        new(_installedVersion, new HashSet<string>(StringComparer.Ordinal) { new Uri(AppIdentity.Active.DownloadFolder).Host },
+            handler: _handler);
 
-    private static async Task<(string? Code, byte[] Body)> GetAsync(HttpClient client, string url, int maxBytes,
+    /// <summary>A missing manifest means nothing is published yet; an oversized one is invalid.</summary>
+    private static async Task<(string? Code, byte[] Body)> GetAsync(ReleaseDownloader downloader, string url, int maxBytes,
         CancellationToken cancellationToken)
     {
-        try
+        var (code, body) = await downloader.GetAsync(url, maxBytes, cancellationToken);
+        return (code switch
         {
-            using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-            if (response.StatusCode == HttpStatusCode.NotFound) return ("UPDATE_NOT_PUBLISHED", []);
-            if (!response.IsSuccessStatusCode) return ("UPDATE_HTTP_" + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture), []);
-            if (response.Content.Headers.ContentLength > maxBytes) return ("RELEASE_MANIFEST_INVALID", []);
-            var body = await response.Content.ReadAsByteArrayAsync(cancellationToken);
-            return body.Length > maxBytes ? ("RELEASE_MANIFEST_INVALID", []) : (null, body);
-        }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            return ("UPDATE_NETWORK_TIMEOUT", []);
-        }
-        catch (HttpRequestException)
-        {
-            return ("UPDATE_NETWORK_FAILED", []);
-        }
+            "UPDATE_HTTP_404" => "UPDATE_NOT_PUBLISHED",
+            "UPDATE_SIZE_MISMATCH" => "RELEASE_MANIFEST_INVALID",
+            _ => code,
+        }, body ?? []);
     }
 
-    private static async Task<string?> DownloadAsync(HttpClient client, string url, string path, Release release,
-        IProgress<double>? progress, CancellationToken cancellationToken)
-    {
-        try
-        {
-            using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-            if (!response.IsSuccessStatusCode) return "UPDATE_HTTP_" + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture);
-            if (response.Content.Headers.ContentLength is { } length && length != release.Size) return "UPDATE_SIZE_MISMATCH";
-            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            await using (var input = await response.Content.ReadAsStreamAsync(cancellationToken))
-            await using (var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None))
-            {
-                var buffer = new byte[81920];
-                long total = 0;
-                int read;
-                while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
-                {
-                    total += read;
-                    // Copying stops as soon as more than the signed size arrives.
-                    if (total > release.Size) return "UPDATE_SIZE_MISMATCH";
-                    hash.AppendData(buffer, 0, read);
-                    await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                    progress?.Report((double)total / release.Size);
-                }
-                if (total != release.Size) return "UPDATE_SIZE_MISMATCH";
-            }
-            return Convert.ToHexStringLower(hash.GetHashAndReset()) == release.Sha256 ? null : "UPDATE_HASH_MISMATCH";
-        }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
-        {
-            return "UPDATE_NETWORK_TIMEOUT";
-        }
-        catch (HttpRequestException)
-        {
-            return "UPDATE_NETWORK_FAILED";
-        }
-    }
-
-    /// <summary>
-    /// The signed manifest: <c>{"version":"X.Y.Z","notes":"…","size":N,"sha256":"…"}</c>; the
-    /// package size is capped by <see cref="ReleaseTrust.MaxPackageBytes"/>.
-    /// </summary>
     private static Release? Parse(byte[] manifest)
     {
         try
