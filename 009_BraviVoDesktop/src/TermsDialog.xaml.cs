@@ -33,7 +33,7 @@ public partial class TermsDialog : Window
             AutomationProperties.SetHeadingLevel(heading, AutomationHeadingLevel.Level2);
             Articles.Children.Add(heading);
             foreach (var paragraph in section.Paragraphs)
-                Articles.Children.Add(Paragraph(paragraph));
+                Articles.Children.Add(Paragraph(this, paragraph));
         }
 
         if (acceptance)
@@ -67,7 +67,7 @@ public partial class TermsDialog : Window
     /// <summary>One document paragraph. "• " and "N. " openers are set apart with a hanging indent;
     /// everything else is a plain paragraph.
     /// <c>**bold**</c> spans switch to the strong ink so the lead-ins stay quiet.</summary>
-    private TextBlock Paragraph(string text)
+    internal static TextBlock Paragraph(FrameworkElement owner, string text)
     {
         var marker = "";
         var body = text;
@@ -89,7 +89,7 @@ public partial class TermsDialog : Window
         {
             TextWrapping = TextWrapping.Wrap,
             LineHeight = 22,
-            FontSize = (double)FindResource("Mo.BoyGovde"),
+            FontSize = (double)owner.FindResource("Mo.BoyGovde"),
             Margin = new Thickness(marker.Length > 0 ? 18 : 0, 0, 0, 8)
         };
         tb.SetResourceReference(TextBlock.ForegroundProperty, "Mo.Metin2");

@@ -97,7 +97,7 @@ public sealed class DesktopAppEngine
                 client.DefaultRequestHeaders.UserAgent.ParseAdd(AppIdentity.Active.UserAgentProduct + "/" + _productVersion);
                 using var response = await client.GetAsync(package.Url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 if (!response.IsSuccessStatusCode)
-                    return new AppRunResult("DOWNLOAD_HTTP_" + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture), InstallOutcome.Failed);
+                    return new AppRunResult("DOWNLOAD_HTTP_" + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture));
                 await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
                 await using var output = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None);
                 var buffer = new byte[81920];
@@ -106,7 +106,7 @@ public sealed class DesktopAppEngine
                 while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
                 {
                     total += read;
-                    if (total > package.Size) return new AppRunResult("APP_SIZE_MISMATCH", InstallOutcome.IntegrityFailed);
+                    if (total > package.Size) return new AppRunResult("DOWNLOAD_SIZE_MISMATCH");
                     await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
                     progress?.Report(new InstallProgress(InstallStage.Downloading, (double)total / package.Size));
                 }
@@ -116,17 +116,17 @@ public sealed class DesktopAppEngine
             // swapped between the check and the start.
             using var held = HeldFile.Open(file);
             if (!held.HasSha256(package.Sha256, package.Size))
-                return new AppRunResult("APP_HASH_MISMATCH", InstallOutcome.IntegrityFailed);
+                return new AppRunResult("DOWNLOAD_HASH_MISMATCH");
             progress?.Report(new InstallProgress(InstallStage.Running));
             var start = new ProcessStartInfo(held.Path) { UseShellExecute = false, WorkingDirectory = _workDirectory };
             foreach (var argument in AppAdapters.InstallerArguments(adapter)) start.ArgumentList.Add(argument);
             var exit = await Run(app, AppOperation.Install, start, cancellationToken);
             return new AppRunResult(exit is null ? "APP_START_FAILED" : "APP_INSTALLER_EXITED",
-                exit is { } code ? AppAdapters.Outcome(code) : InstallOutcome.Failed, exit, package.Sha256);
+                exit is { } code ? AppAdapters.Outcome(code) : null, exit, package.Sha256);
         }
         catch (HttpRequestException)
         {
-            return new AppRunResult("APP_DOWNLOAD_FAILED", InstallOutcome.Failed);
+            return new AppRunResult("DOWNLOAD_NETWORK_FAILED");
         }
         finally
         {
@@ -139,13 +139,13 @@ public sealed class DesktopAppEngine
     public async Task<AppRunResult> UninstallAsync(AppEntry app, InstalledCopy copy, CancellationToken cancellationToken)
     {
         if (app.Adapter is not { } adapter) return new AppRunResult("APP_UNINSTALLER_START_FAILED");
-        if (!File.Exists(copy.Uninstaller)) return new AppRunResult("APP_UNINSTALLER_START_FAILED", InstallOutcome.Failed);
+        if (!File.Exists(copy.Uninstaller)) return new AppRunResult("APP_UNINSTALLER_START_FAILED");
         var start = new ProcessStartInfo(copy.Uninstaller) { UseShellExecute = false, WorkingDirectory = copy.Folder };
         foreach (var argument in AppAdapters.QuietUninstallerArguments(adapter, copy.Scope)) start.ArgumentList.Add(argument);
         var exit = await Run(app, AppOperation.Uninstall, start, cancellationToken);
         return exit is { } code
             ? new AppRunResult("APP_UNINSTALLER_EXITED", AppAdapters.Outcome(code), code)
-            : new AppRunResult("APP_UNINSTALLER_START_FAILED", InstallOutcome.Failed);
+            : new AppRunResult("APP_UNINSTALLER_START_FAILED");
     }
 
     public Task<string> OpenAsync(AppEntry app, InstalledCopy copy)
