@@ -713,11 +713,11 @@ public sealed class CertificatesPageViewModel : PageViewModel
     public string CheckSummary => CertificateTexts.CheckSummary(
         _checked.Count(r => r.State == ImportRowState.Ok),
         _checked.Count(r => r.State == ImportRowState.Warning),
-        _checked.Count(r => r.State == ImportRowState.Skipped),
-        _checked.Count(r => r.State == ImportRowState.Error));
-    public string ResultText => CertificateTexts.ImportResult(_added,
-        _checked.Count(r => r.State == ImportRowState.Error) + _checked.Count(r => r.State is ImportRowState.Ok or ImportRowState.Warning) - _added,
+        _checked.Count(r => r.State == ImportRowState.Error),
         _checked.Count(r => r.State == ImportRowState.Skipped));
+    public string ResultText => CertificateTexts.ImportResult(_added,
+        _checked.Count(r => r.State == ImportRowState.Skipped) + _checked.Count(r => r.State is ImportRowState.Ok or ImportRowState.Warning) - _added,
+        _checked.Count(r => r.State == ImportRowState.Error));
 
     public ICommand ChooseFileCommand { get; }
     public ICommand SampleFileCommand { get; }

@@ -26,7 +26,7 @@ public sealed partial class ShellViewModel : ObservableObject
     private RelayCommand? _openDataFolder;
     private RelayCommand? _showReportPrivacy;
     private readonly IDatabaseComponent _component;
-    private ComponentFlowState _componentFlow = ComponentFlowState.Succeeded;
+    private ComponentFlowState _componentFlow = ComponentFlowState.Prompt;
     private CancellationTokenSource? _componentCancel;
     private int _componentMoved;
     private Exception? _componentFailure;

@@ -51,6 +51,9 @@ internal sealed class TestDialogs : IUserDialogs
     public DialogResultKind Answer { get; set; } = DialogResultKind.Confirm;
     public List<string> Shown { get; } = [];
     public List<(string Name, byte[] Content)> Saved { get; } = [];
+    public (string Name, byte[] Content)? File { get; set; }
+    public string? Password { get; set; }
+    public ProblemReportAnswer? Report { get; set; }
 
     private DialogResultKind Ask(string title) { Shown.Add(title); return Answer; }
     public DialogResultKind Confirm(string title, string message, string confirmText) => Ask(title);
@@ -59,6 +62,11 @@ internal sealed class TestDialogs : IUserDialogs
     public bool SaveFile(string suggestedFileName, byte[] content) { Saved.Add((suggestedFileName, content)); return true; }
     public bool SaveSpreadsheet(string suggestedFileName, byte[] content) => SaveFile(suggestedFileName, content);
     public DialogResultKind ReviewPlan(PlanReview review) => Ask(review.Title);
+    public (string Name, byte[] Content)? OpenFile(string title, string filter) => File;
+    public string? AskPassword(string title, string message, bool confirm) => Password;
+    public bool SaveBackup(string suggestedFileName, byte[] content) => SaveFile(suggestedFileName, content);
+    public ProblemReportAnswer? ReportProblem(ProblemReportRequest request) => Report;
+    public DialogResultKind ShowTerms(bool acceptance) => Ask(acceptance ? "Kullanım koşulları (kabul)" : "Kullanım koşulları");
 }
 
 /// <summary>Stands in for the Windows scanner; demo mode must never reach it.</summary>
@@ -79,8 +87,10 @@ internal sealed class RecordingSupport : ISupportChannels
 {
     public List<string> Opened { get; } = [];
     public List<string> Copied { get; } = [];
+    public List<(string Name, byte[] Content)> Reports { get; } = [];
     public void Open(string contactUri) => Opened.Add(contactUri);
     public bool Copy(string text) { Copied.Add(text); return true; }
+    public string SaveReport(string fileName, byte[] content) { Reports.Add((fileName, content)); return fileName; }
 }
 
 /// <summary>Stands in for the Windows updater (real mode only): every check finds this version current.</summary>
