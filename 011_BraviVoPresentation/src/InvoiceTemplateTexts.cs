@@ -203,11 +203,11 @@ public static class InvoiceTemplateTexts
     };
 
     /// <summary>
-    /// Only AfterTotals gets its own text; every other position is shown as the slot below the
+    /// Only BankaUstu gets its own text; every other position is shown as the slot below the
     /// "Yazı ile" box.
     /// </summary>
     public static string NotesPositionName(NotesPosition position) =>
-        position == NotesPosition.YaziIleAlti
+        position == NotesPosition.BankaUstu
             ? "Toplamların altında, banka tablosunun üstünde"
             : "“Yazı ile” kutusunun altında";
 

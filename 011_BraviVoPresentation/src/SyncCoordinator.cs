@@ -71,15 +71,15 @@ public sealed class SyncCoordinator
         // number does not count as the same worker.
         bool isAlive = isNonResponsive && Host.WorkerAlive(progress!.SurecNo, progress.Baslangic);
         // A responsive unfinished run counts as running. An unresponsive one still counts only
-        // while its worker lives and it is in the Okutma phase, which is shown as queued behind
+        // while its worker lives and it is in the Sirada phase, which is shown as queued behind
         // another sync.
-        bool isRunning = progress is { Bitti: false } && (!isNonResponsive || (isAlive && progress.Evre == CalismaEvresi.Tarama));
-        // A live worker past the Okutma phase whose progress has stopped responding is shown as
+        bool isRunning = progress is { Bitti: false } && (!isNonResponsive || (isAlive && progress.Evre == CalismaEvresi.Sirada));
+        // A live worker past the Sirada phase whose progress has stopped responding is shown as
         // unresponsive; Cancel relies on this state to end the process.
-        bool isStopping = isAlive && progress!.Evre != CalismaEvresi.Tarama;
+        bool isStopping = isAlive && progress!.Evre != CalismaEvresi.Sirada;
         // Preview runs are never reported as interrupted, since they leave nothing to resume.
         bool isInterrupted = isNonResponsive && !isAlive
-            && progress!.Evre != CalismaEvresi.Tarama && !progress.Onizleme;
+            && progress!.Evre != CalismaEvresi.Sirada && !progress.Onizleme;
 
         // Son çalışma: öncelik raporlardan derlenen bildirim, sonra bitmiş ilerleme bildirimi.
         var (reports, orphan) = LastRun(task);
@@ -107,7 +107,7 @@ public sealed class SyncCoordinator
         }
         else if (isRunning)
         {
-            state = progress!.Evre == CalismaEvresi.Tarama ? SyncTaskState.Queued : SyncTaskState.Running;
+            state = progress!.Evre == CalismaEvresi.Sirada ? SyncTaskState.Queued : SyncTaskState.Running;
             stateText = state == SyncTaskState.Queued
                 ? "Sırada: başka bir eşitleme çalışıyor."
                 : SyncTexts.RunningText(progress.BitenDosya, progress.ToplamDosya);

@@ -697,10 +697,10 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
 
     internal void OnState(string id, PluginState state, string? code)
     {
-        // RestartWaiting also releases handles, because StartCoreAsync reopens everything on the
+        // Failed also releases handles, because StartCoreAsync reopens everything on the
         // next attempt. A plain Restarting only drops user action tokens so actions issued before
         // the restart cannot be replayed.
-        if (state is PluginState.Stopped or PluginState.Restarting)
+        if (state is PluginState.Stopped or PluginState.Failed)
         {
             Release(id);
             _idle.Stopped(id);

@@ -247,7 +247,7 @@ public sealed partial class ShellViewModel : ObservableObject
     public RelayCommand ToggleScanDetailsCommand => _toggleScanDetails ??= new(() => ShowScanDetails = !_showScanDetails);
     public bool ShowScanReport => HasScanMessage && ScanMessageIsError && CanReportProblem;
     public RelayCommand ReportScanProblemCommand => _reportScanProblem ??= new(
-        () => ReportProblem(DetectProblem()));
+        () => ReportProblem(DetectProblem(), automatic: true));
 
     public InventorySnapshot? Snapshot
     {
