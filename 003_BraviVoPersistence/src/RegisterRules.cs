@@ -79,7 +79,7 @@ public static class RegisterRules
         }
 
         // A holder identity number is allowed only on e-signature records, and it must validate as
-        // Valid or Kep.
+        // Valid or Check.
         if (record.HolderTckn is not null
             && (record.Kind != RegisterKind.Nes
                 || Tckn.Validate(record.HolderTckn).State is not VknState.Valid and not VknState.Check))

@@ -93,7 +93,7 @@ public sealed record RegisterThresholds(
 
 /// <summary>The fields of a register card that a reading produced.
 /// <see cref="Kind"/> is what the card is addressed to —
-/// <see cref="RegisterKind.BagliDenetci"/> or
+/// <see cref="RegisterKind.Nes"/> or
 /// <see cref="RegisterKind.MaliMuhur"/> — and decides how the
 /// number was carried.</summary>
 public sealed record RegisterCardReading(
