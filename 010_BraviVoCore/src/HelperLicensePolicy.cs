@@ -11,8 +11,6 @@ public sealed record LicenseFinding(string Code, CheckState State, bool Fixable)
 /// </summary>
 public static class HelperLicensePolicy
 {
-    private static readonly TimeSpan Turkey = TimeSpan.FromHours(3);
-
     public static LicenseFinding? Evaluate(HelperLicenseEvidence license, DateOnly today)
     {
         if (license.File is { Present: true } file)
@@ -33,5 +31,5 @@ public static class HelperLicensePolicy
     public static bool ReinstallFixes(LicenseFinding? finding) => finding?.Code == "HELPER_LICENSE_NOT_FOUND";
 
     /// <summary>Türkiye saatiyle (UTC+3) takvim günü.</summary>
-    public static DateOnly TurkishDay(DateTimeOffset at) => DateOnly.FromDateTime(at.ToOffset(Turkey).DateTime);
+    public static DateOnly TurkishDay(DateTimeOffset at) => RegisterRules.TurkeyDate(at);
 }

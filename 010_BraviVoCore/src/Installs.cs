@@ -65,7 +65,7 @@ public static partial class InstallPostcheck
         var license = snapshot?.Helpers?.FirstOrDefault(h => h.Id == package.Provides)?.License;
         if (license is null) return null;
         var finding = HelperLicensePolicy.Evaluate(license, HelperLicensePolicy.TurkishDay(snapshot!.ObservedAt));
-        return finding.State == CheckState.Blocked ? finding.Code : null;
+        return finding?.State == CheckState.Blocked ? finding.Code : null;
     }
 }
 

@@ -116,7 +116,7 @@ public static class PortalEvaluator
                 selected = chosen?.Evidence.SessionId;
                 Chain(checks, chosen is null
                     ? Check("certificate-validity", CheckState.Unknown, "CARD_TYPE_UNKNOWN")
-                    : Validity(chosen.Evidence, at));
+                    : Validity(chosen, at));
             }
         }
         foreach (var requirement in profile.Requires.Where(Requirement.IsHelper))
@@ -188,18 +188,17 @@ public static class PortalEvaluator
         return (Check("certificate", CheckState.OK, "CERT_KIND_VERIFIED", ("kind", chosen.Evidence.Kind.ToString()), ("issuer", chosen.Issuer)), chosen);
     }
 
-    private static PortalCheck Validity(CertificateEvidence evidence, DateTimeOffset now)
+    private static PortalCheck Validity(CertificateCandidate chosen, DateTimeOffset now)
     {
+        var evidence = chosen.Evidence;
         var until = ("validUntil", evidence.NotAfter.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
         if (evidence.NotAfter <= now) return Check("certificate-validity", CheckState.Blocked, "CERT_EXPIRED", until);
         if (evidence.NotBefore > now) return Check("certificate-validity", CheckState.Blocked, "CERT_NOT_YET_VALID", until);
-        if (evidence.Chain == TrustState.Revoked || evidence.Revocation == TrustState.Revoked)
-            return Check("certificate-validity", CheckState.Blocked, "CERT_TRUST_FAILED",
-                ("trustCode", evidence.Revocation == TrustState.Revoked ? "CERT_REVOKED" : "CHAIN_INVALID"));
-        if (evidence.Chain != TrustState.OK)
-            return Check("certificate-validity", CheckState.Unknown, "CERT_TRUST_UNKNOWN", ("trustCode", "CHAIN_UNTRUSTED"));
-        if (evidence.Revocation != TrustState.OK)
-            return Check("certificate-validity", CheckState.Unknown, "CERT_TRUST_UNKNOWN", ("trustCode", "REVOCATION_UNKNOWN"));
+        var trust = chosen.TrustCode;
+        if (trust is "CERT_REVOKED" or "CHAIN_INVALID")
+            return Check("certificate-validity", CheckState.Blocked, "CERT_TRUST_FAILED", ("trustCode", trust));
+        if (trust != "OK")
+            return Check("certificate-validity", CheckState.Unknown, "CERT_TRUST_UNKNOWN", ("trustCode", trust));
         return Check("certificate-validity", CheckState.OK, "CERT_VALIDITY_VERIFIED", until,
             ("daysLeft", Count((int)Math.Floor((evidence.NotAfter - now).TotalDays))));
     }
@@ -213,9 +212,10 @@ public static class PortalEvaluator
         if (observed.License is { } license)
         {
             if (license.File is { Present: true, Validity: { } file })
+            {
                 facts.Add(("fileEnd", Day(file.End)));
-            if (license.File is { Present: true, Validity: { } start })
-                facts.Add(("fileStart", Day(start.Start)));
+                facts.Add(("fileStart", Day(file.Start)));
+            }
             if (license.Embedded is { Present: true, Validity: { } own })
             {
                 facts.Add(("ownEnd", Day(own.End)));

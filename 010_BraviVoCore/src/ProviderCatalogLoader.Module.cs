@@ -22,22 +22,8 @@ public static partial class ProviderCatalogLoader
         return null;
     }
 
-    /// <summary>
-    /// Verifies the provider catalog against its proof, then reads it; one that does not parse is
-    /// reported untrusted with the loader's code.
-    /// </summary>
+    /// <summary>Verifies the provider catalog against its proof, then reads it.</summary>
     public static (CatalogVerification Verification, ProviderCatalog? Catalog) LoadVerified(
-        byte[] catalog, byte[] proof, IReadOnlyList<TrustedCatalogKey> anchors, CatalogState? state, DateTimeOffset now)
-    {
-        var verification = CatalogTrust.Verify("providers", catalog, proof, anchors, state, now);
-        if (!verification.Trusted) return (verification, null);
-        try
-        {
-            return (verification, Load(catalog));
-        }
-        catch (CatalogFormatException ex)
-        {
-            return (new CatalogVerification(false, ex.Code, "providers", verification.Sequence, null), null);
-        }
-    }
+        byte[] catalog, byte[] proof, IReadOnlyList<TrustedCatalogKey> anchors, CatalogState? state, DateTimeOffset now) =>
+        CatalogTrust.LoadVerified("providers", catalog, proof, anchors, state, now, Load);
 }

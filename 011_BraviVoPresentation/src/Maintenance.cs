@@ -7,7 +7,6 @@ public enum MaintenanceStatus
 {
     Ready,
     Missing,
-    Outdated,
 }
 
 /// <summary>Bakım listesinin bir satırı: yardımcı, durumu ve biliniyorsa resmî sayfası.</summary>

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Globalization;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Win32;
@@ -85,31 +84,19 @@ public sealed class DesktopAppEngine
         CancellationToken cancellationToken)
     {
         if (app.Package is not { } package || app.Adapter is not { } adapter) return new AppRunResult("APP_NO_PACKAGE");
-        if (OfficialUriPolicy.AppPackageHosts(app.Id, package.Version, package.Url) is null)
+        if (OfficialUriPolicy.AppPackageHosts(app.Id, package.Version, package.Url) is not { } hosts)
             return new AppRunResult("DOWNLOAD_URL_NOT_ALLOWED");
         Directory.CreateDirectory(_workDirectory);
         var file = Path.Combine(_workDirectory, package.FileName);
         try
         {
             progress?.Report(new InstallProgress(InstallStage.Downloading, 0));
-            using (var client = new HttpClient(_handler ?? new SocketsHttpHandler { AllowAutoRedirect = false }, _handler is null))
+            using (var downloader = new ReleaseDownloader(_productVersion, hosts, "DOWNLOAD", _handler))
             {
-                client.DefaultRequestHeaders.UserAgent.ParseAdd(AppIdentity.Active.UserAgentProduct + "/" + _productVersion);
-                using var response = await client.GetAsync(package.Url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-                if (!response.IsSuccessStatusCode)
-                    return new AppRunResult("DOWNLOAD_HTTP_" + ((int)response.StatusCode).ToString(CultureInfo.InvariantCulture));
-                await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
-                await using var output = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None);
-                var buffer = new byte[81920];
-                long total = 0;
-                int read;
-                while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
-                {
-                    total += read;
-                    if (total > package.Size) return new AppRunResult("DOWNLOAD_SIZE_MISMATCH");
-                    await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                    progress?.Report(new InstallProgress(InstallStage.Downloading, (double)total / package.Size));
-                }
+                var failure = await downloader.DownloadAsync(package.Url!, file, package.Size, package.Sha256,
+                    new OfficialInstaller.SyncProgress(f => progress?.Report(new InstallProgress(InstallStage.Downloading, f))),
+                    cancellationToken);
+                if (failure is not null) return new AppRunResult(failure);
             }
             progress?.Report(new InstallProgress(InstallStage.Verifying));
             // The installer is checked and started while this handle holds it, so it can't be
@@ -123,10 +110,6 @@ public sealed class DesktopAppEngine
             var exit = await Run(app, AppOperation.Install, start, cancellationToken);
             return new AppRunResult(exit is null ? "APP_START_FAILED" : "APP_INSTALLER_EXITED",
                 exit is { } code ? AppAdapters.Outcome(code) : null, exit, package.Sha256);
-        }
-        catch (HttpRequestException)
-        {
-            return new AppRunResult("DOWNLOAD_NETWORK_FAILED");
         }
         finally
         {

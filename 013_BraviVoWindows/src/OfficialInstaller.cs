@@ -320,7 +320,7 @@ public sealed partial class OfficialInstaller
     }
 
     /// <summary>Forwards progress reports synchronously.</summary>
-    private sealed class SyncProgress(Action<double> report) : IProgress<double>
+    internal sealed class SyncProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) => report(value);
     }

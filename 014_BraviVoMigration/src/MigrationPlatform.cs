@@ -119,7 +119,7 @@ public sealed class RegistryMigrationRegistry(Func<RegistryKey> root) : IMigrati
         key.SetValue(null, description, RegistryValueKind.String);
         key.SetValue("URL Protocol", "", RegistryValueKind.String);
         using var command = key.CreateSubKey(@"shell\open\command", writable: true);
-        command.SetValue(null, $"\"{exePath}\" --baglanti \"%1\"", RegistryValueKind.String);
+        command.SetValue(null, new AppLinkRegistration(exePath).Command, RegistryValueKind.String);
     }
 }
 

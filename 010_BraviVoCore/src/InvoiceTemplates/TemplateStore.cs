@@ -42,7 +42,7 @@ public sealed class TemplateStore(string root)
     public SavedTemplate Save(TemplateDefinition definition, bool zip, DateTimeOffset now)
     {
         var folder = Path.Combine(Root, FolderName(definition.Name));
-        var version = (Directory.Exists(folder) ? VersionFolders(folder).Select(v => v.Version).DefaultIfEmpty(0).Max() : 0) + 1;
+        var version = VersionFolders(folder).Select(v => v.Version).DefaultIfEmpty(0).Max() + 1;
         var target = Path.Combine(folder, VersionPrefix + version.ToString(System.Globalization.CultureInfo.InvariantCulture));
         Directory.CreateDirectory(target);
         var files = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -92,11 +92,12 @@ public sealed class TemplateStore(string root)
         foreach (var (name, hash) in saved.Manifest.Files)
         {
             var path = Path.Combine(folder, name);
-            if (!File.Exists(path) || Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path))) != hash)
+            var bytes = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            if (bytes is null || Convert.ToHexStringLower(SHA256.HashData(bytes)) != hash)
                 return new(OpenState.Changed, saved, "Şablon dosyaları kayıttan sonra değiştirilmiş; tanım bildirimden açıldı. (Kod: TEMPLATE_CHANGED)",
                     "Değişen dosya: " + name);
             if (Enum.TryParse<DocumentKind>(Path.GetFileNameWithoutExtension(name), out var kind)
-                && StripIntegrity.Verify(File.ReadAllText(path, Encoding.UTF8), kind).Count > 0)
+                && StripIntegrity.Verify(Encoding.UTF8.GetString(bytes), kind).Count > 0)
                 return new(OpenState.StripBroken, saved, "Şablondaki alt şerit değiştirilmiş; tanım bildirimden açıldı. (Kod: TEMPLATE_STRIP_BROKEN)", null);
         }
         return new(OpenState.Ok, saved, null, null);

@@ -42,7 +42,6 @@ public sealed partial class ShellViewModel : ObservableObject
                 observed.FirstOrDefault(o => o.Id == helper.Id)?.State switch
                 {
                     null or HelperRuntime.NotInstalled or HelperRuntime.NotAvailable => MaintenanceStatus.Missing,
-                    HelperRuntime.UnmanagedOutdated => MaintenanceStatus.Outdated,
                     _ => MaintenanceStatus.Ready,
                 },
                 helper.OfficialPage))];
