@@ -287,7 +287,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     internal bool OperationHolds(string id) =>
         _pluginCards.GetValueOrDefault(id)?.Phase is PluginCardPhase.Downloading or PluginCardPhase.Installing
-            or PluginCardPhase.Installing or PluginCardPhase.Removing;
+            or PluginCardPhase.Verifying or PluginCardPhase.Removing;
 
     internal async Task<PluginStartResult?> StartForTabAsync(PluginPageViewModel page)
     {
