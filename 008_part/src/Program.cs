@@ -52,14 +52,14 @@ internal sealed class Program
 
         // Without --istemci, the client is expected in the broker's own folder.
         string baseDirectory = Path.GetFullPath(AppContext.BaseDirectory);
-        string expectedClient = Path.Combine(baseDirectory, "AgrusPusula.exe");
+        string expectedClient = Path.Combine(baseDirectory, AppIdentity.ExeName);
         // Kabul, meşru bir göreli yoldan farklı çözümlenebilmiş olan ebeveyni
         // geri çevirmesin diye istemci komut satırından gelir ve ebeveynle aynı
         // klasörde bulunur. Göreli bir yol kabul edilmez.
         if (clientPath != null)
         {
             if (!Path.IsPathFullyQualified(clientPath)
-                || !string.Equals(Path.GetFileName(clientPath), "AgrusPusula.exe", StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(Path.GetFileName(clientPath), AppIdentity.ExeName, StringComparison.OrdinalIgnoreCase))
             {
                 return 2;
             }

@@ -30,7 +30,7 @@ namespace BraviVo.Desktop;
 /// Closing the window does NOT end the process in the real application. It
 /// stays resident in the notification area so that an inserted card opens it
 /// again. Exiting is deliberate: the tray's Close item, or
-/// `.\AgrusPusula.exe --exit` from elsewhere.
+/// `.\CalvaviaPusula.exe --exit` from elsewhere.
 /// </summary>
 public partial class App : Application
 {
@@ -571,7 +571,7 @@ public partial class App : Application
                 return;
             }
             // ProcessPath can be null; the path is then built from the base directory.
-            var processPath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "SelsaNo.exe");
+            var processPath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, AppIdentity.ExeName);
             var registration = new AppLinkRegistration(processPath, AppIdentity.LegacyMode);
             var created = registration.EnsureRegistered();
             log.Write(DiagnosticLevel.Info, "uygulamalar", "Bağlantı türü (" + (AppIdentity.LegacyMode ? "bravivo-asistan:" : "bravivo-pusula: ve bravivo-asistan:") + ") "

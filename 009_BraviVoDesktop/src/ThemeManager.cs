@@ -72,8 +72,8 @@ public static class ThemeManager
         // When neither file was merged at startup, it is loaded on first use and cached, so later
         // swaps reuse the same instance.
         var theme = dark
-            ? _dark ??= new ResourceDictionary { Source = new Uri("/SelsaNo;component/" + DarkName, UriKind.Relative) }
-            : _light ??= new ResourceDictionary { Source = new Uri("/SelsaNo;component/" + LightName, UriKind.Relative) };
+            ? _dark ??= new ResourceDictionary { Source = new Uri("/CalvaviaPusula;component/" + DarkName, UriKind.Relative) }
+            : _light ??= new ResourceDictionary { Source = new Uri("/CalvaviaPusula;component/" + LightName, UriKind.Relative) };
 
         if (at < 0)
             merged.Insert(0, theme);            // BEFORE everything else so widget dictionaries layer over it

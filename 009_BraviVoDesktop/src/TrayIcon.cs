@@ -24,7 +24,7 @@ internal sealed class TrayIcon : IDisposable
     public TrayIcon(Action open, Action report, Action exit)
     {
         // A missing asset must FAIL here, not go dark later as an invisible tray icon.
-        using var stream = (System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/SelsaNo;component/Assets/Icon/uygulama.ico"))
+        using var stream = (System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/CalvaviaPusula;component/Assets/Icon/uygulama.ico"))
                            ?? throw new InvalidOperationException("TRAY_ICON_MISSING")).Stream;
         _image = new Drawing.Icon(stream, SystemInformation.SmallIconSize);
 

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BraviVo.Core;
 using static BraviVo.Windows.ShortcutMigrationResult;
 
 namespace BraviVo.Windows;
@@ -44,7 +45,7 @@ public sealed class ShortcutMigration
 
     public static ShortcutMigration ForCurrentProcess() =>
         new(
-            Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "AgrusPusula.exe"),
+            Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, AppIdentity.ExeName),
             new[] { Environment.SpecialFolder.Programs, Environment.SpecialFolder.DesktopDirectory }
                 .Select(f => Environment.GetFolderPath(f))
                 .Where(f => !string.IsNullOrWhiteSpace(f))

@@ -49,7 +49,7 @@ public sealed class PluginDocumentWindow : Window
         SetResourceReference(BackgroundProperty, "Mo.Zemin");
         SetResourceReference(ForegroundProperty, "Mo.Metin");
         try { Icon = new System.Windows.Media.Imaging.BitmapImage(new System.Uri(
-            "pack://application:,,,/SelsaNo;component/Assets/Icon/uygulama.ico")); }
+            "pack://application:,,,/CalvaviaPusula;component/Assets/Icon/uygulama.ico")); }
         catch (System.Exception ex) when (ex is System.IO.IOException or System.UriFormatException
             or System.NotSupportedException) { }
 

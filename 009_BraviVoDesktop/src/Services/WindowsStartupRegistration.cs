@@ -12,7 +12,7 @@ internal sealed record StartupRunEntry(string ValueName, string Command, bool Is
 {
     public static StartupRunEntry ForCurrentProcess()
     {
-        var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "SelsaNo.exe");
+        var exe = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, AppIdentity.ExeName);
         var installRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             AppIdentity.Active.InstallFolder) + Path.DirectorySeparatorChar;
         return new StartupRunEntry(AppIdentity.Active.StartupRunValueName, "\"" + exe + "\" --tray",

@@ -21,14 +21,14 @@ public class BrokerTests
             [], ["--pipe", "BraviVo.Broker.XYZ", "--parent", me], ["--pipe", Pipe, "--parent", "0"],
             ["--pipe", Pipe, "--parent", me, "--surum"], ["--pipe", Pipe, "--parent", me, "--surum", "1.0.0", "--surum", "1.0.0"],
             ["--pipe", Pipe, "--parent", me, "--yerlestir", "/x", "--surum", "1.0.0"],
-            ["--pipe", Pipe, "--parent", me, "--istemci", "AgrusPusula.exe"], ["--pipe", Pipe, "--parent", me, "--istemci", "/x/Other.exe"],
+            ["--pipe", Pipe, "--parent", me, "--istemci", AppIdentity.ExeName], ["--pipe", Pipe, "--parent", me, "--istemci", "/x/Other.exe"],
         ];
         foreach (var args in bad) Assert.Equal(2, ProgramRun.Start("BraviVo.Broker.dll", "", args).Exit);
         // The parent check reads the image path through kernel32, so the gate is reached on Windows only:
         // a parent that is not the client ends with 3, the expected client with the closed gate's 5.
         if (!OperatingSystem.IsWindows()) return;
         Assert.Equal(3, ProgramRun.Start("BraviVo.Broker.dll", "", "--pipe", Pipe, "--parent", me).Exit);
-        var client = Path.Combine(ProgramRun.TempDir(), "AgrusPusula.exe");
+        var client = Path.Combine(ProgramRun.TempDir(), AppIdentity.ExeName);
         File.Copy(Path.Combine(Environment.SystemDirectory, "cmd.exe"), client);
         using var parent = Process.Start(new ProcessStartInfo(client, "/c pause") { RedirectStandardInput = true, UseShellExecute = false })!;
         Assert.Equal(5, ProgramRun.Start("BraviVo.Broker.dll", "", "--pipe", Pipe, "--parent", parent.Id.ToString(), "--istemci", client).Exit);

@@ -50,16 +50,16 @@ public class UpdaterTests
     public void A_staged_release_that_matches_its_sums_replaces_the_installed_one_and_a_tampered_one_is_refused()
     {
         var root = ProgramRun.TempDir();
-        var target = Release(Path.Combine(root, "app"), ("BraviVo.Desktop.exe", "old exe"), ("lib/old.dll", "old lib"));
-        var staged = Release(Path.Combine(root, "staged"), ("BraviVo.Desktop.exe", "new exe"), ("lib/new.dll", "new lib"));
-        var tampered = Release(Path.Combine(root, "tampered"), ("BraviVo.Desktop.exe", "new exe"));
-        File.AppendAllText(Path.Combine(tampered, "BraviVo.Desktop.exe"), "!");
+        var target = Release(Path.Combine(root, "app"), (AppIdentity.ExeName, "old exe"), ("lib/old.dll", "old lib"));
+        var staged = Release(Path.Combine(root, "staged"), (AppIdentity.ExeName, "new exe"), ("lib/new.dll", "new lib"));
+        var tampered = Release(Path.Combine(root, "tampered"), (AppIdentity.ExeName, "new exe"));
+        File.AppendAllText(Path.Combine(tampered, AppIdentity.ExeName), "!");
         Assert.Equal("UPDATE_FILE_CHANGED", ReleasePackage.VerifyDirectory(tampered, out _, out _));
 
         Assert.Null(ReleasePackage.VerifyDirectory(staged, out var files, out var stagedId));
         var backup = Path.Combine(root, "backup");
         Assert.Equal("UPDATE_APPLIED", Apply(staged, files!, target, backup));
-        Assert.Equal("new exe", File.ReadAllText(Path.Combine(target, "BraviVo.Desktop.exe")));
+        Assert.Equal("new exe", File.ReadAllText(Path.Combine(target, AppIdentity.ExeName)));
         Assert.False(File.Exists(Path.Combine(target, "lib", "old.dll")));
         Assert.Equal("old lib", File.ReadAllText(Path.Combine(backup, "lib", "old.dll")));
         Assert.Null(ReleasePackage.VerifyDirectory(target, out _, out var installedId));
@@ -70,16 +70,16 @@ public class UpdaterTests
     public void A_failed_copy_puts_the_old_release_back()
     {
         var root = ProgramRun.TempDir();
-        var target = Release(Path.Combine(root, "app"), ("BraviVo.Desktop.exe", "old exe"));
+        var target = Release(Path.Combine(root, "app"), (AppIdentity.ExeName, "old exe"));
         var before = File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile));
         // A file the old release does not list stands where a new one goes.
         Directory.CreateDirectory(Path.Combine(target, "lib"));
         File.WriteAllText(Path.Combine(target, "lib", "new.dll"), "not ours");
-        var staged = Release(Path.Combine(root, "staged"), ("BraviVo.Desktop.exe", "new exe"), ("lib/new.dll", "new lib"));
+        var staged = Release(Path.Combine(root, "staged"), (AppIdentity.ExeName, "new exe"), ("lib/new.dll", "new lib"));
         Assert.Null(ReleasePackage.VerifyDirectory(staged, out var files, out _));
 
         Assert.Equal("UPDATE_ROLLED_BACK", Apply(staged, files!, target, Path.Combine(root, "backup")));
-        Assert.Equal("old exe", File.ReadAllText(Path.Combine(target, "BraviVo.Desktop.exe")));
+        Assert.Equal("old exe", File.ReadAllText(Path.Combine(target, AppIdentity.ExeName)));
         Assert.Equal("not ours", File.ReadAllText(Path.Combine(target, "lib", "new.dll")));
         Assert.Equal(before, File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile)));
     }
