@@ -36,10 +36,10 @@ public static class ThemeManager
         SetDark(dark);
     }
 
-    /// <summary>OS theme flipped — only the Follow mode tracks it; an explicit pick stays put.</summary>
+    /// <summary>OS theme flipped — only the System mode tracks it; an explicit pick stays put.</summary>
     public static void SystemThemeChanged()
     {
-        // Re-running Apply with Follow queries the OS again through the default system check.
+        // Re-running Apply with System queries the OS again through the default system check.
         if (Choice == AppTheme.System)
             Apply(AppTheme.System);
     }

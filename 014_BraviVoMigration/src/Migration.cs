@@ -1,3 +1,9 @@
+using System.Security.Cryptography;
+using BraviVo.Core;
+using BraviVo.Persistence;
+using Microsoft.Data.Sqlite;
+using Microsoft.Win32;
+
 namespace BraviVo.Migration;
 
 // Result code with a flag telling whether a later run may succeed

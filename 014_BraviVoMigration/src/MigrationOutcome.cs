@@ -1,3 +1,5 @@
+using BraviVo.Persistence;
+
 namespace BraviVo.Migration;
 
 /// <summary>

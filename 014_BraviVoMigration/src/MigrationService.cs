@@ -1,3 +1,7 @@
+using System.Security.Cryptography;
+using BraviVo.Core;
+using BraviVo.Persistence;
+
 namespace BraviVo.Migration;
 
 /// <summary>

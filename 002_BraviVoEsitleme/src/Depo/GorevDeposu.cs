@@ -16,7 +16,7 @@ public sealed record GorevKaydi
 
     public EsitlemeGorevi EtkinGorev(EsitlemeAyarlari ayarlar)
     {
-        // A shallow copy, so setting Bulut on it leaves the stored Gorev unchanged.
+        // Shallow copies made with `with`, so giving Bulut to the copy leaves the stored Gorev unchanged.
         var etkin = Gorev with { };
         etkin = etkin with { Bulut = BulutKarari ?? ayarlar.VarsayilanBulutKarari };
         return etkin;

@@ -208,7 +208,7 @@ public sealed class CheckItemViewModel
 	public CheckLevel Level { get; }
 	public string LevelKey => Level.ToString();
 	/// <summary>
-	/// Any level other than Ok or Warn falls through to the error icon.
+	/// Any level other than Pass or Warning falls through to the error icon.
 	/// </summary>
 	public string Icon => Level switch
 	{

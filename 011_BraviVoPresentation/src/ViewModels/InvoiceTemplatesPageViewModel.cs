@@ -885,7 +885,7 @@ public sealed class InvoiceTemplatesPageViewModel : PageViewModel
 
     private void Load(OpenedTemplate opened)
     {
-        // A warning is shown for any state other than Ready. When nothing usable was opened, the
+        // A warning is shown for any state other than Ok. When nothing usable was opened, the
         // form keeps its current values.
         OpenWarning = opened.State == OpenState.Ok ? null : opened.Message;
         OpenInfo = opened.Info;

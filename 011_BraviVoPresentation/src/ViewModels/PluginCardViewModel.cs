@@ -21,6 +21,7 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
 
     private PluginCardPhase _phase = PluginCardPhase.Idle;
     private double _fraction;
+    private bool _fractionUnknown;
     private string? _message;
     private bool _messageIsError;
     private bool _isExpanded;
@@ -106,10 +107,10 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
     public double ProgressPercent => Math.Round(Math.Clamp(_fraction, 0, 1) * 100);
     /// <summary>
     /// Only downloading and component phases report a real fraction. Verifying, installing,
-    /// removing and starting show an indeterminate bar.
+    /// removing and starting show an indeterminate bar, as does a transfer whose fraction is not known yet.
     /// </summary>
     public bool IsIndeterminate =>
-        _phase is not (PluginCardPhase.Downloading or PluginCardPhase.Component);
+        _fractionUnknown || _phase is not (PluginCardPhase.Downloading or PluginCardPhase.Component);
     /// <summary>
     /// Cancel is offered only while a download or component phase is still below 100%. At a
     /// fraction of 1 the component is being installed rather than downloaded, and the status text
@@ -149,6 +150,15 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
         // starts at 0 and never keeps the previous progress.
         _phase = phase;
         _fraction = fraction;
+        _fractionUnknown = false;
+        Raise();
+    }
+
+    /// <summary>Moves the transfer indicator of the current phase; null shows an indeterminate bar.</summary>
+    internal void Transfer(double? fraction)
+    {
+        _fraction = fraction ?? 0;
+        _fractionUnknown = fraction is null;
         Raise();
     }
 
@@ -204,7 +214,7 @@ public sealed class PluginCardViewModel : ObservableObject, IAppCard
     public StatusInfo StatusInfo => new(IsBusy ? StatusTone.Info : StatusToneNow, StatusText, StatusGlyph);
 
     /// <summary>
-    /// Tone follows the same priority as the idle status text. Compromised or Stopped outranks
+    /// Tone follows the same priority as the idle status text. Closed or Stopped outranks
     /// UpdateRequired or Unresponsive, which outranks Running. Without an installed package the
     /// tone is always neutral.
     /// </summary>

@@ -115,7 +115,7 @@ public sealed partial class ShellViewModel : ObservableObject
     // Yeni kayıt açar. Mükerrer: aynı firma + tür + bitiş atlanır.
     public int ImportCertificates(IReadOnlyList<ImportRow> rows)
     {
-        // Ready and Suspect rows are both imported. Rows without a draft are dropped here and are
+        // Ok and Warning rows are both imported. Rows without a draft are dropped here and are
         // not counted in skipped below.
         var drafts = rows.Where(r => r.State is ImportRowState.Ok or ImportRowState.Warning && r.Draft is not null).Select(r => r.Draft!).ToArray();
         var at = Now;

@@ -212,7 +212,9 @@ public sealed partial class ShellViewModel : ObservableObject
             // The Unpacking stage carries no meaningful fraction, so the transfer indicator is left
             // unchanged.
             if (report.Stage == PluginPrepareStage.Unpacking) return;
-            card.SetPhase(card.Phase, report.Fraction);
+            // A fraction of 0 becomes null, which lets the card show indeterminate progress rather
+            // than an empty bar.
+            card.Transfer(report.Fraction > 0 ? report.Fraction : null);
         });
         CancellationToken token = BeginCancellable(card.Id);
         PluginPrepareResult result;

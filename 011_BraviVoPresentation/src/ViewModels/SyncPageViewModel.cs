@@ -204,7 +204,7 @@ namespace BraviVo.Presentation.ViewModels
         public string DetailProgressText => _selected?.StateText ?? "";
         public string PauseLabel => _selected?.Info.Record.Duraklatildi == true ? "Sürdür" : "Duraklat";
         /// <summary>
-        /// Pause is offered only for tasks whose schedule type is not ElleSeciliyor.
+        /// Pause is offered only for tasks whose schedule type is not Elle.
         /// </summary>
         public bool CanPause => _selected != null && _selected.Info.Record.Gorev.Zamanlama.Tur != ZamanlamaTuru.Elle;
 
