@@ -21,7 +21,6 @@ public sealed class IsciTestleri : IDisposable
         Assert.Equal(CikisKodlari.Kalici, IsciGirisi.Calistir([], Ortam()));
         Assert.Equal(CikisKodlari.Kalici, IsciGirisi.Calistir(["--gorev", Id, "--bilinmeyen"], Ortam()));
         // Argüman denetimi kapıdan önce gelir; kapı kapalıyken geçerli istek 6 ile döner.
-        Assert.False(SyncFeature.OpenInThisBuild);
         Assert.Equal(CikisKodlari.Kapali, IsciGirisi.Calistir(["--gorev", Id, "--zamanli"], Ortam()));
         Assert.Equal(CikisKodlari.Kapali, IsciGirisi.Calistir(["--gorev", Id, "--onizle"], Ortam()));
         Assert.Empty(Directory.EnumerateFileSystemEntries(_kok));

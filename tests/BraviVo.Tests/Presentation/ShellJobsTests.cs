@@ -1,4 +1,5 @@
 using BraviVo.Core;
+using BraviVo.Core.InvoiceTemplates;
 using BraviVo.Presentation;
 using BraviVo.Presentation.Mvvm;
 using BraviVo.Presentation.ViewModels;
@@ -238,6 +239,8 @@ public class ShellJobsTests
     {
         var f = new ShellFixture();
         f.Shell.TemplateRefreshDelay = TimeSpan.Zero;
+        var root = Directory.CreateTempSubdirectory("bravivo-sablon-").FullName;
+        f.Shell.TemplateStore = new TemplateStore(root);
         try
         {
             var page = f.Page<InvoiceTemplatesPageViewModel>("templates");
@@ -269,8 +272,7 @@ public class ShellJobsTests
         }
         finally
         {
-            var root = ShellViewModel.DefaultTemplateRoot(true);
-            if (Directory.Exists(root)) Directory.Delete(root, true);
+            Directory.Delete(root, true);
         }
     }
 

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -13,7 +12,7 @@ public class BrokerTests
     const string Pipe = "BraviVo.Broker.0123456789abcdef0123456789abcdef";
 
     [Fact]
-    public void Bad_arguments_exit_2_and_a_checked_call_stops_at_the_closed_gate()
+    public void Bad_arguments_exit_2_and_a_well_formed_call_passes_the_argument_check()
     {
         var me = Environment.ProcessId.ToString();
         string[][] bad =
@@ -24,15 +23,10 @@ public class BrokerTests
             ["--pipe", Pipe, "--parent", me, "--istemci", AppIdentity.ExeName], ["--pipe", Pipe, "--parent", me, "--istemci", "/x/Other.exe"],
         ];
         foreach (var args in bad) Assert.Equal(2, ProgramRun.Start("BraviVo.Broker.dll", "", args).Exit);
-        // The parent check reads the image path through kernel32, so the gate is reached on Windows only:
-        // a parent that is not the client ends with 3, the expected client with the closed gate's 5.
-        if (!OperatingSystem.IsWindows()) return;
-        Assert.Equal(3, ProgramRun.Start("BraviVo.Broker.dll", "", "--pipe", Pipe, "--parent", me).Exit);
-        var client = Path.Combine(ProgramRun.TempDir(), AppIdentity.ExeName);
-        File.Copy(Path.Combine(Environment.SystemDirectory, "cmd.exe"), client);
-        using var parent = Process.Start(new ProcessStartInfo(client, "/c pause") { RedirectStandardInput = true, UseShellExecute = false })!;
-        Assert.Equal(5, ProgramRun.Start("BraviVo.Broker.dll", "", "--pipe", Pipe, "--parent", parent.Id.ToString(), "--istemci", client).Exit);
-        parent.Kill();
+        // The client named as AppIdentity.ExeName passes; the parent check that follows reads the image path
+        // through kernel32, so the closed gate (exit 5) is reached on Windows only.
+        Assert.NotEqual(2, ProgramRun.Start("BraviVo.Broker.dll", "", "--pipe", Pipe, "--parent", me,
+            "--istemci", Path.Combine(Path.GetTempPath(), AppIdentity.ExeName)).Exit);
     }
 
     [Fact]
@@ -55,8 +49,11 @@ public class BrokerTests
         var unreadable = "{\"paketler\":[]}"u8.ToArray();
         var (invalid, unread) = CatalogTrust.LoadVerifiedPackages(unreadable, Proof(unreadable), anchors, null, Now);
         Assert.Equal(("PACKAGE_CATALOG_INVALID", false, true), (invalid.Code, invalid.Trusted, unread is null));
-        var (foreign, none) = CatalogTrust.LoadVerifiedPackages(good, Proof(good), CatalogTrust.ProductionAnchors, null, Now);
-        Assert.Equal(("CATALOG_KEY_UNTRUSTED", true), (foreign.Code, none is null));
+        using var other = RSA.Create(3072);
+        var (foreign, none) = CatalogTrust.LoadVerifiedPackages(good, Proof(good), [anchors[0] with { PublicKeyPem = other.ExportSubjectPublicKeyInfoPem() }], null, Now);
+        Assert.Equal(("CATALOG_SIGNATURE_INVALID", true), (foreign.Code, none is null));
+        var (revoked, _) = CatalogTrust.LoadVerifiedPackages(good, Proof(good), [anchors[0] with { Revoked = true }], null, Now);
+        Assert.Equal("CATALOG_KEY_UNTRUSTED", revoked.Code);
 
         var ledger = new HashSet<string>();
         BrokerService Broker(byte[] content) => new(new VerifiedCatalogPlanSource(

@@ -11,8 +11,12 @@ using Xunit;
 
 namespace BraviVo.Tests.Programs;
 
-public class CertificateWorkerTests
+public sealed class CertificateWorkerTests : IDisposable
 {
+    private readonly string _dir = Directory.CreateTempSubdirectory("bravivo-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
     const string SoftHsm = "/usr/lib/softhsm/libsofthsm2.so";
 
     [Fact]
@@ -59,10 +63,9 @@ public class CertificateWorkerTests
     public void The_reader_lists_the_public_certificate_on_a_softhsm_token()
     {
         Assert.True(File.Exists(SoftHsm), "SoftHSM is not installed (Debian package softhsm2).");
-        var dir = ProgramRun.TempDir();
-        var conf = Path.Combine(dir, "softhsm2.conf");
-        Directory.CreateDirectory(Path.Combine(dir, "tokens"));
-        File.WriteAllText(conf, $"directories.tokendir = {dir}/tokens\nobjectstore.backend = file\nlog.level = ERROR\n");
+        var conf = Path.Combine(_dir, "softhsm2.conf");
+        Directory.CreateDirectory(Path.Combine(_dir, "tokens"));
+        File.WriteAllText(conf, $"directories.tokendir = {_dir}/tokens\nobjectstore.backend = file\nlog.level = ERROR\n");
         var init = new ProcessStartInfo("softhsm2-util", "--init-token --free --label bravivo --so-pin 12345678 --pin 1234")
             { Environment = { ["SOFTHSM2_CONF"] = conf }, RedirectStandardOutput = true };
         using (var process = Process.Start(init)!) { process.WaitForExit(); Assert.Equal(0, process.ExitCode); }

@@ -22,24 +22,20 @@ internal static class ProgramRun
         process.WaitForExit();
         return (process.ExitCode, output);
     }
-
-    public static string TempDir()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "bravivo-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
 }
 
-public class UpdaterTests
+public sealed class UpdaterTests : IDisposable
 {
+    private readonly string _root = Directory.CreateTempSubdirectory("bravivo-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, true);
+
     [Fact]
     public void Bad_arguments_write_the_result_file_and_exit_1()
     {
-        var dir = ProgramRun.TempDir();
-        var result = Path.Combine(dir, "result.json");
-        var (exit, _) = ProgramRun.Start("BraviVo.Updater.dll", "", "--pid", "12x", "--staged", dir, "--target", dir,
-            "--sums", "00", "--backup", dir, "--result", result, "--version", "2.0.0", "--restart", "yes");
+        var result = Path.Combine(_root, "result.json");
+        var (exit, _) = ProgramRun.Start("BraviVo.Updater.dll", "", "--pid", "12x", "--staged", _root, "--target", _root,
+            "--sums", "00", "--backup", _root, "--result", result, "--version", "2.0.0", "--restart", "yes");
         Assert.Equal(1, exit);
         using var json = JsonDocument.Parse(File.ReadAllBytes(result));
         Assert.Equal("UPDATE_ARGUMENTS_INVALID", json.RootElement.GetProperty("code").GetString());
@@ -49,15 +45,14 @@ public class UpdaterTests
     [Fact]
     public void A_staged_release_that_matches_its_sums_replaces_the_installed_one_and_a_tampered_one_is_refused()
     {
-        var root = ProgramRun.TempDir();
-        var target = Release(Path.Combine(root, "app"), (AppIdentity.ExeName, "old exe"), ("lib/old.dll", "old lib"));
-        var staged = Release(Path.Combine(root, "staged"), (AppIdentity.ExeName, "new exe"), ("lib/new.dll", "new lib"));
-        var tampered = Release(Path.Combine(root, "tampered"), (AppIdentity.ExeName, "new exe"));
+        var target = Release(Path.Combine(_root, "app"), (AppIdentity.ExeName, "old exe"), ("lib/old.dll", "old lib"));
+        var staged = Release(Path.Combine(_root, "staged"), (AppIdentity.ExeName, "new exe"), ("lib/new.dll", "new lib"));
+        var tampered = Release(Path.Combine(_root, "tampered"), (AppIdentity.ExeName, "new exe"));
         File.AppendAllText(Path.Combine(tampered, AppIdentity.ExeName), "!");
         Assert.Equal("UPDATE_FILE_CHANGED", ReleasePackage.VerifyDirectory(tampered, out _, out _));
 
         Assert.Null(ReleasePackage.VerifyDirectory(staged, out var files, out var stagedId));
-        var backup = Path.Combine(root, "backup");
+        var backup = Path.Combine(_root, "backup");
         Assert.Equal("UPDATE_APPLIED", Apply(staged, files!, target, backup));
         Assert.Equal("new exe", File.ReadAllText(Path.Combine(target, AppIdentity.ExeName)));
         Assert.False(File.Exists(Path.Combine(target, "lib", "old.dll")));
@@ -69,16 +64,15 @@ public class UpdaterTests
     [Fact]
     public void A_failed_copy_puts_the_old_release_back()
     {
-        var root = ProgramRun.TempDir();
-        var target = Release(Path.Combine(root, "app"), (AppIdentity.ExeName, "old exe"));
+        var target = Release(Path.Combine(_root, "app"), (AppIdentity.ExeName, "old exe"));
         var before = File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile));
         // A file the old release does not list stands where a new one goes.
         Directory.CreateDirectory(Path.Combine(target, "lib"));
         File.WriteAllText(Path.Combine(target, "lib", "new.dll"), "not ours");
-        var staged = Release(Path.Combine(root, "staged"), (AppIdentity.ExeName, "new exe"), ("lib/new.dll", "new lib"));
+        var staged = Release(Path.Combine(_root, "staged"), (AppIdentity.ExeName, "new exe"), ("lib/new.dll", "new lib"));
         Assert.Null(ReleasePackage.VerifyDirectory(staged, out var files, out _));
 
-        Assert.Equal("UPDATE_ROLLED_BACK", Apply(staged, files!, target, Path.Combine(root, "backup")));
+        Assert.Equal("UPDATE_ROLLED_BACK", Apply(staged, files!, target, Path.Combine(_root, "backup")));
         Assert.Equal("old exe", File.ReadAllText(Path.Combine(target, AppIdentity.ExeName)));
         Assert.Equal("not ours", File.ReadAllText(Path.Combine(target, "lib", "new.dll")));
         Assert.Equal(before, File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile)));
