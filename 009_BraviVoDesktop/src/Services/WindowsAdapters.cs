@@ -203,13 +203,13 @@ internal sealed class WindowsHelperService(HelperCatalog helpers) : IHelperServi
     public string RevealLicenseFile(string helperId)
     {
         if (Program(helperId) is not { } program || helpers.Find(helperId).License is not { } license)
-            return "HELPER_LICENSE_NOT_FOUND";
+            return "HELPER_LICENSE_FILE_NOT_FOUND";
         var path = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(program)!, license.File));
-        if (!File.Exists(path)) return "HELPER_LICENSE_NOT_FOUND";
+        if (!File.Exists(path)) return "HELPER_LICENSE_FILE_NOT_FOUND";
         var start = new ProcessStartInfo("explorer.exe") { UseShellExecute = false };
         start.ArgumentList.Add("/select," + path);
         Process.Start(start)?.Dispose();
-        return "HELPER_LICENSE_SHOWN";
+        return "HELPER_LICENSE_FILE_SHOWN";
     }
 
     private string? Program(string helperId)
