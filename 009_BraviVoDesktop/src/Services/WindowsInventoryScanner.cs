@@ -140,7 +140,7 @@ internal sealed class CertificateProbe(ProviderCatalog providers, string workerF
         var identity = CertificateSubject.Identity(serial);
         var email = certificate.GetNameInfo(X509NameType.EmailName, false);
         return new CertificateCandidate(
-            new CertificateEvidence(profile.Id + "-" + slot, kind, hardware, certificate.NotBefore.ToUniversalTime(),
+            new CertificateEvidence(profile.Id + "-" + slot + "-" + certificate.Thumbprint, kind, hardware, certificate.NotBefore.ToUniversalTime(),
                 certificate.NotAfter.ToUniversalTime(), chain, revocation, true, now, now.AddMinutes(5)),
             CertificateSubject.CleanName(certificate.GetNameInfo(X509NameType.SimpleName, true), 120) ?? "",
             CertificateSubject.CleanName(certificate.GetNameInfo(X509NameType.SimpleName, false), 120) ?? "",
