@@ -39,7 +39,7 @@ internal sealed class WindowsStartupRegistration(StartupRunEntry entry) : IStart
 
     public void Register()
     {
-        if (!entry.IsInstalledCopy) return;
+        if (!entry.IsInstalledCopy) throw new InvalidOperationException("STARTUP_NOT_INSTALLED_COPY");
         using var key = Registry.CurrentUser.CreateSubKey(RunKey);
         key.SetValue(entry.ValueName, entry.Command, RegistryValueKind.String);
     }
