@@ -11,6 +11,7 @@ public static class UpdateInstaller
     {
         var moved = new List<string>();
         var copied = new List<string>();
+        var created = new List<string>();
         try
         {
             foreach (var relative in oldFiles.Append(ReleasePackage.SumsFile))
@@ -23,6 +24,8 @@ public static class UpdateInstaller
             }
             foreach (var relative in newFiles.Append(ReleasePackage.SumsFile))
             {
+                for (var dir = Path.GetDirectoryName(Full(target, relative))!; !Directory.Exists(dir); dir = Path.GetDirectoryName(dir)!)
+                    created.Add(dir);
                 Directory.CreateDirectory(Path.GetDirectoryName(Full(target, relative))!);
                 // A file that is still in the way was not the old release's and is not overwritten.
                 File.Copy(Full(staged, relative), Full(target, relative));
@@ -35,6 +38,8 @@ public static class UpdateInstaller
             try
             {
                 foreach (var relative in copied) File.Delete(Full(target, relative));
+                // The folders the copy created go deepest first, so an old file can stand where one of them was.
+                foreach (var dir in created.OrderByDescending(d => d.Length)) if (Directory.Exists(dir)) Directory.Delete(dir);
                 foreach (var relative in moved) File.Move(Full(backup, relative), Full(target, relative));
                 return "UPDATE_ROLLED_BACK";
             }

@@ -84,6 +84,23 @@ public class UpdaterTests
         Assert.Equal(before, File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile)));
     }
 
+    [Fact]
+    public void A_failed_copy_after_a_file_became_a_folder_puts_the_old_file_back()
+    {
+        var root = ProgramRun.TempDir();
+        var target = Release(Path.Combine(root, "app"), (AppIdentity.ExeName, "old exe"), ("plugins", "old plugins"));
+        var before = File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile));
+        // The new release turns the file plugins into a folder, and a later copy finds a file that is not ours.
+        Directory.CreateDirectory(Path.Combine(target, "lib"));
+        File.WriteAllText(Path.Combine(target, "lib", "new.dll"), "not ours");
+        var staged = Release(Path.Combine(root, "staged"), (AppIdentity.ExeName, "new exe"), ("plugins/x.dll", "new plugin"), ("lib/new.dll", "new lib"));
+        Assert.Null(ReleasePackage.VerifyDirectory(staged, out var files, out _));
+
+        Assert.Equal("UPDATE_ROLLED_BACK", Apply(staged, files!, target, Path.Combine(root, "backup")));
+        Assert.Equal("old plugins", File.ReadAllText(Path.Combine(target, "plugins")));
+        Assert.Equal(before, File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile)));
+    }
+
     static string Apply(string staged, IReadOnlyList<(string relative, string hash)> files, string target, string backup)
     {
         var old = ReleasePackage.ParseSums(File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile)))!;
