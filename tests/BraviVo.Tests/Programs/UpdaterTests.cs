@@ -64,34 +64,19 @@ public sealed class UpdaterTests : IDisposable
     [Fact]
     public void A_failed_copy_puts_the_old_release_back()
     {
-        var target = Release(Path.Combine(_root, "app"), (AppIdentity.ExeName, "old exe"));
+        var target = Release(Path.Combine(_root, "app"), (AppIdentity.ExeName, "old exe"), ("plugins", "old plugins"));
         var before = File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile));
-        // A file the old release does not list stands where a new one goes.
+        // The new release turns the file plugins into a folder, and a file the old release does not list
+        // stands where a later new one goes.
         Directory.CreateDirectory(Path.Combine(target, "lib"));
         File.WriteAllText(Path.Combine(target, "lib", "new.dll"), "not ours");
-        var staged = Release(Path.Combine(_root, "staged"), (AppIdentity.ExeName, "new exe"), ("lib/new.dll", "new lib"));
+        var staged = Release(Path.Combine(_root, "staged"), (AppIdentity.ExeName, "new exe"), ("plugins/x.dll", "new plugin"), ("lib/new.dll", "new lib"));
         Assert.Null(ReleasePackage.VerifyDirectory(staged, out var files, out _));
 
         Assert.Equal("UPDATE_ROLLED_BACK", Apply(staged, files!, target, Path.Combine(_root, "backup")));
         Assert.Equal("old exe", File.ReadAllText(Path.Combine(target, AppIdentity.ExeName)));
-        Assert.Equal("not ours", File.ReadAllText(Path.Combine(target, "lib", "new.dll")));
-        Assert.Equal(before, File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile)));
-    }
-
-    [Fact]
-    public void A_failed_copy_after_a_file_became_a_folder_puts_the_old_file_back()
-    {
-        var root = ProgramRun.TempDir();
-        var target = Release(Path.Combine(root, "app"), (AppIdentity.ExeName, "old exe"), ("plugins", "old plugins"));
-        var before = File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile));
-        // The new release turns the file plugins into a folder, and a later copy finds a file that is not ours.
-        Directory.CreateDirectory(Path.Combine(target, "lib"));
-        File.WriteAllText(Path.Combine(target, "lib", "new.dll"), "not ours");
-        var staged = Release(Path.Combine(root, "staged"), (AppIdentity.ExeName, "new exe"), ("plugins/x.dll", "new plugin"), ("lib/new.dll", "new lib"));
-        Assert.Null(ReleasePackage.VerifyDirectory(staged, out var files, out _));
-
-        Assert.Equal("UPDATE_ROLLED_BACK", Apply(staged, files!, target, Path.Combine(root, "backup")));
         Assert.Equal("old plugins", File.ReadAllText(Path.Combine(target, "plugins")));
+        Assert.Equal("not ours", File.ReadAllText(Path.Combine(target, "lib", "new.dll")));
         Assert.Equal(before, File.ReadAllText(Path.Combine(target, ReleasePackage.SumsFile)));
     }
 
