@@ -205,6 +205,10 @@ public sealed class LoggedSupportChannels : ISupportChannels
         return opened;
     }
 
+    public string? DataFolder => inner.DataFolder;
+
+    public bool OpenDataFolder() => inner.OpenDataFolder();
+
     public void Open(string contactUri)
     {
         // Any URI that is not mailto is labelled as browser/WhatsApp, whatever its scheme.

@@ -91,6 +91,9 @@ internal sealed class RecordingSupport : ISupportChannels
     public void Open(string contactUri) => Opened.Add(contactUri);
     public bool Copy(string text) { Copied.Add(text); return true; }
     public string SaveReport(string fileName, byte[] content) { Reports.Add((fileName, content)); return fileName; }
+    public string? DataFolder { get; set; }
+    public int DataFolderOpened { get; private set; }
+    public bool OpenDataFolder() { DataFolderOpened++; return true; }
 }
 
 /// <summary>Stands in for the Windows updater (real mode only): every check finds this version current.</summary>

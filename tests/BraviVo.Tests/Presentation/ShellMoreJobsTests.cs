@@ -158,4 +158,15 @@ public class ShellMoreJobsTests
         Assert.Null(refusing.Shell.TermsAcceptance);
         Assert.True(refusing.Shell.TermsAcceptanceNeeded);
     }
+
+    [Fact]
+    public void The_data_folder_reaches_the_support_channels_behind_their_log()
+    {
+        var f = new ShellFixture(demo: false);
+        f.Support.DataFolder = @"C:\Kullanıcı\Pusula";
+        Assert.Equal(f.Support.DataFolder, f.Shell.DataFolderText);
+        Assert.True(f.Shell.CanOpenDataFolder);
+        f.Shell.OpenDataFolderCommand.Execute(null);
+        Assert.Equal(1, f.Support.DataFolderOpened);
+    }
 }
