@@ -56,11 +56,12 @@ public partial class SyncConsentDialog : Window
     }
 
     /// <summary>
-    /// Continue is also gated in XAML by the checkbox, but this checks the ViewModel state so an
-    /// unconfirmed click never closes.
+    /// Continue is also gated in XAML by the checkbox, but this runs ContinueCommand and checks the
+    /// ViewModel state, so an unaccepted click never closes.
     /// </summary>
     private void Continue_Click(object sender, RoutedEventArgs e)
     {
+        _vm.ContinueCommand.Execute(null);
         if (!_vm.Confirmed) return;
         Close();
     }
