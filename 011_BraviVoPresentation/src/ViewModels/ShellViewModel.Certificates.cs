@@ -317,7 +317,7 @@ public sealed partial class ShellViewModel
             nameof(ComponentProgressText), nameof(ComponentProgressPercent), nameof(ComponentCanCancel), nameof(ComponentProgressHint),
             nameof(ComponentSuccessText), nameof(ComponentErrorMessage), nameof(ComponentErrorDetail), nameof(ComponentErrorChecksUpdates),
             nameof(ComponentErrorRetryShown), nameof(ComponentStatusText), nameof(ComponentIsInstalled), nameof(ComponentSettingsNote),
-            nameof(HasComponentSettingsNote), nameof(CertificateRegisterNeedsComponent), nameof(ComponentPromptWaitShown), nameof(PluginComponentGateVisible) })
+            nameof(HasComponentSettingsNote), nameof(DataFolderNoteText), nameof(CertificateRegisterNeedsComponent), nameof(ComponentPromptWaitShown), nameof(PluginComponentGateVisible) })
             OnPropertyChanged(p);
         ComponentInstallCommand.RaiseCanExecuteChanged();
         ComponentCancelCommand.RaiseCanExecuteChanged();
