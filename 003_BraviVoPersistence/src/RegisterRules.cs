@@ -212,10 +212,10 @@ public static class RegisterRules
                         when element.ValueKind == JsonValueKind.String && SettingsCodec.NoticeVersion().IsMatch(element.GetString() ?? ""):
                         settings = settings with { ConsentNotice = element.GetString() };
                         break;
-                    case "certs.urgentDays" when element.TryGetInt32(out var urgent):
+                    case "certs.urgentDays" when element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var urgent):
                         urgentDays = urgent;
                         break;
-                    case "certs.approachingDays" when element.TryGetInt32(out var approaching):
+                    case "certs.approachingDays" when element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out var approaching):
                         approachingDays = approaching;
                         break;
                     // At most 8 entries are accepted. Entries that are not whole 32-bit numbers
