@@ -114,7 +114,8 @@ internal static partial class SettingsCodec
     {
         "ui.showTechnicalDetails" when value.RootElement.ValueKind is JsonValueKind.True or JsonValueKind.False =>
             settings with { ShowTechnicalDetails = value.RootElement.GetBoolean() },
-        "history.retentionDays" when value.RootElement.TryGetInt32(out var days) && days is >= 1 and <= 365 =>
+        "history.retentionDays" when value.RootElement.ValueKind == JsonValueKind.Number
+                                     && value.RootElement.TryGetInt32(out var days) && days is >= 1 and <= 365 =>
             settings with { RetentionDays = days },
         "scan.onStartup" when value.RootElement.ValueKind is JsonValueKind.True or JsonValueKind.False =>
             settings with { ScanOnStartup = value.RootElement.GetBoolean() },
