@@ -75,16 +75,15 @@ public static class Privacy
                 dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32);
             var visual = new DrawingVisual();
             var rect = new Rect(0, 0, content.ActualWidth, content.ActualHeight);
-            // The Viewbox starts at the content's offset, so any margin is removed and the content
-            // is drawn from the origin.
-            var render = VisualTreeHelper.GetOffset(content);
+            // The Viewbox is in the content's own coordinates, so it starts at the origin whatever
+            // the margin, and the content is drawn from the origin.
             using (var context = visual.RenderOpen())
             {
                 // The window background is painted first so that transparent areas are not left
                 // empty.
                 context.DrawRectangle(window.Background ?? Brushes.White, null, rect);
                 context.DrawRectangle(new VisualBrush(content) { Stretch = Stretch.None, ViewboxUnits = BrushMappingMode.Absolute,
-                    Viewbox = new Rect(render.X, render.Y, content.ActualWidth, content.ActualHeight),
+                    Viewbox = new Rect(0, 0, content.ActualWidth, content.ActualHeight),
                     ViewportUnits = BrushMappingMode.Absolute, Viewport = rect }, null, rect);
                 var mask = content.TryFindResource("Mo.Yuzey3") as Brush ?? Brushes.Gainsboro;
                 Pen? pen = content.TryFindResource("Mo.Cizgi") is Brush line ? new Pen(line, 1) : null;
