@@ -453,6 +453,11 @@ public sealed class PluginView : Grid
     private async Task Initialise()
     {
         var environment = await Environment();
+        // Close may have run while the environment was being created; no browser is made then.
+        if (_closed)
+        {
+            return;
+        }
         var options = environment.CreateCoreWebView2ControllerOptions();
         // Each plugin gets its own profile name, keeping its storage apart from other plugins.
         options.ProfileName = "eklenti-" + _host.PluginId;
