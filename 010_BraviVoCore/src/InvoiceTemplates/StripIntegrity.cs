@@ -75,7 +75,7 @@ public static class StripIntegrity
                     int close = css.IndexOf('}', i);
                     // An unclosed final rule takes the rest of the text as its body.
                     if (close < 0)
-                        close = css.Length - 1;
+                        close = css.Length;
                     // The context stack is reversed so outer groups come first, giving "@media
                     // print|.x{...}".
                     rules.Add(string.Concat(context.Reverse()) + "|" + p + "{" + css[(i + 1)..close] + "}");
