@@ -178,11 +178,12 @@ public static partial class XsltSafety
 
                         CheckElement(reader, Add, cardLink);
 
-                        // This is recomputed on every start tag. An element nested inside <style>
-                        // therefore clears the flag, and text after it is not passed to CheckCss.
-                        insideStyle = reader.NamespaceURI.Length == 0 &&
-                                      reader.LocalName.Equals("style", StringComparison.OrdinalIgnoreCase) &&
-                                      !reader.IsEmptyElement;
+                        // This is set on a non-empty <style> start tag and kept through nested
+                        // elements, so text after them is still passed to CheckCss.
+                        if (reader.NamespaceURI.Length == 0 &&
+                            reader.LocalName.Equals("style", StringComparison.OrdinalIgnoreCase) &&
+                            !reader.IsEmptyElement)
+                            insideStyle = true;
                         break;
                     }
 
