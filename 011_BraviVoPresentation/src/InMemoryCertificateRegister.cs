@@ -103,7 +103,7 @@ public sealed record RegisterSettings(
     /// The default has no consent, no key and an empty Declined list, with AutoAdd on.
     /// </summary>
     public static RegisterSettings Default { get; } =
-        new(false, null!, RegisterThresholds.Default, null, null, null, Array.Empty<string>(), true);
+        new(false, "", RegisterThresholds.Default, null, null, null, Array.Empty<string>(), true);
 }
 
 /// <summary>
