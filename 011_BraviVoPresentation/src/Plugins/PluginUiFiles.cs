@@ -172,7 +172,7 @@ public sealed partial class PluginUiFiles
     /// The lookahead stays within the same tag, so &lt;script src=...&gt; is allowed while
     /// &lt;script&gt; or &lt;script type=...&gt; counts as inline.
     /// </summary>
-    [GeneratedRegex(@"<script\b(?![^>]*\bsrc\s*=)[^>]*>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"<script\b(?![^>]*\ssrc\s*=)[^>]*>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex InlineScriptTag();
 
     [GeneratedRegex(@"<[a-z][^>]*\son[a-z]+\s*=", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
