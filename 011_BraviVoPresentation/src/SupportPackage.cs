@@ -94,7 +94,7 @@ public static partial class SupportPackage
                         ["trustCode"] = UpperCode(c.TrustCode),
                         ["provider"] = LowerCode(c.ProviderFamily),
                         ["hardwareBound"] = c.Evidence.HardwareBound,
-                        ["issuer"] = c.Issuer
+                        ["issuer"] = c.Issuer is null ? null : LowerCode(c.Issuer)
                     }).ToArray()
                 }
             },
