@@ -123,7 +123,7 @@ public sealed partial class ShellViewModel : ObservableObject
         // The key set is seeded from the existing register. Duplicates are therefore caught both
         // against saved records and between rows of the same file.
         var seen = new HashSet<string>(CertificateRecords.Select(r => RegisterImport.DuplicateKey(r.FirmName, r.Kind, r.ValidUntil)), StringComparer.Ordinal);
-        WriteRegister(register =>
+        var written = WriteRegister(register =>
         {
             foreach (var d in drafts)
             {
@@ -141,8 +141,13 @@ public sealed partial class ShellViewModel : ObservableObject
                 added++;
             }
         }, "Excel aktarımı");
+        if (!written)
+        {
+            ShowToast("Kayıt kaydedilemedi. (Kod: REGISTER_SAVE_FAILED)", ToastKind.Error);
+            return added;
+        }
         // Skipped counts rows the reader marked Skipped plus drafts rejected as duplicates. The
-        // added count is not checked against WriteRegister's result.
+        // counts are reported only after WriteRegister has succeeded.
         var skipped = rows.Count(r => r.State == ImportRowState.Skipped) + (drafts.Length - added);
         var errors = rows.Count(r => r.State == ImportRowState.Error);
         AddEvent("certificates.imported", CertificateTexts.HistoryImported(added, skipped, errors), EventKind.Certificate);
