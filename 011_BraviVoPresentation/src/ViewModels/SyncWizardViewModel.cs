@@ -537,10 +537,10 @@ public sealed class SyncWizardViewModel : ObservableObject
             if ((step == 2 && isStep2) || (step == 3 && !isStep2))
                 messages.Add(SyncTexts.ValidationText(code));
         }
-        if (step == 2)
+        if (step != 3)
         {
-            // Build adds the schedule and size messages whatever step is asked for. Step 2 drops
-            // them so that an unfinished step 3 never blocks the folder step.
+            // Build adds the schedule and size messages whatever step is asked for. Steps 1 and 2
+            // drop them so that an unfinished step 3 never blocks an earlier step.
             messages.RemoveAll(m => m == SyncTexts.ValidationText("ESIT_ZAMANLAMA_GECERSIZ")
                                     || m.StartsWith("En büyük dosya boyutu (MB, boş = sınırsız)", StringComparison.Ordinal));
         }
