@@ -406,7 +406,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
             if ((e.Tur is EylemTuru.Kopyala or EylemTuru.Guncelle) && e.Kaynak == taraf) yield return e.Yol;
             if (e.Hedef != taraf) continue;
             // Hedefte eski adıyla duran dosya güncellenecekse o yol yoklanır.
-            if (e.Tur == EylemTuru.Guncelle && e.EskiHedefYol is not null) yield return e.EskiHedefYol;
+            if (e.Tur == EylemTuru.Guncelle) yield return e.EskiHedefYol ?? e.Yol;
             else if (e.Tur is EylemTuru.Sil or EylemTuru.AdDegistir) yield return e.Yol;
         }
     }
