@@ -229,7 +229,9 @@ public sealed partial class ComponentInstaller : IDisposable
                     var buffer = new byte[16 * 1024];
                     while (true)
                     {
-                        var read = await stream.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
+                        using var idle = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                        idle.CancelAfter(IdleTimeout);
+                        var read = await stream.ReadAsync(buffer, idle.Token).ConfigureAwait(false);
                         if (read <= 0)
                         {
                             break;
@@ -296,7 +298,7 @@ public sealed partial class ComponentInstaller : IDisposable
                     if (statusCode == 416)
                     {
                         File.Delete(part);
-                        continue;
+                        throw new IOException("range not satisfiable");
                     }
                     if (statusCode != (int)HttpStatusCode.OK && statusCode != (int)HttpStatusCode.PartialContent)
                     {
@@ -312,7 +314,7 @@ public sealed partial class ComponentInstaller : IDisposable
                         if (range == null || range.From != existing || range.Length != size)
                         {
                             File.Delete(part);
-                            continue;
+                            throw new IOException("unexpected content range");
                         }
                         append = true;
                     }
