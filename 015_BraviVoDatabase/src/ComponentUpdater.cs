@@ -107,7 +107,7 @@ public sealed class ComponentUpdater
             Directory.CreateDirectory(_backupDirectory);
             // The name embeds the old version and a UTC stamp, e.g.
             // pg-oncesi-16.2-20250101093000.dump; the fixed-width stamp lets PruneDumps sort by
-            // name.
+            // stamp.
             dumpFile = Path.Combine(_backupDirectory, $"pg-oncesi-{previous.Version}-{_now().UtcDateTime.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)}.dump");
             var (exitCode, output) = await _runner.RunAsync(oldLayout!.Executable("pg_dump"), DumpArguments(oldLayout, credentials, dumpFile),
                 TimeSpan.FromMinutes(10), new Dictionary<string, string> { ["PGPASSWORD"] = credentials.SuperPassword }, cancellationToken).ConfigureAwait(false);
@@ -181,17 +181,18 @@ public sealed class ComponentUpdater
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 
-    /// <summary>Keeps the last <see cref="KeptDumps"/> dumps by name — and only ever names THIS updater's files.</summary>
+    /// <summary>Keeps the last <see cref="KeptDumps"/> dumps by stamp — and only ever names THIS updater's files.</summary>
     private void PruneDumps()
     {
         try
         {
             if (!Directory.Exists(_backupDirectory))
                 return;
-            // Ordinal descending name order is newest first because the stamp is fixed-width;
+            // Ordinal descending order of the trailing stamp is newest first because the stamp is fixed-width;
             // everything after the first KeptDumps is deleted.
             foreach (var old in new DirectoryInfo(_backupDirectory).EnumerateFiles("pg-oncesi-*.dump")
-                .OrderByDescending(f => f.Name, StringComparer.Ordinal).Skip(KeptDumps))
+                .OrderByDescending(f => { var n = Path.GetFileNameWithoutExtension(f.Name); return n[(n.LastIndexOf('-') + 1)..]; }, StringComparer.Ordinal)
+                .ThenByDescending(f => f.Name, StringComparer.Ordinal).Skip(KeptDumps))
                 TryDelete(old.FullName);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
