@@ -177,6 +177,8 @@ public sealed class MajorUpgrade
         // 2024-03-01 12:00:05 UTC the name ends in ".eski-20240301120005".
         var oldKept = _oldLayout.DataDirectory + ".eski-" + stamp;
         string? dumpFile = null;
+        var swapped = false;
+        PgServerHost? newHost = null;
 
         try
         {
@@ -273,11 +275,12 @@ public sealed class MajorUpgrade
             // 5) Veri dizinini değiştir: eski dizin kenara alınır, yenisi onun yerine geçer.
             Directory.Move(_oldLayout.DataDirectory, oldKept);
             Directory.Move(fresh, _oldLayout.DataDirectory);
+            swapped = true;
             // The new cluster's own hba and config are replaced so it only accepts the local
             // socket, unlike the TCP-enabled file used during pg_upgrade.
             WriteClusterFiles(newLayout, _oldLayout.DataDirectory);
 
-            var newHost = _hostFactory(newLayout);
+            newHost = _hostFactory(newLayout);
             var start = await newHost.StartAsync(cancellationToken).ConfigureAwait(false);
             var failure = start.Ok ? null : start.Code;
 
@@ -341,9 +344,14 @@ public sealed class MajorUpgrade
         catch (OperationCanceledException)
         {
             TryDeleteDirectory(fresh);
-            // On cancellation the old cluster is restored only if the data path is empty, meaning
-            // the swap stopped between its two moves.
-            if (Directory.Exists(oldKept) && !Directory.Exists(_oldLayout.DataDirectory))
+            if (newHost is not null)
+            {
+                await newHost.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                newHost.Dispose();
+            }
+            // On cancellation the old cluster is restored if the swap completed or stopped
+            // between its two moves.
+            if (Directory.Exists(oldKept) && (swapped || !Directory.Exists(_oldLayout.DataDirectory)))
             {
                 await RollBackAsync(oldKept, oldHost).ConfigureAwait(false);
             }
@@ -352,9 +360,14 @@ public sealed class MajorUpgrade
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             TryDeleteDirectory(fresh);
+            if (newHost is not null)
+            {
+                await newHost.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                newHost.Dispose();
+            }
             // Here the test is for PG_VERSION rather than the directory, so a half-copied or empty
-            // data directory also triggers rollback.
-            if (Directory.Exists(oldKept) && !File.Exists(Path.Combine(_oldLayout.DataDirectory, "PG_VERSION")))
+            // data directory also triggers rollback, as does a completed swap.
+            if (Directory.Exists(oldKept) && (swapped || !File.Exists(Path.Combine(_oldLayout.DataDirectory, "PG_VERSION"))))
             {
                 await RollBackAsync(oldKept, oldHost).ConfigureAwait(false);
             }
