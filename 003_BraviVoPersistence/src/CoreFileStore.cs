@@ -222,6 +222,7 @@ public sealed class CoreFileStore : IAppStore, IUpdateStateStore
         // A row needs a positive sequence and a 64-character lowercase hex digest; anything else
         // is silently dropped rather than failing the file.
         if (!value.TryGetProperty("sequence", out var sequenceElement)
+            || sequenceElement.ValueKind != JsonValueKind.Number
             || !sequenceElement.TryGetInt64(out var sequence) || sequence <= 0)
         {
             return null;
