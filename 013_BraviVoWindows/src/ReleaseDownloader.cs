@@ -37,10 +37,13 @@ public sealed class ReleaseDownloader : IDisposable
             using var response = await _client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             if (!response.IsSuccessStatusCode) return (Http(response), null);
             if (response.Content.Headers.ContentLength > maxBytes) return (_tag + "_SIZE_MISMATCH", null);
-            var body = await response.Content.ReadAsByteArrayAsync(cancellationToken);
+            // The client's timeout ends once the headers are in, so the body gets one of its own.
+            using var idle = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            idle.CancelAfter(_client.Timeout);
+            var body = await response.Content.ReadAsByteArrayAsync(idle.Token);
             return body.Length > maxBytes ? (_tag + "_SIZE_MISMATCH", null) : (null, body);
         }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return (_tag + "_NETWORK_TIMEOUT", null);
         }
@@ -66,9 +69,13 @@ public sealed class ReleaseDownloader : IDisposable
             {
                 var buffer = new byte[81920];
                 long total = 0;
-                int read;
-                while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
+                using var idle = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                while (true)
                 {
+                    // Each read restarts the client's timeout, so only a stalled body times out.
+                    idle.CancelAfter(_client.Timeout);
+                    var read = await input.ReadAsync(buffer, idle.Token);
+                    if (read <= 0) break;
                     total += read;
                     if (total > size) return _tag + "_SIZE_MISMATCH";
                     hash.AppendData(buffer, 0, read);
@@ -79,7 +86,7 @@ public sealed class ReleaseDownloader : IDisposable
             }
             return Convert.ToHexStringLower(hash.GetHashAndReset()) == sha256 ? null : _tag + "_HASH_MISMATCH";
         }
-        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return _tag + "_NETWORK_TIMEOUT";
         }
