@@ -66,6 +66,9 @@ public class InvoiceTemplatesTests
         Assert.Contains(BraviVoStrip.BrokenMarker, shown.Html);
         Assert.DoesNotContain("ORN2025000000001", RequiredValues.VisibleText(shown.Html));
         Assert.Contains(StripIntegrity.Verify(altered, DocumentKind.EFatura), f => f.Code == "STRIP_TEXT");
+        // A style that ends inside an unfinished rule is still checked rather than thrown on.
+        var unfinished = sheet.Replace("</style>", ".ek{</style>", StringComparison.Ordinal);
+        Assert.NotEmpty(StripIntegrity.Verify(unfinished, DocumentKind.EFatura));
     }
 
     [Fact]

@@ -57,6 +57,26 @@ public sealed class AppStoreTests : IDisposable
     }
 
     [Fact]
+    public void A_stored_value_that_is_not_a_number_keeps_its_default_and_the_rest_of_the_file()
+    {
+        var folder = Path.Combine(_dir, "cekirdek");
+        CoreFileStore.Open(folder, _clock).SaveSettings(AppSettings.Default with { RetentionDays = 90, ScanOnStartup = false });
+        var path = Path.Combine(folder, CoreFileStore.SettingsFileName);
+        var file = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(path))!;
+        file["degerler"]!["history.retentionDays"] = "90";
+        file["kataloglar"]!["packages"] = new System.Text.Json.Nodes.JsonObject { ["sequence"] = "3", ["digest"] = new string('a', 64) };
+        File.WriteAllText(path, file.ToJsonString());
+
+        var reopened = CoreFileStore.Open(folder, _clock);
+        Assert.Equal("store.ok", reopened.Status);
+        var settings = reopened.LoadSettings();
+        Assert.Equal((AppSettings.Default.RetentionDays, false), (settings.RetentionDays, settings.ScanOnStartup));
+
+        var register = BraviVo.Persistence.RegisterRules.DecodeSettings([("certs.urgentDays", "\"7\""), ("certs.consent", "true")], new TestProtector("pusula"));
+        Assert.Equal((RegisterThresholds.Default.UrgentDays, true), (register.Thresholds.UrgentDays, register.Consent));
+    }
+
+    [Fact]
     public void The_file_store_takes_the_old_sqlite_store_once_and_then_keeps_its_own_files()
     {
         var legacy = Path.Combine(_dir, "bravivo.db");
