@@ -37,7 +37,7 @@ public static class RegisterRules
             throw new InvalidOperationException("REGISTER_ID_INVALID");
         }
 
-        if (string.IsNullOrWhiteSpace(record.FirmName) || record.FirmName.Length > 160)
+        if (string.IsNullOrWhiteSpace(record.FirmName) || record.FirmName.Length > RegisterRecord.MaxFirmName)
         {
             throw new InvalidOperationException("REGISTER_FIRM_INVALID");
         }
@@ -67,7 +67,7 @@ public static class RegisterRules
         // A holder name is allowed only on e-signature records. An empty name is rejected, while
         // null means absent.
         if (record.HolderName is not null
-            && (record.Kind != RegisterKind.Nes || record.HolderName.Length is > 120 or 0))
+            && (record.Kind != RegisterKind.Nes || record.HolderName.Length is > RegisterRecord.MaxHolderName or 0))
         {
             throw new InvalidOperationException("REGISTER_HOLDER_INVALID");
         }
@@ -105,7 +105,7 @@ public static class RegisterRules
             throw new InvalidOperationException("REGISTER_STEP_INVALID");
         }
 
-        if (record.Owner is { Length: > 200 } || record.Note is { Length: > 1000 } || record.ProviderCode is { Length: > 60 })
+        if (record.Owner is { Length: > RegisterRecord.MaxText } || record.Note is { Length: > RegisterRecord.MaxNote } || record.ProviderCode is { Length: > 60 })
         {
             throw new InvalidOperationException("REGISTER_TEXT_TOO_LONG");
         }
@@ -176,7 +176,7 @@ public static class RegisterRules
                 ? JsonSerializer.Serialize(ProtectedField.Protect(protector, settings.HashKey))
                 : "null"),
             ("certs.declined", JsonSerializer.Serialize(
-                settings.Declined.Where(RegisterHash.IsDigest).Distinct(StringComparer.Ordinal).TakeLast(32).ToArray())),
+                settings.Declined.Where(RegisterHash.IsDigest).Distinct(StringComparer.Ordinal).TakeLast(RegisterSettings.MaxDeclined).ToArray())),
         ];
     }
 
@@ -252,7 +252,7 @@ public static class RegisterRules
                     // An array longer than 32 is skipped as a whole. Inside an accepted array,
                     // non-string and non-digest entries are dropped one by one.
                     case "certs.declined"
-                        when element.ValueKind == JsonValueKind.Array && element.GetArrayLength() <= 32:
+                        when element.ValueKind == JsonValueKind.Array && element.GetArrayLength() <= RegisterSettings.MaxDeclined:
                         settings = settings with
                         {
                             Declined = element.EnumerateArray()

@@ -58,11 +58,11 @@ public static class RegisterAutoAdd
         // Only a financial seal carries a usable organisation name; the name is cleaned and capped
         // at 160 characters.
         if (decision.Reading.Kind == RegisterKind.MaliMuhur &&
-            CertificateSubject.CleanName(certificateFirm, 160) is { } named)
+            CertificateSubject.CleanName(certificateFirm, RegisterRecord.MaxFirmName) is { } named)
         {
             return named;
         }
 
-        return "Firma atanmadı";
+        return RegisterRecord.UnassignedFirm;
     }
 }

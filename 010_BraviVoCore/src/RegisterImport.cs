@@ -172,7 +172,7 @@ public static class RegisterImport
             // Firm, kind and date errors stop the row at the first failure; only one message is
             // reported per rejected row.
             if (firm.Length == 0) { result.Add(new ImportRow(number, ImportRowState.Error, "Firma adı boş.", null)); continue; }
-            if (firm.Length > 160) { result.Add(new ImportRow(number, ImportRowState.Error, "Firma adı 160 karakterden uzun.", null)); continue; }
+            if (firm.Length > RegisterRecord.MaxFirmName) { result.Add(new ImportRow(number, ImportRowState.Error, "Firma adı 160 karakterden uzun.", null)); continue; }
 
             RegisterKind? kind = ParseKind(Cell(ImportField.Kind));
             if (kind is null) { result.Add(new ImportRow(number, ImportRowState.Error, "Tür okunamadı (NES, mali mühür ya da KEP yazın).", null)); continue; }
@@ -213,8 +213,8 @@ public static class RegisterImport
                 Kind: kind.Value,
                 ProviderCode: RegisterProviders.Resolve(Cell(ImportField.Provider), kind.Value),
                 ValidUntil: validUntil.Value,
-                Owner: Limit(Cell(ImportField.Owner), 200),
-                Note: Limit(Cell(ImportField.Note), 1000))
+                Owner: Limit(Cell(ImportField.Owner), RegisterRecord.MaxText),
+                Note: Limit(Cell(ImportField.Note), RegisterRecord.MaxNote))
             {
                 ContactEmail = email,
                 ContactPhone = phone,

@@ -542,7 +542,7 @@ public sealed class CertificatesPageViewModel : PageViewModel
         // placeholder name instead of failing validation. New records still require a name.
         if (firm.Length == 0 && EditorFirmUnassigned) firm = "Firma atanmadı";
         FirmError = firm.Length == 0 ? "Firma adını yazın."
-            : firm.Length > 160 ? "Firma adı en çok 160 karakter olabilir." : null;
+            : firm.Length > RegisterRecord.MaxFirmName ? "Firma adı en çok 160 karakter olabilir." : null;
         var vkn = IdentityNumbers.ValidateFirm(_vkn);
         VknError = vkn.State == VknState.Format ? "Vergi numarası 10, T.C. kimlik numarası 11 rakam olmalı." : null;
         var tckn = EditorKindValue == RegisterKind.Nes ? Tckn.Validate(_tckn) : (VknState.Empty, "");
@@ -579,11 +579,11 @@ public sealed class CertificatesPageViewModel : PageViewModel
         var record = new RegisterRecord(_editing?.Id ?? RegisterRecord.NewId(), firm, vknHash, kind,
             RegisterProviders.Resolve(_provider, kind),
             kind == RegisterKind.Kep ? null : _editing?.SerialHash,
-            bad, until!.Value, Limit(_owner, 200), _editing?.RenewalStep ?? 0,
-            _editing?.Source ?? RegisterSource.Manual, Limit(_note, 1000),
+            bad, until!.Value, Limit(_owner, RegisterRecord.MaxText), _editing?.RenewalStep ?? 0,
+            _editing?.Source ?? RegisterSource.Manual, Limit(_note, RegisterRecord.MaxNote),
             _editing?.ReplacedBy, _editing?.CreatedAt ?? now, now)
         {
-            HolderName = kind == RegisterKind.Nes ? CertificateSubject.CleanName(_holder, 120) : null,
+            HolderName = kind == RegisterKind.Nes ? CertificateSubject.CleanName(_holder, RegisterRecord.MaxHolderName) : null,
             FirmVkn = vkn.State is VknState.Valid or VknState.Check ? vkn.Value : null,
             HolderTckn = kind != RegisterKind.Nes ? null
                 : tckn.Item1 is VknState.Valid or VknState.Check ? tckn.Item2 : _editing?.HolderTckn,

@@ -257,7 +257,7 @@ public sealed partial class ShellViewModel : ObservableObject
 
     // Firma adı boş ya da çok uzunsa kayıt açılmaz.
     public RelayCommand AcceptCardAsNewCommand =>
-        _acceptNew ??= new RelayCommand(AcceptCardAsNew, () => _cardProposal is not null && CardProposalFirm.Trim().Length > 0 && CardProposalFirm.Trim().Length <= 160);
+        _acceptNew ??= new RelayCommand(AcceptCardAsNew, () => _cardProposal is not null && CardProposalFirm.Trim().Length > 0 && CardProposalFirm.Trim().Length <= RegisterRecord.MaxFirmName);
 
     public RelayCommand DeclineCardCommand =>
         _declineCard ??= new RelayCommand(DeclineCard, () => _cardProposal is not null);
@@ -332,7 +332,7 @@ public sealed partial class ShellViewModel : ObservableObject
                     // Kişi kartında taşınan ad bir İNSAN adıdır; firma alanına basılmaz.
                     // Yenilemede firma eşlemeyle gelir.
                     _cardProposalFirm = match.Record?.FirmName ?? (reading.Kind == RegisterKind.MaliMuhur
-                        ? CertificateSubject.CleanName(facts.FirmTitle, 160) ?? "" : "");
+                        ? CertificateSubject.CleanName(facts.FirmTitle, RegisterRecord.MaxFirmName) ?? "" : "");
                     break;
                 }
             }
@@ -399,7 +399,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 }
                 continue;
             }
-            var holder = reading.Kind == RegisterKind.Nes && CertificateSubject.CleanName(facts.Holder, 120) is { } cleaned
+            var holder = reading.Kind == RegisterKind.Nes && CertificateSubject.CleanName(facts.Holder, RegisterRecord.MaxHolderName) is { } cleaned
                 ? Texts.HolderDisplayName(cleaned) : null;
             var firm = RegisterAutoAdd.FirmFor(decision, facts.FirmTitle, working);
             var older = decision.Older;

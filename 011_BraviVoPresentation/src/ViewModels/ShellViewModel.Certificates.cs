@@ -148,7 +148,7 @@ public sealed partial class ShellViewModel
         var firm = CardProposalFirm.Trim();
         // The firm name must be 1 to 160 characters after trimming. Out-of-range input returns
         // without a message, so the command state is expected to block it.
-        if (firm.Length is 0 or > 160)
+        if (firm.Length is 0 or > RegisterRecord.MaxFirmName)
             return;
         var record = RecordFromCard(proposal.Reading, firm, Now);
         if (!WriteRegister(r => r.SaveRecord(record), "Karttan kayıt"))
@@ -174,7 +174,7 @@ public sealed partial class ShellViewModel
         // saved.
         WriteRegister(r => r.SaveRegisterSettings(settings with
         {
-            Declined = settings.Declined.Append(proposal.Reading.SerialHash).Distinct(StringComparer.Ordinal).TakeLast(32).ToArray(),
+            Declined = settings.Declined.Append(proposal.Reading.SerialHash).Distinct(StringComparer.Ordinal).TakeLast(RegisterSettings.MaxDeclined).ToArray(),
         }), "Eklenmeyen kart");
         _cardProposal = null;
         RaiseCardProposal();
