@@ -90,7 +90,7 @@ public sealed class ZamanlayiciYonetici
         var olusturuldu = new List<Guid>();
         var onarildi = new List<Guid>();
         var kaldirildi = new List<Guid>();
-        var gecersiz = new List<Guid>();
+        var degismeyen = new List<Guid>();
         var hatalar = new List<(Guid? gorev, string kod)>();
         var tanidiklar = new HashSet<Guid>();
 
@@ -114,13 +114,13 @@ public sealed class ZamanlayiciYonetici
                     case KayitSonucu.Onarildi: onarildi.Add(gorev.Id); break;
                     // A job whose entry needed no change lands here, because untimed jobs were
                     // filtered out above.
-                    default: gecersiz.Add(gorev.Id); break;
+                    default: degismeyen.Add(gorev.Id); break;
                 }
             }
             catch (ZamanlayiciHatasi e) { hatalar.Add((gorev.Id, e.Kod)); }
         }
 
-        var baskanlar = 0;
+        var yabanciKayit = 0;
         IReadOnlyList<string> adlar;
         // If listing fails, an error with no job id is recorded and the sweep runs over an empty
         // list, so no entry is deleted.
@@ -136,7 +136,7 @@ public sealed class ZamanlayiciYonetici
             // never deleted.
             if (ait is null)
             {
-                baskanlar++;
+                yabanciKayit++;
                 continue;
             }
             // Entries of timed jobs that were just processed are kept. Any other entry of this
@@ -153,7 +153,7 @@ public sealed class ZamanlayiciYonetici
             catch (ZamanlayiciHatasi e) { hatalar.Add((ait, e.Kod)); }
         }
 
-        return new UyumSonucu(olusturuldu, onarildi, kaldirildi, gecersiz, hatalar, baskanlar);
+        return new UyumSonucu(olusturuldu, onarildi, kaldirildi, degismeyen, hatalar, yabanciKayit);
     }
 
     /// <summary>Bu hesaba ait görev kayıtlarını siler, başkasınınkine dokunmaz;

@@ -189,7 +189,7 @@ public static class ComponentRuntime
             {
                 return false;
             }
-            string? listHash;
+            string? packageHash;
             string? package;
             string? installed;
             using (var document = JsonDocument.Parse(File.ReadAllBytes(markerPath)))
@@ -198,13 +198,13 @@ public static class ComponentRuntime
                 {
                     return false;
                 }
-                listHash = TextProperty(document.RootElement, "paketSha256");
+                packageHash = TextProperty(document.RootElement, "paketSha256");
                 package = TextProperty(document.RootElement, "paket");
                 installed = TextProperty(document.RootElement, "kuruldu");
             }
             // The installation time is parsed as UTC and passed on, so the key and revocation
             // checks can be judged as of that moment.
-            if (listHash is null || listHash.Length != 64 || string.IsNullOrEmpty(package)
+            if (packageHash is null || packageHash.Length != 64 || string.IsNullOrEmpty(package)
                 || !DateTimeOffset.TryParse(installed, System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.AdjustToUniversal
                         | System.Globalization.DateTimeStyles.AssumeUniversal, out var installedAt))
@@ -212,7 +212,7 @@ public static class ComponentRuntime
                 return false;
             }
             return UpdateSignature.VerifyPackage(
-                File.ReadAllBytes(signaturePath), listHash, package,
+                File.ReadAllBytes(signaturePath), packageHash, package,
                 keys: keys, revoked: revoked,
                 installed: installedAt);
         }
