@@ -5,7 +5,8 @@ using Npgsql;
 namespace BraviVo.Persistence.Pg;
 
 /// <summary>
-/// Veritabanını ve uygulama rollerini hazırlar; uygulama bağlantı dizesini döndürür.
+/// Veritabanını ve uygulama rollerini hazırlar; pusula veritabanının süper kullanıcı bağlantı dizesini
+/// döndürür (şema göçü bu bağlantıyla yapılır).
 /// </summary>
 public static class PgBootstrap
 {
