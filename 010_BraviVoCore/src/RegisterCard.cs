@@ -113,7 +113,7 @@ public sealed record RegisterCardReading(
 
     /// <summary>The number placed in the pair by <see cref="Kind"/>; both
     /// empty when the kind and the number do not fit together.</summary>
-    public (string? RegisterNumber, string? Email) Numbers =>
+    public (string? Firm, string? Holder) Numbers =>
         Kind switch
         {
             RegisterKind.Nes when Number is { Length: 11 } n => (null, n),

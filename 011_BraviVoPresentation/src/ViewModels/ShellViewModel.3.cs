@@ -412,8 +412,8 @@ public sealed partial class ShellViewModel : ObservableObject
                 Owner = older?.Owner,
                 Note = older?.Note,
                 HolderName = holder ?? older?.HolderName,
-                FirmVkn = reading.Numbers.RegisterNumber ?? older?.FirmVkn,
-                HolderTckn = reading.Numbers.Email ?? older?.HolderTckn,
+                FirmVkn = reading.Numbers.Firm ?? older?.FirmVkn,
+                HolderTckn = reading.Numbers.Holder ?? older?.HolderTckn,
                 ContactEmail = older?.ContactEmail ?? reading.Email,
                 ContactPhone = older?.ContactPhone
             };

@@ -69,7 +69,7 @@ public sealed partial class ShellViewModel
     private RegisterRecord RecordFromCard(RegisterCardReading reading, string firm, DateTimeOffset at) =>
         new(RegisterRecord.NewId(), firm.Trim(), null, reading.Kind, reading.ProviderCode,
             reading.SerialHash, reading.HolderHash, reading.ValidUntil, null, 0, RegisterSource.Card, null, null, at, at)
-        { FirmVkn = reading.Numbers.Item1, HolderTckn = reading.Numbers.Item2, ContactEmail = reading.Email };
+        { FirmVkn = reading.Numbers.Firm, HolderTckn = reading.Numbers.Holder, ContactEmail = reading.Email };
 
     /// <summary>
     /// Defterdeki kayıtlarda eksik kimlik numaralarını ve e-postayı, aynı seri karmalı okunan kartın
@@ -118,8 +118,8 @@ public sealed partial class ShellViewModel
             Owner = older.Owner,
             Note = older.Note,
             HolderName = older.HolderName,
-            FirmVkn = _cardProposal.Reading.Numbers.Item1 ?? older.FirmVkn,
-            HolderTckn = _cardProposal.Reading.Numbers.Item2 ?? older.HolderTckn,
+            FirmVkn = _cardProposal.Reading.Numbers.Firm ?? older.FirmVkn,
+            HolderTckn = _cardProposal.Reading.Numbers.Holder ?? older.HolderTckn,
             ContactEmail = older.ContactEmail ?? _cardProposal.Reading.Email,
             ContactPhone = older.ContactPhone,
         };
