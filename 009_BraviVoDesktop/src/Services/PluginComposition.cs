@@ -200,9 +200,8 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
     /// </summary>
     private bool RuntimeSignerStands(string versionDirectory)
     {
-        var root = versionDirectory;
         var revoked = Manager.Revoked().Concat(_options.ComponentRevocations()).ToArray();
-        return ComponentRuntime.SignatureStands(root, revoked, _options.Keys);
+        return ComponentRuntime.SignatureStands(versionDirectory, revoked, _options.Keys);
     }
 
     public string? RuntimeSignerRefusal(PluginManifest manifest)

@@ -405,7 +405,7 @@ public sealed partial class ShellViewModel : ObservableObject
             var older = decision.Older;
             // Owner, note and phone come only from the older record. Email takes the older value
             // first and the card only as a fallback.
-            var updated = RecordFromCard(reading, firm, stamp) with
+            var record = RecordFromCard(reading, firm, stamp) with
             {
                 FirmVknHash = older?.FirmVknHash ?? (reading.Kind == RegisterKind.MaliMuhur && reading.HolderHash is not null
                     && (facts.OwnerIsTaxNumber || reading.Number is not null) ? reading.HolderHash : null),
@@ -417,7 +417,6 @@ public sealed partial class ShellViewModel : ObservableObject
                 ContactEmail = older?.ContactEmail ?? reading.Email,
                 ContactPhone = older?.ContactPhone
             };
-            var record = updated;
 
             // The renewal and new-record writes stay apart. The working list changes only when the
             // write succeeded.
