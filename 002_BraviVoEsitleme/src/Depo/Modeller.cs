@@ -42,21 +42,21 @@ public sealed record EsitlemeAyarlari
     /// <summary>Kabul edilemez değer var mı — EN kodları.</summary>
     public IReadOnlyList<string> Dogrula()
     {
-        var kabadayi = false;
+        var gecersiz = false;
         // Enum values read from the file can be any integer, so undefined members are rejected
         // here.
-        if (!Enum.IsDefined(VarsayilanBulutKarari) || !Enum.IsDefined(VarsayilanCakisma)) kabadayi = true;
+        if (!Enum.IsDefined(VarsayilanBulutKarari) || !Enum.IsDefined(VarsayilanCakisma)) gecersiz = true;
         var saklama = VarsayilanSurumSaklamaGun;
-        if (saklama < 1 || saklama > EnUzunSaklamaGun) kabadayi = true;
+        if (saklama < 1 || saklama > EnUzunSaklamaGun) gecersiz = true;
         // NaN fails every comparison, so it must be checked explicitly or it would slip past the
         // range pattern.
-        if (double.IsNaN(DegisimUyariOrani) || DegisimUyariOrani is < EnKucukOran or > 1.0) kabadayi = true;
-        if (DegisimUyariEnAz < 1) kabadayi = true;
-        if (HizSiniriMBs is { } m && m is < 1 or > 100_000) kabadayi = true;
-        if (RaporSaklamaGun is { } r && r is < 1 or > EnUzunSaklamaGun) kabadayi = true;
-        if (GecmisSaklamaGun is { } g && g is < 1 or > EnUzunSaklamaGun) kabadayi = true;
+        if (double.IsNaN(DegisimUyariOrani) || DegisimUyariOrani is < EnKucukOran or > 1.0) gecersiz = true;
+        if (DegisimUyariEnAz < 1) gecersiz = true;
+        if (HizSiniriMBs is { } m && m is < 1 or > 100_000) gecersiz = true;
+        if (RaporSaklamaGun is { } r && r is < 1 or > EnUzunSaklamaGun) gecersiz = true;
+        if (GecmisSaklamaGun is { } g && g is < 1 or > EnUzunSaklamaGun) gecersiz = true;
         // All failures collapse into one code; an empty list means the settings may be saved.
-        return kabadayi ? ["ESIT_DEPO_AYAR_GECERSIZ"] : [];
+        return gecersiz ? ["ESIT_DEPO_AYAR_GECERSIZ"] : [];
     }
 
     /// <summary>Elden yazılmış anlamsız değerler için iş kuralının uyguladığı düzeltim.</summary>
