@@ -172,15 +172,15 @@ public sealed class BellekIciDosyaSistemi : IDosyaSistemi
             throw new FileNotFoundException("source");
         // The destination root is created when missing, but an existing destination entry is never
         // overwritten.
-        var hedffDizin = Kok(hedefKok, true);
-        var hedffAnahtar = Anahtar(hedefYol);
-        if (hedffDizin.ContainsKey(hedffAnahtar))
+        var hedefDizin = Kok(hedefKok, true);
+        var hedefAnahtar = Anahtar(hedefYol);
+        if (hedefDizin.ContainsKey(hedefAnahtar))
             throw new IOException("destination exists");
         Gunluk.Add($"kopyala {kaynakKok} {kaynakYol} -> {hedefKok} {hedefYol}");
-        Ebeveynler(hedffDizin, hedefYol);
+        Ebeveynler(hedefDizin, hedefYol);
         // The content is cloned so later edits to either side stay apart; only the read-only,
         // hidden and archive flags are carried over, along with the source time.
-        hedffDizin[hedffAnahtar] = new Dugum(hedefYol, false, (byte[])kaynak.Icerik.Clone(), kaynak.Zaman, kaynak.Ozellik & (DosyaOzellikleri.SaltOkunur | DosyaOzellikleri.Gizli | DosyaOzellikleri.Arsiv));
+        hedefDizin[hedefAnahtar] = new Dugum(hedefYol, false, (byte[])kaynak.Icerik.Clone(), kaynak.Zaman, kaynak.Ozellik & (DosyaOzellikleri.SaltOkunur | DosyaOzellikleri.Gizli | DosyaOzellikleri.Arsiv));
     }
 
     public void Tasi(string kok, string eskiYol, string yeniYol)

@@ -428,11 +428,11 @@ public static class Planlayici
             {
                 // İkisi de tabana eşit → aynı; yalnızca hedef değişmişse atla;
                 // ikisi de değişmişse uyarıyla üzerine yaz.
-                bool no = TabanaEsit(h!, t);
-                bool ns = TabanaEsit(k!, t);
-                if (no && ns) { AyniVeAd(k!, h!, Taraf.Sag, false); return; }
-                if (ns) { Atla(h!.Yol, "ESIT_HEDEFTE_DEGISMIS", Taraf.Sag); return; }
-                if (!no) neden = "ESIT_IKI_TARAFA_DEGISMIS";
+                bool hedefTabanaEsit = TabanaEsit(h!, t);
+                bool kaynakTabanaEsit = TabanaEsit(k!, t);
+                if (hedefTabanaEsit && kaynakTabanaEsit) { AyniVeAd(k!, h!, Taraf.Sag, false); return; }
+                if (kaynakTabanaEsit) { Atla(h!.Yol, "ESIT_HEDEFTE_DEGISMIS", Taraf.Sag); return; }
+                if (!hedefTabanaEsit) neden = "ESIT_IKI_TARAFA_DEGISMIS";
             }
             else if (!yansitma)
                 neden = Ilk ? "ESIT_ILK_CALISMA" : "ESIT_IKI_TARAFA_DEGISMIS";
@@ -479,9 +479,9 @@ public static class Planlayici
             {
                 // Tabandaki ad soldakiyle aynı, sağdakiyle farklıysa ad sağda değişmiştir;
                 // sağdaki ad sola taşınır. Aksi hâlde soldaki ad sağa taşınır.
-                bool baknumTbanKezi = t != null && string.Equals(t.Yol, l!.Yol, StringComparison.Ordinal);
-                bool baknumAynaTbanKezi = t != null && string.Equals(t.Yol, r!.Yol, StringComparison.Ordinal);
-                if (baknumTbanKezi && !baknumAynaTbanKezi) AyniVeAd(r!, l!, Taraf.Sol, saat);
+                bool tabanSolAdinda = t != null && string.Equals(t.Yol, l!.Yol, StringComparison.Ordinal);
+                bool tabanSagAdinda = t != null && string.Equals(t.Yol, r!.Yol, StringComparison.Ordinal);
+                if (tabanSolAdinda && !tabanSagAdinda) AyniVeAd(r!, l!, Taraf.Sol, saat);
                 else AyniVeAd(l!, r!, Taraf.Sag, saat);
                 return;
             }
@@ -553,8 +553,8 @@ public static class Planlayici
             // one, so the outcome does not depend on which side happened to be written last by a
             // fraction of a second.
             double fark = (l.SonYazma - r.SonYazma).TotalSeconds;
-            bool baknumYakin = Math.Abs(fark) <= _s.ZamanToleransi.TotalSeconds;
-            bool solYeni = baknumYakin || fark > 0;
+            bool zamanYakin = Math.Abs(fark) <= _s.ZamanToleransi.TotalSeconds;
+            bool solYeni = zamanYakin || fark > 0;
 
             DosyaKaydi yeni = solYeni ? l : r;
             DosyaKaydi eski = solYeni ? r : l;
@@ -565,7 +565,7 @@ public static class Planlayici
 
             // Even under the newer-wins rule, near-equal times fall through to the rename-and-copy
             // path, because neither side can be picked as newer with confidence.
-            if (_s.Cakisma == CakismaKurali.YeniOlanKazanir && !baknumYakin)
+            if (_s.Cakisma == CakismaKurali.YeniOlanKazanir && !zamanYakin)
             {
                 Guncelle(yeni, ytaraf, eski, "ESIT_CAKISMA_YENI_KAZANDI", cakismaAdimi: true);
                 return;

@@ -57,14 +57,14 @@ public sealed class EsitlemeDeposu
         var kayit = Gorevler.Bul(gorevId);
         // Pair ids are read before the record is deleted, because afterwards the task can no
         // longer be found. A missing task gives an empty list.
-        var cifUIdleri = kayit?.Gorev.Ciftler.Select(static c => c.Id).ToList() ?? [];
+        var ciftIdleri = kayit?.Gorev.Ciftler.Select(static c => c.Id).ToList() ?? [];
         // The remaining steps run even if no record was deleted, so leftover files of a task
         // already gone from the list are still cleared.
         var kayitSilindi = Gorevler.KaydiSil(gorevId);
 
         var kal = GorevDosyalariniSil(gorevId);
         // Görevin çiftlerine ait durum dosyaları da silinir.
-        foreach (var id in cifUIdleri)
+        foreach (var id in ciftIdleri)
             kal += DurumDosyalariniSil(id);
 
         // A version-area failure adds one to the count instead of aborting, matching the file
