@@ -185,7 +185,7 @@ internal static class TabanBicimi
     /// Replays records in order from the end of the header; returns the count applied, whether a
     /// damaged or partial tail stopped it, and the offset where reading stopped.
     /// </summary>
-    public static (int Kabul, bool Kuyruk, int Sonuc) GunlukUygula(
+    public static (int Kabul, bool Kuyruk, int Konum) GunlukUygula(
         byte[] bayt, Dictionary<string, TabanKaydi> durum)
     {
         int kabul = 0, konum = GunlukBasligiUzunlugu;
