@@ -6,19 +6,19 @@ public static class UzunYol
     /// <summary>Kökü doğrular ve genişletilmiş biçeme çevirir.</summary>
     public static string Kok(string kok)
     {
-        var dgr = GuvenliYol.KokDogrula(kok);
-        if (!dgr.Gecerli) throw new EsitlemeHatasi(dgr.Kod);
+        var sonuc = GuvenliYol.KokDogrula(kok);
+        if (!sonuc.Gecerli) throw new EsitlemeHatasi(sonuc.Kod);
 
-        var dos = dgr.Normal;
+        var normal = sonuc.Normal;
         // A drive root such as C:\ keeps its trailing backslash, which it needs to stay a root.
-        if (dos.Length == 3 && dos[1] == ':') return @"\\?\" + dos;
+        if (normal.Length == 3 && normal[1] == ':') return @"\\?\" + normal;
 
-        dos = dos.TrimEnd('\\');
+        normal = normal.TrimEnd('\\');
         // A UNC path \\server\share becomes \\?\UNC\server\share, so only the two leading
         // backslashes are dropped.
-        return dos.StartsWith(@"\\", StringComparison.Ordinal)
-            ? @"\\?\UNC\" + dos[2..]
-            : @"\\?\" + dos;
+        return normal.StartsWith(@"\\", StringComparison.Ordinal)
+            ? @"\\?\UNC\" + normal[2..]
+            : @"\\?\" + normal;
     }
 
     /// <summary>Genişletilmiş biçimli bir köke doğrulanmış göreli yolu ekler.</summary>
@@ -27,12 +27,12 @@ public static class UzunYol
         // An empty relative path means the root itself and is not validated.
         if (goreli.Length == 0) return genisKok;
 
-        var eylem = GuvenliYol.GoreliDogrula(goreli);
-        if (!eylem.Gecerli) throw new DosyaIslemHatasi(eylem.Kod, 0);
+        var sonuc = GuvenliYol.GoreliDogrula(goreli);
+        if (!sonuc.Gecerli) throw new DosyaIslemHatasi(sonuc.Kod, 0);
 
         // Forward slashes become backslashes because extended paths are passed to the system
         // without any separator normalisation.
-        return genisKok.TrimEnd('\\') + @"\" + eylem.Normal.Replace('/', '\\');
+        return genisKok.TrimEnd('\\') + @"\" + sonuc.Normal.Replace('/', '\\');
     }
 
     /// <summary>Genişletilmiş adı <c>\??\</c> önekli NT yoluna çevirir.</summary>

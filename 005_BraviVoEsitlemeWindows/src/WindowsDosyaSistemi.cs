@@ -89,16 +89,16 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
         var yiginlar = new Stack<string>(); yiginlar.Push("");
         while (yiginlar.Count > 0)
         {
-            var veli = yiginlar.Pop(); // "" = klasorun kendisi
-            var arama = (veli.Length == 0 ? z.GenisKok.TrimEnd('\\') : z.Genis(veli)) + @"\*";
+            var ust = yiginlar.Pop(); // "" = klasorun kendisi
+            var arama = (ust.Length == 0 ? z.GenisKok.TrimEnd('\\') : z.Genis(ust)) + @"\*";
             using var h = Yerel.FindFirstFileExW(arama, FindExInfoBasic, out var d, 0, nint.Zero, FindExLargeFetch);
             // A missing entry or no entries is an empty folder, not a failure. Any other error
             // records the folder as inaccessible and the scan moves on.
-            if (h.IsInvalid) { int g = System.Runtime.InteropServices.Marshal.GetLastPInvokeError(); if (g is ErrorFileNotFound or ErrorNoMoreFiles) continue; lock (_kilit) eri.Add(veli); continue; }
+            if (h.IsInvalid) { int g = System.Runtime.InteropServices.Marshal.GetLastPInvokeError(); if (g is ErrorFileNotFound or ErrorNoMoreFiles) continue; lock (_kilit) eri.Add(ust); continue; }
             do
             {
                 var ad = d.FileName; if (ad is "." or "..") continue;
-                var yol = veli.Length == 0 ? ad : veli + "/" + ad;
+                var yol = ust.Length == 0 ? ad : ust + "/" + ad;
                 bool klasor = (d.FileAttributes & FileAttributeDirectory) != 0;
                 var ozellik = Cevir(d.FileAttributes, d.Reserved0, klasor);
                 // The size is joined from two 32-bit halves. For example, high 1 and low 5 give
@@ -114,7 +114,7 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
             } while (Yerel.FindNextFileW(h, out d));
             // Normal son ERROR_NO_MORE_FILES ile biter; baska bir hata klasoru erisilemez sayar.
             int son = System.Runtime.InteropServices.Marshal.GetLastPInvokeError();
-            if (son != ErrorNoMoreFiles) lock (_kilit) eri.Add(veli);
+            if (son != ErrorNoMoreFiles) lock (_kilit) eri.Add(ust);
         }
     }
 
@@ -392,10 +392,10 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
 
     public long BosYer(string kok)
     {
-        if (!Yerel.GetDiskFreeSpaceExW(Zincir(kok).GenisKok.TrimEnd('\\') + @"\", out ulong buBayt, out _, out _)) throw DosyaIslemHatasi.Son();
+        if (!Yerel.GetDiskFreeSpaceExW(Zincir(kok).GenisKok.TrimEnd('\\') + @"\", out ulong bosBayt, out _, out _)) throw DosyaIslemHatasi.Son();
         // Free space above long.MaxValue is reported as long.MaxValue rather than wrapping to a
         // negative value.
-        return buBayt <= long.MaxValue ? (long)buBayt : long.MaxValue;
+        return bosBayt <= long.MaxValue ? (long)bosBayt : long.MaxValue;
     }
     /// <summary>
     /// A 64 MiB margin is always kept free. For example, needing 100 MiB requires at least 164 MiB
@@ -410,12 +410,12 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
         var src = Zincir(kaynakKok);
         using var kaynak = DosyaAc(src, Normal(kaynakYol), GenericRead | Synchronize, ShareRead, s.BulutIndir, false, false);
         var on = Tutamac.Bilgi(kaynak);
-        var z = UzunYol.Ust(hedefYol);
-        var ust = dst.Klasor(z, true);
+        var ustYol = UzunYol.Ust(hedefYol);
+        var ust = dst.Klasor(ustYol, true);
         // The name is built to match GeciciAdi exactly: 4 random bytes become 8 lowercase hex
         // digits, for example ".pusula-1a2b3c4d.tmp". Later scans can then list it as a stale-file
         // candidate. CopyFileFailIfExists makes a name collision fail rather than overwrite.
-        var tmp = (z.Length == 0 ? "" : z + "/") + ".pusula-" + System.Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4)) + ".tmp";
+        var tmp = (ustYol.Length == 0 ? "" : ustYol + "/") + ".pusula-" + System.Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(4)) + ".tmp";
         var tmpGenis = dst.Genis(tmp);
         int iptal = 0;
         Yerel.CopyProgressRoutine r = (_, transferred, _, _, _, _, _, _, _) =>

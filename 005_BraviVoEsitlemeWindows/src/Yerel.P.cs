@@ -28,7 +28,7 @@ internal static partial class Yerel
     /// SetLastError lets the caller read the Win32 error after a failed call.
     /// </summary>
     [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
-    public static extern SafeFileHandle CreateFileW(string ad, uint erisim, uint paylasim, IntPtr kuyruk,
+    public static extern SafeFileHandle CreateFileW(string ad, uint erisim, uint paylasim, IntPtr guvenlik,
         uint disposition, uint bayrak, IntPtr sablon);
 
     [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -89,9 +89,9 @@ public static partial class ZamanlayiciXml
             "for=" + Sure(Normal(t.Element(ns + "Repetition")?.Element(ns + "Duration")?.Value ?? "")),
         };
 
-        if (t.Element(ns + "ScheduleByDay") is { } gunlerl)
+        if (t.Element(ns + "ScheduleByDay") is { } gunlukler)
         {
-            kalem.Add("day=" + Normal(gunlerl.Element(ns + "DaysInterval")?.Value ?? "1"));
+            kalem.Add("day=" + Normal(gunlukler.Element(ns + "DaysInterval")?.Value ?? "1"));
         }
         if (t.Element(ns + "ScheduleByWeek") is { } haftaliklar)
         {
