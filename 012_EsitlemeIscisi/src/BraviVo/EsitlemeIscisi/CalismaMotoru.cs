@@ -253,16 +253,16 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         }
 
         // Hedef her zaman, iki yönlü kipte kaynak da onaydan geçer; bulut klasöründe onay algılanan hizmete göre sorulur.
-        foreach (var (metinYoksa, yol) in iki ? new[] { (sag, gercekSag), (sol, gercekSol) } : new[] { (sag, gercekSag) })
+        foreach (var (yazilanYol, gercekYol) in iki ? new[] { (sag, gercekSag), (sol, gercekSol) } : new[] { (sag, gercekSag) })
         {
-            var algi = BulutAlgilama.IkiYoldanAlgila(metinYoksa, yol);
+            var algi = BulutAlgilama.IkiYoldanAlgila(yazilanYol, gercekYol);
             // The target always needs consent. The source in two-way mode needs it only when it
             // lies in a detected cloud folder.
-            if (metinYoksa == sag || algi.Bulutta)
+            if (yazilanYol == sag || algi.Bulutta)
             {
                 // An undetected service name falls back to "bulut", so a cloud folder is never
                 // checked as a local one.
-                if (kayit.OnayDurumu(cift.Id, ayar.AydinlatmaOkundu!.MetinSurumu, algi.Bulutta ? algi.Hizmet ?? "bulut" : null, metinYoksa)
+                if (kayit.OnayDurumu(cift.Id, ayar.AydinlatmaOkundu!.MetinSurumu, algi.Bulutta ? algi.Hizmet ?? "bulut" : null, yazilanYol)
                     != OnayEksikligi.Yok) throw new EsitlemeHatasi("ESIT_ONAY_GEREKLI");
             }
         }

@@ -81,9 +81,9 @@ public sealed record IsciOrtami
         var veriKoku = Environment.GetEnvironmentVariable(VeriKokuDegiskeni);
         // Only a non-blank, fully qualified path is accepted; relative paths would depend on the
         // working directory.
-        var geceriliVeriKoku = !string.IsNullOrWhiteSpace(veriKoku)
-                             && Path.IsPathFullyQualified(veriKoku);
-        veriKoku = geceriliVeriKoku ? veriKoku : AppIdentity.DataRoot;
+        var gecerliVeriKoku = !string.IsNullOrWhiteSpace(veriKoku)
+                            && Path.IsPathFullyQualified(veriKoku);
+        veriKoku = gecerliVeriKoku ? veriKoku : AppIdentity.DataRoot;
 
         // Ayrıştırılamayan ya da aralık dışındaki değerde varsayılan kalır.
         var kuyruk = TimeSpan.FromHours(4);
@@ -102,9 +102,9 @@ public sealed record IsciOrtami
         return new()
         {
             VeriKoku = veriKoku!,
-            VeriKokuOzel = geceriliVeriKoku,
+            VeriKokuOzel = gecerliVeriKoku,
             KuyrukBekleme = kuyruk,
-            AdEki = geceriliVeriKoku ? (Environment.GetEnvironmentVariable(AdEkiDegiskeni) ?? "") : "",
+            AdEki = gecerliVeriKoku ? (Environment.GetEnvironmentVariable(AdEkiDegiskeni) ?? "") : "",
         };
     }
 
