@@ -41,9 +41,9 @@ public static class Planlayici
         // as missing on the other.
         suzgec ??= Suzgec.Varsayilan;
         DosyaIndeksi sol = Tarayici.Tara(fs, solKok, suzgec,
-            "ESIT_KAYNAK_YOK", iptal, 1500000, null);
+            "ESIT_KAYNAK_YOK", iptal, Tarayici.EnCokKayit, null);
         DosyaIndeksi sag = Tarayici.Tara(fs, sagKok, suzgec,
-            "ESIT_HEDEF_YOK", iptal, 1500000, null);
+            "ESIT_HEDEF_YOK", iptal, Tarayici.EnCokKayit, null);
         return Planla(sol, sag, taban, secenekler, simdi);
     }
 

@@ -431,8 +431,8 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         // Passing the token to Task.Run also cancels a task that has not started yet. Its
         // TaskCanceledException then surfaces through the rethrow below as an
         // OperationCanceledException.
-        var solGorev = System.Threading.Tasks.Task.Run(() => Tarayici.Tara(fs, sol, suzgec, "ESIT_KAYNAK_YOK", iptal, 1_500_000, yazici.Nabiz), iptal);
-        var sagGorev = System.Threading.Tasks.Task.Run(() => Tarayici.Tara(fs, sag, suzgec, "ESIT_HEDEF_YOK", iptal, 1_500_000, yazici.Nabiz), iptal);
+        var solGorev = System.Threading.Tasks.Task.Run(() => Tarayici.Tara(fs, sol, suzgec, "ESIT_KAYNAK_YOK", iptal, Tarayici.EnCokKayit, yazici.Nabiz), iptal);
+        var sagGorev = System.Threading.Tasks.Task.Run(() => Tarayici.Tara(fs, sag, suzgec, "ESIT_HEDEF_YOK", iptal, Tarayici.EnCokKayit, yazici.Nabiz), iptal);
         try { System.Threading.Tasks.Task.WaitAll(solGorev, sagGorev); }
         catch (AggregateException e)
         {
