@@ -21,7 +21,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         // can write progress and reports.
         try { depo = ortam.DepoAc(); depo.Klasor.Hazirla(); }
         catch (Exception e) when (e is DepoHatasi or IOException or UnauthorizedAccessException or ArgumentException)
-        { gunluk.Hata("depo-acilamadi", IsciGunlugu.Tanim(e)); return 2; }
+        { gunluk.Hata("depo-acilamadi", IsciGunlugu.Tanim(e)); return CikisKodlari.Kalici; }
 
         // Durma sinyali, dosya işinden önce kurulur: kuyrukta beklerken de zorla durdurma çalışsın.
         using var durdurma = new Durdurma(ortam, a.GorevId);
@@ -40,7 +40,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
             case KuyrukSonucu.GorevCalisiyor:
                 gunluk.Uyari("reddedildi", "kod=ESIT_GOREV_CALISIYOR");
                 // Returns before Bitir, so no finished state is written for this refusal.
-                return 4;
+                return CikisKodlari.Calisiyor;
             case KuyrukSonucu.ZamanAsimi:
                 gunluk.Uyari("kuyruk-zaman-asimi", "");
                 return Bitir(yazici, "hata", "ESIT_KUYRUK_ZAMAN_ASIMI", null);
@@ -87,7 +87,7 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         var sonucMetni = hata switch { null => "tamam", "ESIT_IPTAL" => "durduruldu", _ => "hata" };
         // A clean run with failed items in any report exits with 5 (partial). Any task error takes
         // its code from CikisKodlari instead.
-        int cikis = hata is null ? (hataliCift > 0 ? 5 : 0)
+        int cikis = hata is null ? (hataliCift > 0 ? CikisKodlari.Kismi : CikisKodlari.Tamam)
             : CikisKodlari.Kodtan(hata);
         gunluk.Bilgi("bitti", $"sonuc={sonucMetni} kod={hata ?? "-"} cikis={cikis} kopya={bildirim?.Kopyalanan ?? 0} degisen={bildirim?.Degisen ?? 0} " +
                               $"silinen={bildirim?.Silinen ?? 0} hata={hataliCift} sn={(int)saat.Elapsed.TotalSeconds}" +
