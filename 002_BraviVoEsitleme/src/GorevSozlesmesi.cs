@@ -27,8 +27,8 @@ public sealed record EsitlemeGorevi
     public BulutDosyaKarari Bulut { get; init; }
     public AcikDosyaAyarlari AcikDosya { get; init; } = new(true, false, false);
     public bool SikiKip { get; init; }
-    public double DegisimUyariOrani { get; init; } = 0.30;
-    public int DegisimUyariEnAz { get; init; } = 10;
+    public double DegisimUyariOrani { get; init; } = DegisimHesabi.VarsayilanOran;
+    public int DegisimUyariEnAz { get; init; } = DegisimHesabi.VarsayilanEnAz;
 }
 
 /// <summary>Hazır görev kalıpları; her biri eksiksiz, çalıştırılabilir bir görev üretir.</summary>

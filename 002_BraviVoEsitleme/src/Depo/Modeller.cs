@@ -28,8 +28,8 @@ public sealed record EsitlemeAyarlari
     /// values are corrected to.
     /// </summary>
     public int VarsayilanSurumSaklamaGun { get; init; } = 30;
-    public double DegisimUyariOrani { get; init; } = 0.30;
-    public int DegisimUyariEnAz { get; init; } = 10;
+    public double DegisimUyariOrani { get; init; } = DegisimHesabi.VarsayilanOran;
+    public int DegisimUyariEnAz { get; init; } = DegisimHesabi.VarsayilanEnAz;
     /// <summary>
     /// Null means no limit; a set value must be 1..100000, otherwise Duzelt clears it back to null
     /// rather than to a default.

@@ -123,9 +123,9 @@ public sealed class CalismaMotoru(IsciOrtami ortam, IsciGunlugu gunluk)
         var gorev = kayit.EtkinGorev(ayarlar);
         // A task value equal to 0.3 counts as "not set" and the settings value is used instead. So
         // a task that sets exactly 0.3 still follows the settings.
-        double oran = gorev.DegisimUyariOrani != 0.3 ? gorev.DegisimUyariOrani : ayarlar.DegisimUyariOrani;
+        double oran = gorev.DegisimUyariOrani != DegisimHesabi.VarsayilanOran ? gorev.DegisimUyariOrani : ayarlar.DegisimUyariOrani;
         // Likewise, a task threshold of exactly 10 falls back to the settings threshold.
-        int enAz = gorev.DegisimUyariEnAz != 10 ? gorev.DegisimUyariEnAz : ayarlar.DegisimUyariEnAz;
+        int enAz = gorev.DegisimUyariEnAz != DegisimHesabi.VarsayilanEnAz ? gorev.DegisimUyariEnAz : ayarlar.DegisimUyariEnAz;
         HizSiniri? hiz = ayarlar.HizSiniriMBs is int v ? new HizSiniri(v) : null;
 
         var korunan = WindowsKorunanKokler.Gercekleriyle(ortam.KorunanKokler());
