@@ -13,7 +13,7 @@ public sealed class EsitlemeDeposu
     /// <param name="noktaDosyaSayisi">Taban denetim noktaları için üst sınır.</param>
     /// <param name="noktaSuresi">Bu kadar eski denetim noktaları kaldırılabilir.</param>
     public EsitlemeDeposu(string pusulaVeriKoku, Func<DateTimeOffset>? saat = null,
-        KorunanKokler? korunan = null, int noktaDosyaSayisi = 500, TimeSpan? noktaSuresi = null,
+        KorunanKokler? korunan = null, int noktaDosyaSayisi = TabanDeposu.VarsayilanNoktaDosyaSayisi, TimeSpan? noktaSuresi = null,
         TimeSpan? kilitBekleme = null)
     {
         // The context validates the data root first, so an unqualified root throws before any

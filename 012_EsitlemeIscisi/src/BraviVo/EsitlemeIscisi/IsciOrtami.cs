@@ -124,6 +124,6 @@ public sealed record IsciOrtami
     /// <summary>Veri deposunu açar.</summary>
     public EsitlemeDeposu DepoAc()
     {
-        return new(VeriKoku, Saat, KorunanKokler(), 500);
+        return new(VeriKoku, Saat, KorunanKokler(), TabanDeposu.VarsayilanNoktaDosyaSayisi);
     }
 }
