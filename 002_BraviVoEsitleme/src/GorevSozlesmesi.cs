@@ -73,7 +73,7 @@ public static class GorevDogrulayici
 
         if (!gorev.Zamanlama.Gecerli) Ekle("ESIT_ZAMANLAMA_GECERSIZ");
         // Retention must be 1 to 3650 days inclusive.
-        if (gorev.SurumSaklamaGun is < 1 or > 3650) Ekle("ESIT_SURUM_SURESI_GECERSIZ");
+        if (gorev.SurumSaklamaGun is < 1 or > Depo.EsitlemeAyarlari.EnUzunSaklamaGun) Ekle("ESIT_SURUM_SURESI_GECERSIZ");
 
         // YedekAl şablonu yalnızca tek yönlü güncelleme kipine izin verir.
         if (gorev.Sablon == GorevSablonu.YedekAl &&

@@ -20,7 +20,7 @@ public static class Planlayici
     {
         // The retention period must be between 1 and 3650 days; it is checked before any planning
         // work.
-        if (secenekler.SurumSaklamaGun is < 1 or > 3650)
+        if (secenekler.SurumSaklamaGun is < 1 or > Depo.EsitlemeAyarlari.EnUzunSaklamaGun)
             throw new EsitlemeHatasi("ESIT_SURUM_SURESI_GECERSIZ");
 
         return new Hesap(sol, sag, taban, secenekler, simdi).Calistir();

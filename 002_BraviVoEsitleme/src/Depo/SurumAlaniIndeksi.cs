@@ -35,7 +35,7 @@ public sealed class SurumAlaniIndeksi
     {
         // Retention is limited to 1..3650 days; anything outside is rejected before the lock is
         // taken.
-        if (saklamaGun is < 1 or > 3650)
+        if (saklamaGun is < 1 or > EsitlemeAyarlari.EnUzunSaklamaGun)
         {
             throw new DepoGecersizHatasi("ESIT_DEPO_GOREV_GECERSIZ", new[] { "ESIT_SURUM_SURESI_GECERSIZ" });
         }
