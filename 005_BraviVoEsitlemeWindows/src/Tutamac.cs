@@ -28,8 +28,8 @@ internal static class Tutamac
     {
         // Backup semantics is needed to open a directory at all; with the reparse flag the link
         // itself is opened rather than its target.
-        var bayrak = (uint)((klasor ? FILE_FLAG_BACKUP_SEMANTICS : 0) |
-                            (baglantiyiAc ? FILE_FLAG_OPEN_REPARSE_POINT : 0));
+        var bayrak = (klasor ? FILE_FLAG_BACKUP_SEMANTICS : 0) |
+                     (baglantiyiAc ? FILE_FLAG_OPEN_REPARSE_POINT : 0);
         var h = CreateFileW(genisYol, erisim, paylasim, IntPtr.Zero, OPEN_EXISTING, bayrak, IntPtr.Zero);
         if (h.IsInvalid)
         {

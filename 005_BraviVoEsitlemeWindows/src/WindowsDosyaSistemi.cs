@@ -103,7 +103,7 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
                 var ozellik = Cevir(d.FileAttributes, d.Reserved0, klasor);
                 // The size is joined from two 32-bit halves. For example, high 1 and low 5 give
                 // 4,294,967,301 bytes.
-                ulong boyut = klasor ? 0 : ((ulong)d.FileSizeHigh << 32) | (uint)d.FileSizeLow;
+                ulong boyut = klasor ? 0 : ((ulong)d.FileSizeHigh << 32) | d.FileSizeLow;
                 var tarama = TaramaZamani(d.LastWriteTime.Deger);
                 if (!klasor && (ozellik & DosyaOzellikleri.BaglantiNoktasi) == 0 && GeciciAdi.IsMatch(ad))
                     adaylar.Add((yol, tarama));
