@@ -164,7 +164,7 @@ public sealed class WindowsDosyaSistemi : IDosyaSistemi, IYurutmeDosyaSistemi, I
 
     internal static DosyaOzellikleri Cevir(uint attrs, uint tag, bool klasor)
     {
-        var o = (DosyaOzellikleri)0;
+        var o = DosyaOzellikleri.Yok;
         if ((attrs & FileAttributeReadonly) != 0) o |= DosyaOzellikleri.SaltOkunur;
         if ((attrs & FileAttributeHidden) != 0) o |= DosyaOzellikleri.Gizli;
         if ((attrs & FileAttributeSystem) != 0) o |= DosyaOzellikleri.Sistem;
