@@ -32,11 +32,9 @@ public static class IsciSureci
             // cannot be read is treated as a different process.
             if (alinan == null || !string.Equals(alinan, exeYolu, StringComparison.OrdinalIgnoreCase)) return false;
 
-            DateTime basla = p.StartTime;
-
             // A process that started more than two seconds after the recorded start is a different
             // process that got the same id.
-            if (basla.ToUniversalTime() > baslangic.UtcDateTime + Pay) return false;
+            if (p.StartTime.ToUniversalTime() > baslangic.UtcDateTime + Pay) return false;
 
             return eylem(p);
         }
