@@ -620,8 +620,8 @@ public static class Planlayici
             // finite.
             for (int n = 1; ; n++)
             {
-                string dengi = n == 1 ? "" : "-" + n.ToString(CultureInfo.InvariantCulture);
-                string t = $"{kok} (çakışma {etiket} {zamanDamgasi}{dengi}){uzanti}";
+                string sayiEki = n == 1 ? "" : "-" + n.ToString(CultureInfo.InvariantCulture);
+                string t = $"{kok} (çakışma {etiket} {zamanDamgasi}{sayiEki}){uzanti}";
 
                 string yeni = ust.Length == 0 ? t : ust + "/" + t;
                 if (!_kullanilanAdlar.Contains(AdAnahtari.Siki(yeni))) return yeni;
