@@ -106,8 +106,8 @@ internal static class Tutamac
     public static bool Kaldir(SafeFileHandle h, out int hata)
     {
         // Marks the open file for deletion; it goes away when the last handle on it is closed.
-        var esas = new FileDispositionInfo { DeleteFile = 1 };
-        if (SetFileInformationByHandle(h, FileDispositionInfoClass, ref esas,
+        var silmeBilgisi = new FileDispositionInfo { DeleteFile = 1 };
+        if (SetFileInformationByHandle(h, FileDispositionInfoClass, ref silmeBilgisi,
                                        (uint)Marshal.SizeOf<FileDispositionInfo>()))
         {
             hata = 0;
