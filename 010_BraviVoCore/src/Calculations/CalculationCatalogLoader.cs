@@ -300,7 +300,7 @@ public static partial class CalculationCatalogLoader
     /// places. For example, 12.345 fails because rounding it gives 12.35.
     /// </summary>
     private static bool Money(decimal value) =>
-        value is >= 0m and <= 999_999_999_999.99m && decimal.Round(value, 2) == value;
+        value is >= 0m and <= Amounts.Max && decimal.Round(value, 2) == value;
     /// <summary>
     /// Text must be non-empty, contain no control characters and have no leading or trailing
     /// whitespace. Its length may not exceed max.

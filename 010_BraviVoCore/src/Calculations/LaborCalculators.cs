@@ -82,8 +82,8 @@ public static class LaborCalculators
         IReadOnlyList<TaxBracket> tariff, decimal stampRate)
     {
         if (exit < start) throw new ArgumentOutOfRangeException(nameof(exit), "CALC_DATE_ORDER");
-        if (monthlyWage <= 0m || monthlyWage > 999_999_999_999.99m
-            || cumulativeTaxBase < 0m || cumulativeTaxBase > 999_999_999_999.99m
+        if (monthlyWage <= 0m || monthlyWage > Amounts.Max
+            || cumulativeTaxBase < 0m || cumulativeTaxBase > Amounts.Max
             || ceiling <= 0m)
             throw new ArgumentOutOfRangeException(nameof(monthlyWage), "CALC_AMOUNT_INVALID");
         var svc = ServicePeriod.Between(start, exit);

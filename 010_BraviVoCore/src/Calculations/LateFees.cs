@@ -28,7 +28,7 @@ public static class LateFeeCalculator
 
     public static LateFeeResult Calculate(decimal amount, DateOnly due, DateOnly paid, LateFeeRules rules)
     {
-        if (amount <= 0 || amount > 999_999_999_999.99m) throw new ArgumentOutOfRangeException(nameof(amount), "CALC_AMOUNT_INVALID");
+        if (amount <= 0 || amount > Amounts.Max) throw new ArgumentOutOfRangeException(nameof(amount), "CALC_AMOUNT_INVALID");
         if (due < rules.FirstDay) throw new ArgumentOutOfRangeException(nameof(due), "CALC_DATE_UNSUPPORTED");
         // A payment on or before the due date accrues nothing, and the minimum charge is not
         // applied to it.

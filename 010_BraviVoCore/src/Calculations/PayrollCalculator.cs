@@ -45,7 +45,7 @@ public static class PayrollCalculator
 
         // The upper bound keeps gross times the rates, and the twelve-month sums, inside decimal
         // range.
-        if (gross.Any(g => g is < 0 or > 999_999_999_999.99m))
+        if (gross.Any(g => g is < 0 or > Amounts.Max))
         {
             throw new ArgumentOutOfRangeException(nameof(gross), "PAYROLL_AMOUNT_INVALID");
         }

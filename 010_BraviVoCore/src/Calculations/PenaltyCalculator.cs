@@ -21,7 +21,7 @@ public static class PenaltyCalculator
     /// </summary>
     public static PenaltyResult Document(decimal amount, int detection, PenaltyYear year)
     {
-        if (amount is < 0 or > 999_999_999_999.99m)
+        if (amount is < 0 or > Amounts.Max)
         {
             throw new ArgumentOutOfRangeException(nameof(amount), "CALC_AMOUNT_INVALID");
         }

@@ -167,7 +167,7 @@ public static class TaxCalculators
 
     private static void Check(decimal amount)
     {
-        if (amount is < 0 or > 999_999_999_999.99m)
+        if (amount is < 0 or > Amounts.Max)
             throw new ArgumentOutOfRangeException(nameof(amount), "CALC_AMOUNT_INVALID");
     }
 
