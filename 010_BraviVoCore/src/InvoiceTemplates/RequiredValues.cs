@@ -71,7 +71,7 @@ public static partial class RequiredValues
 
     public static IReadOnlyList<(string Label, string Value)> Expected(string xml, DocumentKind kind)
     {
-        using var reader = XmlReader.Create(new StringReader(xml), XsltSafety.ReaderSettings(20000000L));
+        using var reader = XmlReader.Create(new StringReader(xml), XsltSafety.ReaderSettings(XsltSandbox.MaxDocumentChars));
         var navigator = new XPathDocument(reader).CreateNavigator();
         var ns = new XmlNamespaceManager(navigator.NameTable);
         ns.AddNamespace("inv", "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2");

@@ -137,8 +137,8 @@ public static class StripIntegrity
         List<SafetyFinding> findings = [];
         try
         {
-            using XmlReader reader = XmlReader.Create(new StringReader(xslt), XsltSafety.ReaderSettings(4000000L));
-            // Reader settings come from XsltSafety with a 4000000 limit; anything it rejects
+            using XmlReader reader = XmlReader.Create(new StringReader(xslt), XsltSafety.ReaderSettings(XsltSandbox.MaxStylesheetChars));
+            // Reader settings come from XsltSafety with the MaxStylesheetChars limit; anything it rejects
             // surfaces as an XmlException below.
             XDocument document = XDocument.Load(reader);
             XNamespace xsl = "http://www.w3.org/1999/XSL/Transform";

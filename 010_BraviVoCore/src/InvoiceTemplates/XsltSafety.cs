@@ -106,7 +106,7 @@ public static partial class XsltSafety
         {
             // DTDs are prohibited and no resolver is set, so a document type declaration ends in
             // the XmlException handled below.
-            using var reader = XmlReader.Create(new StringReader(xslt), ReaderSettings(4_000_000));
+            using var reader = XmlReader.Create(new StringReader(xslt), ReaderSettings(XsltSandbox.MaxStylesheetChars));
 
             bool insideStyle = false;
             bool sawRoot = false;
