@@ -24,7 +24,7 @@ public sealed record PluginCatalogCheck(
     {
         // An empty notice or one over 262144 bytes is refused before any signature work, so
         // oversized input never reaches verification or parsing.
-        if (notice.Length == 0 || notice.Length > 262144)
+        if (notice.Length == 0 || notice.Length > PluginTrust.MaxCatalogBytes)
         {
             return new PluginCatalogCheck(false, "EKLENTI_KATALOG_BOYUT", null, null, false);
         }

@@ -127,7 +127,7 @@ public sealed class CapabilityBroker
         // object is measured by the length of its raw text.
         if ((call.Parameters.ValueKind is not (JsonValueKind.Undefined or JsonValueKind.Object))
             || (call.Parameters.ValueKind == JsonValueKind.Object && call.Parameters.GetRawText().Length > MaxParameterBytes)
-            || call.Body.Length > 8 * 1024 * 1024)
+            || call.Body.Length > PluginChannelLimits.MaxBody)
             return CapabilityOutcome.Refuse("EKLENTI_PARAMETRE");
 
         lock (_gate)

@@ -35,7 +35,7 @@ public sealed partial class FileOutCapability : ICapabilityHandler
         if (call.Operation == "kaydet")
         {
             var p = new CapabilityParameters(call.Parameters, "toplam", "uzanti", "ad");
-            var total = p.ReadLong("toplam", 1, 33_554_432, required: true);
+            var total = p.ReadLong("toplam", 1, PluginPermissionCatalog.MaxFileBytes, required: true);
             // The extension is given without a leading dot, up to eight characters, and must be in
             // the export list.
             var ext = p.Str("uzanti", 8, required: true, s => PluginFileNames.IsAllowedExtension(s, PluginPermissionCatalog.ExportExtensions) && !s.StartsWith('.'));
@@ -67,7 +67,7 @@ public sealed partial class FileOutCapability : ICapabilityHandler
         {
             var p = new CapabilityParameters(call.Parameters, "dosya_jeton", "ofset");
             var token = p.Str("dosya_jeton", 40, required: true);
-            var offset = p.ReadLong("ofset", 0, 33_554_432, required: true);
+            var offset = p.ReadLong("ofset", 0, PluginPermissionCatalog.MaxFileBytes, required: true);
             if (!p.Ok || token is null || offset is null || call.Body.Length == 0) return CapabilityOutcome.Refuse("EKLENTI_PARAMETRE");
             Pending? pending;
             lock (_gate)

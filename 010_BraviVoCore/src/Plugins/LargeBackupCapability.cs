@@ -96,7 +96,7 @@ public sealed class LargeBackupCapability(
                     // The delivered name is the token plus the backup extension, and the size cap
                     // is 536870912 bytes (512 MiB).
                     outcome = await handoff.DeliverAsync(call.PluginId, token + ".ctyedek",
-                        pending.Target, 536870912L, cancellationToken);
+                        pending.Target, PluginPermissionCatalog.LargeBackupBytes, cancellationToken);
                 }
                 finally
                 {
@@ -127,7 +127,7 @@ public sealed class LargeBackupCapability(
 
                 var token = PluginHandoffNames.NewId();
                 var outcome = await handoff.ReceiveAsync(call.PluginId, chosen, token + ".ctyedek",
-                    536870912L, cancellationToken);
+                    PluginPermissionCatalog.LargeBackupBytes, cancellationToken);
                 return outcome.Ok
                     ? CapabilityOutcome.Done(new { name = Path.GetFileName(chosen), token, bytes = outcome.Bytes })
                     : IsRefusal(outcome.Code) ? CapabilityOutcome.Refuse(outcome.Code)

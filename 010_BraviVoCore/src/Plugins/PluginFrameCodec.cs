@@ -37,9 +37,9 @@ public static partial class PluginFrameCodec
         }
         // The header limit is checked after serialising, so oversized messages cost a full write
         // before being refused. 16 KiB also keeps the length within the ushort header field.
-        if (head.Length > 16 * 1024)
+        if (head.Length > PluginChannelLimits.MaxHeader)
             throw new PluginProtocolException("EKLENTI_KANAL_COK_BUYUK", "baslik", recoverable: false);
-        if (message.Body.Length > 8 * 1024 * 1024)
+        if (message.Body.Length > PluginChannelLimits.MaxBody)
             throw new PluginProtocolException("EKLENTI_KANAL_COK_BUYUK", "govde", recoverable: false);
         // Worked size: 100-byte header and 1000-byte body give 1 + 2 + 100 + 1000 = 1103, and a
         // 1107-byte array including the prefix.
@@ -61,11 +61,11 @@ public static partial class PluginFrameCodec
         uint length = BinaryPrimitives.ReadUInt32LittleEndian(prefix);
         // Above 64 MiB the frame is not drained and the error is not recoverable, since skipping
         // that much is not attempted.
-        if (length > 64 * 1024 * 1024)
+        if (length > PluginChannelLimits.HardPayload)
             throw new PluginProtocolException("EKLENTI_KANAL_COK_BUYUK", "cerceve", recoverable: false);
         // The largest legal frame is 1 + 2 + 16384 + 8388608 = 8405011 bytes. Frames between that
         // and 64 MiB are read and thrown away so the stream stays aligned on the next prefix.
-        if (length > 1 + 2 + 16 * 1024 + 8 * 1024 * 1024)
+        if (length > PluginChannelLimits.MaxPayload)
         {
             // Sınırı aşan çerçeve akıştan okunup atılır; böylece bağlantı kullanılabilir kalır.
             long left = (long)length;

@@ -239,7 +239,7 @@ public static class PluginPackage
 
             // Size caps are applied before reading, so an oversized list or signature is never
             // loaded into memory.
-            if (new FileInfo(manifestPath).Length > 262144L || new FileInfo(detailsPath).Length > 16384L)
+            if (new FileInfo(manifestPath).Length > PluginTrust.MaxSumsBytes || new FileInfo(detailsPath).Length > PluginTrust.MaxSignatureBytes)
             {
                 return PluginFilesCheck.Fail("EKLENTI_LISTE_BICIM");
             }

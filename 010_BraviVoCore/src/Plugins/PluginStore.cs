@@ -435,7 +435,7 @@ public sealed partial class PluginStore {
         sha256 = "";
         try {
             string path = Path.Combine(folder, "eklenti.json");
-            if (!File.Exists(path) || new FileInfo(path).Length > 65536) {
+            if (!File.Exists(path) || new FileInfo(path).Length > PluginManifestValidator.MaxManifestBytes) {
                 return null;
             }
             byte[] bytes = File.ReadAllBytes(path);
@@ -510,7 +510,7 @@ public sealed partial class PluginStore {
             if (!File.Exists(sums) || !File.Exists(signature)) {
                 return false;
             }
-            if (new FileInfo(sums).Length > 262144 || new FileInfo(signature).Length > 16384) {
+            if (new FileInfo(sums).Length > PluginTrust.MaxSumsBytes || new FileInfo(signature).Length > PluginTrust.MaxSignatureBytes) {
                 return false;
             }
             string text;
