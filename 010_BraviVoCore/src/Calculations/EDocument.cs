@@ -94,8 +94,8 @@ public static class EDocumentCheck
 
         // — e-İrsaliye: ciro eşiği (yalnız e-Fatura mükellefinde), akaryakıt/tarım ürünü,
         //   demir-çelik (basit usul hariç). Tarih yalnız tek sebep varsa. —
-        var burcauCauses = new List<DutyCause>();
-        DateOnly? burcauFrom = null;
+        var dispatchCauses = new List<DutyCause>();
+        DateOnly? dispatchFrom = null;
         // The dispatch revenue threshold counts only for e-invoice users, so a high turnover
         // without an invoice duty adds no cause here.
         if (invoiceDuty)
@@ -103,20 +103,20 @@ public static class EDocumentCheck
             foreach (var (y, rev) in years)
             {
                 if (rev < rules.DispatchThreshold) continue;
-                burcauCauses.Add(new DutyCause(DutyReason.DispatchRevenue, y));
-                burcauFrom = RevenueStart(y);
+                dispatchCauses.Add(new DutyCause(DutyReason.DispatchRevenue, y));
+                dispatchFrom = RevenueStart(y);
                 break;
             }
         }
-        if (profile.FuelOrExcise || profile.Produce) burcauCauses.Add(new DutyCause(DutyReason.DispatchActivity, null));
+        if (profile.FuelOrExcise || profile.Produce) dispatchCauses.Add(new DutyCause(DutyReason.DispatchActivity, null));
         // Iron and steel requires e-dispatch except under simple bookkeeping.
         if (profile.IronSteel && profile.Books != Bookkeeping.Simple)
-            burcauCauses.Add(new DutyCause(DutyReason.IronSteel, null));
+            dispatchCauses.Add(new DutyCause(DutyReason.IronSteel, null));
         // A date is given only when exactly one cause exists. With an activity cause alongside the
-        // revenue cause, From is null even though burcauFrom was set.
-        var burcau = burcauCauses.Count > 0
+        // revenue cause, From is null even though dispatchFrom was set.
+        var dispatch = dispatchCauses.Count > 0
             ? new EDocumentDuty("e-İrsaliye", DutyStatus.Required,
-                burcauCauses.Count == 1 ? burcauFrom : null, burcauCauses)
+                dispatchCauses.Count == 1 ? dispatchFrom : null, dispatchCauses)
             : new EDocumentDuty("e-İrsaliye", DutyStatus.NotRequired, null, []);
 
         // — e-Serbest Meslek Makbuzu, e-Müstahsil Makbuzu: tarih yok. —
@@ -132,6 +132,6 @@ public static class EDocumentCheck
                 : new EDocumentDuty("e-Müstahsil Makbuzu", DutyStatus.Optional, null, [new DutyCause(DutyReason.ProducerOptional, null)]);
 
         // The order is fixed, and all six documents are always returned, each with some status.
-        return [einvoice, earchive, ledger, burcau, freelance, receipt];
+        return [einvoice, earchive, ledger, dispatch, freelance, receipt];
     }
 }
