@@ -448,14 +448,14 @@ public static partial class PluginManifestValidator
             if (ReservedSchemas.Contains(schema) || schema.StartsWith("pg_", StringComparison.Ordinal)
                 || PluginData.IsLocalSchema(schema))
                 throw Obj.Bad("veri.sema", "ayrılmış şema adı", "EKLENTI_SEMA_AYRILMIS");
-            var version2 = d.Int("sema_surumu", 1, 10_000);
+            var schemaVersion = d.Int("sema_surumu", 1, 10_000);
             // Unlike the other paths, gocler has no pattern; only the relative-path check
             // constrains it.
             var migrations = d.Text("gocler", 1, 80);
             if (!ReleasePackage.IsSafeRelativePath(migrations))
                 throw Obj.Bad("veri.gocler", "güvenli göreli yol değil");
-            var retentions2 = d.Items("saklama", 0, 32, ReadRetention);
-            var removal2 = ReadRemoval(d);
+            var retention = d.Items("saklama", 0, 32, ReadRetention);
+            var onRemoval = ReadRemoval(d);
             var rules = d.Strings("agrus_kurallari", 4, 4, 10, RulePattern());
             // Comparison is order-insensitive, so the four rules may appear in any order; with
             // exactly four items, each matching one of the four names, any duplicate leaves one
@@ -463,7 +463,7 @@ public static partial class PluginManifestValidator
             if (!rules.OrderBy(x => x, StringComparer.Ordinal).SequenceEqual(AgrusRules.OrderBy(x => x, StringComparer.Ordinal)))
                 throw Obj.Bad("veri.agrus_kurallari", "uuid, surum, office_id ve rls dördü birden bildirilmeli", "EKLENTI_AGRUS_KURALLARI");
             d.Done();
-            return new PluginData(schema, version2, migrations, retentions2, removal2);
+            return new PluginData(schema, schemaVersion, migrations, retention, onRemoval);
 
             static PluginRetention ReadRetention(Obj o)
             {
