@@ -24,21 +24,21 @@ public sealed class FileMailAccountStore : IMailAccountStore
     public FileMailAccountStore(string root, IMailSecretProtector protector)
     { this.root = root; this.protector = protector; }
 
-    string Path_(string name) => System.IO.Path.Combine(root, name);
-    string Pending_(string name) => System.IO.Path.Combine(root, SecretFolder, name);
+    string LivePath(string name) => System.IO.Path.Combine(root, name);
+    string PendingPath(string name) => System.IO.Path.Combine(root, SecretFolder, name);
 
     /// <summary>
     /// An account counts as live only when its password also decrypts; a JSON file without a
     /// readable secret reads as no account.
     /// </summary>
-    public MailAccount? Account { get { lock (_gate) return Password() is null ? null : Read(Path_(AccountFile)); } }
-    public MailAccount? Pending { get { lock (_gate) return ReadSecret(Pending_(PendingPasswordFile)) is null ? null
-        : Read(Pending_(PendingAccountFile)); } }
+    public MailAccount? Account { get { lock (_gate) return Password() is null ? null : Read(LivePath(AccountFile)); } }
+    public MailAccount? Pending { get { lock (_gate) return ReadSecret(PendingPath(PendingPasswordFile)) is null ? null
+        : Read(PendingPath(PendingAccountFile)); } }
     /// <summary>
     /// Password and Account each require the other file, so a half-written pair never shows up as a
     /// usable account.
     /// </summary>
-    public string? Password() { lock (_gate) return Read(Path_(AccountFile)) is null ? null : ReadSecret(Path_(PasswordFile)); }
+    public string? Password() { lock (_gate) return Read(LivePath(AccountFile)) is null ? null : ReadSecret(LivePath(PasswordFile)); }
 
     public string? Save(MailAccount account, string? newPassword, bool fromPending = false)
     {
@@ -51,13 +51,13 @@ public sealed class FileMailAccountStore : IMailAccountStore
             string? password = newPassword;
             // When taking over a pending account, its password is reused only if the pending
             // record points at the same endpoint.
-            if (password is null && fromPending && Read(Pending_(PendingAccountFile))
-                is { } pendingC && MailAccount.SameEndpoint(pendingC, account))
-                password = ReadSecret(Pending_(PendingPasswordFile));
+            if (password is null && fromPending && Read(PendingPath(PendingAccountFile))
+                is { } pendingAccount && MailAccount.SameEndpoint(pendingAccount, account))
+                password = ReadSecret(PendingPath(PendingPasswordFile));
             // Otherwise the stored live password is kept, again only for the same endpoint, so it
             // is never sent to a different server.
-            bool liveSecret = password is null && Read(Path_(AccountFile)) is { } liveC
-                && MailAccount.SameEndpoint(liveC, account) && ReadSecret(Path_(PasswordFile)) is { };
+            bool liveSecret = password is null && Read(LivePath(AccountFile)) is { } liveAccount
+                && MailAccount.SameEndpoint(liveAccount, account) && ReadSecret(LivePath(PasswordFile)) is { };
             if (password is null && !liveSecret)
                 return "EPOSTA_PAROLA_GEREKLI";
             try
@@ -66,22 +66,22 @@ public sealed class FileMailAccountStore : IMailAccountStore
                 // The password is written before the account file. If a later step fails, the
                 // account file is either old or absent, never new and pointing at a stale secret.
                 if (password is not null)
-                    WriteAtomic(Path_(PasswordFile), protector.Protect(Encoding.UTF8.GetBytes(password)));
-                WriteAtomic(Path_(AccountFile), Serialize(account));
+                    WriteAtomic(LivePath(PasswordFile), protector.Protect(Encoding.UTF8.GetBytes(password)));
+                WriteAtomic(LivePath(AccountFile), Serialize(account));
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException)
             { return "EPOSTA_HESAP_YAZILAMADI"; }
             // Pending files are removed only after a successful live save; a failed delete is
             // ignored here.
             if (fromPending)
-                DeleteFiles(new[] { Pending_(PendingAccountFile), Pending_(PendingPasswordFile) });
+                DeleteFiles(new[] { PendingPath(PendingAccountFile), PendingPath(PendingPasswordFile) });
             return null;
         }
     }
 
     public bool Delete()
-    { lock (_gate) { return DeleteFiles(Path_(AccountFile), Path_(PasswordFile),
-        Pending_(PendingAccountFile), Pending_(PendingPasswordFile)); } }
+    { lock (_gate) { return DeleteFiles(LivePath(AccountFile), LivePath(PasswordFile),
+        PendingPath(PendingAccountFile), PendingPath(PendingPasswordFile)); } }
 
     /// <summary>Yalniz canli hesap YOKSA bekleyen hesabi kaydeder.</summary>
     public bool SavePending(MailAccount account, string password)
@@ -89,13 +89,13 @@ public sealed class FileMailAccountStore : IMailAccountStore
         {
             // Fails whenever any live account file parses, so a pending account never shadows a
             // live one.
-            if (Read(Path_(AccountFile)) is not null || !MailAccountRules.IsValid(account)
+            if (Read(LivePath(AccountFile)) is not null || !MailAccountRules.IsValid(account)
                 || !MailAccountRules.IsPassword(password)) return false;
             try
             { Directory.CreateDirectory(System.IO.Path.Combine(root, SecretFolder));
                 // Kalici hesabin Save'i ile ayni atomik sira: once parola, sonra hesap.
-                WriteAtomic(Pending_(PendingPasswordFile), protector.Protect(Encoding.UTF8.GetBytes(password)));
-                WriteAtomic(Pending_(PendingAccountFile), Serialize(account));
+                WriteAtomic(PendingPath(PendingPasswordFile), protector.Protect(Encoding.UTF8.GetBytes(password)));
+                WriteAtomic(PendingPath(PendingAccountFile), Serialize(account));
                 return true; }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or CryptographicException)
             { return false; }
