@@ -46,10 +46,10 @@ public static class Iban
     {
         // "TR" becomes "2927" and moves behind the digits, giving a 28-digit number; BigInteger
         // holds it without overflow.
-        string atIntegers = string.Concat(
+        string digits = string.Concat(
             (iban[4..] + iban[..4]).Select(c => char.IsAsciiLetter(c)
                 ? (c - 'A' + 10).ToString(CultureInfo.InvariantCulture)
                 : c.ToString()));
-        return (int)(BigInteger.Parse(atIntegers, CultureInfo.InvariantCulture) % 97);
+        return (int)(BigInteger.Parse(digits, CultureInfo.InvariantCulture) % 97);
     }
 }

@@ -122,9 +122,9 @@ public static class StripIntegrity
         {
             // Generated with the standard stylesheet embedded so the root template has the same
             // shape as a saved one.
-            XDocument union = XDocument.Parse(XsltGenerator.Generate(new TemplateDefinition { Name = "Kurgu" }, k));
+            XDocument generated = XDocument.Parse(XsltGenerator.Generate(new TemplateDefinition { Name = "Kurgu" }, k));
             XNamespace xsl = "http://www.w3.org/1999/XSL/Transform";
-            List<XElement> templates = union.Root!.Elements(xsl + "template").ToList();
+            List<XElement> templates = generated.Root!.Elements(xsl + "template").ToList();
             return new Expectation(Canonical(templates.First(t => (string?)t.Attribute("match") == "/"), skipStyleText: true),
                 Canonical(templates.First(t => (string?)t.Attribute("name") == "mo-cerceve")),
                 Canonical(templates.First(t => (string?)t.Attribute("name") == "mo-bozuk")));
