@@ -37,11 +37,9 @@ public static class CardAtrMatcher
     /// </summary>
     public static string? Family(ReadOnlySpan<byte> atr, IReadOnlyList<CardFamilyAtrs> families)
     {
-        ReadOnlySpan<byte> a = atr;
-
         // The bounds are checked before any pattern is tried, so an out-of-range answer is null
         // even when a pattern of that length exists.
-        if (a.Length < MinimumAtrLength || a.Length > MaximumAtrLength)
+        if (atr.Length < MinimumAtrLength || atr.Length > MaximumAtrLength)
             return null;
 
         string? found = null;
@@ -53,7 +51,7 @@ public static class CardAtrMatcher
             // A family with no patterns never matches.
             foreach (var pattern in family.AtrPatterns)
             {
-                if (Matches(a, pattern))
+                if (Matches(atr, pattern))
                 {
                     matched = true;
 
