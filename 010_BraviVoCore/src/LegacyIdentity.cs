@@ -89,7 +89,7 @@ public static class LegacyIdentity
     public const string DownloadFolder = "https://bravivo.example/indir/asistan/";
 
     /// <summary>Installer-era channel product token in the update-channel URL. R1 v2.0.4
-    /// hand-rolled <c>Mali%20Ofis%20Asistan</c> byte-identically (P06-S09-F03); L2+ reuse the
+    /// hand-rolled <c>Mali%20Ofis%20Asistan</c> byte-identically; L2+ reuse the
     /// identical site path with a lowercase product token, per the approved U-08 Addendum.</summary>
     public const string ChannelProduct = "asistan";
 

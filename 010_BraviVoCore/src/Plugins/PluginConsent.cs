@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace BraviVo.Core.Plugins;
 
-// Ruhsat / Residue #144, #146 — eklentinin izin **yaşam döngüsü**, kaydı (#143) üzerinde.
+// Eklentinin izin **yaşam döngüsü**, kaydı üzerinde.
 // Burada jeton YOKtur: `PluginCapabilities.Grant`'ın `HashSet`'i oturum süreli kalır;
 // yeniden açılışta durumu veren tek şey bilerek seçilmiş bu katmandır. Kapatıp açmak, verilen
 // rızaları "Hayır"a çevirmez — yanıt dosyada durur, "soru" yalnızca onu okuyan arayüzün sonucudur.
