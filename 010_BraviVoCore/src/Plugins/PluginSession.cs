@@ -14,7 +14,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
     // Aşama bilgisi için özel kilit nesnesi; olay kilit bırakılınca yayımlanır.
     private readonly object _stageGate = new();
     private readonly Stream _channel;
-    private readonly PluginSessionOptions _o;
+    private readonly PluginSessionOptions _options;
     private readonly SemaphoreSlim _writeLock = new(1, 1);
     private readonly PluginSequenceGuard _incoming = new();
     private readonly ConcurrentDictionary<long, TaskCompletionSource<PluginResponse>> _pending = new();
@@ -41,7 +41,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
     public PluginSession(Stream channel, PluginSessionOptions options)
     {
         _channel = channel;
-        _o = options;
+        _options = options;
         // The heartbeat clock starts at construction, so the deadline also covers a plugin that
         // never sends anything.
         _lastBeatTicks = options.Now().UtcTicks;
@@ -83,7 +83,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
             if (m.Fields.TryGetValue("mesgul", out var b) &&
                 b.ValueKind is JsonValueKind.True or JsonValueKind.False)
                 _busy = b.GetBoolean();
-            _lastStageTicks = _o.Now().UtcTicks;
+            _lastStageTicks = _options.Now().UtcTicks;
             signal = _stageSignal;
             // Each report swaps in a new signal, so every waiter awaits a fresh task and wakes
             // once per report.
@@ -92,7 +92,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
             // Logging happens only when the stage changes or a stop code is present, so repeated
             // identical reports stay out of the log.
             if (changed || _lastStageCode is not null)
-                _o.Log.Write(DiagnosticLevel.Info, $"eklenti:{_o.PluginId}",
+                _options.Log.Write(DiagnosticLevel.Info, $"eklenti:{_options.PluginId}",
                     $"EKLENTI_ASAMA {stage}{(_lastStageCode is null ? "" : " " + _lastStageCode)}");
         }
         // The signal and the event are raised outside the lock, so continuations and handlers
@@ -109,7 +109,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
     /// </summary>
     public async Task<string?> WaitHealthyAsync(TimeSpan silence, CancellationToken cancellationToken)
     {
-        var began = _o.Now();
+        var began = _options.Now();
         while (true)
         {
             Task signal;
@@ -126,7 +126,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
             }
             // Veri açılmadan ölen çocuk için süresiz beklenmez.
             if (_closed.Task.IsCompleted) return "EKLENTI_SUREC_CIKTI";
-            var remaining = mark + silence - _o.Now();
+            var remaining = mark + silence - _options.Now();
             if (remaining <= TimeSpan.Zero) return "EKLENTI_SAGLIK_ZAMAN_ASIMI";
             using var tick = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var delay = Task.Delay(remaining, tick.Token);
@@ -187,7 +187,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
     public async Task HandshakeAsync(CancellationToken cancellationToken)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        cts.CancelAfter(_o.HandshakeTimeout);
+        cts.CancelAfter(_options.HandshakeTimeout);
         try
         {
             byte[] nonce = PluginHandshake.NewNonce();
@@ -195,8 +195,8 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
             {
                 surum = 1,
                 cagri = Convert.ToBase64String(nonce),
-                eklenti = _o.PluginId,
-                eklenti_surumu = _o.Version,
+                eklenti = _options.PluginId,
+                eklenti_surumu = _options.Version,
             }, null, cts.Token).ConfigureAwait(false);
 
             var hello = await ReadStrictAsync("merhaba_yanit", cts.Token).ConfigureAwait(false);
@@ -206,35 +206,35 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
             var pid = hello.Int("pid");
             // The reply must come from the expected process id, and the HMAC must bind the nonce,
             // plugin id, version, manifest hash and pid under the shared secret.
-            if (pid is null || pid != _o.ExpectedPid ||
-                !PluginHandshake.Verify(_o.Secret, nonce, _o.PluginId,
-                    _o.Version, _o.ManifestSha256, (int)pid.Value, hmac))
+            if (pid is null || pid != _options.ExpectedPid ||
+                !PluginHandshake.Verify(_options.Secret, nonce, _options.PluginId,
+                    _options.Version, _options.ManifestSha256, (int)pid.Value, hmac))
             {
                 throw new PluginProtocolException("EKLENTI_EL_SIKISMA", "hmac", false);
             }
 
-            var db = _o.Db;
+            var db = _options.Db;
             // When there is no database, the database block is left out of the accept message
             // entirely.
             object accept = db is null
                 ? new
                 {
-                    oturum = _o.SessionId,
-                    subeler = new { ofis = _o.OfficeId, kullanici = _o.UserId },
-                    tema = _o.Theme,
-                    eklenti_izinleri = _o.Permissions,
+                    oturum = _options.SessionId,
+                    subeler = new { ofis = _options.OfficeId, kullanici = _options.UserId },
+                    tema = _options.Theme,
+                    eklenti_izinleri = _options.Permissions,
                 }
                 : new
                 {
-                    oturum = _o.SessionId,
+                    oturum = _options.SessionId,
                     voritabani = new
                     {
                         soket_dizini = db.SocketDirectory, port = db.Port,
                         veritabani = db.Database, rol = db.Role, sifre = db.Password,
                     },
-                    subeler = new { ofis = _o.OfficeId, kullanici = _o.UserId },
-                    tema = _o.Theme,
-                    eklenti_izinleri = _o.Permissions,
+                    subeler = new { ofis = _options.OfficeId, kullanici = _options.UserId },
+                    tema = _options.Theme,
+                    eklenti_izinleri = _options.Permissions,
                 };
             await SendAsync("kabul", accept, null, cts.Token).ConfigureAwait(false);
 
@@ -283,10 +283,10 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
         {
             while (!ct.IsCancellationRequested)
             {
-                await Task.Delay(_o.HeartbeatInterval, ct).ConfigureAwait(false);
-                if (_o.Now() - new DateTimeOffset(
+                await Task.Delay(_options.HeartbeatInterval, ct).ConfigureAwait(false);
+                if (_options.Now() - new DateTimeOffset(
                         Interlocked.Read(ref _lastBeatTicks), TimeSpan.Zero)
-                    > _o.HeartbeatDeadline)
+                    > _options.HeartbeatDeadline)
                 {
                     // The reason is set before cancelling so RunAsync can read it when the read
                     // loop stops.
@@ -314,7 +314,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
             catch (PluginProtocolException ex)
             {
                 // Kurtarılabilir hatalar pencere içinde sınırlı sayıda hoş görülür.
-                _o.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_o.PluginId}", ex.Code);
+                _options.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_options.PluginId}", ex.Code);
                 // A non-recoverable error ends the session immediately; a recoverable one costs a
                 // strike.
                 if (!ex.Recoverable || !Strike())
@@ -327,15 +327,15 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
             // A bad sequence number is always fatal, with no strike allowance.
             if (!_incoming.Accept(m.Seq))
             {
-                _o.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_o.PluginId}", "EKLENTI_KANAL_SIRA");
+                _options.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_options.PluginId}", "EKLENTI_KANAL_SIRA");
                 return "EKLENTI_KANAL_SIRA";
             }
             // Any accepted message, not only `nabiz`, counts as a sign of life.
-            System.Threading.Interlocked.Exchange(ref _lastBeatTicks, _o.Now().UtcTicks);
+            System.Threading.Interlocked.Exchange(ref _lastBeatTicks, _options.Now().UtcTicks);
             switch (m.Type)
             {
                 case "gunluk":
-                    _o.Log.Write(DiagnosticLevel.Info, $"eklenti:{_o.PluginId}",
+                    _options.Log.Write(DiagnosticLevel.Info, $"eklenti:{_options.PluginId}",
                         FormatLog(m));
                     break;
                 case "yanit":
@@ -351,7 +351,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
                     // An unknown stage name counts as a strike rather than a state change.
                     if (!PluginMessages.StageNames.Contains(m.Str("ad") ?? ""))
                     {
-                        _o.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_o.PluginId}", "EKLENTI_KANAL_SEMA");
+                        _options.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_options.PluginId}", "EKLENTI_KANAL_SEMA");
                         if (!Strike()) return "EKLENTI_KANAL_SEMA";
                         break;
                     }
@@ -360,7 +360,7 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
                 case "nabiz":
                     break;
                 default:
-                    _o.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_o.PluginId}", "EKLENTI_KANAL_SEMA");
+                    _options.Log.Write(DiagnosticLevel.Warning, $"eklenti:{_options.PluginId}", "EKLENTI_KANAL_SEMA");
                     if (!Strike()) return "EKLENTI_KANAL_SEMA";
                     break;
             }
@@ -375,11 +375,11 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
     /// </summary>
     private bool Strike()
     {
-        var aramaNoktasi = _o.Now();
+        var aramaNoktasi = _options.Now();
         _strikes.Enqueue(aramaNoktasi);
-        while (_strikes.Count > 0 && aramaNoktasi - _strikes.Peek() > _o.StrikeWindow)
+        while (_strikes.Count > 0 && aramaNoktasi - _strikes.Peek() > _options.StrikeWindow)
             _strikes.Dequeue();
-        return _strikes.Count < _o.MaxStrikes;
+        return _strikes.Count < _options.MaxStrikes;
     }
 
     private static string FormatLog(PluginMessage m)
@@ -400,8 +400,8 @@ public sealed class PluginSession : IAsyncDisposable, IPluginApiChannel
         CapabilityOutcome outcome;
         try
         {
-            outcome = await _o.Broker.HandleAsync(new CapabilityCall(
-                _o.PluginId, _o.SessionId, id, m.Str("izin") ?? "", m.Str("islem") ?? "",
+            outcome = await _options.Broker.HandleAsync(new CapabilityCall(
+                _options.PluginId, _options.SessionId, id, m.Str("izin") ?? "", m.Str("islem") ?? "",
                 m.Fields.TryGetValue("parametreler", out var p) ? p : default,
                 m.Str("eylem_jetonu"), m.Body), ct).ConfigureAwait(false);
         }

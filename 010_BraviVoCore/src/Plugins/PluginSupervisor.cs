@@ -19,7 +19,7 @@ public sealed class PluginSupervisor : IPluginRuntimeView, IAsyncDisposable
     private readonly IPluginPermissionStore _permissions;
     private readonly CapabilityBroker _broker;
     private readonly IDiagnosticLog _log;
-    private readonly PluginSupervisorOptions _o;
+    private readonly PluginSupervisorOptions _options;
     private readonly ConcurrentDictionary<string, Entry> _entries = new(StringComparer.Ordinal);
 
     public PluginSupervisor(
@@ -35,7 +35,7 @@ public sealed class PluginSupervisor : IPluginRuntimeView, IAsyncDisposable
         _permissions = permissions;
         _broker = broker;
         _log = log;
-        _o = options ?? new PluginSupervisorOptions();
+        _options = options ?? new PluginSupervisorOptions();
     }
 
     // === IPluginRuntimeView ===
@@ -69,7 +69,7 @@ public sealed class PluginSupervisor : IPluginRuntimeView, IAsyncDisposable
             : !PluginRequirements.For(e.Installation.Manifest).NeedsNode
                 ? Task.FromResult<string?>(null)
                 : Session(pluginId) is { } session
-                    ? session.WaitHealthyAsync(_o.HealthSilence, cancellationToken)
+                    ? session.WaitHealthyAsync(_options.HealthSilence, cancellationToken)
                     : Task.FromResult<string?>("EKLENTI_SUREC_CIKTI");
 
     public int? ProcessId(string pluginId) => _entries.TryGetValue(pluginId, out var e) && e.State == PluginState.Running ? e.Process?.Pid : null;
@@ -193,15 +193,15 @@ public sealed class PluginSupervisor : IPluginRuntimeView, IAsyncDisposable
                 return;
             }
 
-            var now = _o.Now();
+            var now = _options.Now();
             // Only crashes inside the window count. For example, with a ten-minute window, a crash
             // from eleven minutes ago is dropped before the new one is added.
-            e.Crashes.RemoveAll(t => now - t > _o.RestartWindow);
+            e.Crashes.RemoveAll(t => now - t > _options.RestartWindow);
             e.Crashes.Add(now);
             var count = e.Crashes.Count;
             // The check is strictly greater than, so with MaxRestarts = 3 the third crash in the
             // window still restarts and the fourth marks the plugin Failed.
-            if (count > _o.MaxRestarts)
+            if (count > _options.MaxRestarts)
             {
                 // Failed otomatik yeniden başlatmayı durdurur; kullanıcı
                 // eklentiyi yine açıkça başlatabilir.
@@ -214,7 +214,7 @@ public sealed class PluginSupervisor : IPluginRuntimeView, IAsyncDisposable
             {
                 // The delay is cancellable so that StopAsync during the backoff ends the loop at
                 // once instead of waiting it out.
-                await Task.Delay(_o.Backoff(count), e.Cancel.Token).ConfigureAwait(false);
+                await Task.Delay(_options.Backoff(count), e.Cancel.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
             {
@@ -287,12 +287,12 @@ public sealed class PluginSupervisor : IPluginRuntimeView, IAsyncDisposable
         var process = launch.Process;
         var session = new PluginSession(launch.Channel, new PluginSessionOptions(
             id, inst.Manifest.Version, inst.ManifestSha256, sessionId, secret, process.Pid,
-            _broker, db, _o.OfficeId, _o.UserId, _o.Theme, _permissions.Granted(id), _log)
+            _broker, db, _options.OfficeId, _options.UserId, _options.Theme, _permissions.Granted(id), _log)
         {
-            HandshakeTimeout = _o.HandshakeTimeout,
-            HeartbeatInterval = _o.HeartbeatInterval,
-            HeartbeatDeadline = _o.HeartbeatDeadline,
-            Now = _o.Now,
+            HandshakeTimeout = _options.HandshakeTimeout,
+            HeartbeatInterval = _options.HeartbeatInterval,
+            HeartbeatDeadline = _options.HeartbeatDeadline,
+            Now = _options.Now,
         });
         session.StageChanged += stage => StageChanged?.Invoke(id, stage);
 
@@ -397,7 +397,7 @@ public sealed class PluginSupervisor : IPluginRuntimeView, IAsyncDisposable
         {
             try
             {
-                using var grace = new CancellationTokenSource(_o.StopGrace);
+                using var grace = new CancellationTokenSource(_options.StopGrace);
                 await p.WaitForExitAsync(grace.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
