@@ -122,9 +122,9 @@ public static class StripIntegrity
         {
             // Generated with the standard stylesheet embedded so the root template has the same
             // shape as a saved one.
-            XDocument union = XDocument.Parse(XsltGenerator.Generate(new TemplateDefinition { Name = "Kurgu" }, k));
+            XDocument generated = XDocument.Parse(XsltGenerator.Generate(new TemplateDefinition { Name = "Kurgu" }, k));
             XNamespace xsl = "http://www.w3.org/1999/XSL/Transform";
-            List<XElement> templates = union.Root!.Elements(xsl + "template").ToList();
+            List<XElement> templates = generated.Root!.Elements(xsl + "template").ToList();
             return new Expectation(Canonical(templates.First(t => (string?)t.Attribute("match") == "/"), skipStyleText: true),
                 Canonical(templates.First(t => (string?)t.Attribute("name") == "mo-cerceve")),
                 Canonical(templates.First(t => (string?)t.Attribute("name") == "mo-bozuk")));
@@ -137,8 +137,8 @@ public static class StripIntegrity
         List<SafetyFinding> findings = [];
         try
         {
-            using XmlReader reader = XmlReader.Create(new StringReader(xslt), XsltSafety.ReaderSettings(4000000L));
-            // Reader settings come from XsltSafety with a 4000000 limit; anything it rejects
+            using XmlReader reader = XmlReader.Create(new StringReader(xslt), XsltSafety.ReaderSettings(XsltSandbox.MaxStylesheetChars));
+            // Reader settings come from XsltSafety with the MaxStylesheetChars limit; anything it rejects
             // surfaces as an XmlException below.
             XDocument document = XDocument.Load(reader);
             XNamespace xsl = "http://www.w3.org/1999/XSL/Transform";
