@@ -93,15 +93,15 @@ public sealed class StampDutyForm : TaxFormCalculator
             // add notes and leave the result empty.
             if (calculable && taxable <= 999_999_999_999.99m)
             {
-                var strikePrice = false;
-                // The calculator sets strikePrice when the yearly cap replaced the computed tax,
+                var capped = false;
+                // The calculator sets capped when the yearly cap replaced the computed tax,
                 // which is what triggers the cap note below.
-                var tax = TaxCalculators.StampDuty(taxable, paper.Rate, year.StampDutyCap, out strikePrice);
+                var tax = TaxCalculators.StampDuty(taxable, paper.Rate, year.StampDutyCap, out capped);
 
                 rows.Add(FormLine.Money(paper.Key == "kira" ? "Vergiye esas tutar (aylık kira × süre)" : "Vergiye esas tutar", Amounts.Round(taxable)));
                 rows.Add(FormLine.Money($"Damga vergisi (binde {CalculationTexts.PerMille(paper.Rate)})", tax, strong: true));
 
-                if (strikePrice)
+                if (capped)
                 {
                     notes.Add($"Hesaplanan vergi, bir kâğıt için {year.Year} üst sınırını ({Amounts.Money(year.StampDutyCap)}) aştığından sınır uygulandı (DVK 14).");
                 }

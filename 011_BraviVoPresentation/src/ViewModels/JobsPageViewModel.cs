@@ -148,7 +148,7 @@ public sealed class JobsPageViewModel : PageViewModel
                 Array.Empty<string>(), "Bilgisayarı kontrol et", Shell.ScanCommand, false);
         var problem = all.Where(x => !x.Assessment.IsReady).ToArray();
         if (problem.Length == 0) return null;
-        var deskew = Shell.IsDemoMode && Shell.SelectedDemoScenario.Scenario == DemoScenario.Shared && !Shell.DemoRepaired;
+        var sharedProblem = Shell.IsDemoMode && Shell.SelectedDemoScenario.Scenario == DemoScenario.Shared && !Shell.DemoRepaired;
         // The most frequent failure code wins; on a tie the ordinal key order decides, so the
         // choice stays stable between refreshes.
         var groups = problem.GroupBy(x => x.Assessment.Code, StringComparer.Ordinal)
@@ -158,8 +158,8 @@ public sealed class JobsPageViewModel : PageViewModel
         // Shows at most five names plus a remainder, e.g. 8 affected gives five names and "+3
         // işlem".
         var etkilenenler = listed.Take(5).Concat(listed.Count > 5 ? new[] { $"+{listed.Count - 5} işlem" } : Array.Empty<string>()).ToArray();
-        var changed = $"{primary.Length} işlem bu durumdan etkileniyor" + (groups.Length > 1 ? $" · {groups.Length - 1} farklı durum daha" : "");
-        if (deskew) return new IssueViewModel("1 ortak sorun", changed, "E-imza ara yazılımı kontrol edilmeli",
+        var affected = $"{primary.Length} işlem bu durumdan etkileniyor" + (groups.Length > 1 ? $" · {groups.Length - 1} farklı durum daha" : "");
+        if (sharedProblem) return new IssueViewModel("1 ortak sorun", affected, "E-imza ara yazılımı kontrol edilmeli",
             "Her portal için yeniden kurulum yapmayız. Ortak bileşen bir kez değerlendirilir; etkilenen işlemler yeniden test edilir.",
             etkilenenler, "Düzeltme planını incele", new RelayCommand(Shell.ReviewRepairPlan), true);
         // For card or reader problems a rescan is offered outside demo mode, because opening a
@@ -167,7 +167,7 @@ public sealed class JobsPageViewModel : PageViewModel
         var hardwareFirst = groups[0].Key is "NO_CARD" or "NO_READER" or "PCSC_UNAVAILABLE" or "CARD_PRESENCE_UNKNOWN";
         // Prefers the e-Devlet portal as the details target when it is among the affected jobs.
         var target = primary.Select(x => x.Portal).FirstOrDefault(p => p.Id == "public-edevlet") ?? primary[0].Portal;
-        return new IssueViewModel(primary.Length > 1 ? "1 ortak durum" : "Hazırlık için kontrol gerekli", changed, Texts.IssueTitle(groups[0].Key), Texts.DecisionMessage(groups[0].Key),
+        return new IssueViewModel(primary.Length > 1 ? "1 ortak durum" : "Hazırlık için kontrol gerekli", affected, Texts.IssueTitle(groups[0].Key), Texts.DecisionMessage(groups[0].Key),
             etkilenenler, hardwareFirst && !Shell.IsDemoMode ? "Yeniden kontrol et" : "Ayrıntıyı görüntüle",
             hardwareFirst && !Shell.IsDemoMode ? Shell.ScanCommand : new RelayCommand(() => Shell.OpenPortal(target.Id)), true);
     }

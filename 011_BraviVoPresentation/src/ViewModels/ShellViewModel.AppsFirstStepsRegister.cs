@@ -253,11 +253,11 @@ public sealed partial class ShellViewModel : ObservableObject
         RefreshAppsAsync();
     }
 
-    private async System.Threading.Tasks.Task ApplyLinkAfterAsync(AppLinkRequest request, AppsPageViewModel page, System.Threading.Tasks.Task look)
+    private async System.Threading.Tasks.Task ApplyLinkAfterAsync(AppLinkRequest request, AppsPageViewModel page, System.Threading.Tasks.Task refresh)
     {
         try
         {
-            await look;
+            await refresh;
         }
         catch (Exception ex)
         {
