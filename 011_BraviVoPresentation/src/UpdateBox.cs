@@ -68,7 +68,7 @@ public sealed record UpdateBox(
                 double pct = total is > 0 && view.Downloaded is long d
                     ? Math.Clamp((double)d / (long)total, 0, 1) : 0;
                 args.Add(("yuzde", "%" + Math.Round(pct * 100, MidpointRounding.AwayFromZero)));
-                args.Add(("inen", SharedScreenTexts.Bytes((long)(view.Downloaded ?? 0))));
+                args.Add(("inen", SharedScreenTexts.Bytes(view.Downloaded ?? 0)));
                 args.Add(("toplam", total is > 0 ? SharedScreenTexts.Bytes((long)total) : "—"));
                 break;
             case "izin":

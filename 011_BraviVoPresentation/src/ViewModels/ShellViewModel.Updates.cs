@@ -42,8 +42,7 @@ public sealed partial class ShellViewModel : ObservableObject
         var failed = false;
         if (outcome is not null)
         {
-            var tone = UpdateTexts.OutcomeText(outcome);
-            AddEvent(outcome.Code == "UPDATE_APPLIED" ? "update.applied" : "update.failed", tone, EventKind.Update);
+            AddEvent(outcome.Code == "UPDATE_APPLIED" ? "update.applied" : "update.failed", UpdateTexts.OutcomeText(outcome), EventKind.Update);
             // Any outcome other than an applied 1.4.0 is reported as a failure, and that also
             // suppresses the startup check below, so a failed or mismatched install does not start
             // another round at once.
