@@ -171,7 +171,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 if (value is not AppsPageViewModel) DropPendingPluginInstall();
                 RaiseUpdateBoxes();
                 // Sekme çubuğuyla gidince seçili sayfa değişir; "Anasayfa" içinde kalması gerekir.
-                if (!IsPusulaTabActive) SelectTab(Tabs[0]);
+                if (!IsPusulaTabActive) SelectTab(Tabs[PusulaTabIndex]);
             }
         }
     }

@@ -119,7 +119,7 @@ public sealed partial class ShellViewModel : ObservableObject
             // Each app keeps at most 8 distinct notice codes; beyond that, new codes are folded
             // into its last notice under MergedNoticeCode with the counts added, capped at
             // MaxNoticeCount.
-            if (Notices.Count(n => n.PluginId == id) < 8)
+            if (Notices.Count(n => n.PluginId == id) < MaxNoticesPerApp)
             {
                 Notices.Add(new AppNotice(id, name, code, count));
             }
@@ -444,7 +444,7 @@ public sealed partial class ShellViewModel : ObservableObject
         if (tab is null) return;
 
         // When the selected tab closes, selection moves to Tabs[0], the Pusula tab.
-        if (tab.IsSelected) SelectTab(Tabs[0]);
+        if (tab.IsSelected) SelectTab(Tabs[PusulaTabIndex]);
         DropTab(tab);
     }
 

@@ -107,7 +107,7 @@ public sealed partial class ShellViewModel : ObservableObject
             ActionCommand = action is null ? null : new RelayCommand(() => { DismissToast(toast!); action.Execute(null); })
         };
         Toasts.Add(toast);
-        while (Toasts.Count > 3) Toasts.Remove(Toasts.FirstOrDefault(t => !t.IsError) ?? Toasts[0]);
+        while (Toasts.Count > MaxToasts) Toasts.Remove(Toasts.FirstOrDefault(t => !t.IsError) ?? Toasts[0]);
         RaiseToasts();
     }
 
