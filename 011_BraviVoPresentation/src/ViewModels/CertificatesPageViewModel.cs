@@ -767,8 +767,7 @@ public sealed class CertificatesPageViewModel : PageViewModel
 
         Mappings = Enum.GetValues<ImportField>().Select(f =>
         {
-            var field = f;
-            return new ImportMappingViewModel(field, options, guess.TryGetValue(f, out var i) ? i : null);
+            return new ImportMappingViewModel(f, options, guess.TryGetValue(f, out var i) ? i : null);
         }).ToArray();
         _importStep = 1;
         OnPropertyChanged(string.Empty);
