@@ -524,7 +524,7 @@ public static class Texts
     /// The category strings must match the portal category names exactly, because a portal whose
     /// category is not listed falls into no tab.
     /// </summary>
-    public static readonly IReadOnlyList<(string CssClass, string Label, string[] Categories)> JobTabs =
+    public static readonly IReadOnlyList<(string Key, string Label, string[] Categories)> JobTabs =
     [
         ("vergi", "Vergi", ["Fatura İşlemleri", "Vergi İşlemleri"]),
         ("kamu", "Kamu", ["Kamu İşlemleri", "Sağlık İşlemleri", "Firma İşlemleri", "Yargı İşlemleri"]),

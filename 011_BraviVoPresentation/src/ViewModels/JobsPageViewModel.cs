@@ -53,26 +53,26 @@ public sealed class JobsPageViewModel : PageViewModel
         var tabs = Texts.JobTabs.Select(t =>
         {
             // A tab's items follow the order of its group list, not the assessment order.
-            var items = t.Item3.SelectMany(g => all.Where(x => x.Profile.Group == g))
+            var items = t.Categories.SelectMany(g => all.Where(x => x.Profile.Group == g))
                 .Select(x => Shell.JobTile(x.Profile, x.Assessment))
                 .ToArray();
-            return (t.Item1, t.Item2, items, note: TabNote(t.Item1, all.Any(x => x.Profile.Group == "Sağlık İşlemleri")));
+            return (t.Key, t.Label, items, note: TabNote(t.Key, all.Any(x => x.Profile.Group == "Sağlık İşlemleri")));
         }).ToArray();
 
         // Falls back to "all" when the remembered home tab is unknown or currently has no items,
         // so the page never opens on an empty tab.
-        var home = tabs.Any(t => t.Item1 == Shell.HomeTab && t.Item3.Length > 0) ? Shell.HomeTab : "all";
+        var home = tabs.Any(t => t.Key == Shell.HomeTab && t.items.Length > 0) ? Shell.HomeTab : "all";
         // The "Tümü" tab is always present and its count is the sum of all tab items, e.g. tabs of
         // 3, 0 and 2 give "Tümü · 5".
-        var metas = new List<JobTabViewModel> { new("all", "Tümü", tabs.Sum(t => t.Item3.Length), home == "all", SelectTab("all")) };
+        var metas = new List<JobTabViewModel> { new("all", "Tümü", tabs.Sum(t => t.items.Length), home == "all", SelectTab("all")) };
         // Empty tabs are left out of the strip but still counted in the "Tümü" total, which adds
         // zero for them.
-        metas.AddRange(tabs.Where(t => t.Item3.Length > 0).Select(t => new JobTabViewModel(t.Item1, t.Item2, t.Item3.Length, home == t.Item1, SelectTab(t.Item1))));
+        metas.AddRange(tabs.Where(t => t.items.Length > 0).Select(t => new JobTabViewModel(t.Key, t.Label, t.items.Length, home == t.Key, SelectTab(t.Key))));
         Tabs = metas;
 
         var sections = new List<JobSectionViewModel>();
-        sections.AddRange(tabs.Where(t => t.Item3.Length > 0 && (home == "all" || home == t.Item1))
-            .Select(t => new JobSectionViewModel(t.Item2, home == "all", t.Item3, t.note)));
+        sections.AddRange(tabs.Where(t => t.items.Length > 0 && (home == "all" || home == t.Key))
+            .Select(t => new JobSectionViewModel(t.Label, home == "all", t.items, t.note)));
         Sections = sections;
 
         Summary = SummaryViewModel.For(Shell, all.Select(x => x.Assessment).ToArray());
