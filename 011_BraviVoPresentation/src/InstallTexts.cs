@@ -269,7 +269,7 @@ public static class InstallTexts
         // The exit code part is empty when there is no exit code. For example, an exit code of 5
         // gives " (çıkış kodu 5)", which is inserted inside the INSTALL_FAILED,
         // INSTALLER_EXIT_UNKNOWN and REMOVAL_FAILED texts.
-        var code2 = exitCode is { } code1 ? $" (çıkış kodu {code1})" : "";
+        var exitCodeText = exitCode is { } knownExitCode ? $" (çıkış kodu {knownExitCode})" : "";
         // A null list and an empty list both become null here, so every later check only needs a
         // single null test. For example, the list ["7.1", "7.2"] becomes "7.1, 7.2".
         var nameList = removed is { Count: > 0 } ? string.Join(", ", removed) : null;
@@ -285,7 +285,7 @@ public static class InstallTexts
             "INSTALLER_BUSY" =>
                 "Başka bir kurulum sürüyordu (Windows Installer meşgul). O kurulum bitince yeniden deneyin.",
             "INSTALL_FAILED" =>
-                package.Name + " kurulum programı hata ile kapandı" + code2 + ". Kurulum penceresindeki mesajı kontrol " +
+                package.Name + " kurulum programı hata ile kapandı" + exitCodeText + ". Kurulum penceresindeki mesajı kontrol " +
                 "edin; gerekirse bilgisayarı yeniden başlatıp yeniden deneyin.",
             "REBOOT_REQUIRED" =>
                 package.Name + " kuruldu; bilgisayarın yeniden başlatılması gerekiyor. Yeniden başlattıktan sonra " +
@@ -294,7 +294,7 @@ public static class InstallTexts
                 package.Name + " kurulum programı başarıyla kapandı ama yeniden kontrol bileşeni bulamadı. Kurulum " +
                 "penceresi hâlâ açıksa bitince “Yeniden kontrol et”e basın.",
             "INSTALLER_EXIT_UNKNOWN" =>
-                package.Name + " kurulum programı kapandı" + code2 + " ama yeniden kontrol bileşeni bulamadı. Kurulum " +
+                package.Name + " kurulum programı kapandı" + exitCodeText + " ama yeniden kontrol bileşeni bulamadı. Kurulum " +
                 "tamamlanmamış olabilir; kurulum penceresi hâlâ açıksa bitince “Yeniden kontrol et”e basın.",
             "POSTCHECK_MISSING" =>
                 package.Name + " kurulum programı başarıyla kapandı. Bu bileşen için ayrıca bir yeniden kontrol tanımı " +
@@ -308,7 +308,7 @@ public static class InstallTexts
                 "Kurulu " + package.Name + " kaldırılmadı: kaldırma iptal edildi ya da Windows onayı verilmedi. Yeni " +
                 "kurulum başlatılmadı; program olduğu gibi duruyor.",
             "REMOVAL_FAILED" =>
-                $"Kurulu {package.Name} kaldırılamadı{code2}. Yeni kurulum başlatılmadı. Windows Ayarlar → Uygulamalar'dan kaldırmayı deneyin; " +
+                $"Kurulu {package.Name} kaldırılamadı{exitCodeText}. Yeni kurulum başlatılmadı. Windows Ayarlar → Uygulamalar'dan kaldırmayı deneyin; " +
                 "sonra işe tıklayınca Pusula kurulumu önerir.",
             "REMOVAL_REBOOT_REQUIRED" =>
                 "Kurulu " + package.Name + " kaldırıldı; Windows kaldırmayı bitirmek için bilgisayarın yeniden başlatılmasını istiyor. " +

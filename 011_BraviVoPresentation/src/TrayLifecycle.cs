@@ -47,10 +47,10 @@ public sealed record InstanceNames
     {
         // The arguments are copied once so both lookups below walk the same sequence, even if the
         // caller passed a one-shot enumerable.
-        string[] args2 = System.Linq.Enumerable.ToArray<string>(args);
+        string[] copiedArgs = System.Linq.Enumerable.ToArray<string>(args);
         // An exit request must reach the real instance, so "--exit" wins even when "--demo" is
         // also given; with neither flag, the launch is the real one.
-        if (Has(args2, "--exit") || !Has(args2, "--demo"))
+        if (Has(copiedArgs, "--exit") || !Has(copiedArgs, "--demo"))
         {
             // Real is read on every call, so a change to the legacy mode before launch picks the
             // matching names.

@@ -209,17 +209,17 @@ public sealed partial class PluginUiHost
 		// "/" maps to the plugin's start document. Every other path loses its leading slash and
 		// must pass the relative-path check before any file lookup.
 		string relative = path == "/" ? _files.Document : path.Length > 1 ? path[1..] : "";
-		byte[]? bytes2;
-		string? type2;
+		byte[]? content;
+		string? contentType;
 		if (!ReleasePackage.IsSafeRelativePath(relative)
-			|| (bytes2 = _files.Get(relative)) == null
-			|| (type2 = PluginUiPolicy.ContentType(relative)) == null)
+			|| (content = _files.Get(relative)) == null
+			|| (contentType = PluginUiPolicy.ContentType(relative)) == null)
 			return Plain(404, "Not Found");
 		// Only files ending in ".html" (case-sensitive) get the theme, style and bridge tags.
 		// Other types are served byte for byte.
 		if (relative.EndsWith(".html", StringComparison.Ordinal))
-			bytes2 = InjectHost(bytes2, _theme());
-		return File(bytes2, type2, "no-cache", request.Method);
+			content = InjectHost(content, _theme());
+		return File(content, contentType, "no-cache", request.Method);
 	}
 
 	private async Task<PluginUiResponse> ApiAsync(PluginUiRequest request, string pathAndQuery, CancellationToken cancellationToken)
@@ -346,9 +346,9 @@ public sealed partial class PluginUiHost
 			body = body.Insert(head.Index + head.Length, tags);
 		else
 		{
-			Match html2 = HtmlTag().Match(body);
-			body = html2.Success
-				? body.Insert(html2.Index + html2.Length, "<head>" + tags + "</head>")
+			Match htmlTag = HtmlTag().Match(body);
+			body = htmlTag.Success
+				? body.Insert(htmlTag.Index + htmlTag.Length, "<head>" + tags + "</head>")
 				: "<head>" + tags + "</head>" + body;
 		}
 		return Encoding.UTF8.GetBytes(body);
