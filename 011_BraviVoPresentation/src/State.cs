@@ -129,11 +129,11 @@ public static class DemoAssessor
         // portals below.
         if (p.Id == "public-edevlet")
         {
-            var eevidence = new[] {
+            var evidence = new[] {
                 new CheckEvidence("edevlet-helper", CheckState.OK, Now, Now.AddMinutes(5), "demo", "DEMO"),
                 new CheckEvidence("middleware", mw ? CheckState.Blocked : CheckState.OK, Now, Now.AddMinutes(5), "demo", "DEMO")
             };
-            var ed = EdevletPolicy.Evaluate(Cards(scenario), eevidence, Now, selection);
+            var ed = EdevletPolicy.Evaluate(Cards(scenario), evidence, Now, selection);
             return (StatusMapper.FromReadiness(ed.State), ed.Code);
         }
         // The order of these checks sets which single code a scenario gets. An empty card list is
