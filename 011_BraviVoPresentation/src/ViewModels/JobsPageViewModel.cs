@@ -53,26 +53,26 @@ public sealed class JobsPageViewModel : PageViewModel
         var tabs = Texts.JobTabs.Select(t =>
         {
             // A tab's items follow the order of its group list, not the assessment order.
-            var items = t.Item3.SelectMany(g => all.Where(x => x.Profile.Group == g))
+            var items = t.Categories.SelectMany(g => all.Where(x => x.Profile.Group == g))
                 .Select(x => Shell.JobTile(x.Profile, x.Assessment))
                 .ToArray();
-            return (t.Item1, t.Item2, items, note: TabNote(t.Item1, all.Any(x => x.Profile.Group == "Sağlık İşlemleri")));
+            return (t.Key, t.Label, items, note: TabNote(t.Key, all.Any(x => x.Profile.Group == "Sağlık İşlemleri")));
         }).ToArray();
 
         // Falls back to "all" when the remembered home tab is unknown or currently has no items,
         // so the page never opens on an empty tab.
-        var home = tabs.Any(t => t.Item1 == Shell.HomeTab && t.Item3.Length > 0) ? Shell.HomeTab : "all";
+        var home = tabs.Any(t => t.Key == Shell.HomeTab && t.items.Length > 0) ? Shell.HomeTab : "all";
         // The "Tümü" tab is always present and its count is the sum of all tab items, e.g. tabs of
         // 3, 0 and 2 give "Tümü · 5".
-        var metas = new List<JobTabViewModel> { new("all", "Tümü", tabs.Sum(t => t.Item3.Length), home == "all", SelectTab("all")) };
+        var metas = new List<JobTabViewModel> { new("all", "Tümü", tabs.Sum(t => t.items.Length), home == "all", SelectTab("all")) };
         // Empty tabs are left out of the strip but still counted in the "Tümü" total, which adds
         // zero for them.
-        metas.AddRange(tabs.Where(t => t.Item3.Length > 0).Select(t => new JobTabViewModel(t.Item1, t.Item2, t.Item3.Length, home == t.Item1, SelectTab(t.Item1))));
+        metas.AddRange(tabs.Where(t => t.items.Length > 0).Select(t => new JobTabViewModel(t.Key, t.Label, t.items.Length, home == t.Key, SelectTab(t.Key))));
         Tabs = metas;
 
         var sections = new List<JobSectionViewModel>();
-        sections.AddRange(tabs.Where(t => t.Item3.Length > 0 && (home == "all" || home == t.Item1))
-            .Select(t => new JobSectionViewModel(t.Item2, home == "all", t.Item3, t.note)));
+        sections.AddRange(tabs.Where(t => t.items.Length > 0 && (home == "all" || home == t.Key))
+            .Select(t => new JobSectionViewModel(t.Label, home == "all", t.items, t.note)));
         Sections = sections;
 
         Summary = SummaryViewModel.For(Shell, all.Select(x => x.Assessment).ToArray());
@@ -148,7 +148,7 @@ public sealed class JobsPageViewModel : PageViewModel
                 Array.Empty<string>(), "Bilgisayarı kontrol et", Shell.ScanCommand, false);
         var problem = all.Where(x => !x.Assessment.IsReady).ToArray();
         if (problem.Length == 0) return null;
-        var deskew = Shell.IsDemoMode && Shell.SelectedDemoScenario.Scenario == DemoScenario.Shared && !Shell.DemoRepaired;
+        var sharedProblem = Shell.IsDemoMode && Shell.SelectedDemoScenario.Scenario == DemoScenario.Shared && !Shell.DemoRepaired;
         // The most frequent failure code wins; on a tie the ordinal key order decides, so the
         // choice stays stable between refreshes.
         var groups = problem.GroupBy(x => x.Assessment.Code, StringComparer.Ordinal)
@@ -158,8 +158,8 @@ public sealed class JobsPageViewModel : PageViewModel
         // Shows at most five names plus a remainder, e.g. 8 affected gives five names and "+3
         // işlem".
         var etkilenenler = listed.Take(5).Concat(listed.Count > 5 ? new[] { $"+{listed.Count - 5} işlem" } : Array.Empty<string>()).ToArray();
-        var changed = $"{primary.Length} işlem bu durumdan etkileniyor" + (groups.Length > 1 ? $" · {groups.Length - 1} farklı durum daha" : "");
-        if (deskew) return new IssueViewModel("1 ortak sorun", changed, "E-imza ara yazılımı kontrol edilmeli",
+        var affected = $"{primary.Length} işlem bu durumdan etkileniyor" + (groups.Length > 1 ? $" · {groups.Length - 1} farklı durum daha" : "");
+        if (sharedProblem) return new IssueViewModel("1 ortak sorun", affected, "E-imza ara yazılımı kontrol edilmeli",
             "Her portal için yeniden kurulum yapmayız. Ortak bileşen bir kez değerlendirilir; etkilenen işlemler yeniden test edilir.",
             etkilenenler, "Düzeltme planını incele", new RelayCommand(Shell.ReviewRepairPlan), true);
         // For card or reader problems a rescan is offered outside demo mode, because opening a
@@ -167,7 +167,7 @@ public sealed class JobsPageViewModel : PageViewModel
         var hardwareFirst = groups[0].Key is "NO_CARD" or "NO_READER" or "PCSC_UNAVAILABLE" or "CARD_PRESENCE_UNKNOWN";
         // Prefers the e-Devlet portal as the details target when it is among the affected jobs.
         var target = primary.Select(x => x.Portal).FirstOrDefault(p => p.Id == "public-edevlet") ?? primary[0].Portal;
-        return new IssueViewModel(primary.Length > 1 ? "1 ortak durum" : "Hazırlık için kontrol gerekli", changed, Texts.IssueTitle(groups[0].Key), Texts.DecisionMessage(groups[0].Key),
+        return new IssueViewModel(primary.Length > 1 ? "1 ortak durum" : "Hazırlık için kontrol gerekli", affected, Texts.IssueTitle(groups[0].Key), Texts.DecisionMessage(groups[0].Key),
             etkilenenler, hardwareFirst && !Shell.IsDemoMode ? "Yeniden kontrol et" : "Ayrıntıyı görüntüle",
             hardwareFirst && !Shell.IsDemoMode ? Shell.ScanCommand : new RelayCommand(() => Shell.OpenPortal(target.Id)), true);
     }
