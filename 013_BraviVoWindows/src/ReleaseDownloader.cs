@@ -16,7 +16,7 @@ public sealed class ReleaseDownloader : IDisposable
     private readonly IReadOnlySet<string> _allowedHosts;
     private readonly string _tag;
 
-    public ReleaseDownloader(string version, IReadOnlySet<string> allowedHosts, string messageEtiket = "UPDATE",
+    public ReleaseDownloader(string version, IReadOnlySet<string> allowedHosts, string messageTag = "UPDATE",
         HttpMessageHandler? handler = null)
     {
         _client = new HttpClient(handler ?? new SocketsHttpHandler { AllowAutoRedirect = false }, handler is null)
@@ -25,7 +25,7 @@ public sealed class ReleaseDownloader : IDisposable
         };
         _client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(AppIdentity.Active.UserAgentProduct, version));
         _allowedHosts = allowedHosts;
-        _tag = messageEtiket;
+        _tag = messageTag;
     }
 
     /// <summary>The whole body, or a code when it can't be had or is larger than maxBytes.</summary>

@@ -17,7 +17,7 @@ internal sealed class HttpPluginSource(string version) : IPluginSource
     public async Task<(string, byte[])> CatalogAsync(CancellationToken cancellationToken)
     {
         using var downloader = new ReleaseDownloader(version: version, allowedHosts: PluginTrust.AllowedHosts,
-            messageEtiket: "EKLENTI");
+            messageTag: "EKLENTI");
         // The catalog read is capped at 262144 bytes (256 KiB); a larger reply is the downloader's
         // to handle, not buffered here.
         return await downloader.GetAsync(PluginTrust.CatalogUrl, 262144, cancellationToken);
@@ -30,7 +30,7 @@ internal sealed class HttpPluginSource(string version) : IPluginSource
         // any connection.
         if (!PluginTrust.IsPackageUrl(entry.PackageUrl)) return "EKLENTI_PAKET_AD";
         using var downloader = new ReleaseDownloader(version: version, allowedHosts: PluginTrust.AllowedHosts,
-            messageEtiket: "EKLENTI");
+            messageTag: "EKLENTI");
         // Size and lower-cased SHA-256 from the catalog entry are handed to the downloader, so a
         // mixed-case hash in the catalog still matches a lower-case digest.
         return await downloader.DownloadAsync(entry.PackageUrl, path, entry.Size,
@@ -43,7 +43,7 @@ internal sealed class HttpPluginSource(string version) : IPluginSource
         PluginCatalogEntry entry, CancellationToken cancellationToken)
     {
         using var downloader = new ReleaseDownloader(version: version,
-            allowedHosts: PluginTrust.AllowedHosts, messageEtiket: "EKLENTI");
+            allowedHosts: PluginTrust.AllowedHosts, messageTag: "EKLENTI");
         // Signatures are small detached files, so the read is capped at 16384 bytes (16 KiB), far
         // below the catalog limit.
         return await downloader.GetAsync(entry.SignatureUrl, 16384, cancellationToken);
