@@ -76,13 +76,13 @@ public partial class InvoiceTemplatesView : UserControl
         {
             return;
         }
-        var Content = _scroll.Content as UIElement;
-        double Top;
+        var content = _scroll.Content as UIElement;
+        double top;
         try
         {
             // The editor's top is measured inside the scrolled content, so its height does not
             // change while the page scrolls.
-            Top = Content is null ? 0 : Editor.TranslatePoint(new Point(0, 0), Content).Y;
+            top = content is null ? 0 : Editor.TranslatePoint(new Point(0, 0), content).Y;
         }
         catch (InvalidOperationException)
         {
@@ -90,43 +90,43 @@ public partial class InvoiceTemplatesView : UserControl
             // reparent; the fit is skipped until the next layout pass.
             return;
         }
-        var PreviewIdeal = PreviewTabs.ActualHeight + PreviewTools.ActualHeight
+        var previewIdeal = PreviewTabs.ActualHeight + PreviewTools.ActualHeight
             + 190
             + BottomBar.ActualHeight + BottomBar.Margin.Top;
         // Tool bar height above 42 is treated as the tools having wrapped onto a second line, and
         // that extra is added to the minimum height.
-        var TwoColumnTools = Math.Max(0, PreviewTools.ActualHeight - 42);
-        var Ideal = Math.Max(
-            Math.Max(360 + TwoColumnTools, PreviewIdeal),
-            _scroll.ViewportHeight - Top - 32);
+        var twoColumnTools = Math.Max(0, PreviewTools.ActualHeight - 42);
+        var ideal = Math.Max(
+            Math.Max(360 + twoColumnTools, previewIdeal),
+            _scroll.ViewportHeight - top - 32);
         // Changes of one pixel or less are ignored; since Fit also runs on LayoutUpdated, this
         // keeps layout from looping on rounding.
-        if (Math.Abs(Editor.Height - Ideal) > 1)
+        if (Math.Abs(Editor.Height - ideal) > 1)
         {
-            Editor.Height = Ideal;
+            Editor.Height = ideal;
         }
         // With an editor 800 wide, 0.42 gives 336, inside 280 to 350; at 1000 wide it is held at
         // 350.
-        var WantedWidth = Math.Clamp(Editor.ActualWidth * 0.42, 280, 350);
-        if (Editor.ActualWidth > 0 && Math.Abs(LeftColumn.Width.Value - WantedWidth) > 1)
+        var wantedWidth = Math.Clamp(Editor.ActualWidth * 0.42, 280, 350);
+        if (Editor.ActualWidth > 0 && Math.Abs(LeftColumn.Width.Value - wantedWidth) > 1)
         {
-            LeftColumn.Width = new GridLength(WantedWidth);
+            LeftColumn.Width = new GridLength(wantedWidth);
         }
     }
 
-    private void Page_PropertyChanged(object? Sender, System.ComponentModel.PropertyChangedEventArgs E)
+    private void Page_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (_page is null)
         {
             return;
         }
-        if (E.PropertyName == nameof(InvoiceTemplatesPageViewModel.IsDrawerOpen))
+        if (e.PropertyName == nameof(InvoiceTemplatesPageViewModel.IsDrawerOpen))
         {
             // Focus moves into the drawer when it opens and back to the badge when it closes.
             Focus(_page.IsDrawerOpen ? DrawerClose : Badge);
             return;
         }
-        if (E.PropertyName == nameof(InvoiceTemplatesPageViewModel.ShowAdvanced) && _page.ShowAdvanced)
+        if (e.PropertyName == nameof(InvoiceTemplatesPageViewModel.ShowAdvanced) && _page.ShowAdvanced)
         {
             // Opening Advanced appends the block at the form's bottom, so the
             // block is brought into view once it has been laid out.
@@ -134,40 +134,40 @@ public partial class InvoiceTemplatesView : UserControl
                 () => AdvancedPanel.BringIntoView());
             return;
         }
-        if (E.PropertyName == nameof(InvoiceTemplatesPageViewModel.IsSaveDialogOpen))
+        if (e.PropertyName == nameof(InvoiceTemplatesPageViewModel.IsSaveDialogOpen))
         {
             // Closing the save dialog returns focus to the save button that opened it.
             Focus(_page.IsSaveDialogOpen ? SaveDialogOk : SaveButton);
         }
     }
 
-    private void Page_PrintRequested(object? Sender, System.EventArgs E) => Preview.Print();
+    private void Page_PrintRequested(object? sender, System.EventArgs e) => Preview.Print();
 
-    private void Focus(UIElement? Target)
+    private void Focus(UIElement? target)
         => Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input,
-            () => { if (Target is not null && Target.IsVisible) { Target.Focus(); } });
+            () => { if (target is not null && target.IsVisible) { target.Focus(); } });
 
-    private void OnPreviewKeyDown(object Sender, KeyEventArgs E)
+    private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Escape closes whichever overlay is open, the save dialog first.
-        if (E.Key != Key.Escape || _page is null)
+        if (e.Key != Key.Escape || _page is null)
         {
             return;
         }
         if (_page.IsSaveDialogOpen)
         {
             _page.IsSaveDialogOpen = false;
-            E.Handled = true;
+            e.Handled = true;
             return;
         }
         if (_page.IsDrawerOpen)
         {
             _page.IsDrawerOpen = false;
-            E.Handled = true;
+            e.Handled = true;
         }
     }
 
-    private void Scrim_MouseDown(object Sender, MouseButtonEventArgs E)
+    private void Scrim_MouseDown(object sender, MouseButtonEventArgs e)
     {
         if (_page is null)
         {
@@ -179,21 +179,21 @@ public partial class InvoiceTemplatesView : UserControl
     }
 
     // The IBAN of a bank row is formatted once its field loses focus.
-    private void Iban_LostFocus(object Sender, RoutedEventArgs E)
+    private void Iban_LostFocus(object sender, RoutedEventArgs e)
     {
-        if (Sender is FrameworkElement { DataContext: BankRowViewModel Row })
+        if (sender is FrameworkElement { DataContext: BankRowViewModel row })
         {
-            Row.FormatIban();
+            row.FormatIban();
         }
     }
 
-    private static T? Ancestor<T>(DependencyObject Start) where T : DependencyObject
+    private static T? Ancestor<T>(DependencyObject start) where T : DependencyObject
     {
-        var Parent = VisualTreeHelper.GetParent(Start);
-        while (Parent is not null && Parent is not T)
+        var parent = VisualTreeHelper.GetParent(start);
+        while (parent is not null && parent is not T)
         {
-            Parent = VisualTreeHelper.GetParent(Parent);
+            parent = VisualTreeHelper.GetParent(parent);
         }
-        return Parent as T;
+        return parent as T;
     }
 }

@@ -73,15 +73,15 @@ public partial class PluginPageView : UserControl
 
     // A page is not recoloured on its own when the theme changes: it is told
     // about the change now if its tab is active, otherwise the next time it is.
-    private void OnShellChanged(object? Sender, System.ComponentModel.PropertyChangedEventArgs E)
+    private void OnShellChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (E.PropertyName == "Theme")
+        if (e.PropertyName == "Theme")
         {
-            OnThemeChanged(Sender, E);
+            OnThemeChanged(sender, e);
         }
     }
 
-    private void OnThemeChanged(object? Sender, EventArgs E)
+    private void OnThemeChanged(object? sender, EventArgs e)
     {
         _themePending = true;
         QueueShow();
@@ -130,9 +130,9 @@ public partial class PluginPageView : UserControl
         _themeShell = null;
     }
 
-    private void OnChanged(object? Sender, System.ComponentModel.PropertyChangedEventArgs E)
+    private void OnChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (E.PropertyName is nameof(PluginPageViewModel.UiHost)
+        if (e.PropertyName is nameof(PluginPageViewModel.UiHost)
             or nameof(PluginPageViewModel.IsRunning)
             or nameof(PluginPageViewModel.PageEnded)
             or nameof(PluginPageViewModel.IsTabActive)
@@ -176,18 +176,18 @@ public partial class PluginPageView : UserControl
 
     private void ShowView()
     {
-        var View = PluginHostArea.Content as PluginView;
+        var view = PluginHostArea.Content as PluginView;
         if (_vm is null || _vm.IsClosed || _vm.DropLivePage || _vm.PageEnded)
         {
-            Dispose(View, remember: true);
+            Dispose(view, remember: true);
             return;
         }
         // A reload was requested: the current view is discarded, its address
         // remembered, and the page is loaded afresh.
         if (_vm.TakeReload())
         {
-            Dispose(View, remember: true);
-            View = null;
+            Dispose(view, remember: true);
+            view = null;
         }
         // A load held back while the browser was going away is released once
         // it is gone.
@@ -195,20 +195,20 @@ public partial class PluginPageView : UserControl
         {
             _vm.HoldView(false);
         }
-        var Host = _vm.UiHost;
+        var host = _vm.UiHost;
         // A view made for another revision of the host is replaced.
-        if (View is not null && (View.Host.Revision != _vm.Revision
-            || Host is not null && Host.Revision != View.Host.Revision))
+        if (view is not null && (view.Host.Revision != _vm.Revision
+            || host is not null && host.Revision != view.Host.Revision))
         {
-            Dispose(View, remember: false);
-            View = null;
+            Dispose(view, remember: false);
+            view = null;
         }
         // No host means there is no page to show.
-        if (Host is null)
+        if (host is null)
         {
             return;
         }
-        if (View is null)
+        if (view is null)
         {
             // A hidden tab is not loaded; its page loads when the tab is shown.
             if (!_vm.IsTabActive)
@@ -222,57 +222,57 @@ public partial class PluginPageView : UserControl
                 _vm.HoldView(true);
                 return;
             }
-            Create(Host);
+            Create(host);
         }
         else
         {
             // A view for the same revision but a different host object is rebound rather than
             // rebuilt.
-            if (!ReferenceEquals(View.Host, Host))
+            if (!ReferenceEquals(view.Host, host))
             {
-                View.Rebind(Host);
+                view.Rebind(host);
             }
             if (_vm.IsTabActive)
             {
                 // Only a tab in front is navigated; a pending route is taken and applied here.
-                View.GoTo(_vm.Address, _vm.TakeRoute());
+                view.GoTo(_vm.Address, _vm.TakeRoute());
             }
         }
     }
 
-    private void Create(PluginUiHost Host)
+    private void Create(PluginUiHost host)
     {
         // The pending route is taken and thrown away here because the new view opens at the
         // address itself.
         _vm!.TakeRoute();
-        var View = new PluginView(Host, _vm.WebViewMissingText, _vm.Address, PluginViewRole.Page);
-        View.ViewFailed += OnViewFailed;
-        View.ViewUnresponsive += () => _vm?.ReportUnresponsive();
-        PluginHostArea.Content = View;
+        var view = new PluginView(host, _vm.WebViewMissingText, _vm.Address, PluginViewRole.Page);
+        view.ViewFailed += OnViewFailed;
+        view.ViewUnresponsive += () => _vm?.ReportUnresponsive();
+        PluginHostArea.Content = view;
         // The view model is told a live page now exists; Dispose clears it again.
         _vm.SetLivePage(true);
     }
 
     // The view could not show its page: the failure is reported and the
     // display is brought up to date.
-    private void OnViewFailed(string Code)
+    private void OnViewFailed(string code)
     {
-        _vm?.ReportViewFailure(Code);
+        _vm?.ReportViewFailure(code);
         // Show runs at once rather than queued, so the failed view is handled in the same pass.
         Show();
     }
 
-    private void Dispose(PluginView? View, bool remember = true)
+    private void Dispose(PluginView? view, bool remember = true)
     {
-        if (View is null)
+        if (view is null)
         {
             return;
         }
         // The view is closed before its last address is read and it leaves the host area.
-        View.Close();
+        view.Close();
         if (remember)
         {
-            _vm?.RememberAddress(View.LastAddress);
+            _vm?.RememberAddress(view.LastAddress);
         }
         PluginHostArea.Content = null;
         _vm?.SetLivePage(false);
@@ -296,9 +296,9 @@ public partial class PluginPageView : UserControl
             PluginBandText.Focus();
             return true;
         }
-        if (_vm is not null && _vm.IsRunning && PluginHostArea.Content is PluginView View)
+        if (_vm is not null && _vm.IsRunning && PluginHostArea.Content is PluginView view)
         {
-            View.FocusPage();
+            view.FocusPage();
             return true;
         }
         return false;
@@ -334,29 +334,29 @@ public partial class PluginPageView : UserControl
         timer.IsEnabled = wanted;
     }
 
-    private async void OnSuspendTick(object? Sender, EventArgs E)
+    private async void OnSuspendTick(object? sender, EventArgs e)
     {
-        if (PluginHostArea.Content is PluginView View && !View.IsSuspended)
+        if (PluginHostArea.Content is PluginView view && !view.IsSuspended)
         {
             // A view already suspended is not suspended again; the timer keeps ticking until
             // WatchPage stops it.
-            await View.TrySuspendAsync();
+            await view.TrySuspendAsync();
         }
     }
 
-    private async void OnCheckTick(object? Sender, EventArgs E)
+    private async void OnCheckTick(object? sender, EventArgs e)
     {
         // Only one check runs at a time; ticks that arrive during an unanswered one are skipped.
-        if (_asking || PluginHostArea.Content is not PluginView View)
+        if (_asking || PluginHostArea.Content is not PluginView view)
         {
             return;
         }
         _asking = true;
-        var Answers = await View.AnswersAsync();
+        var answers = await view.AnswersAsync();
         _asking = false;
         // The answer is dropped if the view was replaced while waiting, so another page's flag is
         // not cleared.
-        if (Answers && ReferenceEquals(PluginHostArea.Content, View))
+        if (answers && ReferenceEquals(PluginHostArea.Content, view))
         {
             _vm?.ClearUnresponsive();
         }
