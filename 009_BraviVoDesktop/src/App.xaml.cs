@@ -466,13 +466,13 @@ public partial class App : Application
     {
         try
         {
-            var kayit = AppIdentity.DataRoot;
+            var veriKoku = AppIdentity.DataRoot;
 
             var otomatikKorunanlar = WindowsKorunanKokler.Olustur(null);
             var korunanlar = new KorunanKokler(
-               otomatikKorunanlar.Yollar.Append(new EsitlemeKlasoru(kayit).Kok),
+               otomatikKorunanlar.Yollar.Append(new EsitlemeKlasoru(veriKoku).Kok),
                otomatikKorunanlar.YalnizKendisi);
-            var deposu = new EsitlemeDeposu(kayit, null, korunanlar, 500);
+            var deposu = new EsitlemeDeposu(veriKoku, null, korunanlar, 500);
             SyncCoordinator coordinator = null;
 
             // The lambda reads coordinator, which is assigned only after the system is built, so
@@ -760,27 +760,27 @@ public partial class App : Application
     {
         try
         {
-            var alanlar = Path.Combine(AppContext.BaseDirectory, "catalog");
-            var icerik = Path.Combine(alanlar, "providers.json");
-            var sig = Path.Combine(alanlar, "providers.sig.json");
+            var catalogFolder = Path.Combine(AppContext.BaseDirectory, "catalog");
+            var icerik = Path.Combine(catalogFolder, "providers.json");
+            var sig = Path.Combine(catalogFolder, "providers.sig.json");
             // Without both the content and the signature on disk, the embedded catalog is used.
             if (!File.Exists(icerik) || !File.Exists(sig))
             {
                 return embedded;
             }
 
-            var sekilden = store as IUpdateStateStore;
+            var stateStore = store as IUpdateStateStore;
             var (verification, loaded) =
                ProviderCatalogLoader.LoadVerified(
                   File.ReadAllBytes(icerik), File.ReadAllBytes(sig),
-                  CatalogTrust.ProductionAnchors, sekilden?.LoadCatalogState("providers"), clock.UtcNow);
+                  CatalogTrust.ProductionAnchors, stateStore?.LoadCatalogState("providers"), clock.UtcNow);
             // A file catalog is used only when its verification is trusted and its sequence is
             // strictly newer than the embedded one; an equal sequence keeps the embedded catalog.
             if (!verification.Trusted || loaded.Sequence <= embedded.Sequence)
             {
                 return embedded;
             }
-            sekilden?.SaveCatalogState(verification);
+            stateStore?.SaveCatalogState(verification);
             return loaded;
         }
         catch (Exception)

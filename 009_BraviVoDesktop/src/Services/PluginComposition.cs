@@ -647,9 +647,9 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
         if (warning is not null)
             _log.Write(DiagnosticLevel.Error, "eklenti:" + id,
                 $"Aydınlatma metni: {warning}");
-        var namePath = PluginTexts.DocumentTitle(
+        var title = PluginTexts.DocumentTitle(
             installed.Manifest.Name, "aydinlatma");
-        return (namePath, document ?? "Uygulamanın aydınlatma metni okunamadı. " +
+        return (title, document ?? "Uygulamanın aydınlatma metni okunamadı. " +
             PluginTexts.Code(warning ?? "EKLENTI_AYDINLATMA_OKUNAMADI"));
     }
 

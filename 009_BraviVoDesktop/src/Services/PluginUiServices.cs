@@ -23,9 +23,9 @@ internal sealed class WpfCeteleImportPrompt(Func<(string Title, string Message)>
             ? null
             : () =>
             {
-                var deger = notice();
+                var noticeText = notice();
                 var dialogOwner = dialog ?? (object?)owner;
-                new ConfirmDialog(deger.Title, deger.Message,
+                new ConfirmDialog(noticeText.Title, noticeText.Message,
                     null, null, DialogKind.Notice, null, null, null, null)
                 {
                     // A hidden owner is dropped so the notice is never parented to an invisible

@@ -357,7 +357,7 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
             }
             // The lease is held across bootstrap and schema migration so the server stays up for
             // both; it is released in the finally block even when those steps throw.
-            var (acquired, lease0) = await _host.AcquireAsync(CancellationToken.None);
+            var (acquired, lease) = await _host.AcquireAsync(CancellationToken.None);
             if (!acquired.Ok) return new ComponentSetupResult(false, acquired.Code, null);
             try
             {
@@ -379,7 +379,7 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
             }
             finally
             {
-                lease0?.Dispose();
+                lease?.Dispose();
             }
 
             // 3) Kayıt taşıması; tamamlanmışsa tekrarlanmaz.
