@@ -244,7 +244,7 @@ public partial class App : Application
             // store nothing.
             IUpdateStateStore state = store as IUpdateStateStore;
             appUpdater = new WindowsAppUpdater(new AppUpdateEngine(
-                "1.4.0",
+                Texts.AppVersion,
                 AppContext.BaseDirectory,
                 AppUpdateEngine.DefaultUpdatesDirectory,
                 () => state?.LoadReleaseState(),
@@ -252,11 +252,11 @@ public partial class App : Application
                 () => clock.UtcNow) { Note = text => log.Write(DiagnosticLevel.Warning, "güncelleme", text) });
         }
         IDesktopApps desktopApps = demo ? null : new LoggedDesktopApps(new WindowsDesktopApps(
-            new DesktopAppEngine(DesktopAppEngine.DefaultWorkDirectory, "1.4.0")), log);
+            new DesktopAppEngine(DesktopAppEngine.DefaultWorkDirectory, Texts.AppVersion)), log);
         IOfficialInstaller installer = demo ? null : new WindowsOfficialInstaller(new OfficialInstaller(
             OfficialInstaller.DefaultWorkDirectory,
             AppContext.BaseDirectory,
-            "1.4.0")
+            Texts.AppVersion)
         { Note = text => log.Write(DiagnosticLevel.Warning, "kurulum", text) });
 
         var shell = new ShellViewModel(
@@ -273,7 +273,7 @@ public partial class App : Application
             appUpdater is null ? null : new LoggedUpdater(appUpdater, log),
             installer is null ? null : new LoggedInstaller(installer, log),
             log,
-            new LoggedSupportChannels(new WindowsSupportChannels("1.4.0"), log),
+            new LoggedSupportChannels(new WindowsSupportChannels(Texts.AppVersion), log),
             demo ? null : new WindowsStartupRegistration(StartupRunEntry.ForCurrentProcess()),
             desktopApps,
             _register,

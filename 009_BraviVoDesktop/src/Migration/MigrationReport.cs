@@ -74,7 +74,7 @@ internal static class MigrationReport
                 false,
                 log: log,
                 support: new LoggedSupportChannels(
-                    new BraviVo.Desktop.Services.WindowsSupportChannels("1.4.0"), log));
+                    new BraviVo.Desktop.Services.WindowsSupportChannels(Texts.AppVersion), log));
 
             // Any exception from building or running the flow is swallowed, so a failed report
             // never stops startup.

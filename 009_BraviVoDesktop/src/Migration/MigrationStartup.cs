@@ -34,7 +34,7 @@ internal static class MigrationStartup
                 return new MigrationStartupOutcome(Exit: false, UseLegacyIdentity: false);
             }
 
-            engine = MigrationEngine.ForCurrentProcess(AppContext.BaseDirectory, "1.4.0", args);
+            engine = MigrationEngine.ForCurrentProcess(AppContext.BaseDirectory, Texts.AppVersion, args);
             // No message loop runs yet, so Pump keeps the dispatcher working while Plan runs on
             // the thread pool.
             plan = Pump(Task.Run(engine.Plan));
@@ -275,7 +275,7 @@ internal static class MigrationStartup
                     // Release notes are shown only when the welcome window returns true.
                     new ReleaseNotesDialog(
                         "Bu sürümde neler var",
-                        UpdateTexts.WhatsNewLead("1.4.0"),
+                        UpdateTexts.WhatsNewLead(Texts.AppVersion),
                         ReleaseNotes.Current.ForDesktop())
                     {
                         WindowStartupLocation = WindowStartupLocation.CenterScreen,
@@ -381,7 +381,7 @@ internal static class MigrationStartup
                 {
                     // Under the legacy identity, only the copies of an unfinished migration are
                     // discarded, and the method returns.
-                    if (MigrationEngine.ForCurrentProcess(AppContext.BaseDirectory, "1.4.0", Array.Empty<string>()).DiscardCopies())
+                    if (MigrationEngine.ForCurrentProcess(AppContext.BaseDirectory, Texts.AppVersion, Array.Empty<string>()).DiscardCopies())
                     {
                         log.Write(BraviVo.Core.DiagnosticLevel.Info, "göç",
                             "Yarım kalan taşımanın kopyaları silindi (sertifika takibi kapatıldı).");
@@ -394,7 +394,7 @@ internal static class MigrationStartup
                     return;
                 }
 
-                var engine = MigrationEngine.ForCurrentProcess(AppContext.BaseDirectory, "1.4.0", Array.Empty<string>());
+                var engine = MigrationEngine.ForCurrentProcess(AppContext.BaseDirectory, Texts.AppVersion, Array.Empty<string>());
                 if (engine.DeleteBackupNow())
                 {
                     log.Write(BraviVo.Core.DiagnosticLevel.Info, "göç",

@@ -89,8 +89,8 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             BraviVo.Persistence.CoreFileStore.DefaultDirectory);
         return new PluginCompositionOptions(
             AppIdentity.DataPath("eklentiler"),
-            new HttpPluginSource("1.4.0"),
-            "1.4.0",
+            new HttpPluginSource(Texts.AppVersion),
+            Texts.AppVersion,
             () => register.Host,
             () =>
             {
@@ -235,7 +235,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             Directory.CreateDirectory(home.RootPath);
             var state = ComponentState.Load(home.Folder, NodeComponent.Profile);
             using var installer = new ComponentInstaller(home.RootPath, state,
-                "1.4.0", BraviVo.Persistence.Pg.PgMigrator.Embedded()
+                Texts.AppVersion, BraviVo.Persistence.Pg.PgMigrator.Embedded()
                     .Max(m => m.Version), null, null, null, null, null,
                 NodeComponent.Profile);
             // Only the download stage reports a fraction; every other stage reports 1, so progress
@@ -269,7 +269,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             var state = ComponentState.Load(home.Folder, NodeComponent.Profile);
             return _nodeUpdates = new NodeComponentUpdates(
                 () => new ComponentInstaller(home.RootPath, state,
-                    "1.4.0",
+                    Texts.AppVersion,
                     BraviVo.Persistence.Pg.PgMigrator.Embedded().Max(m => m.Version),
                     null, null, null, null, null, NodeComponent.Profile),
                 state, home.RootPath, NodeComponent.Health(),
@@ -357,7 +357,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
             BraviVo.Persistence.CoreFileStore.DefaultDirectory), PythonComponent.Profile);
             return _pythonUpdates = new NodeComponentUpdates(
                 () => new ComponentInstaller(home.InstallRoot, state,
-                    "1.4.0",
+                    Texts.AppVersion,
                     BraviVo.Persistence.Pg.PgMigrator.Embedded().Max(m => m.Version),
                     null, null, null, null, null, PythonComponent.Profile),
                 state, home.InstallRoot, PythonComponent.Health(), _options.Now,
@@ -456,7 +456,7 @@ internal sealed partial class PluginComposition : IPluginHost, IAsyncDisposable
                 PythonComponent.StatePath(
             BraviVo.Persistence.CoreFileStore.DefaultDirectory), PythonComponent.Profile);
             using var installer = new ComponentInstaller(home.InstallRoot, state,
-                "1.4.0", BraviVo.Persistence.Pg.PgMigrator.Embedded()
+                Texts.AppVersion, BraviVo.Persistence.Pg.PgMigrator.Embedded()
                     .Max(m => m.Version), null, null, null, null, null,
                 PythonComponent.Profile);
             var result = await installer.InstallAsync(new Progress<ComponentProgress>(p =>

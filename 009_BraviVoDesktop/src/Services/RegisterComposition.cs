@@ -292,7 +292,7 @@ internal sealed class RegisterComposition : IDatabaseComponent, IDisposable
 
     private ComponentInstaller NewInstaller(ComponentState state) =>
         new(InstallRoot, state,
-            pusulaVersion: "1.4.0",
+            pusulaVersion: Texts.AppVersion,
             supportedSchema: PgMigrator.Embedded().Max(static m => m.Version),
             handler: _handler!());
 
