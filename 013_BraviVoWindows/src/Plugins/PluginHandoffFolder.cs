@@ -493,15 +493,15 @@ public sealed class PluginHandoffFolder : IPluginHandoff, IPluginBackupMirror, I
                     PluginBackupNames.IsRecognised(f.Name))
                 .Select(f => f.Name).ToList()
             : new List<string>();
-        var todayNames = Names(target);
+        var mainNames = Names(target);
         // Old-style operation names found in the main mirror folder are pruned with the
         // before-operation copies, not with the daily ones.
-        var todayOperation = todayNames.Where(n => !PluginBackupNames.IsOldOperationName(n)).ToList();
+        var daily = mainNames.Where(n => !PluginBackupNames.IsOldOperationName(n)).ToList();
         var beforeOperation = Names(targetBefore).Select(n => Path.Combine(targetBefore, n))
-            .Concat(todayNames.Where(PluginBackupNames.IsOldOperationName).Select(n => Path.Combine(target, n)))
+            .Concat(mainNames.Where(PluginBackupNames.IsOldOperationName).Select(n => Path.Combine(target, n)))
             .ToList();
         var removed = 0;
-        removed += DeleteOlder(todayOperation.Select(n => Path.Combine(target, n)).ToList(),
+        removed += DeleteOlder(daily.Select(n => Path.Combine(target, n)).ToList(),
             names => PluginBackupNames.DailyToDelete(names, nowMs));
         removed += DeleteOlder(beforeOperation, PluginBackupNames.BeforeOperationToDelete);
         return removed;
