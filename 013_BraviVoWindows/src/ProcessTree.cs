@@ -23,7 +23,7 @@ internal static class ProcessTree
         var snapshot = NativeProcesses.Snapshot();
         // Distinct guards ToDictionary, which throws on a duplicate ID.
         var current = snapshot.Select(p => p.Id).Distinct()
-            .ToDictionary(id => id, id => (long?)NativeProcesses.CreationTime(id));
+            .ToDictionary(id => id, id => NativeProcesses.CreationTime(id));
 
         long? Current(int id) => current.TryGetValue(id, out var value) ? value : null;
         bool IsSameProcess(KeyValuePair<int, long> member) =>
