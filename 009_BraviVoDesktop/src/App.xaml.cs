@@ -1000,8 +1000,7 @@ public partial class App : Application
 
         try
         {
-            var registration = _register;
-            registration?.Dispose();
+            _register?.Dispose();
         }
         finally
         {
