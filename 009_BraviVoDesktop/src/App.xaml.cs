@@ -244,7 +244,7 @@ public partial class App : Application
             // store nothing.
             IUpdateStateStore state = store as IUpdateStateStore;
             appUpdater = new WindowsAppUpdater(new AppUpdateEngine(
-                "1.4.0",
+                Texts.AppVersion,
                 AppContext.BaseDirectory,
                 AppUpdateEngine.DefaultUpdatesDirectory,
                 () => state?.LoadReleaseState(),
@@ -252,11 +252,11 @@ public partial class App : Application
                 () => clock.UtcNow) { Note = text => log.Write(DiagnosticLevel.Warning, "güncelleme", text) });
         }
         IDesktopApps desktopApps = demo ? null : new LoggedDesktopApps(new WindowsDesktopApps(
-            new DesktopAppEngine(DesktopAppEngine.DefaultWorkDirectory, "1.4.0")), log);
+            new DesktopAppEngine(DesktopAppEngine.DefaultWorkDirectory, Texts.AppVersion)), log);
         IOfficialInstaller installer = demo ? null : new WindowsOfficialInstaller(new OfficialInstaller(
             OfficialInstaller.DefaultWorkDirectory,
             AppContext.BaseDirectory,
-            "1.4.0")
+            Texts.AppVersion)
         { Note = text => log.Write(DiagnosticLevel.Warning, "kurulum", text) });
 
         var shell = new ShellViewModel(
@@ -273,7 +273,7 @@ public partial class App : Application
             appUpdater is null ? null : new LoggedUpdater(appUpdater, log),
             installer is null ? null : new LoggedInstaller(installer, log),
             log,
-            new LoggedSupportChannels(new WindowsSupportChannels("1.4.0"), log),
+            new LoggedSupportChannels(new WindowsSupportChannels(Texts.AppVersion), log),
             demo ? null : new WindowsStartupRegistration(StartupRunEntry.ForCurrentProcess()),
             desktopApps,
             _register,
@@ -466,13 +466,13 @@ public partial class App : Application
     {
         try
         {
-            var kayit = AppIdentity.DataRoot;
+            var veriKoku = AppIdentity.DataRoot;
 
             var otomatikKorunanlar = WindowsKorunanKokler.Olustur(null);
             var korunanlar = new KorunanKokler(
-               otomatikKorunanlar.Yollar.Append(new EsitlemeKlasoru(kayit).Kok),
+               otomatikKorunanlar.Yollar.Append(new EsitlemeKlasoru(veriKoku).Kok),
                otomatikKorunanlar.YalnizKendisi);
-            var deposu = new EsitlemeDeposu(kayit, null, korunanlar, 500);
+            var deposu = new EsitlemeDeposu(veriKoku, null, korunanlar, 500);
             SyncCoordinator coordinator = null;
 
             // The lambda reads coordinator, which is assigned only after the system is built, so
@@ -760,27 +760,27 @@ public partial class App : Application
     {
         try
         {
-            var alanlar = Path.Combine(AppContext.BaseDirectory, "catalog");
-            var icerik = Path.Combine(alanlar, "providers.json");
-            var sig = Path.Combine(alanlar, "providers.sig.json");
+            var catalogFolder = Path.Combine(AppContext.BaseDirectory, "catalog");
+            var icerik = Path.Combine(catalogFolder, "providers.json");
+            var sig = Path.Combine(catalogFolder, "providers.sig.json");
             // Without both the content and the signature on disk, the embedded catalog is used.
             if (!File.Exists(icerik) || !File.Exists(sig))
             {
                 return embedded;
             }
 
-            var sekilden = store as IUpdateStateStore;
+            var stateStore = store as IUpdateStateStore;
             var (verification, loaded) =
                ProviderCatalogLoader.LoadVerified(
                   File.ReadAllBytes(icerik), File.ReadAllBytes(sig),
-                  CatalogTrust.ProductionAnchors, sekilden?.LoadCatalogState("providers"), clock.UtcNow);
+                  CatalogTrust.ProductionAnchors, stateStore?.LoadCatalogState("providers"), clock.UtcNow);
             // A file catalog is used only when its verification is trusted and its sequence is
             // strictly newer than the embedded one; an equal sequence keeps the embedded catalog.
             if (!verification.Trusted || loaded.Sequence <= embedded.Sequence)
             {
                 return embedded;
             }
-            sekilden?.SaveCatalogState(verification);
+            stateStore?.SaveCatalogState(verification);
             return loaded;
         }
         catch (Exception)
@@ -1000,8 +1000,7 @@ public partial class App : Application
 
         try
         {
-            var registration = _register;
-            registration?.Dispose();
+            _register?.Dispose();
         }
         finally
         {
