@@ -35,12 +35,12 @@ public static class ProtectedField
             return null;
         try
         {
-            var cipher = protector.Unprotect(Convert.FromBase64String(stored[Prefix.Length..]));
+            var plain = protector.Unprotect(Convert.FromBase64String(stored[Prefix.Length..]));
             // Strict decoder (throwOnInvalidBytes) so a blob that decrypts to invalid UTF-8 raises
             // DecoderFallbackException and yields null instead of replacement characters; the
             // plaintext buffer is zeroed whether or not decoding succeeds.
-            try { return new UTF8Encoding(false, true).GetString(cipher); }
-            finally { CryptographicOperations.ZeroMemory(cipher); }
+            try { return new UTF8Encoding(false, true).GetString(plain); }
+            finally { CryptographicOperations.ZeroMemory(plain); }
         }
         catch (Exception exception) when (exception is FormatException or CryptographicException or DecoderFallbackException)
         { return null; }

@@ -156,10 +156,10 @@ public sealed partial class MigrationEngine
                                       || Same(_here, newUninstall?.InstallLocation));
         if (!runsLegacy && !runsNew) return new MigrationPlan(MigrationAction.None, MigrationMode.None);
 
-        var distinct = MigrationIdentityRules.FirstSameValue(_ids);
-        if (distinct is not null)
+        var same = MigrationIdentityRules.FirstSameValue(_ids);
+        if (same is not null)
         {
-            _log.Write("göç kapalı: eski ve yeni değer aynı (" + distinct + ")");
+            _log.Write("göç kapalı: eski ve yeni değer aynı (" + same + ")");
             return new MigrationPlan(MigrationAction.None, MigrationMode.None);
         }
 
