@@ -58,7 +58,7 @@ public static class LegacyRegisterCleanup
             journal.Save(journalPath, now);
             return new LegacyCleanupResult(true, "LEGACY_DELETED");
         }
-        catch (Exception adapter) when (adapter is IOException || adapter is UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
         {
             return new LegacyCleanupResult(false, "LEGACY_DELETE_FAILED");
         }

@@ -229,7 +229,7 @@ public sealed class RegisterMigration
         source.Open();
 
         var records = new List<object[]>();
-        int corrupt = 0, protectedReadable = 0;
+        int corrupt = 0, unreadable = 0;
         using (var command = source.CreateCommand())
         {
             command.CommandText = "SELECT " + SourceColumns + " FROM cert_register";
@@ -266,7 +266,7 @@ public sealed class RegisterMigration
                 // Korumalı alanı çözülemeyen satır okunamaz sayılır.
                 if (ProtectedSource.Any(i => ReadText(i) is not null &&
                         ProtectedField.Unprotect(_protector, ReadText(i)!) is null))
-                    protectedReadable++;
+                    unreadable++;
 
                 // These parses already succeeded in the check above, so the out values are valid
                 // here.
@@ -351,7 +351,7 @@ public sealed class RegisterMigration
             }
         }
 
-        return new Source(records, notices, settings, corrupt, protectedReadable);
+        return new Source(records, notices, settings, corrupt, unreadable);
     }
 
     /// <remarks>Kopya, doğrulama ve taşındı imi aynı hedef işlemde yapılır;
