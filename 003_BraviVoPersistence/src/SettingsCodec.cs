@@ -162,7 +162,7 @@ internal static partial class SettingsCodec
             {
                 Favorites = value.RootElement.EnumerateArray()
                     .Where(e => e.ValueKind == JsonValueKind.String).Select(e => e.GetString())
-                    .Where(em => FavoriteKey().IsMatch(em ?? ""))
+                    .Where(favorite => FavoriteKey().IsMatch(favorite ?? ""))
                     .Distinct(StringComparer.Ordinal).ToArray()!
             },
         "ui.theme"

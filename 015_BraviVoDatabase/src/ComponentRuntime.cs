@@ -46,11 +46,11 @@ public static class ComponentRuntime
             {
                 return Fail("MARKER_MISSING");
             }
-            string? markerList;
+            string? markerListSha256;
             try
             {
                 using var markerDoc = JsonDocument.Parse(File.ReadAllBytes(marker));
-                markerList = markerDoc.RootElement.TryGetProperty("listeSha256", out var m)
+                markerListSha256 = markerDoc.RootElement.TryGetProperty("listeSha256", out var m)
                              && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
             }
             catch (JsonException)
@@ -58,7 +58,7 @@ public static class ComponentRuntime
                 return Fail("MARKER_MISSING");
             }
             // A SHA-256 hex digest has exactly 64 characters; anything else counts as no marker.
-            if (markerList is null || markerList.Length != 64)
+            if (markerListSha256 is null || markerListSha256.Length != 64)
             {
                 return Fail("MARKER_MISSING");
             }
@@ -79,7 +79,7 @@ public static class ComponentRuntime
                 listStream.ReadExactly(listBytes);
             }
             if (!string.Equals(Convert.ToHexStringLower(SHA256.HashData(listBytes)),
-                               markerList, StringComparison.Ordinal))
+                               markerListSha256, StringComparison.Ordinal))
             {
                 return Fail("LIST_CHANGED");
             }
