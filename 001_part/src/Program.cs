@@ -161,7 +161,7 @@ class Program
             if (r > 0)
                 System.Threading.Thread.Sleep(TimeSpan.FromSeconds(2));
             string rollbackPath = r == 0 ? backup! : backup + "-" + r.ToString(CultureInfo.InvariantCulture);
-            outcome = UpdateInstaller.Apply(staged!, files!.Select((f) => f.relative).ToArray(), target!, oldList.Select((f) => f.Item1).ToArray(), rollbackPath);
+            outcome = UpdateInstaller.Apply(staged!, files!.Select((f) => f.relative).ToArray(), target!, oldList.Select((f) => f.Path).ToArray(), rollbackPath);
         }
         return outcome;
     }

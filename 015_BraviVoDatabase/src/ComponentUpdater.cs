@@ -77,7 +77,7 @@ public sealed class ComponentUpdater
         var oldDirectory = _installer.VersionDirectory(previous.Version);
         // Without a live host the layout is chosen again from the cluster bases against the old
         // build directory, with 54329 passed as the port argument.
-        var oldLayout = currentHost?.Layout ?? PgLayout.Choose(_clusterBases, oldDirectory, 54329).Item1;
+        var oldLayout = currentHost?.Layout ?? PgLayout.Choose(_clusterBases, oldDirectory, 54329).Layout;
         var oldHost = oldLayout is null ? null : currentHost ?? _hostFactory(oldLayout);
         // No layout or an uninitialised cluster means no data exists, so the new build is
         // activated directly and no dump is taken.
@@ -146,7 +146,7 @@ public sealed class ComponentUpdater
         // State switches only after the new build started, so a failed start never records it as
         // active.
         _state.Activate(fresh, signature);
-        (await newHost.AcquireAsync(cancellationToken).ConfigureAwait(false)).Item2?.Dispose();
+        (await newHost.AcquireAsync(cancellationToken).ConfigureAwait(false)).Lease?.Dispose();
         // A host the caller passed in is the caller's to dispose; only one created here is
         // disposed.
         if (!ReferenceEquals(oldHost, currentHost))
