@@ -382,7 +382,6 @@ public sealed partial class MigrationEngine
 
     private void Begin(MigrationState state)
     {
-        var mode = state.Mode;
         // The new data folder must be empty before staging. Existing content is a permanent
         // failure and is never overwritten.
         if (HasContent(NewData)) throw new MigrationFailure("GOC_NEW_DATA_EXISTS", false);
@@ -394,7 +393,7 @@ public sealed partial class MigrationEngine
                               run.Contains(LegacyExe, StringComparison.OrdinalIgnoreCase);
         // The migration records that it installed the new program only for a bridge run with no
         // new uninstall entry yet. Rollback uninstalls only in that case.
-        state.InstalledByMigration = mode == MigrationMode.Bridge && _registry.Uninstall(_ids.NewInstallerAppId) is not { Exists: true };
+        state.InstalledByMigration = state.Mode == MigrationMode.Bridge && _registry.Uninstall(_ids.NewInstallerAppId) is not { Exists: true };
         // Templates are moved only when the folders differ, the old one exists and the new one
         // does not yet exist.
         state.TemplatesMoved = !Same(LegacyTemplates, NewTemplates)
