@@ -2,7 +2,7 @@ namespace BraviVo.Database;
 
 using System.Security.Principal;
 
-// ş72 Bulgu A: bileşen kurulum kökü veri kökünün altında ASCII değilse,
+// Bileşen kurulum kökü veri kökünün altında ASCII değilse,
 // ortak uygulama verisindeki kullanıcıya özel yedek klasöre aktarılır.
 public sealed class ComponentHome
 {

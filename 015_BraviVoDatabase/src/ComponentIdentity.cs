@@ -2,7 +2,7 @@ namespace BraviVo.Database;
 
 using BraviVo.Core;
 
-// ş65: bileşenin ürün kimliği.
+// Bileşenin ürün kimliği.
 public static class ComponentIdentity
 {
     /// <summary>

@@ -1,6 +1,6 @@
 namespace BraviVo.Database;
 
-// ş57/ş65: DB katmanının dış araç ve gizli veri koruması için bağımlılıkları.
+// DB katmanının dış araç ve gizli veri koruması için bağımlılıkları.
 public interface IPgToolRunner
 {
     // Aracı verilen ortam ve zaman aşımıyla çalıştırır; çıkış kodu ve çıktıyı döner.

@@ -8,8 +8,8 @@ using System.Text;
 using System.Text.Json;
 using BraviVo.Core;
 
-// ş56 + ş65: imzalı dosya listesine göre doğrulama + elde tutma.
-// ş66 — çekirdek profile taşındı: aynı zincir Node için de çalışır, yalnız dil
+// İmzalı dosya listesine göre doğrulama + elde tutma.
+// Çekirdek profile taşındı: aynı zincir Node için de çalışır, yalnız dil
 // özgüsü (Python'ın cache temizliği) profile bağlıdır.
 public static class ComponentRuntime
 {

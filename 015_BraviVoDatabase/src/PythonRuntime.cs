@@ -2,7 +2,7 @@ namespace BraviVo.Database;
 
 using BraviVo.Core;
 
-// ş66 — dosya bütünlüğü ComponentRuntime'daki tek zincire taşındı; bu dosya
+// Dosya bütünlüğü ComponentRuntime'daki tek zincire taşındı; bu dosya
 // eski çağrı yüzeyini koruyan ince katmandır.
 public static class PythonRuntime
 {

@@ -2,7 +2,7 @@ namespace BraviVo.Database;
 
 using BraviVo.Core;
 
-// ş69 Paket C — yan yana / eski-kaybetmeyen yükseltici.
+// Yan yana / eski-kaybetmeyen yükseltici.
 //
 // Yeni sürüm kendi sürüm dizinine kurulur. Yükseltme sırasında eski sürüm
 // dizinine dokunulmaz; sağlık doğrulaması geçmeden yeni sürüm etkinleşmez.

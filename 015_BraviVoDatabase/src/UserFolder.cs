@@ -3,7 +3,7 @@ namespace BraviVo.Database;
 using System.Security.AccessControl;
 using System.Security.Principal;
 
-// ş35: PG kullanıcı ev klasörü. Sıkı ACL = kullanıcı + SYSTEM.
+// PG kullanıcı ev klasörü. Sıkı ACL = kullanıcı + SYSTEM.
 public static class UserFolder
 {
     public static SecurityIdentifier CurrentUser()
